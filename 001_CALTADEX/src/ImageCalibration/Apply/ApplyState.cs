@@ -1,0 +1,63 @@
+using System.Linq;
+using CALTADEX.ImageKit;
+using CALTADEX.StateKit;
+using CALTADEX.StateKit.Deprecated;
+namespace CALTADEX.ImageCalibration.Apply;
+/// <summary>
+/// Immutable record; every reducer branch returns a copy built with with-expressions.
+/// </summary>
+public record ApplyState
+{
+  public ImageInfo[] Image { get; init; } = new ImageInfo[0];
+  public ImageMemory MasterCalibrationImage { get; init; }
+  public string MasterCalibrationFile { get; init; }
+  public Calibration MasterCalibration { get; init; }
+};
+
+public static class ApplyReducer
+{
+  public static ApplyState Reducer(ApplyState s, object action)
+  {
+    if (action is ApplyAction.AddImages add)
+    {
+      // Appends without deduplication, so adding the same file twice lists it twice.
+      return s with { Image = s.Image.Concat(Infos(add.Files)).ToArray() };
+    }
+    else if (action is ApplyAction.MasterCalibration mc)
+    {
+      return s with
+      {
+        MasterCalibration = mc.Cal,
+        MasterCalibrationFile = mc.FileName,
+        MasterCalibrationImage = mc.Mem
+      };
+    }
+    else if (action is ApplyAction.SetError se)
+    {
+      // An error clears the image's calibration but leaves it selected for a retry.
+      return s with { Image = s.Image.Select((im, i) => i == se.Index ? im with { Error = se.Error, Calibration = null } : im).ToArray() };
+    }
+    else if (action is ApplyAction.Select sel)
+    {
+      // Index -1 or out of range matches no element and returns an unchanged copy.
+      return s with { Image = s.Image.Select((im, i) => i == sel.Index ? im with { Selected = sel.Selected } : im).ToArray() };
+    }
+    else if (action is ApplyAction.SetCalibrated sc)
+    {
+      // A successful calibration deselects the image and clears any earlier error.
+      return s with { Image = s.Image.Select((im, i) => i == sc.Index ? im with { Selected = false, Calibration = sc.Cal, Error = null } : im).ToArray() };
+    }
+    else
+    {
+      // Unknown actions return the same instance.
+      return s;
+    }
+  }
+  public static ImageInfo[] Infos(string[] files) => files.Select(f =>
+  {
+    ImageMemory mem = ImageIO.read(f);
+    Calibration cal = Calibration.FromJSON(mem.JSONElement);
+    // The image is preselected only when its file carries no readable calibration.
+    return new ImageInfo(f, mem, cal, cal == null, null);
+  }).ToArray();
+}

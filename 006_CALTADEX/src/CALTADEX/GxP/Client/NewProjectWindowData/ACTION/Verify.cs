@@ -1,0 +1,8 @@
+using System;
+
+namespace CALTADEX.GxP.Client.NewProjectWindowData.ACTION;
+
+/// <summary>
+/// Action pairing a file string with a Verification value for it.
+/// </summary>
+public record Verify (String file, ImageLib.Cytiva.CytivaHash.Verification verification);

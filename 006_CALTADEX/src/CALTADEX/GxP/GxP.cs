@@ -1,0 +1,456 @@
+using Microsoft.Win32;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
+using CALTADEX.CFR;
+using CALTADEX.Format;
+using CALTADEX.GxP.Lib;
+
+namespace CALTADEX.GxP
+{
+
+public static class IntegrationExecutable
+{
+    public static string? ExecutablePath(CFR.Integration i)
+    {
+        // An unknown collection throws, but an unknown app within a known collection returns null.
+        // CLIQS has availability rules but no executable.
+        return i.Collection switch
+        {
+            "PhoretixArray" => _arrayExe(i.App),
+            "Phoretix1D" => _oneDeeExe(i.App),
+            "PhoretixColony" => _colonyExe(i.App),
+            "PhoretixToolbox" => _toolboxExe(i.App),
+            "SpotMap" => _spotmapExe(i.App),
+            "AzureSpotPro" => _azureSpotProExe(i.App),
+            "IQTL10" => _iqtl10Exe(i.App),
+            "IQTL11" => _iqtl11Exe(i.App),
+            "CLIQS" => null,
+            "TEER96" => _teer96Exe(i.App),
+            "MIPAR" => _miparExe(i.App),
+            "DEWESOFT" => _dewesoftExe(i.App),
+            _ => throw new NotImplementedException("unknown integration collection " + i.Collection)
+        };
+    }
+
+    private static string? _arrayExe(string app) => _phoretixExe(@"C:\Program Files\Phoretix Array", "Phoretix Array.exe", app);
+
+    private static string? _oneDeeExe(string app) => _phoretixExe(@"C:\Program Files\Phoretix1D", "Phoretix1D.exe", app);
+
+    private static string? _colonyExe(string app) => _phoretixExe(@"C:\Program Files\Phoretix Colony Counter", "Phoretix Colony Counter.exe", app);
+
+    private static string? _toolboxExe(string app) => _phoretixExe(@"C:\Program Files\Phoretix Toolbox", "Phoretix Toolbox.exe", app);
+
+    /// <summary>
+    /// All Phoretix products share one layout. The main program sits in the install folder and the
+    /// helper tools sit in its "resources" subfolder.
+    /// </summary>
+    private static string? _phoretixExe(string folder, string homeExe, string app)
+    {
+        // The main program is keyed "Home" here, but in SpotMap it is keyed "SpotMap". Integration
+        // definitions must use the key that matches their collection.
+        return app switch
+        {
+            "Home"           => Path.Combine(folder, homeExe),
+            "CalGen"         => Path.Combine(folder, "resources", "GenerateCal.exe"),
+            "CalApply"       => Path.Combine(folder, "resources", "ApplyCal.exe"),
+            "ImageInspector" => Path.Combine(folder, "resources", "ImageInspector.exe"),
+            _                => null
+        };
+    }
+
+    private static string? _azureSpotProExe(string app)
+    {
+        const string folder = @"C:\Program Files\AzureSpot Pro";
+        return app switch
+        {
+            "Home"           => Path.Combine(folder, "AzureSpot Pro.exe"),
+            "CalGen"         => Path.Combine(folder, "GenerateCal.exe"),
+            "CalApply"       => Path.Combine(folder, "ApplyCal.exe"),
+            "ImageInspector" => Path.Combine(folder, "ImageInspector.exe"),
+            _                => null
+        };
+    }
+    
+    private static string? _teer96Exe(string app)
+    {
+        const string folder = @"C:\Program Files\Applied BioPhysics\ECIS TEER96";
+        return app switch
+        {
+            "Core"   => Path.Combine(folder, "ECIS2_Core.exe"),
+            "TEER96" => Path.Combine(folder, "TEER96.exe"),
+            "Explorer" => @"C:\Windows\Explorer.exe",
+            _        => null
+        };
+    }
+    
+    /// <summary>
+    /// The app value is ignored, so every MIPAR function launches the same program. If the
+    /// miparInstall environment variable is not set, this returns an empty string instead of null,
+    /// and Exists then reports false for it.
+    /// </summary>
+    private static string _miparExe(string app)
+    {
+        var miparInstall = Environment.GetEnvironmentVariable("miparInstall");
+        if (miparInstall == null) return "";
+        return Path.Combine(miparInstall, "application", "MIPAR.exe");
+    }
+
+    private static string? _iqtl10Exe(string app)
+    {
+        const string folder = @"C:\Program Files\IQTL";
+        return app switch
+        {
+            "Home"           => Path.Combine(folder, "IQTL.exe"),
+            "ImageInspector" => Path.Combine(folder, "ImageInspector.exe"),
+            _                => null
+        };
+    }
+    
+    private static string? _iqtl11Exe(string app)
+    {
+        const string folder = @"C:\Program Files\ImageQuant CALTADEX";
+        return app switch
+        {
+            "Home"           => Path.Combine(folder, "ImageQuant CALTADEX.exe"),
+            "ImageInspector" => Path.Combine(folder, @"resources\ImageInspector.exe"),
+            _                => null
+        };
+    }
+    
+    private static string? _spotmapExe(string app)
+    {
+        const string folder = @"C:\Program Files (x86)\SpotMap";
+        return app switch
+        {
+            "SpotMap"        => Path.Combine(folder, "SpotMap.exe"),
+            "CalGen"         => Path.Combine(folder, "GenerateCal.exe"),
+            "CalApply"       => Path.Combine(folder, "ApplyCal.exe"),
+            "ImageInspector" => Path.Combine(folder, "ImageInspector.exe"),
+            _                => null
+        };
+    }
+    
+    private static string? _dewesoftExe(string app)
+    {
+        return app switch
+        {
+            "Core"   => @"C:\Program Files\DewesoftX\Bin64\DEWEsoft.exe",
+            "Explorer" => @"C:\Windows\Explorer.exe",
+            _        => null
+        };
+    }
+
+    /// <summary>
+    /// Results are cached for the lifetime of the process, so installing or removing an application
+    /// is only noticed after a restart. The dictionary is not synchronised, so calls are expected
+    /// from one thread.
+    /// </summary>
+    static System.Collections.Generic.Dictionary<string, bool> _existenceCache = new();
+    
+    public static bool Exists(string exe)
+    {
+        if (!_existenceCache.TryGetValue(exe, out var result))
+        {
+            result = File.Exists(exe);
+            _existenceCache[exe] = result;
+        }
+        return result;
+    }
+}
+
+public static class IntegrationAvailability
+{
+    /// <summary>
+    /// Returns true if the selected integration can be launched on the selected project.  Currently this is only influenced by project status (checked out, readonly, etc).
+    /// </summary>
+    /// <param name="i">integration</param>
+    /// <param name="p">project</param>
+    public static bool IsAvailable(CFR.Integration i, GxPProjectLog? p)
+    {
+        // Patterns are checked top to bottom, and the first match wins. The TEER96 App:"TEER96"
+        // rule matches any function of that app that is not Analyze, so it has to stay after the
+        // TEER96 Analyze rule. It also hides the Debug:WorkingFolder rule whenever that entry's
+        // App is TEER96. Explorer is always allowed, unless an earlier Collection/Function rule
+        // already matched. Any combination not listed throws rather than being reported as
+        // unavailable.
+        return i switch
+        {
+            { Collection: "SpotMap", Function: "Analyze" }                              => PS(p, "CheckedOut"), 
+            { Collection: "SpotMap", Function: "Inspect" }                              => PS(p, "CheckedOut, QCCheckedOut, *ROCO"), 
+            { Collection: "SpotMap", Function: "Analysis Report" }                      => PS(p, "*ROCO, Active, Complete, AwaitingSignoff"),
+            { Collection: "SpotMap", Function: "View" }                                 => PS(p, "*ROCO"),
+            { Collection: "SpotMap", Function: "Calibrate" }                            => PS(p, "CheckedOut, QCCheckedOut"),
+            { Collection: "SpotMap", Function: "Calibration Report" }                    => PS(p, "*ROCO, Active, Complete, AwaitingSignoff"),
+            { Collection: "SpotMap", Function: "Apply Calibration" }                     => PS(p, "CheckedOut, QCCheckedOut"),
+            { Collection: "SpotMap", Function: "Export Calibration" }                    => PS(p, "*ROCO, Active, Complete, AwaitingSignoff"),
+            
+            { Collection: "CLIQS", Function: "Analyze" }                              => PS(p, "CheckedOut"), 
+            { Collection: "CLIQS", Function: "Inspect" }                              => PS(p, "CheckedOut, QCCheckedOut, *ROCO"), 
+            { Collection: "CLIQS", Function: "Analysis Report" }                      => PS(p, "*ROCO, Active, Complete, AwaitingSignoff"),
+            { Collection: "CLIQS", Function: "View" }                                 => PS(p, "*ROCO"),
+            { Collection: "CLIQS", Function: "Calibrate" }                            => PS(p, "CheckedOut, QCCheckedOut"),
+            { Collection: "CLIQS", Function: "Calibration Report" }                    => PS(p, "*ROCO, Active, Complete, AwaitingSignoff"),
+            { Collection: "CLIQS", Function: "Apply Calibration" }                     => PS(p, "CheckedOut, QCCheckedOut"),
+            { Collection: "CLIQS", Function: "Export Calibration" }                    => PS(p, "*ROCO, Active, Complete, AwaitingSignoff"),
+            
+            { Collection: "PhoretixArray", Function: "Analyze" }                       => PS(p, "CheckedOut"), 
+            { Collection: "PhoretixArray", Function: "Inspect" }                       => PS(p, "CheckedOut, QCCheckedOut, *ROCO"), 
+            { Collection: "PhoretixArray", Function: "Edit Image" }                    => PS(p, "CheckedOut"),
+            { Collection: "PhoretixArray", Function: "Analysis Report" }               => PS(p, "*ROCO, Active, Complete, AwaitingSignoff"),
+            { Collection: "PhoretixArray", Function: "Create Multiplex" }              => PS(p, "CheckedOut, QCCheckedOut"), 
+            { Collection: "PhoretixArray", Function: "View" }                          => PS(p, "*ROCO"), 
+            { Collection: "PhoretixArray", Function: "Calibrate" }                     => PS(p, "CheckedOut, QCCheckedOut"),
+            { Collection: "PhoretixArray", Function: "Calibration Report" }             => PS(p, "*ROCO, Active, Complete, AwaitingSignoff"),
+            { Collection: "PhoretixArray", Function: "Apply Calibration" }              => PS(p, "CheckedOut, QCCheckedOut"),
+            { Collection: "PhoretixArray", Function: "Export Calibration" }             => PS(p, "*ROCO, Active, Complete, AwaitingSignoff"),
+
+            { Collection: "PhoretixToolbox", Function: "Analyze" }                     => PS(p, "CheckedOut"), 
+            { Collection: "PhoretixToolbox", Function: "Inspect" }                     => PS(p, "CheckedOut, QCCheckedOut, *ROCO"),       
+            { Collection: "PhoretixToolbox", Function: "Edit Image" }                  => PS(p, "CheckedOut"),
+            { Collection: "PhoretixToolbox", Function: "Analysis Report" }             => PS(p, "*ROCO, Active, Complete, AwaitingSignoff"),
+            { Collection: "PhoretixToolbox", Function: "Create Multiplex" }            => PS(p, "CheckedOut, QCCheckedOut"),     
+            { Collection: "PhoretixToolbox", Function: "View" }                        => PS(p, "*ROCO"),      
+            { Collection: "PhoretixToolbox", Function: "Calibrate" }                   => PS(p, "CheckedOut, QCCheckedOut"),
+            { Collection: "PhoretixToolbox", Function: "Calibration Report" }           => PS(p, "*ROCO, Active, Complete, AwaitingSignoff"),
+            { Collection: "PhoretixToolbox", Function: "Apply Calibration" }            => PS(p, "CheckedOut, QCCheckedOut"),     
+            { Collection: "PhoretixToolbox", Function: "Export Calibration" }           => PS(p, "*ROCO, Active, Complete, AwaitingSignoff"),
+            
+            { Collection: "Phoretix1D", Function: "Analyze" }                      => PS(p, "CheckedOut"), 
+            { Collection: "Phoretix1D", Function: "Inspect" }                      => PS(p, "CheckedOut, QCCheckedOut, *ROCO"),       
+            { Collection: "Phoretix1D", Function: "Edit Image" }                   => PS(p, "CheckedOut"),
+            { Collection: "Phoretix1D", Function: "Analysis Report" }              => PS(p, "*ROCO, Active, Complete, AwaitingSignoff"),
+            { Collection: "Phoretix1D", Function: "Create Multiplex" }             => PS(p, "CheckedOut, QCCheckedOut"),    
+            { Collection: "Phoretix1D", Function: "View" }                         => PS(p, "*ROCO"),      
+            { Collection: "Phoretix1D", Function: "Calibrate" }                    => PS(p, "CheckedOut, QCCheckedOut"),
+            { Collection: "Phoretix1D", Function: "Calibration Report" }            => PS(p, "*ROCO, Active, Complete, AwaitingSignoff"),
+            { Collection: "Phoretix1D", Function: "Apply Calibration" }             => PS(p, "CheckedOut, QCCheckedOut"),    
+            { Collection: "Phoretix1D", Function: "Export Calibration" }            => PS(p, "*ROCO, Active, Complete, AwaitingSignoff"),
+
+            { Collection: "PhoretixColony", Function: "Analyze" }                    => PS(p, "CheckedOut"), 
+            { Collection: "PhoretixColony", Function: "Inspect" }                    => PS(p, "CheckedOut, QCCheckedOut, *ROCO"),       
+            { Collection: "PhoretixColony", Function: "Edit Image" }                 => PS(p, "CheckedOut"),
+            { Collection: "PhoretixColony", Function: "Analysis Report" }            => PS(p, "*ROCO, Active, Complete, AwaitingSignoff"),
+            { Collection: "PhoretixColony", Function: "Create Multiplex" }           => PS(p, "CheckedOut, QCCheckedOut"),    
+            { Collection: "PhoretixColony", Function: "View" }                       => PS(p, "*ROCO"),      
+            { Collection: "PhoretixColony", Function: "Calibrate" }                  => PS(p, "CheckedOut, QCCheckedOut"),
+            { Collection: "PhoretixColony", Function: "Calibration Report" }          => PS(p, "*ROCO, Active, Complete, AwaitingSignoff"),
+            { Collection: "PhoretixColony", Function: "Apply Calibration" }           => PS(p, "CheckedOut, QCCheckedOut"),    
+            { Collection: "PhoretixColony", Function: "Export Calibration" }          => PS(p, "*ROCO, Active, Complete, AwaitingSignoff"),
+
+            { Collection: "AzureSpotPro", Function: "Analyze" }                => PS(p, "CheckedOut"),     
+            { Collection: "AzureSpotPro", Function: "Inspect" }                => PS(p, "CheckedOut, QCCheckedOut, *ROCO"),
+            { Collection: "AzureSpotPro", Function: "Analysis Report" }        => PS(p, "*ROCO, Active, Complete, AwaitingSignoff"),  
+            { Collection: "AzureSpotPro", Function: "Create Multiplex" }       => PS(p, "CheckedOut, QCCheckedOut"),    
+            { Collection: "AzureSpotPro", Function: "View" }                  => PS(p, "*ROCO"),      
+            { Collection: "AzureSpotPro", Function: "Calibrate" }             => PS(p, "CheckedOut, QCCheckedOut"),
+            { Collection: "AzureSpotPro", Function: "Calibration Report" }     => PS(p, "*ROCO, Active, Complete, AwaitingSignoff"),
+            { Collection: "AzureSpotPro", Function: "Apply Calibration" }      => PS(p, "CheckedOut, QCCheckedOut"),    
+            { Collection: "AzureSpotPro", Function: "Export Calibration" }     => PS(p, "*ROCO, Active, Complete, AwaitingSignoff"),
+
+            { Collection: "IQTL10", Function: "Analyze" }                      => PS(p, "CheckedOut"), 
+            { Collection: "IQTL10", Function: "Analysis Report" }              => PS(p, "*ROCO, Active, Complete, AwaitingSignoff"),
+            { Collection: "IQTL10", Function: "Create Multiplex" }             => PS(p, "CheckedOut, QCCheckedOut"),    
+            { Collection: "IQTL10", Function: "View" }                         => PS(p, "*ROCO"),      
+            { Collection: "IQTL10", Function: "Inspect" }                      => PS(p, "CheckedOut, QCCheckedOut, *ROCO"),       
+
+            { Collection: "IQTL11", Function: "Analyze" }                      => PS(p, "CheckedOut"), 
+            { Collection: "IQTL11", Function: "Analysis Report" }              => PS(p, "*ROCO, Active, Complete, AwaitingSignoff"),
+            { Collection: "IQTL11", Function: "Create Multiplex" }             => PS(p, "CheckedOut, QCCheckedOut"),    
+            { Collection: "IQTL11", Function: "View" }                         => PS(p, "*ROCO"),      
+            { Collection: "IQTL11", Function: "Inspect" }                      => PS(p, "CheckedOut, QCCheckedOut, *ROCO"),       
+
+            { Collection: "TEER96", Function: "Analyze" }                      => PS(p, "CheckedOut, *ROCO"), 
+            { Collection: "TEER96", App: "TEER96" }                            => PS(p, "EmptyCheckedOut, CheckedOut, QCCheckedOut"),
+            { Collection: "TEER96", Function: "Debug:WorkingFolder" }          => PS(p, "CheckedOut, QCCheckedOut, *ROCO, EmptyCheckedOut"),
+
+            { Collection: "MIPAR", Function: "Analyze" }                       => PS(p, "CheckedOut, EmptyCheckedOut"), 
+            { Collection: "MIPAR", Function: "Review" }                        => PS(p, "*ROCO"), 
+            { Collection: "MIPAR", Function: "Debug:WorkingFolder" }           => PS(p, "CheckedOut, QCCheckedOut, *ROCO, EmptyCheckedOut"),
+            { Collection: "DEWESOFT", Function: "Analyze" }                    => PS(p, "CheckedOut, EmptyCheckedOut"),
+            { Collection: "DEWESOFT", Function: "View" }                       => PS(p, "*ROCO"), 
+            { Collection: "DEWESOFT", Function: "Measure" }                    => PS(p, "EmptyCheckedOut"),
+            { Collection: "DEWESOFT", Function: "WorkingFolder" }               => PS(p, "CheckedOut, EmptyCheckedOut, *ROCO"),
+            { App: "Explorer" }                                                => true,
+
+            _ => throw new NotImplementedException($"Unknown availability for {i.Collection}.{i.App}.{i.Function}")
+        };
+    }
+    
+    /// <summary>
+    /// If p is null, this throws as soon as any rule with a state check is evaluated. Only the
+    /// Explorer entries, which do no state check, are safe without a project.
+    /// </summary>
+    private static bool PS(GxPProjectLog p, string states) => parseStates(states).Contains(p.project.state);
+        
+    /// <summary>
+    /// "*ROCO" expands to the full read-only checkout state set. Every other name must exactly
+    /// match a GxPProjectState member, because Enum.Parse is case-sensitive here. A misspelt state
+    /// throws on every evaluation rather than quietly returning false.
+    /// </summary>
+    private static GxPProjectState[] parseStates(string input) =>
+        input.Split(",").Select(s => s.Trim()).SelectMany(s => s == "*ROCO" ? GxPEventOperations.ReadonlyCheckoutStates : [ (GxPProjectState)Enum.Parse(typeof(GxPProjectState), s) ]).ToArray();
+    
+}
+
+public partial class IntegrationLaunchInfo
+{
+    public CFR.Integration f { get; init; }
+    public string cmdline { get; init; }
+
+    public IntegrationLaunchInfo(CFR.Integration f, IntegrationArgs args)
+    {
+        this.f = f;
+        // Every configured argument is wrapped in double quotes before substitution. So a
+        // placeholder that sits inside one argument ends up inside that argument's quotes, and
+        // escapeArg only has to deal with embedded quote characters.
+        this.cmdline = substitute(
+            string.Join(' ', f.CommandLine.Select(a => "\"" + a + "\"")),
+            args
+        );
+    }
+
+    /// <summary>
+    /// Run the integration as decribed by the args sheet.
+    /// </summary>
+    public Process launch()
+    {
+        var exe = IntegrationExecutable.ExecutablePath(f);
+        // The working directory is the folder that holds the executable, not the project working
+        // folder. Applications that need project files get them through the command-line tokens.
+        // ExecutablePath returns null for CLIQS and for unknown apps, so launching those fails
+        // here.
+        return Process.Start(new ProcessStartInfo(exe, cmdline) { WorkingDirectory = Path.GetDirectoryName(exe) });
+    }
+
+    private static string substitute(string s, IntegrationArgs a)
+    {
+        // Placeholders are replaced as literal text in this order, and replacement values are not
+        // escaped against later tokens. A project or user name containing "{revision}" would
+        // itself be rewritten. Only the three name and user values go through escapeArg. The
+        // working folder path is inserted raw into a token that is already inside quotes.
+        var after = 
+            s.Replace("{workingFolder}", a.workingFolder.FullName)
+            .Replace("{approved}", (a.approved ? 1 : 0).ToString())
+            .Replace("{approvalDate}", (a.approvalDate?.Ticks ?? 0).ToString())
+            .Replace("{analysisDate}", (a.analysisDate?.Ticks ?? 0).ToString())
+            .Replace("{projectName}", escapeArg(a.project.name))
+            .Replace("{user}", escapeArg(a.user))
+            .Replace("{analysisUser}", escapeArg(a.analysisUser))
+            .Replace("{approveUser}", escapeArg(a.approveUser))
+            .Replace("{revision}", a.commitRevision.ToString())
+            .Replace("{readOnly}", (a.readOnly ? 1: 0).ToString());
+
+        // The pattern is greedy, so on a line with two {file(...)} tokens the capture runs from
+        // the first "(" to the last ")}". Replace then swaps every match for the same first file.
+        // Only one token per command line behaves as expected.
+        var fileSpec = fileSpecRegex();
+        var fileSpecMatch = fileSpec.Match(after);
+        if (fileSpecMatch.Success)
+        {
+            var spec = fileSpecMatch.Groups[1].Value;
+            var parts = new string[] { spec };
+            // The check is > 0 rather than >= 0, so a spec that starts with a comma is treated as
+            // a single pattern. The alternatives are tried in the order written, and the first
+            // pattern that matches anything wins.
+            if (spec.IndexOf(",") > 0)
+                parts = spec.Split(",").Select(x => x.Trim()).ToArray();
+            var found = false;
+            foreach (var p in parts)
+            {
+                var files = Directory.EnumerateFiles(a.workingFolder.FullName, p);
+                if (files.Any())
+                {
+                    // Only the first file the directory returns is used, and that order is not
+                    // guaranteed to be sorted. If a pattern matches several files, which one gets
+                    // picked can vary.
+                    after = fileSpec.Replace(after, files.First());
+                    found = true;
+                    break;
+                }
+            }
+            if (!found)
+            {
+                // A missing input file aborts the launch before any process starts. The message
+                // lists the patterns that were tried.
+                throw new ApplicationException("Required files not present in working folder (" + string.Join(", ", parts) + ")");
+            }
+        }
+
+        var saveFileSpec = saveFileSpecRegex();
+        var saveFileSpecMatch = saveFileSpec.Match(after);
+        if (saveFileSpecMatch.Success)
+        {
+            var fileExt = saveFileSpecMatch.Groups[1].Value;
+            var path = "";
+            if (fileExt == "pdf")
+            {
+                var savePdfDialog = new SaveFileDialog();
+                savePdfDialog.InitialDirectory = a.workingFolder.FullName;
+                savePdfDialog.RestoreDirectory = true ;
+                savePdfDialog.Filter = "PDF Files | *.pdf";
+                // The suggested name ends in .req, not .pdf. The ticks value makes each suggestion
+                // unique, for example analysis-report-638400000000000000.req.
+                savePdfDialog.FileName = String.Format("analysis-report-{0}.req", DateTime.Now.Ticks);
+                // A null result from ShowDialog counts as a cancel. Cancelling throws, so no
+                // process is started with an empty save path.
+                if (!savePdfDialog.ShowDialog().GetValueOrDefault()) 
+                    throw new ApplicationException("User cancel");
+                path = savePdfDialog.FileName;
+            }
+            else
+            {
+                // Any {save(...)} extension other than pdf fails the launch, even if the caller
+                // set up everything else correctly.
+                throw new NotSupportedException("Only PDF supported");
+            }
+            after = saveFileSpec.Replace(after, path);
+        }
+
+        return after;
+    }
+
+    private static string? escapeArg(string? value) =>
+        value == null ? null : Regex.Replace(value, @"(\\*)""", @"$1$1\""");
+
+    [GeneratedRegex(@"\{file\((.+)\)\}")]
+    private static partial Regex fileSpecRegex();
+    [GeneratedRegex(@"\{save\((.+)\)\}")]
+    private static partial Regex saveFileSpecRegex();
+}
+
+public static class OEM
+{
+    public static string? SuiteName => _imp.Assinfo.product;
+
+    public static readonly string OEMID_CY = "CY";
+    public static readonly string OEMID_AZ = "AZ";
+    public static readonly string OEMID_TL = "CALTADEX";
+
+    /// <summary>
+    /// The OEM identity is fixed when the program is built, not read at run time. Only one of the
+    /// isAzure and isMimera checks can be true.
+    /// </summary>
+    public static readonly string oemid = OEMID_CY;
+
+    public static bool isAzure() => oemid == OEMID_AZ;
+    public static bool isMimera() => oemid == OEMID_CY;
+}
+
+namespace _imp
+{
+    public static class Assinfo
+    {
+        /// <summary>
+        /// ProductName comes from the version resource of the assembly that contains this code, and
+        /// it may be null if that resource has no product name.
+        /// </summary>
+        public static string? product => FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).ProductName;
+    }
+}
+}

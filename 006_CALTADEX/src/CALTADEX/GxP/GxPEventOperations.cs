@@ -1,0 +1,463 @@
+using System;
+using CALTADEX.GxP.Client;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Text.Json;
+using System.Windows;
+using CALTADEX.GxP.Lib;
+using static CALTADEX.f.FP;
+using static CALTADEX.f.UI;
+using System.Collections.Generic;
+using CALTADEX.GxP.Client.Comms;
+using static CALTADEX.GxP.Client.DefVC;
+using CALTADEX.f;
+using WPF_FooterAlert;
+using static CALTADEX.GxP.GxPEventOperations.GxPCheckout;
+
+namespace CALTADEX.GxP;
+
+internal static class GxPEventOperations
+{
+    public static readonly GxPProjectState[] ReadonlyCheckoutStates = { GxPProjectState.VerifyInProgress };
+    public static readonly GxPProjectState[] CheckoutStates = { GxPProjectState.CheckoutInProgress, GxPProjectState.ReadOnlyCheckout, GxPProjectState.VerifyInProgress };
+
+    /// <summary>
+    /// Returns null when the log has no Create or Revised entry.
+    /// </summary>
+    public static GxPOperation mostRecentCheckin(IEnumerable<GxPOperation> log) =>
+        log.LastOrDefault(x => x.operation == GxPProjectEvent.Revised || x.operation == GxPProjectEvent.Create);
+
+    public static string mostRecentRevisionID(IEnumerable<GxPOperation> log) =>
+        mostRecentCheckin(log)?.payloadID;
+
+    /// obtain and unpack the specific job folder for editing on a remote client.
+    /// the project folder is placed in the clients work
+    ///  folder, and named with the date and user
+    public static async Task<DirectoryInfo> getLocalCopy(ClientAPI c, GxPProjectLog projectLog, string user, string payloadID, bool readOnly)
+    {
+        // get a copy of the payload onto the machine
+        var t = DateTime.Now;
+        var u = DefVC.user(user);
+        // files on disk are in the format jobname-user-date.
+        //   this is so users can work with multiple versions of the same job.
+        var d = FS.sanitiseFilename($"{projectLog.project.name}-{user}-{t.Ticks}");
+        // Ticks keep each checkout folder distinct, so the same job can be checked out more than
+        // once by the same user.
+        var dir = new DirectoryInfo(Path.Combine(u.workingFolder.FullName, d));
+
+        if (dir.Exists)
+            throw new NotSupportedException("Directory Exists? Impossible.");
+        dir.Create();
+
+        var zipFile = await c.payloadContent(payloadID);
+        // write the content to a temporary file........
+        var tempFile = Path.GetTempFileName();
+        await File.WriteAllBytesAsync(tempFile, zipFile);
+        // ...and unpack it back into its own folder.
+        ZipFile.ExtractToDirectory(tempFile, dir.FullName);
+        File.Delete(tempFile);
+
+        // write the log summary in the folder
+        writeProjectSummary(projectLog, dir.FullName);
+
+        // Only files directly in the folder are marked read-only. Files in subfolders stay
+        // writable.
+        if (readOnly)
+            foreach (var f in Directory.EnumerateFiles(dir.FullName))
+            {
+                var attrs = File.GetAttributes(f);
+                attrs |= FileAttributes.ReadOnly;
+                File.SetAttributes(f, attrs);
+            }
+
+        return dir;
+    }
+
+    private static void writeProjectSummary(GxPProjectLog projectLog, string wdir)
+    {
+        // Serialize<object> writes the runtime type's properties. Enums are written as names
+        // rather than numbers.
+        var projSum = JsonSerializer.Serialize<object>(projectLog, new JsonSerializerOptions() { WriteIndented = true, Converters = { new System.Text.Json.Serialization.JsonStringEnumConverter() } });
+        File.WriteAllText(Path.Combine(wdir, "_gxp_summary.json"), projSum);
+    }
+
+    private static void cleanupSupportFiles(string dir)
+    {
+        // Removes the _gxp_ files, such as the summary, so they are not included in the pushed
+        // payload.
+        foreach (var f in Directory.EnumerateFiles(dir).Where(f => Path.GetFileName(f).StartsWith("_gxp_")))
+            File.Delete(f);
+    }
+
+
+
+    // these operations define discrete requested actions on the project log.
+    // They are each encapsulated in Dictionary<GxPProjectEvent, Func<GxPProjectLog, Task>>, mapped from their associated GxPProjectEvent
+    // these are called directly from the screen-pieces.
+    public static IDictionary<GxPProjectEvent, Func<GxPProjectLog, Task>> make(Window parentWindow, ClientAPI c, GxPUser u, GxPUser alt1, GxPUser alt2)
+    {
+
+        // some operations can be applied to primary and alternate users.
+        // the alternate users must be considered if alt1 is not null
+        //   e.g. in operations requiring preconfigured checkin control for the project
+
+        user(u.name);
+
+        async Task afh(GxPProjectLog p)
+        {
+            await checkout_generic(c, u, p, GxPProjectEvent.CheckOutRO, false, mostRecentRevisionID(p.log));
+        }
+
+        async Task afi(GxPProjectLog p)
+        {
+            await checkout_generic(c, u, p, GxPProjectEvent.CheckOutVerify, true, mostRecentRevisionID(p.log));
+        }
+
+        // The local folder is deleted before the server is told about the cancel. If the folder is
+        // already gone, only the server call runs.
+        async Task afj(GxPProjectLog p, GxPProjectEvent cancelEvent, string notes)
+        {
+            var co = currentCheckout(p, u);
+            if (co == null) throw new ApplicationException("Project is not checked out");
+            var lp = co.checkout.localpath;
+            if (Directory.Exists(lp))
+                deleteDir(lp);
+
+            await c.transition(u.name, p.project.id, co.checkout.payloadID, notes, null, cancelEvent);
+        }
+
+        async Task afk(GxPProjectLog p)
+        {
+            await afj(p, GxPProjectEvent.CancelCheckOutRO, "");
+        }
+
+        async Task afl(GxPProjectLog p)
+        {
+            await afj(p, GxPProjectEvent.CancelCheckOutVerify, "");
+        }
+
+        async Task afm(GxPProjectLog p, GxPProjectEvent checkinEvent, GxPProjectEvent cancelEvent)
+        {
+            var ck = currentCheckout(p, u);
+            if (ck == null) throw new ApplicationException("Project is not checked out");
+            var dir = ck.checkout.localpath;
+            // The checkout is cancelled on the server before throwing, so the project is not left
+            // checked out against a folder that no longer exists.
+            if (dir is null || !Directory.Exists(dir))
+            {
+                await afj(p, cancelEvent, "Check-in aborted: working folder missing");
+                throw new NotSupportedException("Checkout Invalidated - cancelling checkout (working directory not present)");
+            }
+
+            await showWindow(new NotesWindow() { Owner = parentWindow }, async (w, result) =>
+            {
+                if (result ?? false)
+                {
+                    // The order matters. Support files are removed before the push, the folder is
+                    // deleted only after the push succeeds, and the log entry comes last, pointing
+                    // at the new payload id.
+                    cleanupSupportFiles(dir);
+                    var nr = await c.pushNewPayload(u.name, dir); // push the new data as a payload
+                    deleteDir(dir);
+                    await c.transition(u.name, p.project.id, nr.id, w.Notes, null, checkinEvent); // make a log entry
+                }
+            });
+        }
+
+        async Task afn(GxPProjectLog p)
+        {
+            await afm(p, GxPProjectEvent.CheckInRO, GxPProjectEvent.CancelCheckOutRO);
+        }
+
+        async Task afo(GxPProjectLog p, GxPProjectEvent qcEvent)
+        {
+            var mostRecentPayload = mostRecentRevisionID(p.log);
+            var activePayloadID = currentCheckout(p, u);
+
+            if (mostRecentPayload == null)
+                throw new NotSupportedException("No data to sign");
+
+            // A stamp is allowed only when the user has no checkout, or when their checkout is of
+            // the latest revision.
+            if (activePayloadID != null && mostRecentPayload != activePayloadID.checkout.payloadID)
+                throw new NotSupportedException("Cannot stamp historical entries");
+
+            // in this scenario, we are generating stamps and notes to a pre-existing checkin
+            // this means payload is unchanged, but a new log entry is made for the specified action.
+            var notes = "";
+
+            var pw = await ConfirmPassword(c, parentWindow, notes, u, alt1, alt2); // this call will await passwords
+            if (pw.cancelled)
+                return;
+
+            // The stamp refers to the latest checkin's payload, so no new data is pushed.
+            await c.transition(u.name, p.project.id, mostRecentPayload, pw.notes, null, qcEvent);
+
+            // verify checkouts located in the user's work folder are deleted once complete
+            var dir = activePayloadID?.checkout.localpath;
+            if (dir != null)
+                deleteDir(dir);
+        }
+
+        async Task afp(GxPProjectLog p)
+        {
+            await afo(p, GxPProjectEvent.CompleteVerify);
+        }
+
+        async Task afq(GxPProjectLog p)
+        {
+            await afo(p, GxPProjectEvent.SignRO);
+        }
+
+        async Task afr(GxPProjectLog p)
+        {
+            await afo(p, GxPProjectEvent.Review);
+        }
+
+        async Task afs(GxPProjectLog p)
+        {
+            await afo(p, GxPProjectEvent.Approve);
+        }
+
+        async Task aft(GxPProjectLog p, GxPProjectEvent ev)
+        {
+            var mostRecentPayload = mostRecentRevisionID(p.log);
+            if (mostRecentPayload == null)
+                throw new NotSupportedException("no qualifying checkins");
+
+            // Retract and Reject need notes but no password. Closing the dialog without confirming
+            // sends nothing.
+            await showWindow(new NotesWindow() { Owner = parentWindow }, async (w, result) => {
+                if (result ?? false)
+                {
+                    await c.transition(u.name, p.project.id, mostRecentPayload, w.Notes, null, ev);
+                }
+            });
+        }
+
+        async Task afu(GxPProjectLog p)
+        {
+            await aft(p, GxPProjectEvent.Retract);
+        }
+
+        async Task afv(GxPProjectLog p)
+        {
+            await aft(p, GxPProjectEvent.Reject);
+        }
+
+        async Task afw(GxPProjectLog p)
+        {
+            var notes = "";
+            var pw = await ConfirmPassword(c, parentWindow, notes, u, alt1, alt2); // this call will await passwords
+            if (pw.cancelled)
+                return;
+
+            // This runs after the password is confirmed. A log without checkins passes null to the
+            // server.
+            var mostRecentPayload = mostRecentRevisionID(p.log);
+
+            await c.transition(u.name, p.project.id, mostRecentPayload, pw.notes, null, GxPProjectEvent.Endorse);
+        }
+
+        // Each key is the event the screen requests. The handler sends the same event, or the
+        // matching cancel event, to the server.
+        return new Dictionary<GxPProjectEvent, Func<GxPProjectLog, Task>>
+        {
+            {GxPProjectEvent.CancelCheckOutRO, afk },
+            {GxPProjectEvent.CancelCheckOutVerify, afl},
+            {GxPProjectEvent.CheckInRO, afn},
+            {GxPProjectEvent.CheckOutRO, afh},
+            {GxPProjectEvent.CheckOutVerify, afi },
+            {GxPProjectEvent.SignRO, afq },
+            {GxPProjectEvent.CompleteVerify, afp},
+            {GxPProjectEvent.Approve, afs },
+            {GxPProjectEvent.Endorse, afw},
+            {GxPProjectEvent.Review, afr },
+            {GxPProjectEvent.Retract, afu },
+            {GxPProjectEvent.Reject, afv },
+        };
+
+    }
+
+    // to prevent deletion errors when the user already has windows open in these folders
+    public static void deleteDir(string folder)
+    {
+        // Directory.Delete fails on read-only files, so attributes are reset first. Only top-level
+        // files are reset, which matches getLocalCopy marking only top-level files read-only.
+        foreach (var f in Directory.EnumerateFiles(folder))
+            File.SetAttributes(f, FileAttributes.Normal);
+
+        Directory.Delete(folder, true);
+    }
+
+
+    private struct PasswordResult
+    {
+        public bool cancelled { get; set; }
+        public string notes { get; set; }
+        public bool emergency { get; set; }
+        public string password1 { get; set; }
+        public string password2 { get; set; }
+    }
+
+
+    /// <summary>
+    /// Shows the password dialog again after each failed check until the passwords validate or the
+    /// dialog is cancelled. A cancel returns cancelled = true with the last notes entered.
+    /// </summary>
+    private static async Task<PasswordResult>  ConfirmPassword(ClientAPI api, Window parent, string notes, GxPUser user, GxPUser alt1, GxPUser alt2)
+    {
+        // emergency is true only when both alternate users are given. u1 then shows alt1's name in
+        // place of the main user's.
+        var alternate = alt1 != null && alt2 != null;
+        var u1 = alternate ? alt1 : user;
+        string passwordAlert = null;
+
+        while (true)
+        {
+            var wnd = new PasswordConfirm(passwordAlert, alt: true, notes, u1.name, alt2?.name) { Owner = parent };
+            var result = wnd.ShowDialog();
+            if (!(result ?? false)) break;
+
+            notes = wnd.Notes;
+
+            // if there is no alt1, then the second password is not used, and the first password corresponds to the main user password.
+            var passwordChecks = alt1 is null ? new[] {
+                    new UsrPwd(user, wnd.Password1)
+                } : new[] {
+                    new UsrPwd(alt1, wnd.Password1),
+                    new UsrPwd(alt2, wnd.Password2)
+            };
+
+            if (await VerifyPasswords(api, passwordChecks))
+            {
+                return new PasswordResult()
+                {
+                    notes = wnd.Notes,
+                    cancelled = false,
+                    emergency = alternate,
+                    password1 = wnd.Password1,
+                    password2 = wnd.Password2
+                };
+            }
+            else
+                passwordAlert = "Invalid Credentials";
+
+        }
+
+        return new PasswordResult()
+        {
+            cancelled = true,
+            notes = notes
+        };
+    }
+
+
+    record UsrPwd(GxPUser u, string p);
+
+    /// <summary>
+    /// Stops at the first password the server rejects. An empty array returns true.
+    /// </summary>
+    private static async Task<bool> VerifyPasswords(ClientAPI api, UsrPwd[] passwordChecks)
+    {
+        foreach (var c in passwordChecks)
+            if (!(await api.validatePassword(c.u, c.p)).validated)
+                return false;
+        return true;
+    }
+
+    /// <summary>
+    /// A null payloadID means the log has no Create or Revised entry.
+    /// </summary>
+    public static async Task<DirectoryInfo> checkout_generic(ClientAPI c, GxPUser u, GxPProjectLog p, GxPProjectEvent checkoutEvent, bool readOnly, string payloadID)
+    {
+        if( payloadID == null )
+            throw new NotSupportedException("Nothing to check out");
+        var localCopy = await getLocalCopy(c, p, u.name, payloadID, readOnly);
+
+        // tell the server.  This is when persistant state and log are updated
+        await c.transition(u.name, p.project.id, payloadID, "", localCopy.FullName, checkoutEvent);
+
+        return localCopy;
+    }
+
+    /// <summary>
+    /// The checks run in order: machine and path, then OS user, then application user. The first
+    /// mismatch throws.
+    /// </summary>
+    private static void testCheckoutLocality(GxPOperation op, GxPUser u)
+    {
+        if (op.localpath == null || op.machine != Environment.MachineName)
+            throw new ApplicationException("Cannot place checkout on this machine");
+        if (op.osuser != Environment.UserName)
+            throw new ApplicationException($"OS User mismatch - expected: {op.osuser}, but current user is: {Environment.UserName}");
+        if (op.user != u.name)
+            throw new NotSupportedException($"User violation - checkout belongs to {op.user}");
+    }
+
+    public static bool isCheckedOut(GxPProjectLog p)
+    {
+        // OutEdit counts as checked out along with the states in both arrays.
+        return p.project.state == GxPProjectState.OutEdit || CheckoutStates.Contains(p.project.state) || ReadonlyCheckoutStates.Contains(p.project.state);
+    }
+
+    public record GxPCheckout(GxPOperation checkout, GxPOperation associatedCheckin);
+
+    /// <summary>
+    /// These events leave checkout state unchanged, so currentCheckout looks past them. Adding an
+    /// event here hides it from checkout detection.
+    /// </summary>
+    public static readonly GxPProjectEvent[] fluffEvents = {
+            GxPProjectEvent.Review, GxPProjectEvent.Approve, // operations that don't change checkouts
+            GxPProjectEvent.Endorse, GxPProjectEvent.Approve_Reminder,
+            GxPProjectEvent.CompleteVerify_Reminder, GxPProjectEvent.Endorse_Reminder,
+            GxPProjectEvent.Retract_Reminder, GxPProjectEvent.Reject, GxPProjectEvent.Reject_Reminder,
+            GxPProjectEvent.Review_Reminder, GxPProjectEvent.SignRO, GxPProjectEvent.SignRO_Reminder
+            };
+
+    /// <summary>
+    /// Finds the checkout that is current for this user. Events in fluffEvents are skipped, so the
+    /// last event that can change checkout state decides. The result is null unless that event is
+    /// CheckOutRO or CheckOutVerify. An empty log throws.
+    /// </summary>
+    public static GxPCheckout currentCheckout(GxPProjectLog p, GxPUser u) => let
+        (p.log.LastOrDefault(x => !fluffEvents.Contains(x.operation)),
+        e =>
+        {
+            if (e == null)
+                // this means the log was empty, which should be logically impossible
+                throw new ApplicationException("No history for project");
+
+            // what follows is the code required to deal with "ghost" paths
+            if (e.operation == GxPProjectEvent.CheckOutRO || e.operation == GxPProjectEvent.CheckOutVerify)
+            {
+                // deprecated: judge by checkin OS Username, Hostname and LOCALPATH which was set at the time. Validated client side.
+
+                if (e.localpath == "N/A")
+                    e = e with { localpath = user(u.name).DEPRECATED_user_localPayload(e.payloadID).FullName };
+                else
+                {
+                    // new method: storing and controlling details at each checkin granularity:
+                    testCheckoutLocality(e, u);
+
+                    // re-validate
+                    if (e.localpath == null || e.machine != Environment.MachineName)
+                        throw new ApplicationException("Cannot place checkout on this machine");
+                }
+
+                // For a checkout entry, the associated checkin is the first log entry with the
+                // same payloadID. Example: log Create(A), Revised(B), CheckOutRO(B) pairs the
+                // checkout with Revised(B).
+                var ckin = e.operation == GxPProjectEvent.Create || e.operation == GxPProjectEvent.Revised ?
+                    e :
+                    p.log.First(x => x.payloadID == e.payloadID);
+
+                return new GxPCheckout(e, ckin);
+            }
+
+            return null;
+        });
+
+}

@@ -1,0 +1,591 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading.Tasks;
+using System.Xml.Linq;
+using CALTADEX.GxP.Lib;
+using CALTADEX.GxP.SQL;
+
+namespace CALTADEX.GxP.Comms
+{
+    public class ServerAPI
+    {
+        private readonly Dictionary<string, Func<HttpListenerContext, XElement, Task>> _responses;
+
+        private static readonly GxPProjectEvent[] eventsRequiringNotes;
+
+        private DBAPI c { get; set; }
+
+        public ServerAPI(DBAPI db)
+        {
+            c = db;
+            _responses = new Dictionary<string, Func<HttpListenerContext, XElement, Task>>() {
+                { "version", res_version },
+                { "users", res_users },
+                { "validatePassword", res_validatePassword },
+                { "validateEmercencyAccess", res_validateEmergencyAccess },
+                { "setPassword", res_setPassword },
+                { "projectLog", res_projectLog },
+                { "payload", res_payload },
+                { "payloadContent", res_payloadContent },
+                { "project", res_project },
+                { "projectExists", res_projectExists },
+                { "createProject", res_createProject },
+                { "createEmptyProject", res_createEmptyProject },
+                { "transition", res_transition },
+                { "recordIntegration", res_recordIntegration },
+                { "accessLog", res_accessLog },
+                { "logWindowsAuthFailure", res_recordWindowsAuthFail }
+            };
+        }
+
+        public static CFRPasswordValidationResult validateUser(DBAPI cfr, GxPUser usr, string password)
+        {
+            if (usr.active)
+            {
+                CFRPasswordValidationResult check;
+
+                switch (usr.userType)
+                {
+                    case GxPUserType.username_password:
+                        check = DBAPIRead.validatePassword(cfr.connection, usr.name, password,
+                            DBAPIRead.AdditionalPasswordChecks.period_expiry |
+                            DBAPIRead.AdditionalPasswordChecks.unique |
+                            DBAPIRead.AdditionalPasswordChecks.preexpiry);
+                        break;
+                    case GxPUserType.ad:
+                        check = new CFRPasswordValidationResult()
+                        {
+                            validated = true,
+                            reason = "AD User verification is client-side"
+                        };
+                        break;
+                    case GxPUserType.os:
+                        check = new CFRPasswordValidationResult()
+                        {
+                            validated = true,
+                            reason = "Local Windows verification is client-side"
+                        };
+                        break;
+                    default:
+                        check = new CFRPasswordValidationResult()
+                        {
+                            validated = false,
+                            reason = "Unknown user type"
+                        };
+                        break;
+                }
+
+                check.userType = usr.userType;
+                return check;
+            }
+            else return new CFRPasswordValidationResult()
+            {
+                validated = false,
+                reason = "User deactivated",
+                userType = usr.userType
+            };
+        }
+
+        public async Task respond(HttpListenerContext ctx)
+        {
+            using (StreamReader reader = new StreamReader(ctx.Request.InputStream))
+            {
+
+                string incoming = await reader.ReadToEndAsync();
+                XElement xml = XElement.Parse(incoming);
+                string type = xml.Attribute("type")?.Value;
+
+                if (type == null || !_responses.TryGetValue(type, out var fn))
+                {
+
+                    await HttpXml.writeXML(ctx.Response, new XElement("error", "Bad request type: " + type));
+                    return;
+                }
+
+                Log.write($"Request type: {type}");
+
+                if (type != "validatePassword" && type != "setPassword" && type != "validateEmercencyAccess")
+                    Log.writeVerbose($"Request content: {incoming}");
+
+                try
+                {
+                    c.connection.Open();
+                    await fn(ctx, xml);
+                }
+                catch (Exception ex)
+                {
+                    Log.write($"Request failed: {ex.Message}");
+                    throw;
+                }
+                finally
+                {
+                    CFRDB.SystemDataSqliteForceCloseFile(c.connection);
+                }
+            }
+        }
+
+        Task res_version(HttpListenerContext ctx, XElement a) => HttpXml.writeXML(ctx.Response, new XElement("CFRServer",
+                            new XAttribute("appver", "1.0"),
+                            new XAttribute("schema", 5)));
+
+        async Task res_users(HttpListenerContext ctx, XElement a)=> await HttpXml.writeXML(ctx.Response, new XElement("users",
+                            DBAPIRead.users(c.connection)
+                            .Select(CFRXML.user)));
+
+        private async Task res_recordWindowsAuthFail(HttpListenerContext ctx, XElement xml)
+        {
+            string machine = xml.Element("machine").Value;
+            string winuser = xml.Element("winuser").Value;
+            string cfruser = xml.Element("user").Value;
+            string reason = xml.Element("error").Value;
+
+            CFRDB.transaction(c.connection, (q) =>
+            {
+                DBAPIWrite.recordLogEvent(q, new GxPLogEvent()
+                {
+                    machine = machine,
+                    logaction = "WindowsLoginFail",
+                    logcontent = reason,
+                    timestamp = DateTime.Now,
+                    winuser = winuser,
+                    vcuser = cfruser
+                });
+            });
+
+            await Task.Delay(1);
+        }
+
+        private async Task res_validatePassword(HttpListenerContext ctx, XElement xml)
+        {
+            string machine = xml.Element("machine").Value;
+            string winuser = xml.Element("winuser").Value;
+            string cfruser = xml.Element("user").Value;
+            GxPUser user = DBAPIRead.user(c.connection, cfruser);
+
+            if (user == null)
+                throw new ApplicationException("invalid user");
+
+            string password = xml.Element("password").Value;
+            CFRPasswordValidationResult result = validateUser(c, user, password);
+
+            CFRDB.transaction(c.connection, (q) =>
+            {
+                DBAPIWrite.recordLogEvent(q, new GxPLogEvent()
+                {
+                    machine = machine,
+                    logaction =
+                        user.userType == GxPUserType.username_password ?
+                            result.validated ? "LogIn" : "LogInFail" :
+                            "WindowsLoginReqeusted",
+                    logcontent = result.validated ? "" : result.reason,
+                    timestamp = DateTime.Now,
+                    winuser = winuser,
+                    vcuser = cfruser
+                });
+            });
+
+            await ctx.Response.writeXML(CFRXML.passwordValidationResult(result));
+        }
+
+
+        private async Task res_validateEmergencyAccess(HttpListenerContext ctx, XElement xml)
+        {
+            string machine = xml.Element("machine").Value;
+            string winuser = xml.Element("winuser").Value;
+            string cfruser = xml.Element("user").Value;
+            string impersonator1 = xml.Element("user1").Value;
+            string impersonator2 = xml.Element("user2").Value;
+
+            GxPUser u = DBAPIRead.user(c.connection, impersonator1);
+            GxPUser u2 = DBAPIRead.user(c.connection, impersonator2);
+
+            CFRPasswordValidationResult result = validateUser(c, u, xml.Element("password1").Value);
+            CFRPasswordValidationResult result2 = validateUser(c, u2, xml.Element("password2").Value);
+
+            CFRDB.transaction(c.connection, (q) =>
+            {
+                DBAPIWrite.recordLogEvent(q, new GxPLogEvent()
+                {
+                    machine = machine,
+                    logaction = (result.validated && result2.validated) ? "EmergencyLogIn" : "EmergencyLogInFail",
+                    logcontent = $"{impersonator1}: {(result.validated ? "SUCCESS" : result.reason)}, {impersonator2}: {(result2.validated ? "SUCCESS" : result2.reason)}",
+                    timestamp = DateTime.Now,
+                    winuser = winuser,
+                    vcuser = cfruser
+                });
+            });
+
+            await ctx.Response.writeXML(new XElement("results",
+                        CFRXML.passwordValidationResult(result),
+                        CFRXML.passwordValidationResult(result2)));
+        }
+
+        private static GxPLogEvent requestLog(XElement request, Action<GxPLogEvent> fn)
+        {
+            var event0 = new GxPLogEvent()
+            {
+                machine = request.Element("machine").Value,
+                winuser = request.Element("winuser").Value,
+                vcuser = "n/a",
+                logaction = "n/a",
+                logcontent = "n/a",
+                timestamp = DateTime.Now
+            };
+
+            fn(event0);
+            return event0;
+        }
+
+        private async Task res_setPassword(HttpListenerContext ctx, XElement xml)
+        {
+            string username = xml.Element("user").Value;
+            string old_password = xml.Element("oldPassword").Value;
+            string password = xml.Element("newPassword").Value;
+            DateTime timestamp = DateTime.Now;
+
+            GxPUser user = DBAPIRead.user(c.connection, username);
+
+            try
+            {
+                if (user.userType != GxPUserType.username_password)
+                    throw new NotSupportedException("GxP Users Only");
+
+                CFRPasswordValidationResult existingCheck = DBAPIRead.validatePassword(c.connection, user.name, old_password,
+                    DBAPIRead.AdditionalPasswordChecks.none
+                );
+
+                if (!existingCheck.validated)
+                    throw new NotSupportedException("Failed to verify existing password: " + existingCheck.reason);
+
+                string newCheck = DBAPIRead.isPasswordUsable(c.connection, user, password);
+
+                if (newCheck != null)
+                    throw new NotSupportedException(newCheck);
+            }
+            catch (Exception e)
+            {
+                CFRDB.transaction(c.connection, (q) =>
+                    DBAPIWrite.recordLogEvent(q, requestLog(xml, (log) =>
+                    {
+                        log.logaction = "SetPasswordFail";
+                        log.logcontent = e.Message;
+                        log.timestamp = timestamp;
+                        log.vcuser = username;
+                    }))
+                );
+
+                throw;
+            }
+
+            CFRHashedPassword op = DBAPIRead.getPassword(c.connection, user.name);
+
+            CFRDB.transaction(c.connection, (q) =>
+            {
+                DBAPIWrite.setPassword(q, user.name, op, password, timestamp);
+
+                DBAPIWrite.recordLogEvent(q, requestLog(xml, (log) =>
+                {
+                    log.logaction = "SetPassword";
+                    log.logcontent = "";
+                    log.timestamp = timestamp;
+                    log.vcuser = username;
+                }));
+            });
+
+            await ctx.Response.writeXML(new XElement("setpassword", "done"));
+        }
+
+        private async Task res_projectLog(HttpListenerContext ctx, XElement xml)
+        {
+            GxPProjectQuery query = CFRXML.projectQuery(xml.Element("projectQuery"));
+            IEnumerable<GxPProjectLog> logs = DBAPIRead.projectLog(c.connection, query, DateTime.Now);
+            await ctx.Response.writeXML(new XElement("projects", logs.Select(CFRXML.projectLog)));
+        }
+
+        private async Task res_payload(HttpListenerContext ctx, XElement xml) => await ctx.Response.writeXML(CFRXML.payload(DBAPIRead.payload(c.connection, xml.Element("payloadID").Value)));
+
+        private void throwOnBadPayloadHash(string payloadID)
+        {
+            if (payloadID?.Length > 0 && DBAPIRead.payload(c.connection, payloadID)?.hash != c.secureFolder.hash(payloadID))
+                throw new ApplicationException($"Tampering Detected. Payload has been modified.\r\nPayload ID: {payloadID}.");
+        }
+
+        private async Task res_payloadContent(HttpListenerContext ctx, XElement xml)
+        {
+            var payloadID = xml.Element("payloadid").Value;
+
+            throwOnBadPayloadHash(payloadID);
+
+            long length = c.secureFolder.payloadLength(payloadID);
+            var data = c.secureFolder.readPayload(payloadID);
+
+            using (data)
+            {
+                ctx.Response.ContentType = "application/octet-stream";
+                ctx.Response.AddHeader("Content-Disposition", $"attachment; {payloadID}.zip");
+                await StreamExtensions.pipeFileToOutputStream(data, length, ctx.Response);
+                ctx.Response.StatusCode = 200;
+                ctx.Response.StatusDescription = "OK";
+            }
+        }
+
+        private async Task res_project(HttpListenerContext ctx, XElement xml) =>
+            await ctx.Response.writeXML(CFRXML.project(DBAPIRead.project(c.connection, xml.Element("projectID").Value)));
+
+        private async Task res_projectExists(HttpListenerContext ctx, XElement xml) =>
+            await ctx.Response.writeXML(new XElement("exists", DBAPIRead.projectExists(c.connection, xml.Element("projectName").Value)));
+
+        static Exception accessDeniedException(string content = null) => new NotSupportedException(content ?? "access denied (permissions)");
+
+        static void testPermission(GxPUser u, GxPPermissions req)
+        {
+            if (req != GxPPermissions.none && !u.hasPermission(req))
+                throw accessDeniedException();
+        }
+
+        static void testOwnership(string actualOwner, string putativeOwner)
+        {
+            if (actualOwner != putativeOwner)
+                throw new NotSupportedException("Ownership violation: this action can only be performed by " + actualOwner);
+        }
+
+        async Task res_createProject(HttpListenerContext ctx, XElement xml)
+        {
+            var user = DBAPIRead.user(c.connection, xml.Element("user").Value);
+            testPermission(user, GxPPermissions.create);
+
+            var payload = xml.Element("payload").Value;
+            var name = xml.Element("name").Value;
+            var notes = xml.Element("notes")?.Value ?? "";
+            var osuser = xml.Element("osuser").Value;
+            var machine = xml.Element("machine").Value;
+            var extendedNotes = xml.Element("extendednotes")?.Value ?? "";
+
+            if (DBAPIRead.projectExists(c.connection, name))
+                throw new NotSupportedException($"Project named '{name}' already exists");
+
+            var requireQC = bool.Parse(DBAPIRead.setupValue(c.connection, "require-qc") ?? "False");
+            var state = requireQC ? GxPProjectState.pending_qc : GxPProjectState.checked_in;
+            var proj = new GxPProject()
+            {
+                createdTimestamp = DateTime.Now,
+                id = Guid.NewGuid().ToString(),
+                name = name,
+                notes = notes,
+                state = state
+            };
+
+            CFRDB.transaction(c.connection, (q) =>
+            {
+                DBAPIWrite.addProject(q, payload, user.name, osuser, proj, extendedNotes);
+
+                DBAPIWrite.recordLogEvent(q, new GxPLogEvent()
+                {
+                    machine = machine,
+                    logaction = "CreateProject",
+                    logcontent = proj.id + " - " + proj.name,
+                    timestamp = DateTime.Now,
+                    winuser = osuser,
+                    vcuser = user.name
+                });
+            });
+
+            await ctx.Response.writeXML(CFRXML.project(proj));
+        }
+        async Task res_createEmptyProject(HttpListenerContext ctx, XElement xml)
+        {
+            GxPUser user = DBAPIRead.user(c.connection, xml.Element("user").Value);
+
+            testPermission(user, GxPPermissions.create);
+            var name = xml.Element("name").Value;
+            var payload = xml.Element("payload").Value;
+            var osuser = xml.Element("osuser").Value;
+            var notes = xml.Element("notes")?.Value ?? "";
+            var machine = xml.Element("machine").Value;
+
+            if (DBAPIRead.projectExists(c.connection, name))
+                throw new NotSupportedException($"Project named '{name}' already exists");
+
+            GxPProject proj = new GxPProject()
+            {
+                createdTimestamp = DateTime.Now,
+                id = Guid.NewGuid().ToString(),
+                name = name,
+                notes = notes,
+                state = GxPProjectState.empty
+            };
+
+            CFRDB.transaction(c.connection, (q) =>
+            {
+                DBAPIWrite.addProject(q, payload, user.name, osuser, proj, "[empty]");
+
+                DBAPIWrite.recordLogEvent(q, new GxPLogEvent()
+                {
+                    machine = machine,
+                    logaction = "CreateEmptyProject",
+                    logcontent = proj.id + " - " + proj.name,
+                    timestamp = DateTime.Now,
+                    winuser = osuser,
+                    vcuser = user.name
+                });
+            });
+
+            await ctx.Response.writeXML(CFRXML.project(proj));
+        }
+
+
+        private async Task res_transition(HttpListenerContext ctx, XElement xml)
+        {
+            var ev = (GxPProjectEvent)Enum.Parse(typeof(GxPProjectEvent), xml.Element("event").Value);
+            var user = DBAPIRead.user(c.connection, xml.Element("user").Value);
+
+            var notes = (xml.Element("notes")?.Value ?? "").Trim();
+            var mandatoryNotes = bool.Parse(DBAPIRead.setupValue(c.connection, "mandatory-approve-comment"));
+            var projectID = xml.Element("projectid").Value;
+            var payloadID = xml.Element("payloadid").Value;
+            var project = DBAPIRead.project(c.connection, projectID);
+            var ops = DBAPIRead.projectLog(c.connection, projectID);
+            var machine = xml.Element("machine").Value;
+            var localPath = xml.Element("localpath")?.Value;
+            var osuser = xml.Element("osuser").Value;
+
+            // check event is valid for project stage
+            if (!GxPProjectTransition.possibleEventsForProjectState(project.state).Contains(ev))
+                throw new NotSupportedException("Invalid state for event");
+
+            var trans = GxPProjectTransition.projectStateTransitions.First(x => x.before == project.state && x.@event == ev);
+
+            if (ev == GxPProjectEvent.checkin && project.state == GxPProjectState.checked_out)
+            {
+                var requireQC = bool.Parse(DBAPIRead.setupValue(c.connection, "require-qc") ?? "False");
+                var targetState = requireQC ? GxPProjectState.pending_qc : GxPProjectState.checked_in;
+                trans = GxPProjectTransition.projectStateTransitions.First(x => x.before == GxPProjectState.checked_out && x.after == targetState && x.@event == GxPProjectEvent.checkin);
+            }
+
+            if (mandatoryNotes && eventsRequiringNotes.Contains(trans.@event) && notes.Length < 1)
+                throw new NotSupportedException("mandatory notes not provided");
+
+            // check user has required permissions
+            testPermission(user, GxPOperation.requiredPermission(trans.@event));
+
+            if (trans.@event == GxPProjectEvent.accept)
+            {
+                var op = ops.FirstOrDefault(x => x.payloadID == payloadID && (x.operation == GxPProjectEvent.checkin || x.operation == GxPProjectEvent.geologyCheckin));
+                var latestCheckin = ops.LastOrDefault(x => x.operation == GxPProjectEvent.checkin || x.operation == GxPProjectEvent.geologyCheckin);
+
+                if (op == null)
+                    throw new NotSupportedException("Invalid signoff: no matching checkin found");
+                else if (op.timestamp < latestCheckin.timestamp)
+                    throw new NotSupportedException("Cannot sign off superseded checkins");
+                else if (op.user == user.name)
+                    testPermission(user, GxPPermissions.self_review);
+            }
+
+            if (trans.@event == GxPProjectEvent.abandon || trans.@event == GxPProjectEvent.checkin)
+            {
+                var lastCheckout = ops.LastOrDefault(e => e.operation == GxPProjectEvent.checkout);
+                var projectOwner = lastCheckout.user; // not db user object, just name
+
+                testOwnership(projectOwner, user.name);
+            }
+
+            if (trans.@event == GxPProjectEvent.signoffCancel)
+            {
+                var lastSignoffReq = ops.LastOrDefault(e => e.operation == GxPProjectEvent.signoffRequest);
+
+                testOwnership(lastSignoffReq.user, user.name);
+            }
+
+            if (trans.@event == GxPProjectEvent.signoffDecline || trans.@event == GxPProjectEvent.signoffAccept)
+            {
+                var lastSignoffReq = ops.LastOrDefault(e => e.operation == GxPProjectEvent.signoffRequest);
+
+                testOwnership(lastSignoffReq.user, user.name);
+            }
+
+            if (trans.@event == GxPProjectEvent.repair)
+            {
+                var lastRepairReq = ops.LastOrDefault(e => e.operation == GxPProjectEvent.repairRequest);
+
+                testOwnership(lastRepairReq.user, user.name);
+            }
+
+            foreach (var p in ops.Select(x => x.payloadID).Distinct())
+                throwOnBadPayloadHash(p);
+
+            CFRDB.transaction(c.connection, q =>
+                DBAPIWrite.transition(
+                    q, projectID, payloadID, user.name,
+                    DateTime.Now, notes, machine,
+                    localPath, osuser, trans.@event, trans.after
+                )
+            );
+
+            await ctx.Response.writeXML(new XElement("result", trans.after.ToString()));
+        }
+
+        private async Task res_recordIntegration(HttpListenerContext ctx, XElement xml)
+        {
+            var name = xml.Element("name").Value;
+            var exe = xml.Element("exe").Value;
+            var args = xml.Element("args").Value;
+            var user = xml.Element("user").Value;
+            var projectid = xml.Element("projectid").Value;
+            var payloadid = xml.Element("payloadid").Value;
+            var osuser = xml.Element("osuser").Value;
+            var machine = xml.Element("machine").Value;
+            var localpath = xml.Element("localpath").Value;
+
+            CFRDB.transaction(c.connection, (q) =>
+                DBAPIWrite.addOperation(q, new GxPOperation(GxPProjectEvent.externalIntegrationRecord, user, DateTime.Now, payloadid, projectid, name, machine,
+                    osuser, localpath, exe + " " + args)));
+
+            await HttpXml.writeXML(ctx.Response, new XElement("result", "ok"));
+        }
+
+        private async Task res_accessLog(HttpListenerContext ctx, XElement xml)
+        {
+            var period = xml.Element("period").Value;
+            DateTime toInclusive = DateTime.Now.AddMinutes(10);
+            DateTime fromInclusive = DateTime.Now.Subtract(
+                period == "6" ? TimeSpan.FromDays(183) :
+                period == "12" ? TimeSpan.FromDays(365) :
+                TimeSpan.FromDays(30)
+            );
+
+            var events = DBAPIRead.accessEvents(c.connection, fromInclusive, toInclusive);
+            var csv = AccessLogEventCSV(events);
+
+            var data = Encoding.UTF8.GetBytes(csv);
+            ctx.Response.ContentLength64 = data.Length;
+            ctx.Response.ContentType = "text/csv";
+            await ctx.Response.OutputStream.WriteAsync(data);
+        }
+
+        public static string AccessLogEventCSV(
+            IEnumerable<GxPLogEvent> log)
+        {
+            string csvLine(string[] cols) =>
+                string.Join("\t", cols.Select(s => "\"" + s + "\"")) + "\n";
+            var dat = new StringBuilder();
+            dat.Append(csvLine(new[] { "SYSTEM USER", "USER", "MACHINE", "TIMESTAMP", "ACTION", "CONTENT" }));
+
+            foreach (var item in log)
+                dat.Append(
+                    csvLine(new[]
+                    {
+                        item.winuser, item.vcuser,
+                        item.machine, item.timestamp.ToString("g"),
+                        item.logaction, item.logcontent
+                    })
+                );
+
+            return dat.ToString();
+        }
+
+    }
+}

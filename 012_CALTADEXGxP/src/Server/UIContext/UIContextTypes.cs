@@ -1,0 +1,32 @@
+using CALTADEX.GxP.SQL;
+using System.Windows;
+using CALTADEX.GxP.Comms;
+
+namespace CALTADEX.GxP.Server.UIContext;
+
+public record PresentEULA(string folder);
+
+public record Disconnected(string folder, string error);
+
+public record Uninitialised(string folder);
+
+public record Connecting(string folder);
+
+public record OldServer(string folder, string updateError);
+
+public record NewServer(string folder);
+
+public record PasswordChallenge(DBAPI cfr, string username, bool checking, string error = null) {
+    /// <summary>
+    /// Inputs stay disabled while a check is in progress.
+    /// </summary>
+    public bool EnabledUI { get => !checking; }
+    public string SecureFolder { get => cfr.secureFolder.secureFolder; }
+    /// <summary>
+    /// The forgot-password link shows only when error is exactly "Incorrect Password"; null or any
+    /// other text collapses it.
+    /// </summary>
+    public Visibility ForgotPasswordVisibility { get => error is "Incorrect Password" ? Visibility.Visible : Visibility.Collapsed; }
+}
+
+public record AssistedLogin(DBAPI cfr, string username, string requestCode, string complementCode, string error = null);
