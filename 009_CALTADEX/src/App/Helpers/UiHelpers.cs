@@ -3,9 +3,12 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 
-namespace App.Helpers;
+namespace CALTADEX.f;
 
-static partial class UiHelpers
+/// <summary>
+/// The f.ui helpers of the WPF programs (withTag, menus, tree walks, dialogs).
+/// </summary>
+public static partial class ui
 {
     /// <summary>
     /// The tag is null when the sender is neither kind of element, and the function is still called
@@ -87,6 +90,34 @@ static partial class UiHelpers
 
     public static T? findChild<T>(DependencyObject parent, String name) where T : DependencyObject
         => findChild<T>(parent, (obj) => obj is FrameworkElement fe && fe.Name == name);
+
+    /// <summary>
+    /// The nearest visual (or else logical) ancestor of src, src excluded, that is a T and meets pred.
+    /// </summary>
+    public static T? findParent<T>(DependencyObject src, Func<T, bool> pred) where T : DependencyObject
+    {
+        for (var p = parentOf(src); p is not null; p = parentOf(p))
+            if (p is T t && pred(t)) return t;
+        return null;
+    }
+
+    /// <summary>
+    /// The first descendant of parent, depth first in the visual tree, that is a T and meets pred.
+    /// </summary>
+    public static T? findChild<T>(DependencyObject parent, Func<T, bool> pred) where T : DependencyObject
+    {
+        for (int i = 0, n = System.Windows.Media.VisualTreeHelper.GetChildrenCount(parent); i < n; i++)
+        {
+            var c = System.Windows.Media.VisualTreeHelper.GetChild(parent, i);
+            if (c is T t && pred(t)) return t;
+            if (findChild(c, pred) is T found) return found;
+        }
+        return null;
+    }
+
+    static DependencyObject? parentOf(DependencyObject d)
+        => (d is System.Windows.Media.Visual || d is System.Windows.Media.Media3D.Visual3D
+            ? System.Windows.Media.VisualTreeHelper.GetParent(d) : null) ?? LogicalTreeHelper.GetParent(d);
 
     /// <summary>
     /// Blocks until the window closes; the completion gets the dialog result, which is null when
