@@ -424,33 +424,4 @@ public partial class IntegrationLaunchInfo
     private static partial Regex saveFileSpecRegex();
 }
 
-public static class OEM
-{
-    public static string? SuiteName => _imp.Assinfo.product;
-
-    public static readonly string OEMID_CY = "CY";
-    public static readonly string OEMID_AZ = "AZ";
-    public static readonly string OEMID_TL = "CALTADEX";
-
-    /// <summary>
-    /// The OEM identity is fixed when the program is built, not read at run time. Only one of the
-    /// isAzure and isMimera checks can be true.
-    /// </summary>
-    public static readonly string oemid = OEMID_CY;
-
-    public static bool isAzure() => oemid == OEMID_AZ;
-    public static bool isMimera() => oemid == OEMID_CY;
-}
-
-namespace _imp
-{
-    public static class Assinfo
-    {
-        /// <summary>
-        /// ProductName comes from the version resource of the assembly that contains this code, and
-        /// it may be null if that resource has no product name.
-        /// </summary>
-        public static string? product => FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).ProductName;
-    }
-}
 }
