@@ -236,6 +236,7 @@ namespace CALTADEX.GxP.SQL {
         public Stream readPayload(string payloadID) { throw new NotImplementedException(); }
         public string hash(string payloadID) { throw new NotImplementedException(); }
         public long payloadLength(string payloadID) { throw new NotImplementedException(); }
+        public string secureFolder => null;
     }
 
     /** ## SQL Backend DB require access to table and column names /sigh */

@@ -7,8 +7,8 @@ using CALTADEX.GxP.Lib;
 namespace CALTADEX.GxP.SQL {
 public partial class DBAPI : IDisposable
 {
-    public DBAPI(IDBPayloadAccess folder, IDbConnection conn) {
-        secureFolder = folder;
+    public DBAPI(IDBPayloadAccess payloads, IDbConnection conn) {
+        secureFolder = payloads;
         connection = conn;
     }
 

@@ -169,9 +169,9 @@ public static class DBAPIRead
                 if (lastLog.timestamp < cutoff) return false;
 
                 var incompatibleState = false;
-                // The none value is ignored, so a state list holding only none means no state
+                // The Unassigned value is ignored, so a state list holding only Unassigned means no state
                 // restriction.
-                var allowedStates = q.projectStates.Where(s => s != GxPProjectState.none).ToArray();
+                var allowedStates = q.projectStates.Where(s => s != GxPProjectState.Unassigned).ToArray();
                 if (allowedStates.Length > 0 && !allowedStates.Contains(log.project.state)) {
                     incompatibleState = true;
                 }

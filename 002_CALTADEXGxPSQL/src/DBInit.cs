@@ -152,7 +152,7 @@ namespace CALTADEX.GxP.SQL
             // The default is interpolated without quotes, so the SQL text holds the enum name as
             // written.
             q.enqueue(
-                @$"ALTER TABLE {tableName.project} ADD COLUMN pstate TEXT NOT NULL DEFAULT {GxPProjectState.Unknown}",
+                @$"ALTER TABLE {tableName.project} ADD COLUMN pstate TEXT NOT NULL DEFAULT {GxPProjectState.Unassigned}",
                 []);
             q.enqueue(
                 @$"CREATE INDEX project_st ON {tableName.project} (pstate);",
@@ -180,7 +180,7 @@ namespace CALTADEX.GxP.SQL
 
                 // Throws for any in-progress checkout, revert or checkin state. The exception
                 // aborts the transaction, so none of this step's queued changes are applied.
-                if (s == GxPProjectState.Checkout || s == GxPProjectState.Revert || s == GxPProjectState.Checkin || s == GxPProjectState.FreeCheckout || s == GxPProjectState.FreeRevert || s == GxPProjectState.FreeCheckin)
+                if (GxPProject.checkedOutStates.Contains(s))
                     throw new NotSupportedException("Cannot update with active checkouts");
                 
                 // These parameter names have no "@" prefix, unlike the other parameters in this

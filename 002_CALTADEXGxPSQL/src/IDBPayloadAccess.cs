@@ -11,5 +11,6 @@ namespace CALTADEX.GxP.SQL
         Stream readPayload(string payloadID);
         string hash(string payloadID);
         long payloadLength(string payloadID);
+        string secureFolder { get; }
     }
 }

@@ -12,8 +12,10 @@ namespace CALTADEX
         {
             public static void int_32(string s, Action<int> fn, Action <string> fail = null) { if (Int32.TryParse(s, out var v)) { fn(v); } else fail?.Invoke(s); }
             public static int    int_32(string s, int def)                                  { return Int32.TryParse(s, out var v) ? v : def; }
+            public static int    int_32(string s)                                           { return Int32.Parse(s); }
             public static void int_64(string s, Action<Int64> fn, Action<string> fail = null) { if (Int64.TryParse(s, out var v)) { fn(v); } else fail?.Invoke(s); }
             public static Int64  int_64(string s, Int64 def)                                  { return Int64.TryParse(s, out var v) ? v : def; }
+            public static Int64  int_64(string s)                                             { return Int64.Parse(s); }
 
             public static void real_32(string s, Action<float> fn, Action<string> fail = null) { if (float.TryParse(s, out var v)) { fn(v); } else fail?.Invoke(s); }
             public static float  real_32(string s, float def)                                  { return float.TryParse(s, out var v) ? v : def; }
@@ -22,6 +24,7 @@ namespace CALTADEX
             
             public static void boolean(string s, Action<bool> fn, Action<string> fail = null) { if (bool.TryParse(s, out var v)) { fn(v); } else fail?.Invoke(s); }
             public static bool   boolean(string s, bool def)                                   { return bool.TryParse(s, out var v) ? v : def; }
+            public static bool   boolean(string s)                                             { return bool.Parse(s); }
 
             public static T enumeration<T>(string value, T def) where T : struct => Enum.TryParse<T>(value, out T ev) ? ev : def;
         }

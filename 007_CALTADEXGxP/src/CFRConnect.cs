@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using CALTADEX.GxP.SQL;
+using CALTADEX.GxP.Lib;
 
 namespace CALTADEX.GxP {
    public static class CFRConnect {
@@ -26,7 +27,7 @@ namespace CALTADEX.GxP {
          if (!Directory.Exists(folder)) {
             return new CFRBackendConnectResult {
                cfr = null,
-               status = CFRConnectStatus.NoFolder,
+               status = CFRConnectStatus.FailCfrFolderNotFound,
                error = null,
                version = -1
             };
@@ -47,14 +48,14 @@ namespace CALTADEX.GxP {
                cfr = direct,
                connection = conn,
                error = null,
-               status = CFRConnectStatus.Success,
-               version = 4
+               status = CFRConnectStatus.OK,
+               version = SCHEMA_VERSION.N
             };
          } catch (Exception e) {
             return new CFRBackendConnectResult {
                cfr = null,
                error = e,
-               status = CFRConnectStatus.ExceptionThrown,
+               status = CFRConnectStatus.FailOther,
                version = -1
             };
          }
@@ -78,11 +79,11 @@ namespace CALTADEX.GxP {
          File.Move(clone, original);
       }
 
-      public static CFRBackendConnectResult connect(string folder, string[] archiveVolumes) {
+      public static CFRBackendConnectResult connect(string folder, string[] archiveVolumes = null) {
          try {
             if (!Directory.Exists(folder)) {
                return new CFRBackendConnectResult {
-                  status = CFRConnectStatus.NoFolder,
+                  status = CFRConnectStatus.FailCfrFolderNotFound,
                   error = null,
                   cfr = null,
                   version = -1
@@ -93,7 +94,7 @@ namespace CALTADEX.GxP {
 
             if (!File.Exists(file)) {
                return new CFRBackendConnectResult {
-                  status = CFRConnectStatus.NoDatabase,
+                  status = CFRConnectStatus.FailNoSqlFile,
                   error = null,
                   cfr = null,
                   version = -1
@@ -108,12 +109,12 @@ namespace CALTADEX.GxP {
             try {
                var version = int.Parse(CFRDB.open(conn, () => DBAPIRead.setupValue(api.connection, "db-version")) ?? "-1");
 
-               if (version != 4) {
+               if (version != SCHEMA_VERSION.N) {
                   return new CFRBackendConnectResult {
                      cfr = api,
                      connection = conn,
                      error = null,
-                     status = CFRConnectStatus.VersionMismatch,
+                     status = CFRConnectStatus.FailInvalidDbVersion,
                      version = version
                   };
                }
@@ -122,21 +123,21 @@ namespace CALTADEX.GxP {
                   cfr = api,
                   connection = conn,
                   error = null,
-                  status = CFRConnectStatus.Success,
+                  status = CFRConnectStatus.OK,
                   version = version
                };
             } catch (Exception e) {
                return new CFRBackendConnectResult {
                   cfr = api,
                   connection = conn,
-                  status = CFRConnectStatus.ExceptionThrown,
+                  status = CFRConnectStatus.FailOther,
                   error = e,
                   version = -1
                };
             }
          } catch (Exception e) {
             return new CFRBackendConnectResult {
-               status = CFRConnectStatus.ExceptionThrown,
+               status = CFRConnectStatus.FailOther,
                cfr = null,
                connection = null,
                error = e,

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using CALTADEX.GxP.SQL;
+using CALTADEX.GxP.Lib;
 
 namespace CALTADEX.GxP {
    public class DBFSPayloads : IDBPayloadAccess {

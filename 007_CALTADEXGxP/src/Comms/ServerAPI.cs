@@ -8,6 +8,8 @@ using System.Threading.Tasks;
 using System.Xml.Linq;
 using CALTADEX.GxP.Lib;
 using CALTADEX.GxP.SQL;
+using CALTADEX.GxP.Server;
+using CALTADEX.CFR;
 
 namespace CALTADEX.GxP.Comms
 {
@@ -15,7 +17,7 @@ namespace CALTADEX.GxP.Comms
     {
         private readonly Dictionary<string, Func<HttpListenerContext, XElement, Task>> _responses;
 
-        private static readonly GxPProjectEvent[] eventsRequiringNotes;
+        private static readonly GxPProjectEvent[] eventsRequiringNotes = { GxPProjectEvent.Signoff, GxPProjectEvent.Reject };
 
         private DBAPI c { get; set; }
 
@@ -50,20 +52,20 @@ namespace CALTADEX.GxP.Comms
 
                 switch (usr.userType)
                 {
-                    case GxPUserType.username_password:
+                    case GxPUserType.Internal:
                         check = DBAPIRead.validatePassword(cfr.connection, usr.name, password,
-                            DBAPIRead.AdditionalPasswordChecks.period_expiry |
-                            DBAPIRead.AdditionalPasswordChecks.unique |
-                            DBAPIRead.AdditionalPasswordChecks.preexpiry);
+                            DBAPIRead.AdditionalPasswordChecks.Expiry |
+                            DBAPIRead.AdditionalPasswordChecks.AccountLock |
+                            DBAPIRead.AdditionalPasswordChecks.AccountActive);
                         break;
-                    case GxPUserType.ad:
+                    case GxPUserType.Windows:
                         check = new CFRPasswordValidationResult()
                         {
                             validated = true,
                             reason = "AD User verification is client-side"
                         };
                         break;
-                    case GxPUserType.os:
+                    case GxPUserType.WindowsLocal:
                         check = new CFRPasswordValidationResult()
                         {
                             validated = true,
@@ -102,7 +104,7 @@ namespace CALTADEX.GxP.Comms
                 if (type == null || !_responses.TryGetValue(type, out var fn))
                 {
 
-                    await HttpXml.writeXML(ctx.Response, new XElement("error", "Bad request type: " + type));
+                    await HttpXml.writeXML(ctx.Response, new XElement("ERROR", "Bad request type: " + type));
                     return;
                 }
 
@@ -178,7 +180,7 @@ namespace CALTADEX.GxP.Comms
                 {
                     machine = machine,
                     logaction =
-                        user.userType == GxPUserType.username_password ?
+                        user.userType == GxPUserType.Internal ?
                             result.validated ? "LogIn" : "LogInFail" :
                             "WindowsLoginReqeusted",
                     logcontent = result.validated ? "" : result.reason,
@@ -251,11 +253,11 @@ namespace CALTADEX.GxP.Comms
 
             try
             {
-                if (user.userType != GxPUserType.username_password)
+                if (user.userType != GxPUserType.Internal)
                     throw new NotSupportedException("GxP Users Only");
 
                 CFRPasswordValidationResult existingCheck = DBAPIRead.validatePassword(c.connection, user.name, old_password,
-                    DBAPIRead.AdditionalPasswordChecks.none
+                    DBAPIRead.AdditionalPasswordChecks.None
                 );
 
                 if (!existingCheck.validated)
@@ -343,7 +345,7 @@ namespace CALTADEX.GxP.Comms
 
         static void testPermission(GxPUser u, GxPPermissions req)
         {
-            if (req != GxPPermissions.none && !u.hasPermission(req))
+            if (req != GxPPermissions.None && !u.hasPermission(req))
                 throw accessDeniedException();
         }
 
@@ -356,7 +358,7 @@ namespace CALTADEX.GxP.Comms
         async Task res_createProject(HttpListenerContext ctx, XElement xml)
         {
             var user = DBAPIRead.user(c.connection, xml.Element("user").Value);
-            testPermission(user, GxPPermissions.create);
+            testPermission(user, GxPPermissions.AddProject);
 
             var payload = xml.Element("payload").Value;
             var name = xml.Element("name").Value;
@@ -369,7 +371,7 @@ namespace CALTADEX.GxP.Comms
                 throw new NotSupportedException($"Project named '{name}' already exists");
 
             var requireQC = bool.Parse(DBAPIRead.setupValue(c.connection, "require-qc") ?? "False");
-            var state = requireQC ? GxPProjectState.pending_qc : GxPProjectState.checked_in;
+            var state = requireQC ? GxPProjectState.AwaitingQC : GxPProjectState.Active;
             var proj = new GxPProject()
             {
                 createdTimestamp = DateTime.Now,
@@ -400,7 +402,7 @@ namespace CALTADEX.GxP.Comms
         {
             GxPUser user = DBAPIRead.user(c.connection, xml.Element("user").Value);
 
-            testPermission(user, GxPPermissions.create);
+            testPermission(user, GxPPermissions.AddProject);
             var name = xml.Element("name").Value;
             var payload = xml.Element("payload").Value;
             var osuser = xml.Element("osuser").Value;
@@ -416,7 +418,7 @@ namespace CALTADEX.GxP.Comms
                 id = Guid.NewGuid().ToString(),
                 name = name,
                 notes = notes,
-                state = GxPProjectState.empty
+                state = GxPProjectState.Empty
             };
 
             CFRDB.transaction(c.connection, (q) =>
@@ -459,11 +461,11 @@ namespace CALTADEX.GxP.Comms
 
             var trans = GxPProjectTransition.projectStateTransitions.First(x => x.before == project.state && x.@event == ev);
 
-            if (ev == GxPProjectEvent.checkin && project.state == GxPProjectState.checked_out)
+            if (ev == GxPProjectEvent.Checkin && project.state == GxPProjectState.EmptyCheckedOut)
             {
                 var requireQC = bool.Parse(DBAPIRead.setupValue(c.connection, "require-qc") ?? "False");
-                var targetState = requireQC ? GxPProjectState.pending_qc : GxPProjectState.checked_in;
-                trans = GxPProjectTransition.projectStateTransitions.First(x => x.before == GxPProjectState.checked_out && x.after == targetState && x.@event == GxPProjectEvent.checkin);
+                var targetState = requireQC ? GxPProjectState.AwaitingQC : GxPProjectState.Active;
+                trans = GxPProjectTransition.projectStateTransitions.First(x => x.before == GxPProjectState.EmptyCheckedOut && x.after == targetState && x.@event == GxPProjectEvent.Checkin);
             }
 
             if (mandatoryNotes && eventsRequiringNotes.Contains(trans.@event) && notes.Length < 1)
@@ -472,44 +474,45 @@ namespace CALTADEX.GxP.Comms
             // check user has required permissions
             testPermission(user, GxPOperation.requiredPermission(trans.@event));
 
-            if (trans.@event == GxPProjectEvent.accept)
+            if (trans.@event == GxPProjectEvent.Signoff)
             {
-                var op = ops.FirstOrDefault(x => x.payloadID == payloadID && (x.operation == GxPProjectEvent.checkin || x.operation == GxPProjectEvent.geologyCheckin));
-                var latestCheckin = ops.LastOrDefault(x => x.operation == GxPProjectEvent.checkin || x.operation == GxPProjectEvent.geologyCheckin);
+                var op = ops.FirstOrDefault(x => x.payloadID == payloadID && (x.operation == GxPProjectEvent.Checkin || x.operation == GxPProjectEvent.Create));
+                var latestCheckin = ops.LastOrDefault(x => x.operation == GxPProjectEvent.Checkin || x.operation == GxPProjectEvent.Create);
 
                 if (op == null)
                     throw new NotSupportedException("Invalid signoff: no matching checkin found");
                 else if (op.timestamp < latestCheckin.timestamp)
                     throw new NotSupportedException("Cannot sign off superseded checkins");
                 else if (op.user == user.name)
-                    testPermission(user, GxPPermissions.self_review);
+                    testPermission(user, GxPPermissions.SelfApprove);
             }
 
-            if (trans.@event == GxPProjectEvent.abandon || trans.@event == GxPProjectEvent.checkin)
+            if (trans.@event == GxPProjectEvent.CancelCheckout || trans.@event == GxPProjectEvent.Checkin)
             {
-                var lastCheckout = ops.LastOrDefault(e => e.operation == GxPProjectEvent.checkout);
+                var lastCheckout = ops.LastOrDefault(e => e.operation == GxPProjectEvent.Checkout);
                 var projectOwner = lastCheckout.user; // not db user object, just name
 
                 testOwnership(projectOwner, user.name);
             }
 
-            if (trans.@event == GxPProjectEvent.signoffCancel)
+            if (trans.@event == GxPProjectEvent.CancelSignoffRequest)
             {
-                var lastSignoffReq = ops.LastOrDefault(e => e.operation == GxPProjectEvent.signoffRequest);
+                var lastSignoffReq = ops.LastOrDefault(e => e.operation == GxPProjectEvent.RequestSignoff);
 
                 testOwnership(lastSignoffReq.user, user.name);
             }
 
-            if (trans.@event == GxPProjectEvent.signoffDecline || trans.@event == GxPProjectEvent.signoffAccept)
+            // signoffDecline/signoffAccept have no event in the 003 table (Unknown is never a transition's event)
+            if (trans.@event == GxPProjectEvent.Unknown || trans.@event == GxPProjectEvent.Unknown)
             {
-                var lastSignoffReq = ops.LastOrDefault(e => e.operation == GxPProjectEvent.signoffRequest);
+                var lastSignoffReq = ops.LastOrDefault(e => e.operation == GxPProjectEvent.RequestSignoff);
 
                 testOwnership(lastSignoffReq.user, user.name);
             }
 
-            if (trans.@event == GxPProjectEvent.repair)
+            if (trans.@event == GxPProjectEvent.CancelCheckoutReadonly)
             {
-                var lastRepairReq = ops.LastOrDefault(e => e.operation == GxPProjectEvent.repairRequest);
+                var lastRepairReq = ops.LastOrDefault(e => e.operation == GxPProjectEvent.CheckoutReadonly);
 
                 testOwnership(lastRepairReq.user, user.name);
             }
@@ -541,7 +544,7 @@ namespace CALTADEX.GxP.Comms
             var localpath = xml.Element("localpath").Value;
 
             CFRDB.transaction(c.connection, (q) =>
-                DBAPIWrite.addOperation(q, new GxPOperation(GxPProjectEvent.externalIntegrationRecord, user, DateTime.Now, payloadid, projectid, name, machine,
+                DBAPIWrite.addOperation(q, new GxPOperation(GxPProjectEvent.PerformIntegration, user, DateTime.Now, payloadid, projectid, name, machine,
                     osuser, localpath, exe + " " + args)));
 
             await HttpXml.writeXML(ctx.Response, new XElement("result", "ok"));

@@ -5,6 +5,8 @@ using System.Threading.Tasks;
 using System.Xml.Linq;
 using CALTADEX.CFR;
 using CALTADEX.GxP.SQL;
+using CALTADEX.GxP.Comms;
+using CALTADEX.GxP.Lib;
 
 
 namespace CALTADEX.GxP.Server {
@@ -30,7 +32,7 @@ namespace CALTADEX.GxP.Server {
          return string.Format("http{1}://{2}:{0}/", port, https ? "s" : "", remote ? "+" : "localhost");
       }
 
-      public void start(bool remote, int? port, int? sport) {
+      public void start(bool remote, int? port, int? sport = null) {
          h = new HttpListener();
 
          if (port != null) {
@@ -80,7 +82,11 @@ namespace CALTADEX.GxP.Server {
          var req = ctx.Request;
          var req_path = req.Url.AbsolutePath.ToLower();
 
-         if (req_path == "/req") {
+         if (req_path == "/") {
+            await HttpXml.writeXML(ctx.Response, new XElement("GxP",
+               new XAttribute("schema", 5),
+               new XAttribute("timestamp", DateTime.Now.ToString())));
+         } else if (req_path == "/req") {
             await api.respond(ctx);
          } else if (req_path == "/pushnewpayload") {
             Log.writeVerbose($"Received PUSH");
@@ -117,7 +123,7 @@ namespace CALTADEX.GxP.Server {
          } else {
             await HttpXml.writeXML(ctx.Response, new XElement("BADREQ",
                new XAttribute("appver", "1.0"),
-               new XAttribute("schema", 4)));
+               new XAttribute("schema", 5)));
          }
       }
    }

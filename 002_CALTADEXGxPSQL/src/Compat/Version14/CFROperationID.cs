@@ -8,7 +8,7 @@ namespace CALTADEX.GxP.SQL.Compat.Version14
     {
         /// <summary>
         /// None, Any and Unknown have no matching state in inferState and produce
-        /// GxPProjectState.Unknown.
+        /// GxPProjectState.Unassigned.
         /// </summary>
         None,
         Any,

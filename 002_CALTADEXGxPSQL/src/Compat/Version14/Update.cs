@@ -29,7 +29,7 @@ namespace CALTADEX.GxP.SQL.Compat.Version14
         /// <summary>
         /// Cancels each undo against the latest earlier matching action, then maps the last
         /// remaining entry to a state. Example: Create, Checkout, UndoCheckout, Checkin trims to
-        /// Create, Checkin, which gives New.
+        /// Create, Checkin, which gives Active.
         /// </summary>
         public static GxPProjectState inferState(CFROperationID[] log)
         {
@@ -75,21 +75,21 @@ namespace CALTADEX.GxP.SQL.Compat.Version14
             {
                 case CFROperationID.Create:
                 case CFROperationID.Add:
-                    return GxPProjectState.New;
+                    return GxPProjectState.Active;
                 case CFROperationID.Approve:
-                    return GxPProjectState.Approved;
+                    return GxPProjectState.Complete;
                 case CFROperationID.Checkin:
-                    return GxPProjectState.New;
+                    return GxPProjectState.Active;
                 case CFROperationID.Checkout:
-                    return GxPProjectState.Checkout;
+                    return GxPProjectState.CheckedOut;
                 case CFROperationID.CheckoutReadonly:
                     // A readonly checkout made after an approval counts as a revert, not a plain
                     // checkout.
-                    return trimmed.Any(x=>x == CFROperationID.Approve)? GxPProjectState.FreeRevert : GxPProjectState.FreeCheckout;
+                    return trimmed.Any(x=>x == CFROperationID.Approve)? GxPProjectState.CompleteCheckedOut : GxPProjectState.CheckedOutReadonly;
                 // Undo values never reach here because they were all removed above. Any other
                 // value maps to Unknown.
                 default:
-                    return GxPProjectState.Unknown;
+                    return GxPProjectState.Unassigned;
             }
         }
     }
