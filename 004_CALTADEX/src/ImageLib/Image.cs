@@ -8,7 +8,7 @@ namespace CALTADEX.ImageLib
         /// The page array is kept by reference and is expected in container order; callers index
         /// pages by position.
         /// </summary>
-        public Image(string type, string path, Page[] page, Cytiva.CytivaHash.Verification cyverification)
+        public Image(string type, string path, Page[] page, Mimera.MimeraHash.Verification cyverification)
         {
             this.path = path;
             this.type = type;
@@ -42,6 +42,6 @@ namespace CALTADEX.ImageLib
         /// This object gives indication of whether the images included checksums
         /// and if so if they were verified positively.
         /// </summary>
-        public Cytiva.CytivaHash.Verification cyverification { get; private set; }
+        public Mimera.MimeraHash.Verification cyverification { get; private set; }
     }
 }

@@ -30,7 +30,9 @@ namespace CALTADEX.ImageLib.TIFF
             TiffType.word,
             TiffType.@byte,
             TiffType.signedshort,
-            TiffType.signedbyte
+            TiffType.signedbyte,
+            TiffType.ascii,
+            TiffType.undefine
         };
 
         /// <summary>
@@ -416,6 +418,17 @@ namespace CALTADEX.ImageLib.TIFF
             }
 
             async Task writeAscii(TagID id, string ascii) {
+                ascii += "\0";
+                if (ascii.Length <= 4) {
+                    // Four bytes or less stand in the entry itself.
+                    await li((ushort)id);
+                    await li((ushort)TiffType.ascii);
+                    await ll((uint)ascii.Length);
+                    byte[] inline = new byte[4];
+                    Encoding.ASCII.GetBytes(ascii, 0, ascii.Length, inline, 0);
+                    await dest.WriteAsync(inline);
+                    return;
+                }
                 await deferWrite(
                     id,
                     TiffType.ascii,
@@ -454,7 +467,7 @@ namespace CALTADEX.ImageLib.TIFF
                 ushort photo = valueOr(
                     () => page.metadata[photoKey] switch {
                         ushort[] a => a[0],
-                        _ => 0,
+                        _ => (ushort)0,
                     },
                     (ushort)0);
 
@@ -531,13 +544,13 @@ namespace CALTADEX.ImageLib.TIFF
                     TagID.StripByteCounts,
                     TiffType.dword,
                     (uint)locs.stripByteCount.Count,
-                    (uint)locs.stripByteCountArrayPos
+                    locs.stripByteCount.Count == 1 ? (uint)locs.stripByteCount[0] : (uint)locs.stripByteCountArrayPos
                 );
                 await write(
                     TagID.StripOffsets,
                     TiffType.dword,
                     (uint)locs.stripOffset.Count,
-                    (uint)locs.stripOffsetArrayPos
+                    locs.stripOffset.Count == 1 ? (uint)locs.stripOffset[0] : (uint)locs.stripOffsetArrayPos
                 );
                 await write(
                     TagID.SamplesPerPixel,
@@ -552,8 +565,8 @@ namespace CALTADEX.ImageLib.TIFF
                     TiffType.word,
                     1,
                     (ushort)(
-                        !page.metadata.ContainsKey("296") ? 1 : 
-                        ((ushort[])page.metadata["296"])[0]
+                        !page.metadata.ContainsKey("339") ? 1 : 
+                        ((ushort[])page.metadata["339"])[0]
                     )
                 );
                 await write(
@@ -571,10 +584,10 @@ namespace CALTADEX.ImageLib.TIFF
 
                 string editString =
                     page.metadata.ContainsKey(
-                        TagID.TL_ED_HISTORY.ToString()
+                        ((int)TagID.TL_ED_HISTORY).ToString()
                     ) ? (
                         page.metadata[
-                            TagID.TL_ED_HISTORY.ToString()
+                            ((int)TagID.TL_ED_HISTORY).ToString()
                         ] as string
                     ) : "";
                 if (editString.Length > 0) {
@@ -776,12 +789,7 @@ namespace CALTADEX.ImageLib.TIFF
                 TiffType tagTiffType = (TiffType)byteOrder.ToUInt16(
                     buffer, 2
                 );
-                uint tagCount = (
-                    tagTiffType == TiffType.undefine ?
-                        byteOrder.ToUInt16(buffer, 4)
-                    :
-                        byteOrder.ToUInt32(buffer, 4)
-                );
+                uint tagCount = byteOrder.ToUInt32(buffer, 4);
 
                 tagsPending.Add(
                     new TiffTag {
@@ -928,9 +936,8 @@ namespace CALTADEX.ImageLib.TIFF
 
         private static string parseUCS2(byte[] bytes) {
             // NOTE: This code doesn't need IByteConversion because these
-            // fields are permitted to be in EITHER byte order, with a BOM
-            // to let us know.
-            return Encoding.BigEndianUnicode.GetString(bytes);
+            // fields are UTF-16LE in either byte order of file.
+            return Encoding.Unicode.GetString(bytes).TrimEnd('\0');
         }
 
         private static IDictionary<string, object> parseXML(byte[] bytes) {
@@ -1002,7 +1009,7 @@ namespace CALTADEX.ImageLib.TIFF
                 byte[] tagBytes;
                 uint offsetAsInt = byteOrder.ToUInt32(pt.offset, 0);
                 if (is_data_4_bytes_or_less) {
-                    tagBytes = pt.offset;
+                    tagBytes = pt.offset[..tagBytesCount];
                 } else {
                     if ((long)offsetAsInt + tagBytesCount > stream.Length) {
                         throw new TiffReadException(
@@ -1097,7 +1104,7 @@ namespace CALTADEX.ImageLib.TIFF
                 );
             }
 
-            uint[] stripOffsets     = Tag.find(tags, TagID.StripOffsets).intArrayValue;
+            var stripOffsets     = Tag.find(tags, TagID.StripOffsets).integerArray().Item1;
             Tag stripOffsetsTag    = Tag.find(tags, TagID.StripByteCounts);
             Tag rowsPerStripOffsetTag = Tag.find(tags, TagID.RowsPerStrip);
 
@@ -1132,9 +1139,12 @@ namespace CALTADEX.ImageLib.TIFF
 
             for (uint stripIndex = 0; stripIndex < numStrips; ++stripIndex) {
 
-                uint totalBytesInStrip = stripByteCountGetter(
-                    (int)stripIndex
-                );
+                // Compressed strips are read up to their decompressed size:
+                // the rows of the strip times the bytes of a row.
+                uint totalBytesInStrip = ct == CompressionType.None
+                    ? stripByteCountGetter((int)stripIndex)
+                    : Math.Min(rowsPerStrip, ctx.imageHeight - stripIndex * rowsPerStrip)
+                        * ctx.imageWidth * ctx.pixelStride;
 
                 uint chunkSize = totalBytesInStrip > maxChunkSize
                     ? (uint)maxChunkSize
@@ -1143,7 +1153,7 @@ namespace CALTADEX.ImageLib.TIFF
 
                 // Chunk in pieces to preserve memory.
                 long totalBytesRead = 0;
-                stream.Position = stripOffsets[stripIndex];
+                stream.Position = stripOffsets((int)stripIndex);
                 var decompress = deco(stream);
                 do {
                     int chunkLength = (int)Math.Min(
@@ -1181,6 +1191,17 @@ namespace CALTADEX.ImageLib.TIFF
                     }
                     chunkedBuffer?.pushChunk(shortBuffer);
                 } while (totalBytesRead < totalBytesInStrip);
+            }
+            // Predictor 2: each sample was stored as the difference to the
+            // same sample of the pixel to its left.
+            if (ct == CompressionType.LzwHorizontalDiff && chunkedBuffer == null) {
+                int rowLen = (int)(ctx.imageWidth * samplesPerPixel);
+                int mask = bitsPerSample > 8 ? 0xFFFF : 0xFF;
+                for (int row = 0; row < ctx.imageHeight; row++) {
+                    for (int i = row * rowLen + (int)samplesPerPixel; i < (row + 1) * rowLen; i++) {
+                        shortBuffer[i] = (ushort)((shortBuffer[i] + shortBuffer[i - samplesPerPixel]) & mask);
+                    }
+                }
             }
             return pixelBuffer;
         }

@@ -1,0 +1,36 @@
+using System.Security.Cryptography;
+using CALTADEX.ImageLib.TIFF;
+
+namespace CALTADEX.ImageLib.Mimera
+{
+    /// <summary>
+    /// The 32-byte checksum that some instrument TIFFs carry in tag 65280. It is the SHA-256 of the
+    /// whole file with those 32 bytes zeroed, which is how TIFF.IO.write fills it (inferred: the
+    /// algorithm is not named in the code, SHA-256 is the 32-byte hash that fits).
+    /// </summary>
+    public static class MimeraHash
+    {
+        public enum Verification { None, NotVerified, Verified, NotApplicable }
+
+        /// <summary>Hash of the stream from its current position to the end.</summary>
+        public static byte[] hash(Stream stream) => SHA256.HashData(stream);
+
+        /// <summary>
+        /// NotApplicable when page 0 has no hash tag; else Verified when the stored bytes equal the
+        /// hash of the file with them zeroed.
+        /// </summary>
+        public static Verification verify(Page page0, string path)
+        {
+            var locKey = ((int)TagID.MimeraHashLocation).ToString();
+            if (!page0.metadata.ContainsKey(((int)TagID.MimeraHash).ToString()) || !page0.metadata.ContainsKey(locKey))
+                return Verification.NotApplicable;
+            long loc = Convert.ToInt64(page0.metadata[locKey]);
+            byte[] file = File.ReadAllBytes(path);
+            if (loc < 0 || loc + 32 > file.Length)
+                return Verification.NotVerified;
+            byte[] stored = file.AsSpan((int)loc, 32).ToArray();
+            Array.Clear(file, (int)loc, 32);
+            return hash(new MemoryStream(file)).AsSpan().SequenceEqual(stored) ? Verification.Verified : Verification.NotVerified;
+        }
+    }
+}
