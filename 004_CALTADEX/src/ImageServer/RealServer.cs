@@ -20,7 +20,7 @@ public class RealServer {
 		}
 
 		return ImageLib.Work.ImageSlice.assignFluorColors((image.type == "TIFF" && image.page.Length == 1 && image.page[0].samplesPerPixel > 1)
-			? Enumerable.Range(0,image.page[0].samplesPerPixel).Select((i) => { var slice = ImageLib.Work.ImageSlice.defaultSlice(image.page[0],0) ; slice.intensity = i == 0 ? ImageLib.Work.PixelInterp.rgbToGreySelectRed : i == 1 ? ImageLib.Work.PixelInterp.rgbToGreySelectBlue : ImageLib.Work.PixelInterp.rgbToGreySelectGreen ; if (image.page[0].pixels is not ImageLib.ChunkedPixelBuffer) { ImageLib.range_t ar = Histogram.autoLevels(histogramCounts(slice)) ; slice.histo = ar ; } return slice ; }).ToArray()
+			? Enumerable.Range(0,image.page[0].samplesPerPixel).Select((i) => { var slice = ImageLib.Work.ImageSlice.defaultSlice(image.page[0],0) ; slice.intensity = i == 0 ? ImageLib.Work.PixelInterp.rgbToGreySelectRed : i == 1 ? ImageLib.Work.PixelInterp.rgbToGreySelectGreen : ImageLib.Work.PixelInterp.rgbToGreySelectBlue ; if (image.page[0].pixels is not ImageLib.ChunkedPixelBuffer) { ImageLib.range_t ar = Histogram.autoLevels(histogramCounts(slice)) ; slice.histo = ar ; } return slice ; }).ToArray()
 			: image.page.Select((p,i) => { ImageLib.Work.ImageSlice sl = ImageLib.Work.ImageSlice.defaultSlice(p,i) ; if (p.pixels is not ImageLib.ChunkedPixelBuffer) { ImageLib.range_t ar = Histogram.autoLevels(histogramCounts(sl)) ; sl.histo = ar ; } return sl ; }).ToArray()
 			) ;
 	}
@@ -30,7 +30,7 @@ public class RealServer {
 
 		// convert to .png
 		System.IO.MemoryStream str = new (); ImageLib.PNG.IO.writePNG(str,d,outWidth);
-		return str.GetBuffer();
+		return str.ToArray();
 	}
 
 	long[] histogramCounts (ImageLib.Work.ImageSlice slice) {
@@ -62,7 +62,7 @@ public class RealServer {
 	public byte[] lineCutout (ImageLib.Work.ImageSlice slice,f.vec2[] points,uint width) {
 		ImageLib.Work.LineCutout cutout = ImageLib.Work.Render.renderLineCutout(image,slice,points,width);
 		System.IO.MemoryStream str = new () ; ImageLib.PNG.IO.writePNG(str,cutout.pixels,cutout.w) ;
-		return str.GetBuffer();
+		return str.ToArray();
 	}
 
 	static object chordsForSpot (ColonyCounting.CColonySpot x) => new { x=x.m_BinaryImage.m_VectorStart.x, y=x.m_BinaryImage.m_VectorStart.y, inner=x.m_BinaryImage.m_SpotVectors, chords=x.m_BinaryImage.m_SpotChords.Select((ColonyCounting.CChord c) => new { x=c.m_StartPoint.x, y=c.m_StartPoint.y, width=c.m_ChordLength, visited=1 }) };
@@ -144,7 +144,7 @@ public class RealServer {
 		return ge.GetSpotsInGel().Select(x => (ColonyCounting.CColonySpot)x).Select(chordsForSpot);
 	}
 
-	public void editImage (ImageLib.EditInstruction edit) => ImageLib.Edit.apply(image,edit);
+	public void editImage (ImageLib.EditInstruction edit) { ImageLib.Edit.apply(image,edit); _histogramCache.Clear(); }
 
 	public async System.Threading.Tasks.Task write (JSONBody.WriteImageBody ed) {
 		string outputPath = ed.path ;
