@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Windows;
 
 using CALTADEX.ImageKit;
-using CALTADEX.ImageCalibration.UI;
 using CALTADEX.ImageCalibration.Apply.ApplyAction;
 
 namespace CALTADEX.ImageCalibration.Apply
@@ -50,49 +49,5 @@ namespace CALTADEX.ImageCalibration.Apply
             // ShowDialog blocks until the main window closes.
             wnd.ShowDialog();
         }
-    }
-
-    public record ImageInfo(
-        string File, 
-        ImageMemory ImageMemory,
-        Calibration? Calibration,   // null indicates calibration failed
-        bool Selected,
-        string Error
-    )
-    {
-        /// <summary>
-        /// Just the filename part of the path.
-        /// </summary>
-        public string Name => Path.GetFileName(File);
-
-        /// <summary>
-        /// True if Calibration was properly initialized
-        /// </summary>
-        public bool Calibrated => Calibration != null;
-    }
-
-    public record ApplyState(
-        // Image files and results
-        ImageInfo[] Image,
-        // The master calibration being applied
-        Calibration? MasterCalibration, 
-        // The master calibration file we used
-        string? MasterCalibrationFile,
-        ImageMemory? MasterCalibrationImage
-    )
-    {
-        /// <summary> True if we can apply the calibration </summary>
-        public bool CanCalibrate => MasterCalibration != null && Image.Any(x => x.Selected);
-    }
-
-    namespace ApplyAction
-    {
-        public record AddImages(string[] Files);
-
-        public record MasterCalibration(
-            string FileName, 
-            ImageMemory Mem,
-            Calibration Cal
-        );
     }
 }

@@ -3,16 +3,42 @@ using CALTADEX.ImageKit;
 using CALTADEX.StateKit;
 using CALTADEX.StateKit.Deprecated;
 namespace CALTADEX.ImageCalibration.Apply;
+
+public record ImageInfo(
+    string File, 
+    ImageMemory ImageMemory,
+    Calibration? Calibration,   // null indicates calibration failed
+    bool Selected,
+    string Error
+)
+{
+    /// <summary>
+    /// Just the filename part of the path.
+    /// </summary>
+    public string Name => Path.GetFileName(File);
+
+    /// <summary>
+    /// True if Calibration was properly initialized
+    /// </summary>
+    public bool Calibrated => Calibration != null;
+}
+
 /// <summary>
 /// Immutable record; every reducer branch returns a copy built with with-expressions.
 /// </summary>
-public record ApplyState
+public record ApplyState(
+    // Image files and results
+    ImageInfo[] Image,
+    // The master calibration being applied
+    Calibration? MasterCalibration, 
+    // The master calibration file we used
+    string? MasterCalibrationFile,
+    ImageMemory? MasterCalibrationImage
+)
 {
-  public ImageInfo[] Image { get; init; } = new ImageInfo[0];
-  public ImageMemory MasterCalibrationImage { get; init; }
-  public string MasterCalibrationFile { get; init; }
-  public Calibration MasterCalibration { get; init; }
-};
+    /// <summary> True if we can apply the calibration </summary>
+    public bool CanCalibrate => MasterCalibration != null && Image.Any(x => x.Selected);
+}
 
 public static class ApplyReducer
 {

@@ -29,6 +29,12 @@ namespace CALTADEX.ImageKit
 
       /// <summary>16-bit unsigned-integer pixels.</summary>
       SixteenBit = 16,
+
+      /// <summary>The name TiffReader uses for SixteenBit.</summary>
+      TwoBytes = SixteenBit,
+
+      /// <summary>The name ApplyCal uses for EightBit.</summary>
+      UInt8 = EightBit,
    }
 
    #endregion

@@ -1,8 +1,8 @@
 using System.Text;
 using System.Xml.Linq;
-using CALTADEX.ImageKit.Internal.Deprecated2019Calibration;
+using CALTADEX.CalibrationKit;
 using CALTADEX.ImageKit.Internal.Tiff;
-using CalibrationInfo = CALTADEX.ImageKit.Internal.Deprecated2019Calibration.CalibrationInfo;
+using CalibrationInfo = CALTADEX.CalibrationKit.CalibrationInfo;
 
 namespace CALTADEX.ImageKit.Internal;
 
@@ -356,7 +356,7 @@ public class TiffReader
             using (var ms = new MemoryStream(this.ReadByteValues(kev)))
             {
                 XElement el = System.Xml.Linq.XElement.Load(ms);
-                CalibrationInfo cal = Deprecated2019Calibration.CalibrationInfo.calibrationInfo(el);
+                CalibrationInfo cal = CalibrationKit.IO.calibrationInfo(el);
                 
                 imageMemory.Calibration = new CalibrationTable(imageMemory.MaximumPossiblePixelValue + 1,
                     raw => cal.lookupTable[raw]

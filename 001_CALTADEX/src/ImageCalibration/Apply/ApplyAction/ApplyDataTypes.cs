@@ -1,3 +1,5 @@
+using CALTADEX.ImageKit;
+
 namespace CALTADEX.ImageCalibration.Apply.ApplyAction;
 
 /// <summary>
@@ -20,3 +22,11 @@ public record SetCalibrated(int Index, Calibration Cal);
 /// <param name="Index">The image index in the list of images to calibrate.</param>
 /// <param name="Error">The error that occurred during calibration.</param>
 public record SetError(int Index, string Error);
+
+public record AddImages(string[] Files);
+
+public record MasterCalibration(
+    string FileName, 
+    ImageMemory Mem,
+    Calibration Cal
+);
