@@ -55,6 +55,9 @@ public partial class ApplyMainWindow : Window
 
   void OnSelectImage(object sender, RoutedEventArgs e)
   {
+    // Every dispatch rebuilds the list, and the binding of a new, selected row raises Checked too:
+    // only a change is dispatched, or the rebuilds would never end.
+    if (((FrameworkElement)sender).DataContext is ImageInfo { Selected: true }) return;
     // An image missing from the list gives index -1, which matches no entry, so the reducer leaves
     // the list unchanged.
     store.Dispatch(new ApplyAction.Select(IndexOf(((FrameworkElement)sender).Tag as ImageInfo), true));
