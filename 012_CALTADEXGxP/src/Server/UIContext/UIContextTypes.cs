@@ -1,4 +1,5 @@
 using CALTADEX.GxP.SQL;
+using CALTADEX.GxP.Lib;
 using System.Windows;
 using CALTADEX.GxP.Comms;
 
@@ -30,3 +31,17 @@ public record PasswordChallenge(DBAPI cfr, string username, bool checking, strin
 }
 
 public record AssistedLogin(DBAPI cfr, string username, string requestCode, string complementCode, string error = null);
+
+/// <summary>
+/// Signed in to a secure folder: the admin screen's data, built by ConnetedState.updateWithConfig.
+/// </summary>
+public record Connected(DBAPI cfr, bool showInactiveUsers, Config serverConfig, GxPSetupVals setup, GxPUser[] users) {
+    public GxPHTTPServer server { get; init; }
+}
+
+/// <summary>
+/// State shared by the admin program's screens: the GxP HTTP server running in this process, if any.
+/// </summary>
+public static class AppState {
+    public static GxPHTTPServer server { get; set; }
+}

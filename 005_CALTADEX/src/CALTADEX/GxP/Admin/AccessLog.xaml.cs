@@ -5,6 +5,7 @@ using System.Windows;
 using System.Collections.Generic;
 using Microsoft.Win32;
 using CALTADEX.GxP;
+using CALTADEX.GxP.Lib;
 using static CALTADEX.GxP.SQL.CFRDB;
 using static CALTADEX.GxP.SQL.DBAPIRead;
 
@@ -26,7 +27,7 @@ public partial class AccessLog: Window {
     _export.Click += (_, __) => {
       // Nothing is exported until a list has loaded and both dates are set, since the file name
       // uses both.
-      if (!(_list.ItemsSource is IEnumerable<CFRLogEvent> les) || !_from.SelectedDate.HasValue || !_to.SelectedDate.HasValue) return;
+      if (!(_list.ItemsSource is IEnumerable<GxPLogEvent> les) || !_from.SelectedDate.HasValue || !_to.SelectedDate.HasValue) return;
       var d = new SaveFileDialog() { RestoreDirectory = true
                                    , Filter           = "CSV Files|*.csv|All Files|*.*"
                                    , Title            = "Export Access Log as CSV"
@@ -53,8 +54,8 @@ public partial class AccessLog: Window {
     try {
       // The end date gets one day added so the whole chosen "To" day falls inside the queried
       // range.
-      _list.ItemsSource = openRunClose<IEnumerable<CFRLogEvent>>(cfr.connection,
-                            () => cfr.connection.accessEvents(_from.SelectedDate!.Value, _to.SelectedDate!.Value.Add(TimeSpan.FromDays(1)))
+      _list.ItemsSource = openRunClose<IEnumerable<GxPLogEvent>>(cfr.connection,
+                            () => accessEvents(cfr.connection, _from.SelectedDate!.Value, _to.SelectedDate!.Value.Add(TimeSpan.FromDays(1)))
                           );
     } catch (Exception x) { MessageBox.Show("Refresh Failed: " + x.Message, vcserver.App.name, MessageBoxButton.OK, MessageBoxImage.Error);
     } finally { this.IsEnabled = true; }

@@ -5,7 +5,9 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using CALTADEX.GxP.SQL;
+using CALTADEX.GxP.Lib;
 using CALTADEX.GxP.Server;
+using MainWindowState = CALTADEX.GxP.Server.UIContext;
 using CALTADEX.UIKit.Controls;
 using System.Diagnostics;
 using System.Reflection;
@@ -36,15 +38,15 @@ namespace CALTADEX.GxP.Admin {
         public DBAPI? cfr { get => state!.cfr; }
 
         private void onAddUser(object sender, RoutedEventArgs e) {
-            // A new user starts as an embedded user in domain "." with approve and
-            // password-setting permissions. The callback lets UserWindow check a typed password
-            // against the database rules before it returns.
-            var editor = new UserWindow(new CFRUser() {
+            // A new user starts as an embedded user in domain "." with the approve permission.
+            // The callback lets UserWindow check a typed password against the database rules
+            // before it returns.
+            var editor = new UserWindow(GxPUser.none with {
                 domain = ".",
                 name = "",
-                userType = CFRUserType.EmbeddedUser,
-                permissions = CFRPermissions.CanApprove | CFRPermissions.CanChangePasswordLength | CFRPermissions.CanChangePasswordExpiry,
-            }, pwd => CFRDB.openRunClose(cfr.connection, () => DBAPIRead.testPassword(cfr.connection, pwd)), true) { Owner = f.ui.findParent<Window>(this) };
+                userType = GxPUserType.Internal,
+                permissions = GxPPermissions.Approve,
+            }, pwd => CFRDB.openRunClose(cfr.connection, () => DBAPIRead.isPasswordUsable(cfr.connection, pwd)), true) { Owner = f.ui.findParent<Window>(this) };
             f.ui.showWindow(editor, (w, r) => {
                 if (r == true) {
                     addUser(w.user(), w.password());
@@ -52,7 +54,7 @@ namespace CALTADEX.GxP.Admin {
             });
         }
 
-        private void addUser(CFRUser newUser, CFRHashedPassword password) {
+        private void addUser(GxPUser newUser, CFRHashedPassword password) {
             disableWhileUpdating("Add User", () => {
                 // The duplicate check matches on name only. A user with the same name in another
                 // domain still counts as a duplicate.
@@ -66,8 +68,8 @@ namespace CALTADEX.GxP.Admin {
             });
         }
 
-        private void onEditUser(CFRUser u) {
-            var editor = new UserWindow(u, pwd => CFRDB.openRunClose(cfr.connection, () => DBAPIRead.testPassword(cfr.connection, pwd)), false){Owner = f.ui.findParent<Window>(this)};
+        private void onEditUser(GxPUser u) {
+            var editor = new UserWindow(u, pwd => CFRDB.openRunClose(cfr.connection, () => DBAPIRead.isPasswordUsable(cfr.connection, pwd)), false){Owner = f.ui.findParent<Window>(this)};
             if (editor.ShowDialog() == true) {
                 var edited = editor.user();
                 disableWhileUpdating("Update User", () => {
@@ -78,18 +80,18 @@ namespace CALTADEX.GxP.Admin {
             }
         }
 
-        private void onSetPassword(CFRUser user) {
+        private void onSetPassword(GxPUser user) {
             // Taken before the dialog opens, so the stored password time and the log entry carry
             // the identical value even though the user spends time typing.
             var stamp = DateTime.Now; // use same stamp for the password and the log
-            if (user.userType == CFRUserType.WindowsUser) {
+            if (user.userType == GxPUserType.Windows) {
                 MessageBox.Show("Windows passwords must be set externally.", "Set Password", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
             var pwdWnd = new PasswordWindow(user.name) {Owner = f.ui.findParent<Window>(this)};
             if (pwdWnd.ShowDialog() == true) {
                 disableWhileUpdating("Set Password", () => {
-                    var err = DBAPIRead.testPassword(cfr.connection, user, pwdWnd.password);
+                    var err = DBAPIRead.isPasswordUsable(cfr.connection, user, pwdWnd.password);
                     if (err != null) {
                         // Throwing here stops the method before anything is written, and
                         // disableWhileUpdating shows the message under the "Set Password" title.
@@ -100,7 +102,7 @@ namespace CALTADEX.GxP.Admin {
                     var oldPassword = DBAPIRead.getPassword(cfr.connection, user.name);
                     CFRDB.transaction(cfr.connection, q => {
                         DBAPIWrite.setPassword(q, user.name, oldPassword, pwdWnd.password, stamp);
-                        DBAPIWrite.recordLogEvent(q, new CFRLogEvent {
+                        DBAPIWrite.recordLogEvent(q, new GxPLogEvent {
                             logaction = "SetPassword",
                             logcontent = $"user: {user.name}",
                             machine = Environment.MachineName,
@@ -125,7 +127,7 @@ namespace CALTADEX.GxP.Admin {
             try {
                 CFRDB.openRunClose(cfr!.connection, () => {
                     p();
-                    DataContext = new MainWindowState.Connected(cfr, state!.showInactiveUsers);
+                    DataContext = MainWindowState.ConnetedState.updateWithConfig(state!);
                 });
             } catch (Exception e) {
                 MessageBox.Show(e.Message, errorMessageTitle);
@@ -168,7 +170,7 @@ namespace CALTADEX.GxP.Admin {
             return "never";
         }
 
-        private void onExpirePassword(CFRUser user) {
+        private void onExpirePassword(GxPUser user) {
             if (MessageBox.Show(
                     $"Reset 'password-set' time for '{user.name}' to zero - this will force the user to set a new password on their next login.\r\n\r\nNOTE: THIS WILL HAVE NO EFFECT IF NO PASSWORD EXPIRY RULE IS SET\r\n\r\nContinue?",
                     "Expire Password", 
@@ -179,18 +181,17 @@ namespace CALTADEX.GxP.Admin {
         }
 
         private void onUserMore(object sender, RoutedEventArgs e) {
-            f.ui.withTag<CFRUser>(sender, showUserMenu);
+            f.ui.withTag<GxPUser>(sender, showUserMenu);
         }
 
-        private void showUserMenu(CFRUser user) {
+        private void showUserMenu(GxPUser user) {
             f.ui.showMenu(new[] {
-                user.userType == CFRUserType.EmbeddedUser || user.userType == CFRUserType.WindowsUser ? f.ui.menuItem("Edit User", () => onEditUser(user)) : null,
-                user.userType == CFRUserType.EmbeddedUser ? f.ui.menuItem("Set Password", () => onSetPassword(user)) : null,
-                user.userType == CFRUserType.EmbeddedUser ? f.ui.menuItem("Expire Password", () => onExpirePassword(user)) : null,
-                user.userType == CFRUserType.WindowsUser ? f.ui.menuItem("Change Domain", () => f.ui.showWindow(new ChangeDomainWindow(user.name, user.domain), (wnd, result) => {
+                user.userType == GxPUserType.Internal || user.userType == GxPUserType.Windows ? f.ui.menuItem("Edit User", () => onEditUser(user)) : null,
+                user.userType == GxPUserType.Internal ? f.ui.menuItem("Set Password", () => onSetPassword(user)) : null,
+                user.userType == GxPUserType.Internal ? f.ui.menuItem("Expire Password", () => onExpirePassword(user)) : null,
+                user.userType == GxPUserType.Windows ? f.ui.menuItem("Change Domain", () => f.ui.showWindow(new ChangeDomainWindow(user.name, user.domain), (wnd, result) => {
                     if (result == true) {
-                        var edited = user;
-                        edited.domain = wnd.NewDomain;
+                        var edited = user with { domain = wnd.NewDomain };
                         disableWhileUpdating("Update User", () => {
                             CFRDB.transaction(this.cfr!.connection, q => {
                                 DBAPIWrite.updateUser(q, edited);
@@ -202,7 +203,7 @@ namespace CALTADEX.GxP.Admin {
             });
         }
 
-        private void toggleUserActive(CFRUser user) {
+        private void toggleUserActive(GxPUser user) {
             disableWhileUpdating("Updating user...", () => {
                 CFRDB.transaction(cfr!.connection, q => {
                     // Writes the opposite of the active flag in this user snapshot, which was
@@ -273,7 +274,7 @@ namespace CALTADEX.GxP.Admin {
         private void onChangeInactiveUserDisplay(object sender, BoolEventArgs e) {
             // Only the show-inactive flag changes. The state is rebuilt from the database with the
             // connection open.
-            CFRDB.openRunClose(cfr!.connection, () => DataContext = new MainWindowState.Connected(cfr, e.Value));
+            CFRDB.openRunClose(cfr!.connection, () => DataContext = MainWindowState.ConnetedState.updateWithConfig(state! with { showInactiveUsers = e.Value }));
         }
 
         private void onViewLog() {
@@ -348,7 +349,7 @@ namespace CALTADEX.GxP.Admin {
             var x = Config.xml(config!);
             var fn = Path.Combine(cfr!.secureFolder.secureFolder, "server.config");
             x.Save(fn);
-            CFRDB.openRunClose(cfr!.connection, () => DataContext = new MainWindowState.Connected(cfr, state!.showInactiveUsers));
+            CFRDB.openRunClose(cfr!.connection, () => DataContext = MainWindowState.ConnetedState.updateWithConfig(state!));
         }
 
         private void onSetConfigRemote(object sender, BoolEventArgs e) {
