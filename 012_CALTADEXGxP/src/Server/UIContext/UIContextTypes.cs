@@ -28,6 +28,20 @@ public record PasswordChallenge(DBAPI cfr, string username, bool checking, strin
     /// other text collapses it.
     /// </summary>
     public Visibility ForgotPasswordVisibility { get => error is "Incorrect Password" ? Visibility.Visible : Visibility.Collapsed; }
+
+    /// <summary>
+    /// Null when user is an administrator and pwd is their password, else the reason; the connection
+    /// must be open. An unknown user and a wrong password both read "Incorrect Password", the error
+    /// that offers the assisted login.
+    /// </summary>
+    public string signInError(string user, string pwd) {
+        var u = DBAPIRead.user(cfr.connection, user);
+        if (u == null) return "Incorrect Password";
+        if (!u.hasPermission(GxPPermissions.Admin)) return "Not an administrator";
+        var r = DBAPIRead.validatePassword(cfr.connection, user, pwd);
+        if (r.validated) return null;
+        return r.reason == "Incorrect Credentials" ? "Incorrect Password" : r.reason;
+    }
 }
 
 public record AssistedLogin(DBAPI cfr, string username, string requestCode, string complementCode, string error = null);

@@ -123,7 +123,7 @@ namespace CALTADEX.GxP.Admin {
             setState(st with { username = user, checking = true, error = null });
             string? error;
             try {
-                error = await Task.Run(() => CFRDB.openRunClose(st.cfr.connection, () => signInError(st.cfr, user, pwd)));
+                error = await Task.Run(() => CFRDB.openRunClose(st.cfr.connection, () => st.signInError(user, pwd)));
             } catch (Exception x) {
                 error = x.Message;
             }
@@ -132,20 +132,6 @@ namespace CALTADEX.GxP.Admin {
             } else {
                 setState(st with { username = user, checking = false, error = error });
             }
-        }
-
-        /// <summary>
-        /// Null when user is an administrator and pwd is their valid password, else the reason. An
-        /// unknown user and a wrong password both read "Incorrect Password", the error that offers the
-        /// assisted login.
-        /// </summary>
-        static string? signInError(DBAPI cfr, string user, string pwd) {
-            var u = DBAPIRead.user(cfr.connection, user);
-            if (u == null) return "Incorrect Password";
-            if (!u.hasPermission(GxPPermissions.Admin)) return "Not an administrator";
-            var r = DBAPIRead.validatePassword(cfr.connection, user, pwd);
-            if (r.validated) return null;
-            return r.reason == "Incorrect Credentials" ? "Incorrect Password" : r.reason;
         }
 
         void onForgotPassword(object sender, RoutedEventArgs e) {
