@@ -94,7 +94,9 @@ public static class ImageIO
             int decimals = Enumerable.Range(0, 6).Last(d => d == 0 || max * Math.Pow(10, d) <= int.MaxValue);
             var values = curve.Select(v => double.IsFinite(v) ? (uint)(int)Math.Round(v * Math.Pow(10, decimals)) : 0).ToArray();
             entries.Add(new(TagId.GrayResponseUnit, TiffType.Short, 1, Shorts((ushort)decimals)));
-            entries.Add(new(TagId.GrayResponseCurve, TiffType.Slong, (uint)values.Length, Longs(values)));
+            // Long where no value is negative, which the image server's reader also takes.
+            var type = curve.Any(v => v < 0) ? TiffType.Slong : TiffType.Long;
+            entries.Add(new(TagId.GrayResponseCurve, type, (uint)values.Length, Longs(values)));
         }
 
         // TiffReader takes the XMP and JSON blobs from the entry's offset whatever their length, so

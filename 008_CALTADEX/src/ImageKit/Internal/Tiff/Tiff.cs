@@ -4,8 +4,9 @@ namespace CALTADEX.ImageKit.Internal.Tiff;
 
 /// <summary>
 /// TIFF tag numbers. The standard ones are TIFF 6; 33445..33452 are the Molecular Dynamics GEL tags;
-/// ExtendedBlob is the XMP tag (700). The custom ones (65000..) are this suite's own: ImageIO.write
-/// stores the JSON calibration and the 2019 CAL XML there.
+/// ExtendedBlob is the XMP tag (700). The custom ones (65101..) are this suite's own, clear of the
+/// image server's private tags (65000, 65280): ImageIO.write stores the JSON calibration and the 2019
+/// CAL XML there.
 /// </summary>
 public enum TagId : ushort
 {
@@ -47,11 +48,11 @@ public enum TagId : ushort
     MolecularDynamicsPreparationDate = 33450,
     MolecularDynamicsPreparationTime = 33451,
     MolecularDynamicsFileUnits = 33452,
-    JSONBlob = 65000,
-    MolecularDynamicsCalibration = 65001,
-    NLDCalibrationTable = 65002,
-    NLDCalibrationTableInverse = 65003,
-    NldSourceImage = 65004,
+    JSONBlob = 65101,
+    MolecularDynamicsCalibration = 65102,
+    NLDCalibrationTable = 65103,
+    NLDCalibrationTableInverse = 65104,
+    NldSourceImage = 65105,
 }
 
 public enum TiffType : ushort
