@@ -42,15 +42,16 @@ public class ImageIOTests
     }
 
     [Fact]
-    public void BigEndianSixteenBitWithNldCalibration()
+    public void BigEndianSixteenBitWithAlphaAndNldCalibration()
     {
         const bool big = true;
         byte[] Doubles(params double[] v) => v.SelectMany(d => BitConverter.GetBytes(d)).ToArray();
         var file = Build(big, [
-            Short(256, big, 3), Short(257, big, 2), Short(258, big, 16), Short(262, big, 1),
+            Short(256, big, 3), Short(257, big, 2), Short(258, big, 16, 16), Short(262, big, 1),
+            Short(277, big, 2), Short(338, big, 2),
             Rational(282, big, 72, 1), Short(296, big, 2),
             new Field(65103, 7, 16, Doubles(0, 10)), new Field(65104, 7, 16, Doubles(0, 65535)),
-        ], new ushort[] { 1, 258, 65535, 0, 32768, 7 }.SelectMany(v => Bytes(big, v, 2)).ToArray());
+        ], new ushort[] { 1, 258, 65535, 0, 32768, 7 }.SelectMany(v => Bytes(big, v, 2).Concat(Bytes(big, 999, 2))).ToArray());
         var mem = ImageIO.read(Temp("b.tif", file));
 
         Assert.Equal(ImageMemoryDepth.SixteenBit, mem.Depth);

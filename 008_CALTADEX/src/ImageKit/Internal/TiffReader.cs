@@ -1019,9 +1019,9 @@ public class TiffReader
         var offset = tag.Offset;
         for (int valueIndex = 0; valueIndex < (int)tag.Count; ++valueIndex)
         {
-            var denom = (int)this.ReadNumericValue(TiffType.Slong, ref offset);
             var numer = (int)this.ReadNumericValue(TiffType.Slong, ref offset);
-            values[valueIndex] = new RationalNumber(denom, numer);
+            var denom = (int)this.ReadNumericValue(TiffType.Slong, ref offset);
+            values[valueIndex] = new RationalNumber(numer, denom);
         }
 
         return values;
@@ -1040,11 +1040,11 @@ public class TiffReader
         var size = tag.SizeOfType;
         if (((int)tag.Count * size) <= 4)
         {
-            // *All* ye need to know about this, is that it works
+            // The values sit in the entry's 4 bytes, read as one UInt32 in the file's order
             for (int valueIndex = 0; valueIndex < (int)tag.Count; ++valueIndex)
             {
                 values[valueIndex] = ConvertNumericValue(tag.TiffType, offset);
-                offset = (offset >> (8 * size)); // Shift next one down
+                offset = this.byteOrdering == ByteOrdering.Motorola ? offset << (8 * size) : offset >> (8 * size); // Next one into the leading bytes
             }
         }
         else
@@ -1075,7 +1075,7 @@ public class TiffReader
             for (int valueIndex = 0; valueIndex < length; ++valueIndex)
             {
                 values[valueIndex] = this.byteOrdering.LeadingBytesToByte(offset);
-                offset = (offset >> (8 * size)); // Shift next one down
+                offset = this.byteOrdering == ByteOrdering.Motorola ? offset << (8 * size) : offset >> (8 * size); // Next one into the leading bytes
             }
         }
         else
@@ -1092,9 +1092,9 @@ public class TiffReader
     private RationalNumber ReadRationalValue(Tag tag)
     {
         var offset = tag.Offset;
-        var denom = (int)this.ReadNumericValue(TiffType.Slong, ref offset);
         var numer = (int)this.ReadNumericValue(TiffType.Slong, ref offset);
-        return new RationalNumber(denom, numer);
+        var denom = (int)this.ReadNumericValue(TiffType.Slong, ref offset);
+        return new RationalNumber(numer, denom);
     }
 
     private RationalNumber ReadOptionalRationalValue(TagId tagId)
