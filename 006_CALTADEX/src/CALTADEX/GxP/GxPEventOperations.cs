@@ -7,27 +7,26 @@ using System.Threading.Tasks;
 using System.Text.Json;
 using System.Windows;
 using CALTADEX.GxP.Lib;
-using static CALTADEX.f.FP;
-using static CALTADEX.f.UI;
+using static App.Helpers.Combinators;
+using static CALTADEX.f.ui;
 using System.Collections.Generic;
 using CALTADEX.GxP.Client.Comms;
 using static CALTADEX.GxP.Client.DefVC;
 using CALTADEX.f;
-using WPF_FooterAlert;
 using static CALTADEX.GxP.GxPEventOperations.GxPCheckout;
 
 namespace CALTADEX.GxP;
 
 internal static class GxPEventOperations
 {
-    public static readonly GxPProjectState[] ReadonlyCheckoutStates = { GxPProjectState.VerifyInProgress };
-    public static readonly GxPProjectState[] CheckoutStates = { GxPProjectState.CheckoutInProgress, GxPProjectState.ReadOnlyCheckout, GxPProjectState.VerifyInProgress };
+    public static readonly GxPProjectState[] ReadonlyCheckoutStates = { GxPProjectState.CheckedOutReadonly, GxPProjectState.QCCheckedOutReadonly, GxPProjectState.SignoffCheckedOutReadonly, GxPProjectState.CompleteCheckedOut };
+    public static readonly GxPProjectState[] CheckoutStates = { GxPProjectState.CheckedOut, GxPProjectState.QCCheckedOut, GxPProjectState.EmptyCheckedOut };
 
     /// <summary>
-    /// Returns null when the log has no Create or Revised entry.
+    /// Returns null when the log has no Create or Checkin entry.
     /// </summary>
     public static GxPOperation mostRecentCheckin(IEnumerable<GxPOperation> log) =>
-        log.LastOrDefault(x => x.operation == GxPProjectEvent.Revised || x.operation == GxPProjectEvent.Create);
+        log.LastOrDefault(x => x.operation == GxPProjectEvent.Checkin || x.operation == GxPProjectEvent.Create);
 
     public static string mostRecentRevisionID(IEnumerable<GxPOperation> log) =>
         mostRecentCheckin(log)?.payloadID;
@@ -107,12 +106,12 @@ internal static class GxPEventOperations
 
         async Task afh(GxPProjectLog p)
         {
-            await checkout_generic(c, u, p, GxPProjectEvent.CheckOutRO, false, mostRecentRevisionID(p.log));
+            await checkout_generic(c, u, p, GxPProjectEvent.Checkout, false, mostRecentRevisionID(p.log));
         }
 
         async Task afi(GxPProjectLog p)
         {
-            await checkout_generic(c, u, p, GxPProjectEvent.CheckOutVerify, true, mostRecentRevisionID(p.log));
+            await checkout_generic(c, u, p, GxPProjectEvent.CheckoutReadonly, true, mostRecentRevisionID(p.log));
         }
 
         // The local folder is deleted before the server is told about the cancel. If the folder is
@@ -130,12 +129,12 @@ internal static class GxPEventOperations
 
         async Task afk(GxPProjectLog p)
         {
-            await afj(p, GxPProjectEvent.CancelCheckOutRO, "");
+            await afj(p, GxPProjectEvent.CancelCheckout, "");
         }
 
         async Task afl(GxPProjectLog p)
         {
-            await afj(p, GxPProjectEvent.CancelCheckOutVerify, "");
+            await afj(p, GxPProjectEvent.CancelCheckoutReadonly, "");
         }
 
         async Task afm(GxPProjectLog p, GxPProjectEvent checkinEvent, GxPProjectEvent cancelEvent)
@@ -168,7 +167,7 @@ internal static class GxPEventOperations
 
         async Task afn(GxPProjectLog p)
         {
-            await afm(p, GxPProjectEvent.CheckInRO, GxPProjectEvent.CancelCheckOutRO);
+            await afm(p, GxPProjectEvent.Checkin, GxPProjectEvent.CancelCheckout);
         }
 
         async Task afo(GxPProjectLog p, GxPProjectEvent qcEvent)
@@ -203,22 +202,22 @@ internal static class GxPEventOperations
 
         async Task afp(GxPProjectLog p)
         {
-            await afo(p, GxPProjectEvent.CompleteVerify);
+            await afo(p, GxPProjectEvent.QCPass);
         }
 
         async Task afq(GxPProjectLog p)
         {
-            await afo(p, GxPProjectEvent.SignRO);
+            await afo(p, GxPProjectEvent.Signoff);
         }
 
         async Task afr(GxPProjectLog p)
         {
-            await afo(p, GxPProjectEvent.Review);
+            await afo(p, GxPProjectEvent.QCFail);
         }
 
         async Task afs(GxPProjectLog p)
         {
-            await afo(p, GxPProjectEvent.Approve);
+            await afo(p, GxPProjectEvent.RequestSignoff);
         }
 
         async Task aft(GxPProjectLog p, GxPProjectEvent ev)
@@ -227,7 +226,7 @@ internal static class GxPEventOperations
             if (mostRecentPayload == null)
                 throw new NotSupportedException("no qualifying checkins");
 
-            // Retract and Reject need notes but no password. Closing the dialog without confirming
+            // CancelSignoffRequest and Reject need notes but no password. Closing the dialog without confirming
             // sends nothing.
             await showWindow(new NotesWindow() { Owner = parentWindow }, async (w, result) => {
                 if (result ?? false)
@@ -239,7 +238,7 @@ internal static class GxPEventOperations
 
         async Task afu(GxPProjectLog p)
         {
-            await aft(p, GxPProjectEvent.Retract);
+            await aft(p, GxPProjectEvent.CancelSignoffRequest);
         }
 
         async Task afv(GxPProjectLog p)
@@ -258,24 +257,24 @@ internal static class GxPEventOperations
             // server.
             var mostRecentPayload = mostRecentRevisionID(p.log);
 
-            await c.transition(u.name, p.project.id, mostRecentPayload, pw.notes, null, GxPProjectEvent.Endorse);
+            await c.transition(u.name, p.project.id, mostRecentPayload, pw.notes, null, GxPProjectEvent.Reopen);
         }
 
         // Each key is the event the screen requests. The handler sends the same event, or the
         // matching cancel event, to the server.
         return new Dictionary<GxPProjectEvent, Func<GxPProjectLog, Task>>
         {
-            {GxPProjectEvent.CancelCheckOutRO, afk },
-            {GxPProjectEvent.CancelCheckOutVerify, afl},
-            {GxPProjectEvent.CheckInRO, afn},
-            {GxPProjectEvent.CheckOutRO, afh},
-            {GxPProjectEvent.CheckOutVerify, afi },
-            {GxPProjectEvent.SignRO, afq },
-            {GxPProjectEvent.CompleteVerify, afp},
-            {GxPProjectEvent.Approve, afs },
-            {GxPProjectEvent.Endorse, afw},
-            {GxPProjectEvent.Review, afr },
-            {GxPProjectEvent.Retract, afu },
+            {GxPProjectEvent.CancelCheckout, afk },
+            {GxPProjectEvent.CancelCheckoutReadonly, afl},
+            {GxPProjectEvent.Checkin, afn},
+            {GxPProjectEvent.Checkout, afh},
+            {GxPProjectEvent.CheckoutReadonly, afi },
+            {GxPProjectEvent.Signoff, afq },
+            {GxPProjectEvent.QCPass, afp},
+            {GxPProjectEvent.RequestSignoff, afs },
+            {GxPProjectEvent.Reopen, afw},
+            {GxPProjectEvent.QCFail, afr },
+            {GxPProjectEvent.CancelSignoffRequest, afu },
             {GxPProjectEvent.Reject, afv },
         };
 
@@ -317,7 +316,7 @@ internal static class GxPEventOperations
 
         while (true)
         {
-            var wnd = new PasswordConfirm(passwordAlert, alt: true, notes, u1.name, alt2?.name) { Owner = parent };
+            var wnd = new PasswordConfirm(passwordAlert, showNotes: true, notes, u1.name, alt2?.name) { Owner = parent };
             var result = wnd.ShowDialog();
             if (!(result ?? false)) break;
 
@@ -369,7 +368,7 @@ internal static class GxPEventOperations
     }
 
     /// <summary>
-    /// A null payloadID means the log has no Create or Revised entry.
+    /// A null payloadID means the log has no Create or Checkin entry.
     /// </summary>
     public static async Task<DirectoryInfo> checkout_generic(ClientAPI c, GxPUser u, GxPProjectLog p, GxPProjectEvent checkoutEvent, bool readOnly, string payloadID)
     {
@@ -399,8 +398,8 @@ internal static class GxPEventOperations
 
     public static bool isCheckedOut(GxPProjectLog p)
     {
-        // OutEdit counts as checked out along with the states in both arrays.
-        return p.project.state == GxPProjectState.OutEdit || CheckoutStates.Contains(p.project.state) || ReadonlyCheckoutStates.Contains(p.project.state);
+        // EmptyCheckedOut counts as checked out along with the states in both arrays.
+        return p.project.state == GxPProjectState.EmptyCheckedOut || CheckoutStates.Contains(p.project.state) || ReadonlyCheckoutStates.Contains(p.project.state);
     }
 
     public record GxPCheckout(GxPOperation checkout, GxPOperation associatedCheckin);
@@ -410,17 +409,16 @@ internal static class GxPEventOperations
     /// event here hides it from checkout detection.
     /// </summary>
     public static readonly GxPProjectEvent[] fluffEvents = {
-            GxPProjectEvent.Review, GxPProjectEvent.Approve, // operations that don't change checkouts
-            GxPProjectEvent.Endorse, GxPProjectEvent.Approve_Reminder,
-            GxPProjectEvent.CompleteVerify_Reminder, GxPProjectEvent.Endorse_Reminder,
-            GxPProjectEvent.Retract_Reminder, GxPProjectEvent.Reject, GxPProjectEvent.Reject_Reminder,
-            GxPProjectEvent.Review_Reminder, GxPProjectEvent.SignRO, GxPProjectEvent.SignRO_Reminder
+            GxPProjectEvent.QCFail, GxPProjectEvent.RequestSignoff, // operations that don't change checkouts
+            GxPProjectEvent.Reopen, GxPProjectEvent.CancelSignoffRequest,
+            GxPProjectEvent.Reject, GxPProjectEvent.QCPass, GxPProjectEvent.Signoff,
+            GxPProjectEvent.PerformIntegration
             };
 
     /// <summary>
     /// Finds the checkout that is current for this user. Events in fluffEvents are skipped, so the
     /// last event that can change checkout state decides. The result is null unless that event is
-    /// CheckOutRO or CheckOutVerify. An empty log throws.
+    /// Checkout or CheckoutReadonly. An empty log throws.
     /// </summary>
     public static GxPCheckout currentCheckout(GxPProjectLog p, GxPUser u) => let
         (p.log.LastOrDefault(x => !fluffEvents.Contains(x.operation)),
@@ -431,7 +429,7 @@ internal static class GxPEventOperations
                 throw new ApplicationException("No history for project");
 
             // what follows is the code required to deal with "ghost" paths
-            if (e.operation == GxPProjectEvent.CheckOutRO || e.operation == GxPProjectEvent.CheckOutVerify)
+            if (e.operation == GxPProjectEvent.Checkout || e.operation == GxPProjectEvent.CheckoutReadonly)
             {
                 // deprecated: judge by checkin OS Username, Hostname and LOCALPATH which was set at the time. Validated client side.
 
@@ -448,9 +446,9 @@ internal static class GxPEventOperations
                 }
 
                 // For a checkout entry, the associated checkin is the first log entry with the
-                // same payloadID. Example: log Create(A), Revised(B), CheckOutRO(B) pairs the
-                // checkout with Revised(B).
-                var ckin = e.operation == GxPProjectEvent.Create || e.operation == GxPProjectEvent.Revised ?
+                // same payloadID. Example: log Create(A), Checkin(B), Checkout(B) pairs the
+                // checkout with Checkin(B).
+                var ckin = e.operation == GxPProjectEvent.Create || e.operation == GxPProjectEvent.Checkin ?
                     e :
                     p.log.First(x => x.payloadID == e.payloadID);
 

@@ -73,6 +73,16 @@ public static partial class ui
     }
 
     /// <summary>
+    /// A header item whose submenu holds items.
+    /// </summary>
+    public static MenuItem menuItem(object header, MenuItem[] items) => new() { Header = header, ItemsSource = items };
+
+    /// <summary>
+    /// The sender's tag as a T; null when the sender is neither kind of element or has no tag.
+    /// </summary>
+    public static T? tag<T>(object sender) where T : class => withTag<T, T?>(sender, t => t);
+
+    /// <summary>
     /// The menu opens on creation; null entries are filtered out so callers can leave optional
     /// items as null.
     /// </summary>
@@ -160,4 +170,14 @@ public static partial class ui
             if (cancel is not null) cancel(dlg);
         }
     }
+}
+
+/// <summary>
+/// Extension forms of the f.ui helpers (sender.withTag, element.findParent).
+/// </summary>
+public static class uiExtensions
+{
+    public static void withTag<T>(this object sender, Action<T?> f) where T : class => ui.withTag(sender, f);
+
+    public static T? findParent<T>(this DependencyObject src) where T : DependencyObject => ui.findParent<T>(src);
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using System.Windows;
-using CALTADEX.GxP.Lib.Legacy;
 using CALTADEX.Kit;
 
 namespace CALTADEX.GxP.Client

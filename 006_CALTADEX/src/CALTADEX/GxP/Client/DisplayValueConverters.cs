@@ -18,19 +18,19 @@ namespace CALTADEX.GxP.Client
         {
             switch (op)
             {
-                case GxPProjectEvent.__cancel_checkout: return "Cancel Checkout";
-                case GxPProjectEvent.__cancel_r_o_checkout: return "Cancel R/O Checkout";
-                case GxPProjectEvent.__cancel_signoff_request: return "Cancel Signoff Req.";
-                case GxPProjectEvent.__check_in: return "Check In";
-                case GxPProjectEvent.__check_out: return "Check Out";
-                case GxPProjectEvent.__check_out_r_o: return "Check Out (R/O)";
-                case GxPProjectEvent.__create: return "Create";
-                case GxPProjectEvent.__qc_fail: return "QC Fail";
-                case GxPProjectEvent.__qc_pass: return "QC Pass";
-                case GxPProjectEvent.__m_reject: return "Reject";
-                case GxPProjectEvent.__m_signoff_request: return "Request Signoff";
-                case GxPProjectEvent.__m_signoff: return "Sign Off";
-                case GxPProjectEvent.__reopen: return "Re-Open";
+                case GxPProjectEvent.CancelCheckout: return "Cancel Checkout";
+                case GxPProjectEvent.CancelCheckoutReadonly: return "Cancel R/O Checkout";
+                case GxPProjectEvent.CancelSignoffRequest: return "Cancel Signoff Req.";
+                case GxPProjectEvent.Checkin: return "Check In";
+                case GxPProjectEvent.Checkout: return "Check Out";
+                case GxPProjectEvent.CheckoutReadonly: return "Check Out (R/O)";
+                case GxPProjectEvent.Create: return "Create";
+                case GxPProjectEvent.QCFail: return "QC Fail";
+                case GxPProjectEvent.QCPass: return "QC Pass";
+                case GxPProjectEvent.Reject: return "Reject";
+                case GxPProjectEvent.RequestSignoff: return "Request Signoff";
+                case GxPProjectEvent.Signoff: return "Sign Off";
+                case GxPProjectEvent.Reopen: return "Re-Open";
                 default: return op.ToString();
             }
         }
@@ -40,7 +40,7 @@ namespace CALTADEX.GxP.Client
             if (value is GxPOperation operation)
             {
                 // Integration launches show their notes instead of a fixed name.
-                if (operation.operation == GxPProjectEvent.__integration_launch) return $"Integration: {operation.notes}";
+                if (operation.operation == GxPProjectEvent.PerformIntegration) return $"Integration: {operation.notes}";
                 return name(operation.operation);
             }
             else if (value is GxPProjectEvent @event)
@@ -158,7 +158,7 @@ namespace CALTADEX.GxP.Client
 
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            if (value is GxPOperation op) return op.operation == GxPProjectEvent.__create || op.operation == GxPProjectEvent.__check_in ? Visibility.Visible : Visibility.Collapsed;
+            if (value is GxPOperation op) return op.operation == GxPProjectEvent.Create || op.operation == GxPProjectEvent.Checkin ? Visibility.Visible : Visibility.Collapsed;
             else return null;
         }
 
@@ -175,7 +175,7 @@ namespace CALTADEX.GxP.Client
 
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            if (value is GxPOperation op) return op.operation == GxPProjectEvent.__integration_launch ? Visibility.Collapsed : Visibility.Visible;
+            if (value is GxPOperation op) return op.operation == GxPProjectEvent.PerformIntegration ? Visibility.Collapsed : Visibility.Visible;
             else return null;
         }
 

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Xml.Linq;
 using CALTADEX.f;
 using CALTADEX.GxP.Lib;
-using CALTADEX.GxP.Lib.IO;
 using CALTADEX.IO;
 
 namespace CALTADEX.GxP.Client

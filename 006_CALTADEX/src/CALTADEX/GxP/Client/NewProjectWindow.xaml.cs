@@ -48,7 +48,7 @@ namespace CALTADEX.GxP.Client
             // still pending, red when the check failed, green when verified, and fuchsia for
             // anything else, including NotApplicable.
             var tv = new TLValueConverter(
-                p1: (i, j) => {
+                code: (i, j) => {
                     var ch = (MimeraHash.Verification)i;
                     switch (ch) {
                         case MimeraHash.Verification.None: return Brushes.Yellow;

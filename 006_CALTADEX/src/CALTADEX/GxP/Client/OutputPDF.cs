@@ -30,10 +30,10 @@ namespace CALTADEX.GxP.Client
                 }
 
                 var fontFamily = "Arial Unicode MS";
-                var footerFont = new XFont(fontFamily, 6, XFontStyle.Regular);
-                var headerFont = new XFont(fontFamily, 14, XFontStyle.Regular);
-                var hdrFont = new XFont(fontFamily, 7, XFontStyle.Regular);
-                var columnHeaderFont = new XFont(fontFamily, 9, XFontStyle.Bold);
+                var footerFont = new XFont(fontFamily, 6, XFontStyleEx.Regular);
+                var headerFont = new XFont(fontFamily, 14, XFontStyleEx.Regular);
+                var hdrFont = new XFont(fontFamily, 7, XFontStyleEx.Regular);
+                var columnHeaderFont = new XFont(fontFamily, 9, XFontStyleEx.Bold);
                 var columnHeaders = new string[] {"project", "rev", "user", "operation", "timestamp", "notes" };
                 // Column widths are fractions of the client width and add up to exactly 1.0.
                 var columnWidths = new double[] { .2, .035, .15, .115, .1, .4 };
@@ -46,7 +46,7 @@ namespace CALTADEX.GxP.Client
                     foreach (var p in log.log) {
                         // Tags ProjectAdded events whose notes mention "ReadOnly" with "(RO)" in
                         // the operation column.
-                        var na = p.operation==GxPProjectEvent.ProjectAdded && p.notes.Contains("ReadOnly") ? " (RO)" : "";
+                        var na = p.operation==GxPProjectEvent.PerformIntegration && p.notes.Contains("ReadOnly") ? " (RO)" : "";
                         var row = new string[] { projectMap[p.projectID], RevisionNumberCalculator.revisionNo(log.log, p).ToString(), elipsesAt(32, p.user), p.operation.ToString()+na, p.timestamp.ToString("g"), elipsesAt(100, p.notes) };
                         page.ctx.DrawLine(XPens.LightGray, page.clientArea.X1, y+2, page.clientArea.X2, y + 2);
                         y += drawRow(page, hdrFont, row, columnWidths, y).Height + 4;
@@ -78,13 +78,13 @@ namespace CALTADEX.GxP.Client
                     var footerTimestampSize = p.ctx.MeasureString(footerTimestamp, footerFont);
                     var footerHeight = new[] {
                         footerPageNoSize.Height,
-                        footerTimestampSize.height,
+                        footerTimestampSize.Height,
                         p.ctx.MeasureString(generatorUser, footerFont).Height
                     }.Max();
                     // The client area stops above the footer. On an A4 landscape page about 842 by
                     // 595 points, with a 30-point margin and a footer about 7 points tall, the
                     // bottom edge lands near 558.
-                    p.clientArea = new PdfRectangle(marginSize, marginSize, p.page.Width - marginSize, p.page.Height - (marginSize + footerHeight));
+                    p.clientArea = new PdfRectangle(new XPoint(marginSize, marginSize), new XPoint(p.page.Width.Point - marginSize, p.page.Height.Point - (marginSize + footerHeight)));
                     p.ctx.DrawString(generatorUser, footerFont, XBrushes.Black, new XPoint(marginSize, p.page.Height - marginSize));
                     p.ctx.DrawString(footerPageNo, footerFont, XBrushes.Black, new XPoint((p.clientArea.X1+p.clientArea.X2)/2 - footerPageNoSize.Width/2, p.page.Height - marginSize));
                     p.ctx.DrawString(footerTimestamp, footerFont, XBrushes.Black, new XPoint(p.clientArea.X2-footerTimestampSize.Width, p.page.Height - marginSize));

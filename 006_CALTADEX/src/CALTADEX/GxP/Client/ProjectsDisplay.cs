@@ -16,11 +16,9 @@ using CALTADEX.GxP.Lib;
 using CALTADEX.GxP.Server;
 using CALTADEX.Kit;
 using CALTADEX.UIKit;
-using static CALTADEX.f.UI;
-using static CALTADEX.UIKit.TLEXT_DependencyObject;
-using static CALTADEX.Utility;
+using static CALTADEX.f.ui;
 using static CALTADEX.f.FS;
-using static CALTADEX.f.FP;
+using static App.Helpers.Combinators;
 using Integration = CALTADEX.CFR.Integration;
 
 namespace CALTADEX.GxP.Client
@@ -31,6 +29,29 @@ namespace CALTADEX.GxP.Client
 		readonly IDictionary<GxPProjectEvent, Func<GxPProjectLog, Task>> _actions;
 
 		Action clearFilter;
+
+		public ProjectsDisplay(ClientAPI cfr, GxPUser user, GxPUser emergencyAlternateUser1, GxPUser emergencyAlternateUser2, Action clearFilter)
+		{
+			DataContext = _dc = new TLDict();
+			CFR = cfr;
+			this.user = user;
+			this.emergencyAlternateUser1 = emergencyAlternateUser1;
+			this.emergencyAlternateUser2 = emergencyAlternateUser2;
+			this.clearFilter = clearFilter;
+			// The dialogs of the operations are owned by the main window, which holds this control.
+			_actions = GxPEventOperations.make(Application.Current.MainWindow, cfr, user, emergencyAlternateUser1, emergencyAlternateUser2);
+			integrations = _fetchints();
+			// The side panel offers the selected project's operations that this user may perform,
+			// and the integrations available in its state.
+			_dc.PropertyChanged += (_, e) =>
+			{
+				if (e.PropertyName != "selectedItem") return;
+				_dc["operations"] = selectedItem == null ? null : GxPProjectTransition.possibleEventsForProjectState(selectedItem.project.state).Distinct()
+					.Where(ev => this.user.hasPermission(GxPOperation.requiredPermission(ev))).ToArray();
+				_dc["availableIntegrations"] = selectedItem == null ? null : integrations.Where(i => IntegrationAvailability.IsAvailable(i, selectedItem)).ToArray();
+			};
+			InitializeComponent();
+		}
 
 		public GxPUser user { get => _dc["user"]; private set { _dc["user"] = value; } }
 		public GxPUser emergencyAlternateUser1 { get => _dc["emergencyAlternateUser1"]; private set => _dc["emergencyAlternateUser1"] = value; }
@@ -61,15 +82,15 @@ namespace CALTADEX.GxP.Client
 		/// <summary>
 		/// Only these states allow changes; every other state opens tools read-only.
 		/// </summary>
-		static readonly GxPProjectState[] mutableStates = new[] { GxPProjectState.WorkingCopy, GxPProjectState.InProgress };
+		static readonly GxPProjectState[] mutableStates = new[] { GxPProjectState.CheckedOut, GxPProjectState.QCCheckedOut, GxPProjectState.EmptyCheckedOut };
 
 		/// <summary>
-		/// Any of these events after a QCApprove withdraws that approval.
+		/// Any of these events after a Signoff withdraws that approval.
 		/// </summary>
-		static readonly GxPProjectEvent[] signoffInvalidatingEvents = new[] { GxPProjectEvent.Discard, GxPProjectEvent.Checkin, GxPProjectEvent.ForceCheckin, GxPProjectEvent.Step, GxPProjectEvent.ForceStep };
+		static readonly GxPProjectEvent[] signoffInvalidatingEvents = new[] { GxPProjectEvent.Reject, GxPProjectEvent.Reopen, GxPProjectEvent.QCFail, GxPProjectEvent.Checkin };
 		static GxPProjectEvent[] CheckinEvents = new[]
 		{
-			 GxPProjectEvent.Checkin, GxPProjectEvent.ForceCheckin
+			 GxPProjectEvent.Checkin, GxPProjectEvent.Create
 		};
 
 		Dictionary<string, Process> lastIntegrationLaunch = new();
@@ -94,26 +115,26 @@ namespace CALTADEX.GxP.Client
 					var list1 = (await CFR.projectLog(new GxPProjectQuery()
 					{
 						operationUser = user.name,
-						excludeProjectStates = new GxPProjectState[] { GxPProjectState.Closed },
+						excludeProjectStates = new GxPProjectState[] { GxPProjectState.Complete },
 					}))
 						.OrderByDescending(x => x.log.Last().timestamp)
 						.ToArray();
 					// Pending approvals and approved projects can overlap the user's own open
 					// list, so entries already in the first list are dropped by project id to
 					// avoid showing a project twice.
-					var list2 = user.hasPermission(GxPPermissions.ApproveProject)
+					var list2 = user.hasPermission(GxPPermissions.Approve)
 						? (await CFR.projectLog(new GxPProjectQuery()
 						{
-							projectStates = new GxPProjectState[] { GxPProjectState.QCApprovalPending },
+							projectStates = new GxPProjectState[] { GxPProjectState.AwaitingSignoff },
 						}))
 						.Where(x => !list1.Any(y => y.project.id == x.project.id))
 						.OrderByDescending(x => x.log.Last().timestamp)
 						.ToArray()
 						: Array.Empty<GxPProjectLog>();
-					var list3 = user.hasPermission(GxPPermissions.ApprovedProject)
+					var list3 = user.hasPermission(GxPPermissions.QC)
 						? (await CFR.projectLog(new GxPProjectQuery()
 						{
-							projectStates = new GxPProjectState[] { GxPProjectState.Approved },
+							projectStates = new GxPProjectState[] { GxPProjectState.AwaitingQC },
 						}))
 						.Where(x => !list1.Any(y => y.project.id == x.project.id))
 						.OrderByDescending(x => x.log.Last().timestamp)
@@ -122,7 +143,7 @@ namespace CALTADEX.GxP.Client
 					var list4 = (await CFR.projectLog(new GxPProjectQuery()
 					{
 						operationUser = user.name,
-						projectStates = new GxPProjectState[] { GxPProjectState.Closed },
+						projectStates = new GxPProjectState[] { GxPProjectState.Complete },
 						modifiedAfter = DateTime.Now.Subtract(TimeSpan.FromDays(30)),
 					}))
 						.OrderByDescending(x => x.log.Last().timestamp)
@@ -169,10 +190,10 @@ namespace CALTADEX.GxP.Client
 		IntegrationArgs argsFor(GxPProjectLog plog, GxPEventOperations.GxPCheckout checkout)
 		{
 			var log = plog.log;
-			var pass = log.LastOrDefault(x => x.operation == GxPProjectEvent.QCApprove);
+			var pass = log.LastOrDefault(x => x.operation == GxPProjectEvent.Signoff);
 			var invalidated = log.LastOrDefault(x => cancelsSignoff(x.operation));
-			// Approval counts only if the latest QCApprove is strictly later than the latest
-			// discard, checkin or step; an equal timestamp leaves the project unapproved.
+			// Approval counts only if the latest Signoff is strictly later than the latest
+			// reject, reopen, QC fail or checkin; an equal timestamp leaves the project unapproved.
 			var approved = pass != null && (invalidated == null || invalidated.timestamp < pass.timestamp);
 			var rev = RevisionNumberCalculator.revisionNo(log, checkout.associatedCheckin);
 			var readonlyState = isReadOnly(plog.project.state);
@@ -199,7 +220,7 @@ namespace CALTADEX.GxP.Client
 				IsEnabled = false;
 				try
 				{
-					await GxPEventOperations.checkout_generic(CFR, user, selectedItem, GxPProjectEvent.ViewProject, true, payloadID: op.payloadID);
+					await GxPEventOperations.checkout_generic(CFR, user, selectedItem, GxPProjectEvent.CheckoutReadonly, true, payloadID: op.payloadID);
 					refreshList();
 				}
 				catch (Exception ex)
@@ -300,7 +321,7 @@ namespace CALTADEX.GxP.Client
 			var checkin = GxPEventOperations.mostRecentCheckin(log.log);
 			var dir = await GxPEventOperations.getLocalCopy(CFR, log, user.name, checkin.payloadID, true);
 			var evcheckout = new GxPEventOperations.GxPCheckout(
-				new GxPOperation(GxPProjectEvent.ViewProject, user.name, DateTime.Now, checkin.payloadID, log.project.id, "", Environment.MachineName, Environment.UserName, dir.FullName, ""),
+				new GxPOperation(GxPProjectEvent.CheckoutReadonly, user.name, DateTime.Now, checkin.payloadID, log.project.id, "", Environment.MachineName, Environment.UserName, dir.FullName, ""),
 				checkin);
 			return new(evcheckout, () => GxPEventOperations.deleteDir(dir.FullName));
 		}
@@ -349,8 +370,8 @@ namespace CALTADEX.GxP.Client
 						var launch = new IntegrationLaunchInfo(f, argsFor(selectedItem, currentCheckout));
 						// The launch is recorded on the server before the tool starts, so a
 						// recording failure stops the launch and shows an error instead.
-						await CFR.recordIntegration(launch, user, selectedItem.project.id, currentCheckout.associatedCheckin.payloadID, currentCheckout.checkout.operation == GxPProjectEvent.ViewProject, location: localpath);
-						return launch.launch();
+						await CFR.recordIntegration(launch, user, selectedItem.project.id, currentCheckout.associatedCheckin.payloadID, currentCheckout.checkout.operation == GxPProjectEvent.CheckoutReadonly, localpath: localpath);
+						return lastIntegrationLaunch[selectedItem.project.id] = launch.launch();
 					}
 				}
 				catch (Exception ex)

@@ -22,9 +22,9 @@ namespace CALTADEX.GxP.Client
 		public SearchWindow(string[] usernames)
 		{
 			_users = usernames;
-			// Every workflow state except Removed is offered as a checkbox, all unchecked at
+			// Every workflow state except Unassigned is offered as a checkbox, all unchecked at
 			// first.
-			_states = GxPProjectState.GetValues(typeof(GxPProjectState)).Cast<GxPProjectState>().Where(s=>s!=GxPProjectState.Removed).Select(s => new SelectableProjectState { selected = false, state = s }).ToArray();
+			_states = GxPProjectState.GetValues(typeof(GxPProjectState)).Cast<GxPProjectState>().Where(s=>s!=GxPProjectState.Unassigned).Select(s => new SelectableProjectState { selected = false, state = s }).ToArray();
 
 			InitializeComponent();
 
@@ -84,13 +84,13 @@ namespace CALTADEX.GxP.Client
 		{
 			// The signed-in user comes first and "[any]" clears the user clause, followed by the
 			// names given to the constructor.
-			f.UI.showMenu
+			f.ui.showMenu
 			(	new MenuItem[]
-				{	f.UI.menuItem(GxPProjectQuery.signedInUser, () => { _usr.Text = GxPProjectQuery.signedInUser; _useUser.IsChecked = true; })
+				{	f.ui.menuItem(GxPProjectQuery.signedInUser, () => { _usr.Text = GxPProjectQuery.signedInUser; _useUser.IsChecked = true; })
 					,
-					f.UI.menuItem("[any]", () => { _usr.Text = ""; _useUser.IsChecked = false; })
+					f.ui.menuItem("[any]", () => { _usr.Text = ""; _useUser.IsChecked = false; })
 				}
-				.Concat(_users.Select(n => f.UI.menuItem(n, () => { _usr.Text = n; _useUser.IsChecked = true; })))
+				.Concat(_users.Select(n => f.ui.menuItem(n, () => { _usr.Text = n; _useUser.IsChecked = true; })))
 			);
 		}
 

@@ -99,6 +99,7 @@ namespace CALTADEX.GxP.Client
 				}
 				else if (x == MessageBoxResult.Cancel) return false;
 			}
+			userDefs.workingFolder = new DirectoryInfo(wf);
 			// After this the state counts as applied, so closing no longer asks.
 			initialState = n;
 			return true;

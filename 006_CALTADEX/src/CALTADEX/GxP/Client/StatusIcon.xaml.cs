@@ -32,24 +32,24 @@ namespace CALTADEX.GxP.Client
 			// here.
 			switch (log.project.state)
 			{
-				case GxPProjectState.Added: return FindResource("icon_add");
-				case GxPProjectState.Submitted: return FindResource("icon_qc");
-				// These states share the checkout icon; RejectedToAddDoc uses the same icon as
-				// Submitted.
-				case GxPProjectState.CheckedOutE:
-				case GxPProjectState.CheckedOutP:
-				case GxPProjectState.RejectedRedo:
+				case GxPProjectState.Active: return FindResource("icon_add");
+				case GxPProjectState.AwaitingQC: return FindResource("icon_qc");
+				// These states share the checkout icon; Empty uses the same icon as
+				// AwaitingQC.
+				case GxPProjectState.CheckedOut:
+				case GxPProjectState.EmptyCheckedOut:
+				case GxPProjectState.QCCheckedOut:
 					return FindResource("icon_checkout");
-				case GxPProjectState.CheckedInE:
-				case GxPProjectState.Approved:
-				case GxPProjectState.Accepted:
-				case GxPProjectState.AcceptedNC:
+				case GxPProjectState.CheckedOutReadonly:
+				case GxPProjectState.QCCheckedOutReadonly:
+				case GxPProjectState.SignoffCheckedOutReadonly:
+				case GxPProjectState.CompleteCheckedOut:
 					return FindResource("icon_view");
-				case GxPProjectState.RejectedToAddDoc: return FindResource("icon_qc");
-				case GxPProjectState.Reviewed: return FindResource("icon_approve");
-				case GxPProjectState.RejectedNC: return FindResource("icon_empty");
-				// Removed and any state not listed show no icon.
-				case GxPProjectState.Removed:
+				case GxPProjectState.Empty: return FindResource("icon_qc");
+				case GxPProjectState.AwaitingSignoff: return FindResource("icon_approve");
+				case GxPProjectState.Complete: return FindResource("icon_empty");
+				// Unassigned and any state not listed show no icon.
+				case GxPProjectState.Unassigned:
 				default: return null;
 			}
 		}

@@ -12,6 +12,7 @@ using Microsoft.Win32;
 using CALTADEX.GxP.Client.Comms;
 using CALTADEX.GxP.Lib;
 using CALTADEX.Kit;
+using UI = CALTADEX.f.ui;
 
 namespace CALTADEX.GxP.Client;
 
@@ -204,7 +205,7 @@ public partial class VersionControl : UserControl
 
     private void onUserMenu(object sender, RoutedEventArgs e)
     {
-        // Access Log appears only with ACCESS_LOG permission; otherwise null takes its place in
+        // Access Log appears only with AccessLog permission; otherwise null takes its place in
         // the list.
         UI.showMenu(
         [
@@ -218,7 +219,7 @@ public partial class VersionControl : UserControl
                     _projects.refreshIntegrations();
                 });
             }),
-            User.hasPermission(GxPPermissions.ACCESS_LOG) ? UI.menuItem("Access Log", new[] { UI.menuItem("30 days", () => { downloadAccessLog("1"); }), UI.menuItem("6 months", () => { downloadAccessLog("6"); }), UI.menuItem("1 year", () => { downloadAccessLog("12"); }) }) : null,
+            User.hasPermission(GxPPermissions.AccessLog) ? UI.menuItem("Access Log", new[] { UI.menuItem("30 days", () => { downloadAccessLog("1"); }), UI.menuItem("6 months", () => { downloadAccessLog("6"); }), UI.menuItem("1 year", () => { downloadAccessLog("12"); }) }) : null,
             UI.menuItem("Sign Out", () => { SignOut?.Invoke(this, new EventArgs()); })
         ]);
     }
@@ -289,8 +290,8 @@ public partial class VersionControl : UserControl
             }
         };
 
-        _ = defs.activeFilter() ?? Filters.defaultFilter.displayName;
-        activeFilter = null;
+        var active = defs.activeFilter() ?? Filters.defaultFilter.displayName;
+        activeFilter = filters.FirstOrDefault(f => f.displayName == active);
 
         Resources.Add("visibleInIQTL", OEM.isMimera() ? Visibility.Visible : Visibility.Collapsed);
         // Set before InitializeComponent so the XAML bindings resolve against _dc on load.

@@ -21,13 +21,13 @@ namespace CALTADEX.GxP.Client
 
 			new Filter() { displayName = "Last 90 days", query = new GxPProjectQuery() { modificationPeriod = TimeSpan.FromDays(90) } },
 
-			new Filter() { displayName = "Active", query = new GxPProjectQuery() { projectState = GxPProjectState.active } },
-			new Filter() { displayName = "Awaiting QC", query = new GxPProjectQuery() { projectState = GxPProjectState.awaitingQC } },
+			new Filter() { displayName = "Active", query = new GxPProjectQuery() { projectState = GxPProjectState.Active } },
+			new Filter() { displayName = "Awaiting QC", query = new GxPProjectQuery() { projectState = GxPProjectState.AwaitingQC } },
 			new Filter() { displayName = "Checked Out", query = new GxPProjectQuery() { projectStates = checkedOutStates } },
 			new Filter() { displayName = "Checked Out (by me)", query = new GxPProjectQuery() { projectStates = checkedOutStates, operationUser = GxPProjectQuery.signedInUser } },
-			new Filter() { displayName = "Awaiting Signoff", query = new GxPProjectQuery() { projectState = GxPProjectState.awaitingSignoff } },
-			new Filter() { displayName = "Signed Off", query = new GxPProjectQuery() { projectState = GxPProjectState.signedOff } },
-			new Filter() { displayName = "Signed Off (by me)", query = new GxPProjectQuery() { projectState = GxPProjectState.signedOff, operationUser = GxPProjectQuery.signedInUser } },
+			new Filter() { displayName = "Awaiting Signoff", query = new GxPProjectQuery() { projectState = GxPProjectState.AwaitingSignoff } },
+			new Filter() { displayName = "Signed Off", query = new GxPProjectQuery() { projectState = GxPProjectState.Complete } },
+			new Filter() { displayName = "Signed Off (by me)", query = new GxPProjectQuery() { projectState = GxPProjectState.Complete, operationUser = GxPProjectQuery.signedInUser } },
 
 			new Filter() { displayName = "All", query = new GxPProjectQuery() },
 		};
@@ -41,7 +41,7 @@ namespace CALTADEX.GxP.Client
 		/// <summary>
 		/// Copied once and shared by both checked-out filters, so changing it alters both.
 		/// </summary>
-		static readonly GxPProjectState[] checkedOutStates = GxPProjectStateFriends.checkedOutStates.ToArray();
+		static readonly GxPProjectState[] checkedOutStates = GxPProject.checkedOutStates.ToArray();
 
 		/// <summary>
 		/// shown in button column on search results window

@@ -10,17 +10,15 @@ using System.IO;
 using CALTADEX;
 using CALTADEX.GxP.SQL;
 using CALTADEX.GxP.Server;
-using CALTADEX.GxP.VersionControl.Comms;
-using CALTADEX.GxP.VersionControl.Models;
-using TLUIToolkit = CALTADEX.UIKit.TLEXT_FrameworkElement;
+using CALTADEX.GxP.Lib;
 using ui = CALTADEX.f.ui;
 
-using OEM = CALTADEX.UIKit.OEM;
+using OEM = CALTADEX.GxP.OEM;
 
 using CALTADEX.LicenseKit;
 using CALTADEX.LicenseKit.UI;
 
-namespace CALTADEX.GxP.VersionControl {
+namespace CALTADEX.GxP.Client {
     public partial class MainWindow : Window {
 
 	public MainWindow() {
@@ -41,7 +39,7 @@ namespace CALTADEX.GxP.VersionControl {
 	}
 
 	/// <summary>
-	/// The window's whole UI follows DataContext. Each MainWindowState type selects one
+	/// The window's whole UI follows DataContext. Each UIContext state type selects one
 	/// DataTemplate in MainWindow.xaml, so changing screens means assigning a new state object.
 	/// </summary>
 	void setState(Object st) {
@@ -49,7 +47,7 @@ namespace CALTADEX.GxP.VersionControl {
 	}
 
 	void onConnectToSecureFolder(Object sender, RoutedEventArgs e) {
-            ui.withTag<MainWindowState.Disconnected>(sender, (st) => connectToSecureFolder(st.url));
+            ui.withTag<UIContext.Disconnected>(sender, (st) => connectToSecureFolder(st.url));
 	}
 
 
@@ -57,9 +55,9 @@ namespace CALTADEX.GxP.VersionControl {
         /// Any connection failure turns into null, so the caller can show one "Cannot connect"
         /// message instead of the exception text.
         /// </summary>
-        static async Task<Client?> tryConnect(string url) {
+        static async Task<Comms.Client?> tryConnect(string url) {
             try {
-                return await Client.connect(url);
+                return await Comms.Client.connect(url);
             } catch {
                 return null;
             }
@@ -67,7 +65,7 @@ namespace CALTADEX.GxP.VersionControl {
 
         void showCYEULA() {
             if (!CYEULA.acceptedEULA()) {
-                DataContext = new MainWindowState.PresentCYEULA();
+                DataContext = new UIContext.PresentCYEULA();
             } else {
                 checkCYLicense();
             }
@@ -78,20 +76,20 @@ namespace CALTADEX.GxP.VersionControl {
         /// leaves a BadCYLicense state, so the window never stays on "Checking license...".
         /// </summary>
         async void checkCYLicense() {
-            MainWindowState.CheckingCYLicense st = new();
+            UIContext.CheckingCYLicense st = new();
             DataContext = st;
             try {
                     var license = FlexNetLicense.licenseFileConfigPath();
                     if(!File.Exists(license)) {
                         // A null error shows the failure screen with an empty detail line. The
                         // outer catch supplies "Generic Fail" only for exceptions.
-                        DataContext = new MainWindowState.BadCYLicense() { error = null };
+                        DataContext = new UIContext.BadCYLicense() { error = null };
                         return;
                     }
 
                     var userLicense = FlexNetLicense.readConfig(license);
                     if(userLicense == null) {
-                        DataContext = new MainWindowState.BadCYLicense() { error = null };
+                        DataContext = new UIContext.BadCYLicense() { error = null };
                         return;
                     }
 
@@ -103,11 +101,11 @@ namespace CALTADEX.GxP.VersionControl {
                         connectToSecureFolder(MachineDefs.url);
                         return;
                     } catch(FlmLicenseRejection e) {
-                        DataContext = new MainWindowState.BadCYLicense() { error = e.Message };
+                        DataContext = new UIContext.BadCYLicense() { error = e.Message };
                         return;
                     }
             } catch {
-                DataContext = new MainWindowState.BadCYLicense() { error = "Generic Fail" };
+                DataContext = new UIContext.BadCYLicense() { error = "Generic Fail" };
             }
         }
 
@@ -136,7 +134,7 @@ namespace CALTADEX.GxP.VersionControl {
         async void checkTLLicense() {
             // The CY checking state is reused here, so both licence checks show the same "Checking
             // license..." screen.
-            MainWindowState.CheckingCYLicense st = new();
+            UIContext.CheckingCYLicense st = new();
             DataContext = st;
 
             // check license
@@ -147,7 +145,7 @@ namespace CALTADEX.GxP.VersionControl {
 		    connectToSecureFolder(MachineDefs.url);
 		});
             } catch (Exception e) {
-                DataContext = new MainWindowState.BadTLLicense() { error = e.Message };
+                DataContext = new UIContext.BadTLLicense() { error = e.Message };
             }
         }
 
@@ -156,7 +154,7 @@ namespace CALTADEX.GxP.VersionControl {
 	/// reached therefore never replaces the last good URL.
 	/// </summary>
 	async void connectToSecureFolder(string url) {
-	    setState(new MainWindowState.Connecting() { url = url });
+	    setState(new UIContext.Connecting() { url = url });
             string? connectURL = url;
 
 	    try {
@@ -164,7 +162,7 @@ namespace CALTADEX.GxP.VersionControl {
 		if(Directory.Exists(url) && !new Uri(url).IsUnc) {
                     var r = CFRConnect.connect(url);
                     if(r.status != CFRConnectStatus.OK) {		    
-                        setState(new MainWindowState.Disconnected() { error = String.Format("Cannot serve folder: {0}, error: {1}", url, r.statusString) });
+                        setState(new UIContext.Disconnected() { error = String.Format("Cannot serve folder: {0}, error: {1}", url, r.statusString) });
 			return;
 		    }
 
@@ -186,7 +184,7 @@ namespace CALTADEX.GxP.VersionControl {
 		if (client == null) {
 		    // The message shows the entered folder or URL, not the localhost address that was
 		    // actually tried.
-		    setState(new MainWindowState.Disconnected() { error = String.Format("Cannot connect to server " + url), url = url });
+		    setState(new UIContext.Disconnected() { error = String.Format("Cannot connect to server " + url), url = url });
 		    return;
 		}
 
@@ -195,7 +193,7 @@ namespace CALTADEX.GxP.VersionControl {
 		MachineDefs.url = url;
 
 		// get list of users
-		CFRUser[] users = await signinableUsers(api);
+		GxPUser[] users = await signinableUsers(api);
 
 		// work out best default username
 		String user = MachineDefs.lastLogin;
@@ -205,10 +203,10 @@ namespace CALTADEX.GxP.VersionControl {
 		user = users.Select(u => u.name).Where(n => String.Compare(n, user, true) == 0).FirstOrDefault() ?? "";
 
 		// configure login for connected API
-		setState(new MainWindowState.LoggedOut() { cfr = api, user = user });
+		setState(new UIContext.LoggedOut() { cfr = api, user = user });
 
 	    } catch(Exception e) {
-                setState(new MainWindowState.Disconnected() { error = String.Format("Cannot connect to URL ({0})", e.Message), url = url });
+                setState(new UIContext.Disconnected() { error = String.Format("Cannot connect to URL ({0})", e.Message), url = url });
                 return;
 	    }
 	}
@@ -225,38 +223,38 @@ namespace CALTADEX.GxP.VersionControl {
 		LocalServer.localServer = null;
 	    }
 
-            ui.withTag<MainWindowState.LoggedOut>(sender, (st) => {
+            ui.withTag<UIContext.LoggedOut>(sender, (st) => {
 		// set login state to disconnected
-		setState(new MainWindowState.Disconnected() { url = st.cfr.baseURI });
+		setState(new UIContext.Disconnected() { url = st.cfr.baseURI });
             });	  
 	}
 
 	void onSignIn(Object sender, RoutedEventArgs e) {
-            ui.withTag<MainWindowState.LoggedOut>(sender, (st) => signIn(st.cfr, st.user));
+            ui.withTag<UIContext.LoggedOut>(sender, (st) => signIn(st.cfr, st.user));
 	}
 
 	async void signIn(Comms.ClientAPI cfr, String userName) {
             try {
 		var users = await signinableUsers(cfr);
 		// Here the name match is case-sensitive. An unmatched name is still sent to
-		// validatePassword as CFRUser.none.
-		var user = users.Any(u => u.name == userName) ? users.First(u => u.name == userName) : CFRUser.none ;
+		// validatePassword as GxPUser.none.
+		var user = users.Any(u => u.name == userName) ? users.First(u => u.name == userName) : GxPUser.none ;
 
-		setState(new MainWindowState.LoggingIn() { cfr = cfr, user = user });
+		setState(new UIContext.LoggingIn() { cfr = cfr, user = user });
 
 		PasswordBox pwdBox = ui.findChild<PasswordBox>(this, "_pwdbox");
 		if((await cfr.validatePassword(user, pwdBox.Password)).validated) {
 		    // lastLogin is stored only after validation succeeds, so a mistyped name is never
 		    // proposed at the next connect.
 		    MachineDefs.lastLogin = userName;
-		    setState(new MainWindowState.LoggedIn() { cfr = cfr, user = user });
+		    setState(new UIContext.LoggedIn() { cfr = cfr, user = user });
 		} else {
-		    setState(new MainWindowState.LoggedOut() { cfr = cfr, user = userName, error = "Invalid Credentials" });
+		    setState(new UIContext.LoggedOut() { cfr = cfr, user = userName, error = "Invalid Credentials" });
 		}
 
 	    } catch(Exception) {
 		// Network and server errors show the same text as a wrong password.
-		setState(new MainWindowState.LoggedOut() { cfr = cfr, user = userName, error = "Invalid Credentials" });
+		setState(new UIContext.LoggedOut() { cfr = cfr, user = userName, error = "Invalid Credentials" });
 
 	    }
 	}
@@ -266,16 +264,16 @@ namespace CALTADEX.GxP.VersionControl {
 	    var cfr = sender as VersionControl;
 
 	    if(cfr != null) {
-		setState(new MainWindowState.LoggedOut() { cfr = cfr.CFR, user = cfr.User.name });
+		setState(new UIContext.LoggedOut() { cfr = cfr.CFR, user = cfr.User.name });
 	    }
 
 	    // This runs even when the cast above gave null. With a VersionControl sender, it replaces
 	    // the state just set, now with the error cleared.
-	    setState(new MainWindowState.LoggedOut() { cfr = cfr!.CFR, user = cfr.User.name, error = null });
+	    setState(new UIContext.LoggedOut() { cfr = cfr!.CFR, user = cfr.User.name, error = null });
 	}
 
 	void onLoginUILoad(Object sender, RoutedEventArgs e) {
-            ui.withTag<MainWindowState.LoggedOut>(sender, (st) => {
+            ui.withTag<UIContext.LoggedOut>(sender, (st) => {
 		PasswordBox pwdBox = ui.findChild<PasswordBox>(this, "_pwdbox");
 
 		if(st.user?.Length > 0) {
@@ -286,11 +284,11 @@ namespace CALTADEX.GxP.VersionControl {
 	}
 
 	void onPasswordKeyUp(Object sender, KeyEventArgs e) {
-	    ui.withTag<MainWindowState.LoggedOut>(sender, (st) => { if(e.Key == Key.Enter) { signIn(st.cfr, st.user); } });
+	    ui.withTag<UIContext.LoggedOut>(sender, (st) => { if(e.Key == Key.Enter) { signIn(st.cfr, st.user); } });
         }
       
 	void onMainUILoad(Object sender, RoutedEventArgs e) {
-            ui.withTag<MainWindowState.LoggedIn>(sender, (st) => {
+            ui.withTag<UIContext.LoggedIn>(sender, (st) => {
 		// The alternate users are null for a normal sign-in and set only after an emergency
 		// sign-in.
 		VersionControl ctrl = new VersionControl(st.cfr, st.user, st.emergencyAlternateUser1, st.emergencyAlternateUser2);
@@ -299,20 +297,20 @@ namespace CALTADEX.GxP.VersionControl {
 	    });
         }
 
-	static async Task<CFRUser[]> signinableUsers(Comms.ClientAPI api) { 
+	static async Task<GxPUser[]> signinableUsers(Comms.ClientAPI api) { 
 	    return (await api.users()).ToArray();
 	}
 
-        void chooseUser(CFRUser[] users, Action<CFRUser> ufn) {
-            ui.showWindow<UserSelectWindow>(new UserSelectWindow(users) { Owner = TLUIToolkit.findParentWindow(this) },
+        void chooseUser(GxPUser[] users, Action<GxPUser> ufn) {
+            ui.showWindow<UserSelectWindow>(new UserSelectWindow(users) { Owner = ui.findParent<Window>(this) },
                             (w, result) => { if (result == true) { ufn?.Invoke(w.selectedUser); } });
         }
 
         void onChooseUser(Object sender, RoutedEventArgs e) {
             // The user list is fetched again on each click, so users added on the server since
             // connecting are offered.
-            ui.withTag<MainWindowState.LoggedOut>(sender, async (st) => chooseUser(await signinableUsers(st.cfr), (user) => {
-                            setState(new MainWindowState.LoggedOut() { cfr = st.cfr, error = null, user = user.name });
+            ui.withTag<UIContext.LoggedOut>(sender, async (st) => chooseUser(await signinableUsers(st.cfr), (user) => {
+                            setState(new UIContext.LoggedOut() { cfr = st.cfr, error = null, user = user.name });
                             var pwdBox = ui.findChild<PasswordBox>(this, "_pwdbox"); if (pwdBox != null) { pwdBox.Focus(); }
                         }));
         }
@@ -354,15 +352,15 @@ namespace CALTADEX.GxP.VersionControl {
 	void onEmergencyLogin(Object sender, RoutedEventArgs e) {
 	    // The approvers offered are active users with EmergencyLogin permission, excluding the
 	    // user being signed in, so that user cannot approve their own access.
-	    ui.withTag<MainWindowState.LoggedOut>(sender, async (state) => setState(new MainWindowState.EmergencySignIn() { cfr = state.cfr, user = state.user, permittedUsers = (await signinableUsers(state.cfr)).Where(
-                                                                      u => u.active && u.name != state.user && (u.permissions & CFRPermissions.EmergencyLogin) == CFRPermissions.EmergencyLogin).ToArray() }));
+	    ui.withTag<UIContext.LoggedOut>(sender, async (state) => setState(new UIContext.EmergencySignIn() { cfr = state.cfr, user = state.user, permittedUsers = (await signinableUsers(state.cfr)).Where(
+                                                                      u => u.active && u.name != state.user && (u.permissions & GxPPermissions.EmergencyLogin) == GxPPermissions.EmergencyLogin).ToArray() }));
         }
 
 	void onEmergencySignIn(Object sender, RoutedEventArgs e) {
-            ui.withTag<MainWindowState.EmergencySignIn>(sender, async (st) => {
+            ui.withTag<UIContext.EmergencySignIn>(sender, async (st) => {
 		// no users selected
                 if (st.alternateUser1 == null || st.alternateUser2 == null) {
-                    setState(new MainWindowState.EmergencySignIn() { cfr = st.cfr, user = st.user, alternateUser1 = st.alternateUser1, alternateUser2 = st.alternateUser2, error = "Supply credentials for 2 users",
+                    setState(new UIContext.EmergencySignIn() { cfr = st.cfr, user = st.user, alternateUser1 = st.alternateUser1, alternateUser2 = st.alternateUser2, error = "Supply credentials for 2 users",
                             permittedUsers = st.permittedUsers });
                     return;
                 }
@@ -374,7 +372,7 @@ namespace CALTADEX.GxP.VersionControl {
 		var user2 = users.FirstOrDefault(u => u.name == st.alternateUser2);
 		var user = users.FirstOrDefault(u => u.name == st.user);
 
-                void setError(String? error) => setState(new MainWindowState.EmergencySignIn() { cfr = st.cfr, user = st.user, alternateUser1 = st.alternateUser1, alternateUser2 = st.alternateUser2, permittedUsers = st.permittedUsers, error = error });
+                void setError(String? error) => setState(new UIContext.EmergencySignIn() { cfr = st.cfr, user = st.user, alternateUser1 = st.alternateUser1, alternateUser2 = st.alternateUser2, permittedUsers = st.permittedUsers, error = error });
 
                 if (user == null) {
                     setError("Target User: Invalid user");
@@ -397,18 +395,18 @@ namespace CALTADEX.GxP.VersionControl {
 		    return;
 		}
 
-		if(!user1.hasPermission(CFRPermissions.EmergencyLogin)) {
+		if(!user1.hasPermission(GxPPermissions.EmergencyLogin)) {
                     setError("User1: lacks EmergencyLogin permission");
 		    return;
 		}
 
-		if(!user2.hasPermission(CFRPermissions.EmergencyLogin)) {
+		if(!user2.hasPermission(GxPPermissions.EmergencyLogin)) {
                     setError("User2: lacks EmergencyLogin permission");
 		    return;
 		}
 
 		// switch to login state before checking user password
-		setState(new MainWindowState.LoggingIn() { cfr = st.cfr, user = user });
+		setState(new UIContext.LoggingIn() { cfr = st.cfr, user = user });
 		
 		PasswordBox pwdBox1 = ui.findChild<PasswordBox>(this, "_empwdbox1");
 		PasswordBox pwdBox2 = ui.findChild<PasswordBox>(this, "_empwdbox2");
@@ -419,7 +417,7 @@ namespace CALTADEX.GxP.VersionControl {
 		var result = (await st.cfr.validateEmergencyAccess(st.user, user1, pwdBox1.Password, user2, pwdBox2.Password)).ToArray();
 		if(result[0].validated && result[1].validated) {
 		    // login successful
-		    setState(new MainWindowState.LoggedIn() { cfr = st.cfr, user = user, emergencyAlternateUser1 = user1, emergencyAlternateUser2 = user2 });
+		    setState(new UIContext.LoggedIn() { cfr = st.cfr, user = user, emergencyAlternateUser1 = user1, emergencyAlternateUser2 = user2 });
 		} else {
                     setError(string.Join(" | ", new String?[] { result[0].validated ? null : "Password incorrect for " + st.alternateUser1,
                                                                  result[1].validated ? null : "Password incorrect for " + st.alternateUser2 }
@@ -429,29 +427,29 @@ namespace CALTADEX.GxP.VersionControl {
         }
 
         void onCancelEmergencySignin(Object sender, RoutedEventArgs e) {
-            ui.withTag<MainWindowState.EmergencySignIn>(sender, st => setState(new MainWindowState.LoggedOut() { cfr = st.cfr, user = st.user }));
+            ui.withTag<UIContext.EmergencySignIn>(sender, st => setState(new UIContext.LoggedOut() { cfr = st.cfr, user = st.user }));
 	}
 
 	void onChooseAlternateUser1(Object sender, RoutedEventArgs e) {
-            ui.withTag<MainWindowState.EmergencySignIn>(sender, st => chooseUser(st.permittedUsers, user => {
+            ui.withTag<UIContext.EmergencySignIn>(sender, st => chooseUser(st.permittedUsers, user => {
                         // Choosing the name already in slot 2 leaves slot 1 unchanged, so the
                         // slots never hold the same user.
                         var newAlternate1 = st.alternateUser2 == user.name ? st.alternateUser1 : user.name;
-                        setState(new MainWindowState.EmergencySignIn() { cfr = st.cfr, error = null, user = st.user, alternateUser1 = newAlternate1, alternateUser2 = st.alternateUser2, permittedUsers = st.permittedUsers });
+                        setState(new UIContext.EmergencySignIn() { cfr = st.cfr, error = null, user = st.user, alternateUser1 = newAlternate1, alternateUser2 = st.alternateUser2, permittedUsers = st.permittedUsers });
                         var pwdBox1 = ui.findChild<PasswordBox>(this, "_empwdbox1"); pwdBox1.Focus();
                     }));
         }
 
         void onChooseAlternateUser2(Object sender, RoutedEventArgs e) {
-            ui.withTag<MainWindowState.EmergencySignIn>(sender, st => chooseUser(st.permittedUsers, user => {
+            ui.withTag<UIContext.EmergencySignIn>(sender, st => chooseUser(st.permittedUsers, user => {
                         var newAlternate2 = st.alternateUser1 == user.name ? st.alternateUser2 : user.name;
-                        setState(new MainWindowState.EmergencySignIn() { cfr = st.cfr, error = null, user = st.user, alternateUser1 = st.alternateUser1, alternateUser2 = newAlternate2, permittedUsers = st.permittedUsers });
+                        setState(new UIContext.EmergencySignIn() { cfr = st.cfr, error = null, user = st.user, alternateUser1 = st.alternateUser1, alternateUser2 = newAlternate2, permittedUsers = st.permittedUsers });
                         var pwdBox2 = ui.findChild<PasswordBox>(this, "_empwdbox2"); pwdBox2.Focus();
                     }));
         }
 
         void onChangePassword(Object sender, RoutedEventArgs e) {
-            ui.withTag<MainWindowState.LoggedOut>(sender, (st) => {
+            ui.withTag<UIContext.LoggedOut>(sender, (st) => {
                 // There is no dialog when the user name is empty or blank.
                 if (st.user == null || st.user.Trim().Length < 1) return;
                 bool? changed = new ChangePasswordWindow(st.user, async (oldPassword, newPassword) =>
@@ -470,7 +468,7 @@ namespace CALTADEX.GxP.VersionControl {
         }
 
         async void onResetCYLicense(Object sender, RoutedEventArgs e) {
-            DataContext = new MainWindowState.CheckingCYLicense();
+            DataContext = new UIContext.CheckingCYLicense();
             await FlexNetLicense.configureLicense();
             checkCYLicense();
         }
@@ -481,7 +479,7 @@ namespace CALTADEX.GxP.VersionControl {
 
         void onCopyCYLicenseError(Object sender, RoutedEventArgs e) {
             // When the error is null, "" is copied.
-            Clipboard.SetText(((MainWindowState.BadCYLicense)DataContext)?.error ?? "");
+            Clipboard.SetText(((UIContext.BadCYLicense)DataContext)?.error ?? "");
         }
         
 	void onHelp(Object sender, RoutedEventArgs e) {
@@ -525,7 +523,7 @@ namespace CALTADEX.GxP.VersionControl {
         void ErrorOr(LicenseResult result, Action onSuccess) {
             if (result.Code != LicenseResultCode.OK) {
                 // block from showing the rest of the app
-                DataContext = new MainWindowState.BadTLLicense() { error = $"Error {result.Code}; {result.Output}" };
+                DataContext = new UIContext.BadTLLicense() { error = $"Error {result.Code}; {result.Output}" };
             } else {
                 // Invoke the success method
                 onSuccess.Invoke();

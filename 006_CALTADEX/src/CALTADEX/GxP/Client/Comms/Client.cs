@@ -71,20 +71,20 @@ public class Client
 
 public static class HttpXml
 {
-    public static async Task<T> bodyXML<T>(HttpResponseMessage res, Func<XElement, T> f)
+    public static async Task<T> bodyXML<T>(this HttpResponseMessage res, Func<XElement, T> f)
     {
         String contentStr = await res.Content.ReadAsStringAsync();
         // An empty body reaches f as null; an ERROR root throws instead.
         return f(contentStr.Length > 0 ? checkForError(XElement.Parse(contentStr)) : null);
     }
 
-    public static async Task<XElement> bodyXML(HttpResponseMessage res)
+    public static async Task<XElement> bodyXML(this HttpResponseMessage res)
     {
         String contentStr = await res.Content.ReadAsStringAsync();
         return contentStr.Length > 0 ? checkForError(XElement.Parse(contentStr)) : null;
     }
 
-    public static XElement checkForError(XElement xml)
+    public static XElement checkForError(this XElement xml)
     {
         // The server reports failures as an ERROR root element, whose text becomes the exception
         // message.

@@ -9,7 +9,7 @@ using CALTADEX.GxP.Lib;
 using System.Threading.Tasks;
 using System.Text;
 using static CALTADEX.GxP.Lib.CFRXML;
-using static IntegrationExecutable;
+using static CALTADEX.GxP.IntegrationExecutable;
 using static System.IO.Path;
 
 #nullable enable

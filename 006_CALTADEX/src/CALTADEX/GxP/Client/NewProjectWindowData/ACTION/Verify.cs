@@ -5,4 +5,4 @@ namespace CALTADEX.GxP.Client.NewProjectWindowData.ACTION;
 /// <summary>
 /// Action pairing a file string with a Verification value for it.
 /// </summary>
-public record Verify (String file, ImageLib.Cytiva.CytivaHash.Verification verification);
+public record Verify (String file, ImageLib.Mimera.MimeraHash.Verification verification);
