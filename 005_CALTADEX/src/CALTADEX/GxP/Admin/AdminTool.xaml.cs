@@ -284,10 +284,10 @@ namespace CALTADEX.GxP.Admin {
         private void onInstallService(object sender, RoutedEventArgs e) {
             var myself = new DirectoryInfo(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
             // When running from a build output folder whose path contains "Debug", the executable
-            // is taken from the sibling service-win project's Debug output, four levels up.
+            // is taken from the sibling ServiceWin project's Debug output, four levels up.
             // Otherwise it must sit next to this assembly.
             var serviceSource = myself.FullName.Contains("Debug") ?
-                Path.Combine(myself.Parent!.Parent!.Parent!.Parent!.FullName, "service-win", "bin", "Debug", "net6.0-windows", "service-win.exe") :
+                Path.Combine(myself.Parent!.Parent!.Parent!.Parent!.FullName, "ServiceWin", "bin", "Debug", "net10.0", "service-win.exe") :
                 Path.Combine(myself.FullName, "service-win.exe");
             // The quotes are written as \" so that both the executable path and the -sf=
             // secure-folder argument stay single arguments when they contain spaces.
