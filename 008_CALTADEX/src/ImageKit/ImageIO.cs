@@ -86,7 +86,7 @@ public static class ImageIO
             entries.Add(new(TagId.ResolutionUnit, TiffType.Short, 1, Shorts((ushort)unit)));
 
         bool calXml = mem.XMPElement?.Name.LocalName == "CAL" && mem.Calibration.IsIdentity &&
-                      CalibrationKit.IO.calibrationInfo(mem.XMPElement).lookupTable!.Length > mem.MaximumPossiblePixelValue;
+                      (mem.XMPElement.Element("table")?.Elements().Count() ?? 0) > mem.MaximumPossiblePixelValue;
         if (!calXml && !mem.Calibration.IsIdentity)
         {
             var curve = Enumerable.Range(0, mem.Calibration.Length).Select(i => mem.Calibration[i]).ToArray();

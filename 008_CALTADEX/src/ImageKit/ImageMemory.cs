@@ -14,8 +14,6 @@ public class ImageMemory
 
     public ImageMemory(int width, int height, ImageMemoryDepth depth)
     {
-        if (depth != ImageMemoryDepth.EightBit && depth != ImageMemoryDepth.SixteenBit)
-            throw new ArgumentException("Unsupported depth", nameof(depth));
         Width = width;
         Height = height;
         Depth = depth;
