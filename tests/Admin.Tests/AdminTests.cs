@@ -58,19 +58,17 @@ public class ConnectedStateTests {
 }
 
 public class AssistedLoginTests {
-    [Theory]
-    [InlineData("AAAA-AAAA-AAAA-0001", "AAAA-AAAA-AAAA-0004")]
-    [InlineData("AAAA-AAAA-AAAA-0002", "AAAA-AAAA-AAAA-0001")]
-    [InlineData("AAAA-AAAA-AAAA-0003", "AAAA-AAAA-AAAA-0002")]
-    [InlineData("AAAA-AAAA-AAAA-0004", "AAAA-AAAA-AAAA-0003")]
-    public void each_request_code_has_its_complement_code(string request, string complement) {
-        Assert.Equal(complement, Support.GetComplementCode(request));
-    }
-
     [Fact]
-    public void request_codes_are_drawn_from_the_key_table() {
+    public void every_request_code_the_admin_can_show_has_its_complement_code() {
+        var complement = new Dictionary<string, string> {
+            ["AAAA-AAAA-AAAA-0001"] = "AAAA-AAAA-AAAA-0004",
+            ["AAAA-AAAA-AAAA-0002"] = "AAAA-AAAA-AAAA-0001",
+            ["AAAA-AAAA-AAAA-0003"] = "AAAA-AAAA-AAAA-0002",
+            ["AAAA-AAAA-AAAA-0004"] = "AAAA-AAAA-AAAA-0003",
+        };
         var drawn = Enumerable.Range(0, 200).Select(_ => Support.RandomKey()).Distinct().Order().ToArray();
-        Assert.Equal(["AAAA-AAAA-AAAA-0001", "AAAA-AAAA-AAAA-0002", "AAAA-AAAA-AAAA-0003", "AAAA-AAAA-AAAA-0004"], drawn);
+        Assert.Equal(complement.Keys.Order(), drawn);
+        Assert.All(drawn, request => Assert.Equal(complement[request], Support.GetComplementCode(request)));
     }
 }
 
