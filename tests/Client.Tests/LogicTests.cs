@@ -1,0 +1,95 @@
+using CALTADEX.CFR;
+using CALTADEX.GxP;
+using CALTADEX.GxP.Client;
+using CALTADEX.GxP.Lib;
+using Xunit;
+
+public class FiltersTests
+{
+    [Fact]
+    public void FiltersSurviveTheXmlRoundTrip()
+    {
+        var all = Filters.filters();
+        Assert.Contains(Filters.defaultFilter, all);
+        var mine = all.Single(f => f.displayName == "Checked Out (by me)");
+        var back = Filters.filter(Filters.xml(mine));
+        Assert.Equal(mine.displayName, back.displayName);
+        Assert.Equal(GxPProject.checkedOutStates, back.query.projectStates);
+        Assert.Equal(GxPProjectQuery.signedInUser, back.query.operationUser);
+        Assert.Equal([GxPProjectState.Complete], Filters.filter(Filters.xml(all.Single(f => f.displayName == "Signed Off"))).query.projectStates);
+    }
+
+    [Fact]
+    public void ContextualTitleFollowsTheQuery()
+    {
+        var day = new DateTime(2024, 3, 31);
+        Assert.StartsWith("CombinedReport ", Filters.contextualTile(day, null));
+        Assert.Equal($"Recent Activity ({day.AddDays(-30).ToShortDateString()} - {day.ToShortDateString()})", Filters.contextualTile(day, Filters.defaultFilter));
+        var after = new Filter { displayName = "F", query = new GxPProjectQuery { modifiedAfter = day } };
+        Assert.Equal($"F (after {day.ToShortDateString()})", Filters.contextualTile(DateTime.Now, after));
+        Assert.Equal("All (All Results)", Filters.contextualTile(day, Filters.filters().Last()));
+    }
+}
+
+public class HistoryTests
+{
+    static GxPOperation op(GxPProjectEvent ev, string payload, int t) =>
+        new(ev, "ann", new DateTime(2024, 1, 1).AddHours(t), payload, "p", "", "m", "os", "", "");
+
+    [Fact]
+    public void RevisionsNumberPayloadsByFirstAppearance()
+    {
+        GxPOperation[] log = [op(GxPProjectEvent.Create, "A", 0), op(GxPProjectEvent.Checkout, "A", 1), op(GxPProjectEvent.Checkin, "B", 2), op(GxPProjectEvent.CheckoutReadonly, "A", 3)];
+        Assert.Equal([1, 1, 2, 1], log.Select(o => RevisionNumberCalculator.revisionNo(log, o)));
+        Assert.Equal(0, RevisionNumberCalculator.revisionNo(log, op(GxPProjectEvent.Checkin, "Z", 4)));
+
+        var groups = ((IEnumerable<ac<int, GxPOperation, GxPOperation[]>>)GroupHistoryByRevisionNumber.instance.Convert(log, null, null, null)).ToArray();
+        Assert.Equal([1, 2], groups.Select(g => g.revision));
+        Assert.Same(log[0], groups[0].first);
+        Assert.Equal([log[1], log[3]], groups[0].rest);
+        Assert.Same(log[2], groups[1].first);
+    }
+}
+
+public sealed class IntegrationLaunchTests : IDisposable
+{
+    readonly DirectoryInfo wf = Directory.CreateTempSubdirectory("vc-int-");
+
+    public void Dispose() => wf.Delete(true);
+
+    IntegrationArgs args => new()
+    {
+        workingFolder = wf, project = new GxPProject { name = "say \"hi\"" }, user = "ann", analysisUser = "bob", approveUser = "N/A",
+        commitRevision = 3, readOnly = true, approved = true, approvalDate = new DateTime(5), analysisDate = null,
+    };
+
+    [Fact]
+    public void ArgumentsAreSubstituted()
+    {
+        File.WriteAllText(Path.Combine(wf.FullName, "scan.gel"), "");
+        var i = new Integration("SpotMap", "SpotMap", "Analyze", ["--f={workingFolder}", "--n={projectName}", "--r={revision}", "--ro={readOnly}", "--a={approved}@{approvalDate}/{analysisDate}", "--u={user},{analysisUser}", "--in={file(*.tif, *.gel)}"]);
+        var cmd = new IntegrationLaunchInfo(i, args).cmdline;
+        Assert.Equal($"\"--f={wf.FullName}\" \"--n=say \\\"hi\\\"\" \"--r=3\" \"--ro=1\" \"--a=1@5/0\" \"--u=ann,bob\" \"--in={Path.Combine(wf.FullName, "scan.gel")}\"", cmd);
+    }
+
+    [Fact]
+    public void MissingInputsAndUnsupportedSavesStopTheLaunch()
+    {
+        var e = Assert.Throws<ApplicationException>(() => new IntegrationLaunchInfo(new Integration("C", "A", "F", ["{file(*.tif)}"]), args));
+        Assert.Contains("*.tif", e.Message);
+        Assert.Throws<NotSupportedException>(() => new IntegrationLaunchInfo(new Integration("C", "A", "F", ["{save(csv)}"]), args));
+    }
+}
+
+public class DSFileTests
+{
+    [Fact]
+    public void ChannelPathsAreRewrittenAndRenumbered()
+    {
+        var ds = new DSFile("[DS]\r\nUNSEP_CHANNEL3=C:\\data\\a.tif\r\nNAME=x\r\nUNSEP_CHANNEL7=C:\\data\\b.tif\r\n");
+        Assert.Equal(2, ds.numImages);
+        Assert.Equal("C:\\data\\b.tif", ds[1]);
+        ds[0] = "a.tif";
+        Assert.Equal(string.Join(Environment.NewLine, "[DS]", "NAME=x", "UNSEP_CHANNEL1=a.tif", "UNSEP_CHANNEL2=C:\\data\\b.tif"), ds.ToString());
+    }
+}
