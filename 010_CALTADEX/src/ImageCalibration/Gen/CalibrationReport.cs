@@ -29,7 +29,7 @@ namespace CALTADEX.ImageCalibration.Gen {
 
 			PdfDocument document = new PdfDocument();
 
-			string fontName = "Arial Unicode MS"; // https://en.wikipedia.org/wiki/Arial_Unicode
+			string fontName = "Arial"; // PDFsharp 6 (Core build) resolves only the standard Windows fonts
 			var font1 = new XFont(fontName, 7, XFontStyle.Regular);
 			var fontTitle = new XFont(fontName, 14, XFontStyle.Regular);
 			var f3 = new XFont("Courier New", 7);

@@ -50,13 +50,13 @@ namespace CALTADEX.ImageCalibration.Gen {
 			plotModel.Series.Add(CalPtsScatterPlots);
 
 			plotModel.Axes.Add(new LinearAxis {
-				Position = AxisPosition.Bottom,
+				Position = AxisPosition.Right,
 				Title = calibration.Map.UnitName + " (" + calibration.Map.UnitSymbol + ")",
 				AbsoluteMinimum = axisMin,
 				AbsoluteMaximum = axisMax,
 			});
 			plotModel.Axes.Add(new LinearAxis {
-				Position = AxisPosition.Right,
+				Position = AxisPosition.Bottom,
 				Title = "Pixel Intensity",
 				AbsoluteMinimum = 0,
 				AbsoluteMaximum = greyIntensityMaxValue

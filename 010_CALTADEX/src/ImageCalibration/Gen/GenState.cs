@@ -1,5 +1,4 @@
 using System.IO;
-using ConfigFile;
 using CALTADEX.ImageCalibration;
 using CALTADEX.ImageCalibration.Gen.StepWedgeDefinitionData;
 

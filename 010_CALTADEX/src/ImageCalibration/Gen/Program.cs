@@ -19,6 +19,8 @@ namespace CALTADEX.ImageCalibration.Gen
       // If reading succeeds, and argument '--report' is also supplied, then generate a report also.
 
       System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+      // The report's fonts come from Windows (PDFsharp 6 has no font resolver of its own).
+      PdfSharp.Fonts.GlobalFontSettings.UseWindowsFontsUnderWindows = true;
       GenState state = GenState.InitialState();
 
       // Read the args (comes as the executable name followed by inputs arguments)

@@ -4,7 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using CALTADEX.ImageCalibration.Gen;
 using CALTADEX.StateKit;
-using static CALTADEX.ImageCalibration.Gen.StepWedgeDefinitionData;
+using CALTADEX.ImageCalibration.Gen.StepWedgeDefinitionData;
 
 namespace CALTADEX.ImageCalibration.Gen;
 
