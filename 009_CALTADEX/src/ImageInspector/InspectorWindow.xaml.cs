@@ -27,7 +27,12 @@ public partial class InspectorWindow : Window
         try
         {
             var image = ImageIO.read(file);
-            ImageView.Source = ImageMemoryRenderer.bitmapSource(image);
+            // A white-is-zero image shows zero as white.
+            ImageView.Source = ImageMemoryRenderer.bitmapSource(new[] { new imageComponent_t {
+                imageMemory = image,
+                range = HistogramAnalysis.autoLevels(image),
+                colorSpectrum = image.BlackOnWhitePhotometricInterp ? colorSpectrum_t.whiteZero : colorSpectrum_t.blackZero
+            } });
             Status.Text = $"{file}: {image.Width} x {image.Height}, {image.Depth}";
         }
         catch (Exception ex)

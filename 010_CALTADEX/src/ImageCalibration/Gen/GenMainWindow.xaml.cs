@@ -50,7 +50,12 @@ public partial class GenMainWindow : Window
     void LoadImage(string? path)
     {
         image = path is null ? null : ImageIO.read(path);
-        rendered = image is null ? null : ImageMemoryRenderer.bitmapSource(image);
+        // Drawn as the report draws it: a white-is-zero image shows zero as white.
+        rendered = image is null ? null : ImageMemoryRenderer.bitmapSource(new[] { new imageComponent_t {
+            imageMemory = image,
+            range = HistogramAnalysis.autoLevels(image),
+            colorSpectrum = image.BlackOnWhitePhotometricInterp ? colorSpectrum_t.whiteZero : colorSpectrum_t.blackZero
+        } });
     }
 
     void DrawImage()
