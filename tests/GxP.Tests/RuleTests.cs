@@ -87,6 +87,9 @@ public class RuleTests(ServerFixture s)
         await s.transition("ann", GxPProjectEvent.Checkout, p.id, first);
         Assert.StartsWith("Ownership violation", await error(s.transition("bob", GxPProjectEvent.CancelCheckout, p.id, first)));
         await s.transition("ann", GxPProjectEvent.CancelCheckout, p.id, first);
+        await s.transition("ann", GxPProjectEvent.RequestSignoff, p.id, first);
+        Assert.StartsWith("Ownership violation", await error(s.transition("bob", GxPProjectEvent.CancelSignoffRequest, p.id, first)));
+        await s.transition("ann", GxPProjectEvent.CancelSignoffRequest, p.id, first);
         s.setting("mandatory-approve-comment", "True");
         try
         {
@@ -116,6 +119,7 @@ public class RuleTests(ServerFixture s)
             Assert.Equal(GxPProjectState.AwaitingQC, p.state);
             var first = s.db(d => DBAPIRead.projectLog(d.connection, p.id).Single()).payloadID;
             Assert.Equal("QCCheckedOutReadonly", (await s.transition("bob", GxPProjectEvent.CheckoutReadonly, p.id, first)).Value);
+            Assert.StartsWith("Ownership violation", await error(s.transition("ann", GxPProjectEvent.CancelCheckoutReadonly, p.id, first)));
             Assert.Equal("Active", (await s.transition("bob", GxPProjectEvent.QCPass, p.id, first)).Value);
 
             var payload = await s.push("ann", ("empty.placeholder", "Placeholder for empty project"));
