@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.ServiceProcess;
 using System.Threading;
 using CALTADEX.CFR;
 using CALTADEX.GxP.SQL;
@@ -39,6 +40,15 @@ namespace CALTADEX.GxP.Server
             }
             Log.write($"service-win: {folder} on http {(config.http ? config.httpPort : "off")}, https {(config.https ? config.httpsPort : "off")}");
 
+            if (OperatingSystem.IsWindows() && !Environment.UserInteractive)
+            {
+                // Started by the Windows service control manager (AdminTool installs it with sc.exe):
+                // answer it until the service is stopped.
+                server.listen(fault => Log.write($"service-win: {fault}"));
+                ServiceBase.Run(new GxPService(server));
+                return 0;
+            }
+
             // Ctrl+C and the process being ended (SIGTERM) both stop the server and let Main return.
             using var stopped = new ManualResetEventSlim();
             using var sigint = PosixSignalRegistration.Create(PosixSignal.SIGINT, c => { c.Cancel = true; stopped.Set(); });
@@ -48,5 +58,13 @@ namespace CALTADEX.GxP.Server
             server.stop();
             return 0;
         }
+    }
+
+    /// <summary>
+    /// The Windows service around a started server: stopping the service stops the server.
+    /// </summary>
+    class GxPService(GxPHTTPServer server) : ServiceBase
+    {
+        protected override void OnStop() => server.stop();
     }
 }
