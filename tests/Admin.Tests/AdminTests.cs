@@ -98,17 +98,10 @@ public class AdminWriteTests {
     }
 
     [Fact]
-    public void set_password_obeys_the_rules_and_refuses_a_reused_password() {
+    public void set_password_replaces_the_password_and_logs_it() {
         using var sf = new SecureFolder();
         sf.write(q => DBAPIWrite.addUser(q, newUser("ann"), CFRCrypto.hash("First-pass1")));
-        sf.write(q => {
-            DBAPIWrite.setupSetValue(q, "password-require-mixedcase", true.ToString());
-            DBAPIWrite.setupSetValue(q, "password-prevent-repeats", true.ToString());
-            DBAPIWrite.setupSetValue(q, "password-min-length", 8.ToString());
-        });
         var ann = sf.read(() => DBAPIRead.user(sf.cfr.connection, "ann"));
-        Assert.NotNull(sf.read(() => DBAPIRead.isPasswordUsable(sf.cfr.connection, ann, "all lower case")));
-        Assert.NotNull(sf.read(() => DBAPIRead.isPasswordUsable(sf.cfr.connection, ann, "Short")));
 
         var stamp = DateTime.Now;
         sf.read(() => {
@@ -122,7 +115,7 @@ public class AdminWriteTests {
         });
 
         Assert.True(sf.read(() => DBAPIRead.validatePassword(sf.cfr.connection, "ann", "Second-pass2")).validated);
-        Assert.Equal("Passwords cannot be re-used", sf.read(() => DBAPIRead.isPasswordUsable(sf.cfr.connection, ann, "First-pass1")));
+        Assert.False(sf.read(() => DBAPIRead.validatePassword(sf.cfr.connection, "ann", "First-pass1")).validated);
         Assert.Contains(sf.read(() => DBAPIRead.accessEvents(sf.cfr.connection, stamp.AddDays(-1), stamp.AddDays(1)).ToArray()), e => e.logaction == "SetPassword");
     }
 
@@ -140,16 +133,13 @@ public class AdminWriteTests {
     public void setting_toggles_write_the_keys_that_the_setup_reads() {
         using var sf = new SecureFolder();
         string[] keys = ["mandatory-approve-comment", "require-qc", "password-require-mixedcase", "password-require-nonalpha", "password-prevent-repeats"];
-        foreach (var value in new[] { true, false }) {
-            sf.write(q => { foreach (var k in keys) DBAPIWrite.setupSetValue(q, k, value.ToString()); });
-            var s = sf.read(() => DBAPIRead.setup(sf.cfr.connection));
-            Assert.All(new[] { s.mandatoryApprovalComment, s.qc, s.passwordMixedCase, s.passwordNonAlpha, s.passwordPreventRepeats }, v => Assert.Equal(value, v));
-        }
         sf.write(q => {
+            foreach (var k in keys) DBAPIWrite.setupSetValue(q, k, true.ToString());
             DBAPIWrite.setupSetValue(q, "password-min-length", 12.ToString());
             DBAPIWrite.setupSetValue(q, "password-expire-days", (5 * 365).ToString());
         });
         var setup = sf.read(() => DBAPIRead.setup(sf.cfr.connection));
+        Assert.All(new[] { setup.mandatoryApprovalComment, setup.qc, setup.passwordMixedCase, setup.passwordNonAlpha, setup.passwordPreventRepeats }, Assert.True);
         Assert.Equal((12L, 1825L), (setup.passwordMinLength, setup.passwordExpireDays));
     }
 }

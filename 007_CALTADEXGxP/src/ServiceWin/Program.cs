@@ -29,15 +29,7 @@ namespace CALTADEX.GxP.Server
             }
 
             var server = new GxPHTTPServer(r.cfr);
-            try
-            {
-                server.start(config.remote, config.http ? config.httpPort : null, config.https ? config.httpsPort : null);
-            }
-            catch (Exception e)
-            {
-                Log.write($"Failed to start service-win - {e.Message}");
-                return 9;
-            }
+            server.start(config.remote, config.http ? config.httpPort : null, config.https ? config.httpsPort : null);
             Log.write($"service-win: {folder} on http {(config.http ? config.httpPort : "off")}, https {(config.https ? config.httpsPort : "off")}");
 
             if (OperatingSystem.IsWindows() && !Environment.UserInteractive)

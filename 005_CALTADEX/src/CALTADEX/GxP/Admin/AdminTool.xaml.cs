@@ -38,9 +38,9 @@ namespace CALTADEX.GxP.Admin {
         public DBAPI? cfr { get => state!.cfr; }
 
         private void onAddUser(object sender, RoutedEventArgs e) {
-            // A new user starts as an embedded user in domain "." with the approve permission.
-            // The callback lets UserWindow check a typed password against the database rules
-            // before it returns.
+            // A new user starts as an embedded user in domain "." with the approve
+            // permission. The callback lets UserWindow check a typed password
+            // against the database rules before it returns.
             var editor = new UserWindow(GxPUser.none with {
                 domain = ".",
                 name = "",

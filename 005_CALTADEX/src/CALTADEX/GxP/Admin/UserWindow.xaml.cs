@@ -57,10 +57,6 @@ namespace CALTADEX.GxP.Admin {
         public CFRHashedPassword password() => hashed;
 
         void onOK(object sender, RoutedEventArgs e) {
-            if (_name.Text.Trim().Length == 0) {
-                MessageBox.Show(this, "Enter a name", Title, MessageBoxButton.OK, MessageBoxImage.Error);
-                return;
-            }
             if (isNew && internalUser) {
                 if (_password1.Password != _password2.Password) {
                     MessageBox.Show(this, "The passwords do not match", Title, MessageBoxButton.OK, MessageBoxImage.Error);

@@ -17,7 +17,7 @@ namespace CALTADEX.GxP.Admin {
     /// </summary>
     public static class WindowsService {
         /// <summary>command is the service's command line, with its quotes already escaped as \".</summary>
-        public static void install(string name, string command) => sc($"create \"{name}\" binPath= \"{command}\" start= auto");
+        public static void install(string name, string command) => sc($"create \"{name}\" binPath= \"{command}\"");
 
         public static void uninstall(string name) => sc($"delete \"{name}\"");
 
