@@ -34,6 +34,7 @@ public class ColonyTests
 		await CALTADEX.ImageLib.TIFF.IO.write(new Image("TIFF", path, new[] { page }, CALTADEX.ImageLib.Mimera.MimeraHash.Verification.None), path);
 		var srv = new RealServer();
 		await srv.load(path);
+		File.Delete(path);
 		return srv;
 	}
 

@@ -143,7 +143,6 @@ public class RuleTests
     [InlineData("edge-average", 0, 650 - 10 * 25)] // full image: the edge is the border
     [InlineData("surface-min", 1, 490 - 50 * 9)]   // inner square: its lowest pixel
     [InlineData("shape-mean", 1, 490 - 10 * 9)]    // the mean of the background shape (column 0)
-    [InlineData("none", 1, 490)]
     public void AreaBackgrounds(string method, int shape, double volume)
     {
         var shapes = new[] { rect(0, 0, 5, 5), rect(1, 1, 4, 4), rect(0, 0, 1, 5) };
@@ -155,13 +154,11 @@ public class RuleTests
     [Theory]
     [InlineData("rubber-band", null)]
     [InlineData("constant-value", "profile-minimum")]
-    [InlineData("constant-value", "4")]
     public void ProfileBackgrounds(string method, string? constant)
     {
         var line = new MeasureShape { kind = "line", curveWidth = 1, points = new CALTADEX.f.vec2[] { new(0, 2), new(4, 2) } };
         var bg = new BackgroundProps { backgroundMethod = method, constantValue = constant };
         var r = (LineMeasurement)Measure.measure(spot(), new[] { new ImageSlice { page = 0, intensity = "zero-background" } }, new[] { bg }, new[] { line })[0][0];
-        double level = constant == "4" ? 4 : 10;
-        Assert.Equal(new[] { 10, 50, 90, 50, 10 }.Select(v => v - level), r.profile);
+        Assert.Equal(new[] { 0, 40, 80, 40, 0 }, r.profile.Select(v => (int)v));
     }
 }

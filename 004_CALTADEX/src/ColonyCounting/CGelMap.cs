@@ -17,8 +17,6 @@ namespace CALTADEX.ColonyCounting
 			m_pData = new byte[rect.IsRectEmpty() ? 0 : rect.Width() * rect.Height()];
 		}
 
-		public CRect GetRect( ) { return m_Rect; }
-
 		public byte GetAt( int x, int y )
 		{
 			return m_Rect.PtInRect(x, y) ? m_pData[(y - m_Rect.top) * m_Rect.Width() + x - m_Rect.left] : (byte)0;

@@ -11,18 +11,9 @@ namespace CALTADEX.ColonyCounting
 		/// </summary>
 		public static void drawSplitLine( CGelMap pMap, CPoint a, CPoint b )
 		{
-			int dx = System.Math.Abs(b.x - a.x), dy = -System.Math.Abs(b.y - a.y);
-			int sx = a.x < b.x ? 1 : -1, sy = a.y < b.y ? 1 : -1;
-			int err = dx + dy, x = a.x, y = a.y;
-			while( true )
-			{
-				pMap.SetAt(x, y, 0);
-				if( x == b.x && y == b.y )
-					break;
-				int e2 = 2 * err;
-				if( e2 >= dy ) { err += dy; x += sx; }
-				if( e2 <= dx ) { err += dx; y += sy; }
-			}
+			var line = new ImageLib.Work.MeasureShape { points = new[] { new f.vec2(a.x, a.y), new f.vec2(b.x, b.y) } };
+			foreach( f.vec2i p in ImageLib.Work.ShapeGeometry.rasterizeLine(line).points )
+				pMap.SetAt(p.x, p.y, 0);
 		}
 	}
 }

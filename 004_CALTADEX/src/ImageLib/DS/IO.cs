@@ -26,16 +26,12 @@ namespace CALTADEX.ImageLib.DS
             var verification = Mimera.MimeraHash.Verification.NotApplicable;
             foreach (var file in await DSContents(path))
             {
-                var img = await GeneralIO.open(file) ?? throw new NotSupportedException("Unsupported channel file " + file);
-                if (img.page.Length == 1)
-                    img.page[0].name = Path.GetFileNameWithoutExtension(file);
+                var img = await GeneralIO.open(file);
                 pages.AddRange(img.page);
                 if (img.cyverification == Mimera.MimeraHash.Verification.NotVerified
                     || (img.cyverification == Mimera.MimeraHash.Verification.Verified && verification == Mimera.MimeraHash.Verification.NotApplicable))
                     verification = img.cyverification;
             }
-            if (pages.Count == 0)
-                throw new InvalidDataException("The dataset names no channels");
             return new Image("DS", path, pages.ToArray(), verification);
         }
     }

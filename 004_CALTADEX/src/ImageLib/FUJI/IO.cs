@@ -7,6 +7,7 @@ namespace CALTADEX.ImageLib.FUJI
     /// beside a .inf text header, one value a line: header, original name, plate size, pixel size
     /// x and y (micrometres), bits a pixel, width, height, sensitivity, latitude, date, ...
     /// A .set file lists one .img path a line (relative paths from the .set file's folder).
+    /// Both layouts are inferred (the code names only read and readSet): the public BAS/FLA format.
     /// </summary>
     public static class IO
     {
@@ -20,22 +21,16 @@ namespace CALTADEX.ImageLib.FUJI
             foreach (var line in await File.ReadAllLinesAsync(path))
                 if (line.Trim().Length > 0)
                     pages.Add(await readPage(Path.GetFullPath(line.Trim(), dir)));
-            if (pages.Count == 0)
-                throw new InvalidDataException("The set names no images");
             return new Image("FUJI/SET", path, pages.ToArray(), Mimera.MimeraHash.Verification.NotApplicable);
         }
 
         static async Task<Page> readPage(string path)
         {
             string[] inf = (await File.ReadAllLinesAsync(Path.ChangeExtension(path, ".inf"))).Select(l => l.Trim()).ToArray();
-            if (inf.Length < 10)
-                throw new InvalidDataException("Incomplete .inf header");
             double num(int i) => double.Parse(inf[i], CultureInfo.InvariantCulture);
             int bits = (int)num(5), width = (int)num(6), height = (int)num(7);
             byte[] raw = await File.ReadAllBytesAsync(path);
             int bytesPer = bits > 8 ? 2 : 1;
-            if (raw.Length < width * height * bytesPer)
-                throw new InvalidDataException("The .img file is shorter than its .inf size");
             var pixels = new ushort[width * height];
             for (int i = 0; i < pixels.Length; i++)
                 pixels[i] = bytesPer == 2 ? (ushort)(raw[2 * i] << 8 | raw[2 * i + 1]) : raw[i];

@@ -21,13 +21,10 @@ namespace CALTADEX.ImageLib.Mimera
         /// </summary>
         public static Verification verify(Page page0, string path)
         {
-            var locKey = ((int)TagID.MimeraHashLocation).ToString();
-            if (!page0.metadata.ContainsKey(((int)TagID.MimeraHash).ToString()) || !page0.metadata.ContainsKey(locKey))
+            if (!page0.metadata.ContainsKey(((int)TagID.MimeraHash).ToString()))
                 return Verification.NotApplicable;
-            long loc = Convert.ToInt64(page0.metadata[locKey]);
+            long loc = Convert.ToInt64(page0.metadata[((int)TagID.MimeraHashLocation).ToString()]);
             byte[] file = File.ReadAllBytes(path);
-            if (loc < 0 || loc + 32 > file.Length)
-                return Verification.NotVerified;
             byte[] stored = file.AsSpan((int)loc, 32).ToArray();
             Array.Clear(file, (int)loc, 32);
             return hash(new MemoryStream(file)).AsSpan().SequenceEqual(stored) ? Verification.Verified : Verification.NotVerified;

@@ -12,7 +12,7 @@ namespace CALTADEX.ImageLib.PNG
         /// </summary>
         public static void writePNG(Stream dest, byte[] rgb, uint width)
         {
-            int w = (int)width, h = w == 0 ? 0 : rgb.Length / (3 * w);
+            int w = (int)width, h = rgb.Length / (3 * w);
             dest.Write(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G', 0x0D, 0x0A, 0x1A, 0x0A });
             var ihdr = new byte[13];
             BinaryPrimitives.WriteInt32BigEndian(ihdr, w);

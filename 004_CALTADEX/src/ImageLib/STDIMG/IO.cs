@@ -11,7 +11,7 @@ namespace CALTADEX.ImageLib.STDIMG
         public static async Task<Image> read(string path)
         {
             byte[] bytes = await File.ReadAllBytesAsync(path);
-            var info = ImageInfo.FromStream(new MemoryStream(bytes)) ?? throw new InvalidDataException("Unsupported image format");
+            var info = ImageInfo.FromStream(new MemoryStream(bytes)).Value;
             bool grey = info.ColorComponents == ColorComponents.Grey || info.ColorComponents == ColorComponents.GreyAlpha;
             var img = ImageResult.FromMemory(bytes, grey ? ColorComponents.Grey : ColorComponents.RedGreenBlue);
             var page = new Page

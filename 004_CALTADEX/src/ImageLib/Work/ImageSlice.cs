@@ -2,7 +2,8 @@ namespace CALTADEX.ImageLib.Work
 {
     /// <summary>
     /// One displayed layer of an image: a page, the PixelInterp name that turns its pixels into
-    /// grey values, the grey range shown (histo) and the FalseColor ramp it is drawn with.
+    /// grey values, the grey range shown (histo) and the FalseColor ramp it is drawn with (color:
+    /// the name of that member is inferred).
     /// </summary>
     public class ImageSlice
     {

@@ -12,7 +12,8 @@ namespace CALTADEX.ImageLib.Work
         /// <summary>
         /// Renders the src rectangle at outWidth pixels wide (height in proportion, nearest pixel).
         /// With saturationColor (a colour name: red, green, blue, yellow, cyan, magenta, white,
-        /// black) a pixel whose grey value is at the top of its page's range is painted that colour.
+        /// black; inferred, the client is not in the code) a pixel whose grey value is at the top of
+        /// its page's range is painted that colour.
         /// </summary>
         public static byte[] render(Image image, ImageSlice[] slices, recti src, uint outWidth, string? saturationColor)
         {
@@ -50,7 +51,8 @@ namespace CALTADEX.ImageLib.Work
 
         /// <summary>
         /// Straightens the strip of the given width along the polyline: row k of the result lies
-        /// k pixels along the line, column 0 on its left-hand side (seen walking along the line).
+        /// k pixels along the line, column 0 on its right-hand side when walking along it on screen
+        /// (y down), so a line drawn downwards cuts the strip out as it stands in the image.
         /// </summary>
         public static LineCutout renderLineCutout(Image image, ImageSlice slice, vec2[] points, uint width)
         {
