@@ -418,7 +418,6 @@ namespace CALTADEX.ImageLib.TIFF
             }
 
             async Task writeAscii(TagID id, string ascii) {
-                ascii += "\0";
                 if (ascii.Length <= 4) {
                     // Four bytes or less stand in the entry itself.
                     await li((ushort)id);
@@ -937,7 +936,7 @@ namespace CALTADEX.ImageLib.TIFF
         private static string parseUCS2(byte[] bytes) {
             // NOTE: This code doesn't need IByteConversion because these
             // fields are UTF-16LE in either byte order of file.
-            return Encoding.Unicode.GetString(bytes).TrimEnd('\0');
+            return Encoding.Unicode.GetString(bytes);
         }
 
         private static IDictionary<string, object> parseXML(byte[] bytes) {
