@@ -28,14 +28,8 @@ namespace CALTADEX.GxP.Client
                 : $"Licence server {cfg.ServerIP} refused the licence"));
 
         /// <summary>
-        /// Writes a node-locked configuration when there is none, so the next check asks for the
-        /// licence.
+        /// There is no licence server to configure the client for: nothing is changed.
         /// </summary>
-        public static Task configureLicense() => Task.Run(() =>
-        {
-            var path = licenseFileConfigPath();
-            if (readConfig(path) == null)
-                File.WriteAllText(path, JsonSerializer.Serialize(new FlexNetLicenseConfig(true, "")));
-        });
+        public static Task configureLicense() => Task.CompletedTask;
     }
 }

@@ -410,8 +410,7 @@ internal static class GxPEventOperations
     /// </summary>
     public static readonly GxPProjectEvent[] fluffEvents = {
             GxPProjectEvent.QCFail, GxPProjectEvent.RequestSignoff, // operations that don't change checkouts
-            GxPProjectEvent.Reopen, GxPProjectEvent.CancelSignoffRequest,
-            GxPProjectEvent.Reject, GxPProjectEvent.QCPass, GxPProjectEvent.Signoff,
+            GxPProjectEvent.Reopen, GxPProjectEvent.Reject, GxPProjectEvent.Signoff,
             GxPProjectEvent.PerformIntegration
             };
 

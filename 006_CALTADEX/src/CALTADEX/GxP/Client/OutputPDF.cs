@@ -44,7 +44,7 @@ namespace CALTADEX.GxP.Client
 
                 foreach (var log in projects) {
                     foreach (var p in log.log) {
-                        // Tags ProjectAdded events whose notes mention "ReadOnly" with "(RO)" in
+                        // Tags PerformIntegration events whose notes mention "ReadOnly" with "(RO)" in
                         // the operation column.
                         var na = p.operation==GxPProjectEvent.PerformIntegration && p.notes.Contains("ReadOnly") ? " (RO)" : "";
                         var row = new string[] { projectMap[p.projectID], RevisionNumberCalculator.revisionNo(log.log, p).ToString(), elipsesAt(32, p.user), p.operation.ToString()+na, p.timestamp.ToString("g"), elipsesAt(100, p.notes) };

@@ -41,13 +41,12 @@ namespace CALTADEX.GxP.Client
 			// The dialogs of the operations are owned by the main window, which holds this control.
 			_actions = GxPEventOperations.make(Application.Current.MainWindow, cfr, user, emergencyAlternateUser1, emergencyAlternateUser2);
 			integrations = _fetchints();
-			// The side panel offers the selected project's operations that this user may perform,
-			// and the integrations available in its state, grouped by collection.
+			// The side panel offers the operations of the selected project's state, and the
+			// integrations available in that state, grouped by collection.
 			_dc.PropertyChanged += (_, e) =>
 			{
 				if (e.PropertyName != "selectedItem") return;
-				_dc["operations"] = selectedItem == null ? null : GxPProjectTransition.possibleEventsForProjectState(selectedItem.project.state).Distinct()
-					.Where(ev => this.user.hasPermission(GxPOperation.requiredPermission(ev))).ToArray();
+				_dc["operations"] = selectedItem == null ? null : GxPProjectTransition.possibleEventsForProjectState(selectedItem.project.state).Distinct().ToArray();
 				_dc["availableIntegrations"] = selectedItem == null ? null : integrations.Where(i => IntegrationAvailability.IsAvailable(i, selectedItem))
 					.GroupBy(i => i.Collection).Select(g => new IntegrationGroup(g, DefVC.user(this.user.name))).ToArray();
 			};

@@ -8,8 +8,6 @@ namespace CALTADEX.IO;
 /// </summary>
 public class Def(string path)
 {
-    public string path { get; } = path;
-
     XElement load()
     {
         try { return XElement.Load(path); }
