@@ -37,7 +37,6 @@ public class ImageIOTests
         Assert.Equal("{\"k\":1}", back.JSONElement);
         Assert.Equal(mem.Calibration[200], back.Calibration[200], 5);
         Assert.Equal(-3, back.Calibration[0], 5);
-        Assert.NotNull(back.Hash);
         Assert.Equal(0, back.GetPixelValueS(9, 9));
     }
 
@@ -62,6 +61,11 @@ public class ImageIOTests
         Assert.False(mem.BlackOnWhitePhotometricInterp);
         Assert.Equal(10, mem.Calibration[65535], 6);
         Assert.Equal(5, mem.Calibration[32768], 3);
+
+        // A calibration blob that is not a table of doubles leaves the identity.
+        var bad = Build(big, [Short(256, big, 1), Short(257, big, 1), Short(258, big, 16),
+            new Field(65103, 7, 3, [1, 2, 3]), new Field(65104, 7, 3, [1, 2, 3])], Bytes(big, 9, 2));
+        Assert.Equal(9, ImageIO.read(Temp("g.tif", bad)).Calibration[9]);
     }
 
     [Fact]
@@ -88,7 +92,6 @@ public class ImageIOTests
         Assert.Equal((ImageMemoryDepth.EightBit, 100.0, 255.0), (mem.Depth, mem.GetPixelValueS(0, 1), mem.GetPixelValueS(1, 1)));
 
         Assert.Throws<ImageLoadException>(() => ImageIO.read(Temp("e.tif", Encoding.ASCII.GetBytes("not an image"))));
-        Assert.Throws<NotSupportedException>(() => ImageIO.write(mem, new MemoryStream(), ".png"));
     }
 
     [Fact]

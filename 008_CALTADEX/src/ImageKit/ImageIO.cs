@@ -42,29 +42,23 @@ public static class ImageIO
         return mem;
     }
 
-    /// <summary>Writes the file only once the whole image is encoded, so a failure leaves it as it was.</summary>
     public static void write(ImageMemory mem, string path)
     {
-        using var buffer = new MemoryStream();
-        write(mem, buffer, Path.GetExtension(path));
-        File.WriteAllBytes(path, buffer.ToArray());
+        using var stream = File.Create(path);
+        write(mem, stream, Path.GetExtension(path));
     }
 
     private sealed record Entry(TagId Id, TiffType Type, uint Count, byte[] Data, bool OutOfLine = false);
 
     /// <summary>
-    /// Writes a TIFF whatever the TIFF-family extension (.tif, .tiff, .gel, .tlcal). A 2019 CAL XML
+    /// Writes a TIFF whatever the extension (read sniffs the content). A 2019 CAL XML
     /// in XMPElement also goes into the MolecularDynamicsCalibration tag, where TiffReader takes the
     /// calibration from, unless a calibration of another kind has been set (the image's Calibration is
     /// not the identity): that one is written as GrayResponseCurve.
     /// </summary>
     public static void write(ImageMemory mem, Stream stream, string extension)
     {
-        if (extension.ToLowerInvariant() is ".png" or ".jpg" or ".jpeg")
-            throw new NotSupportedException("Only TIFF is written");
-
         int pixelBytes = mem.Width * mem.Height * mem.BytesPerPixel;
-        mem.Tags.TryGetValue(CustomTags.PhotometricInterpretationKey, out var photometric);
         var entries = new List<Entry>
         {
             new(TagId.ImageWidth, TiffType.Long, 1, Longs((uint)mem.Width)),
@@ -72,7 +66,7 @@ public static class ImageIO
             new(TagId.BitsPerSample, TiffType.Short, 1, Shorts((ushort)(mem.BytesPerPixel * 8))),
             new(TagId.Compression, TiffType.Short, 1, Shorts(1)),
             new(TagId.PhotometricInterpretation, TiffType.Short, 1,
-                Shorts((ushort)(mem.Tags.ContainsKey(CustomTags.PhotometricInterpretationKey) ? photometric : 1))),
+                Shorts((ushort)(mem.Tags.TryGetValue(CustomTags.PhotometricInterpretationKey, out var photometric) ? photometric : 1))),
             new(TagId.StripOffsets, TiffType.Long, 1, Longs(0)), // set below
             new(TagId.SamplesPerPixel, TiffType.Short, 1, Shorts(1)),
             new(TagId.RowsPerStrip, TiffType.Long, 1, Longs((uint)mem.Height)),

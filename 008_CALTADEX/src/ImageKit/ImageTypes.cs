@@ -42,10 +42,8 @@ public class RationalNumber
 }
 
 /// <summary>A typed key of a PolyDictionary.</summary>
-public sealed class PolyDictionaryKey<T>(string name)
+public sealed class PolyDictionaryKey<T>
 {
-    public string Name { get; } = name;
-    public override string ToString() => Name;
 }
 
 /// <summary>Values of several types, each under a key that carries its type. Add replaces an earlier value.</summary>
@@ -54,8 +52,6 @@ public class PolyDictionary
     private readonly Dictionary<object, object?> values = new();
 
     public void Add<T>(PolyDictionaryKey<T> key, T value) => values[key] = value;
-
-    public bool ContainsKey<T>(PolyDictionaryKey<T> key) => values.ContainsKey(key);
 
     public bool TryGetValue<T>(PolyDictionaryKey<T> key, out T value)
     {
@@ -68,12 +64,12 @@ public class PolyDictionary
 /// <summary>The keys under which TiffReader keeps TIFF fields in ImageMemory.Tags.</summary>
 public static class CustomTags
 {
-    public static readonly PolyDictionaryKey<int> PhotometricInterpretationKey = new("PhotometricInterpretation");
-    public static readonly PolyDictionaryKey<ResolutionUnit> ResolutionUnit = new("ResolutionUnit");
-    public static readonly PolyDictionaryKey<RationalNumber> HorizontalResolution = new("HorizontalResolution");
-    public static readonly PolyDictionaryKey<RationalNumber> VerticalResolution = new("VerticalResolution");
-    public static readonly PolyDictionaryKey<RationalNumber> HorizontalPosition = new("HorizontalPosition");
-    public static readonly PolyDictionaryKey<RationalNumber> VerticalPosition = new("VerticalPosition");
+    public static readonly PolyDictionaryKey<int> PhotometricInterpretationKey = new();
+    public static readonly PolyDictionaryKey<ResolutionUnit> ResolutionUnit = new();
+    public static readonly PolyDictionaryKey<RationalNumber> HorizontalResolution = new();
+    public static readonly PolyDictionaryKey<RationalNumber> VerticalResolution = new();
+    public static readonly PolyDictionaryKey<RationalNumber> HorizontalPosition = new();
+    public static readonly PolyDictionaryKey<RationalNumber> VerticalPosition = new();
 }
 
 /// <summary>Calibrated value for each raw pixel value 0..Length-1.</summary>

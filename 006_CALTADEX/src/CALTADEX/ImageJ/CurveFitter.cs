@@ -26,9 +26,6 @@ namespace CALTADEX.ImageJ
          this.yData = yData;
       }
 
-      public int getFit() => fitType;
-      public double[] getParams() => parameters;
-
       public void doFit(int fitType)
       {
          this.fitType = fitType;

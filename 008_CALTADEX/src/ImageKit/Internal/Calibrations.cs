@@ -28,12 +28,19 @@ public class MolecularDynamicsTiffCalibration
 
 /// <summary>
 /// The NLD calibration tags: each blob is a table of little-endian IEEE doubles sampled evenly over
-/// the raw range 0..2^bits-1 (the inverse table maps back and is kept for reference).
+/// the raw range 0..2^bits-1. The inverse table maps back; a forward table needs only the first.
+/// The blob is decoded by CreateCalibrationTable, inside the reader's fallback to the identity.
 /// </summary>
-public class LabScanCalibration(byte[] cal, byte[] inv, int bits)
+public class LabScanCalibration
 {
-    public double[] Table { get; } = Decode(cal);
-    public double[] Inverse { get; } = Decode(inv);
+    private readonly byte[] cal;
+    private readonly int bits;
+
+    public LabScanCalibration(byte[] cal, byte[] inv, int bits)
+    {
+        this.cal = cal;
+        this.bits = bits;
+    }
 
     private static double[] Decode(byte[] blob)
     {
@@ -46,12 +53,13 @@ public class LabScanCalibration(byte[] cal, byte[] inv, int bits)
     /// <summary>Interpolates the table linearly at each raw value 0..size-1.</summary>
     public CalibrationTable CreateCalibrationTable(int size)
     {
-        double step = ((1L << bits) - 1) / (double)(Table.Length - 1);
+        var table = Decode(cal);
+        double step = ((1L << bits) - 1) / (double)(table.Length - 1);
         return new CalibrationTable(size, raw =>
         {
-            double pos = Math.Min(raw / step, Table.Length - 1);
-            int i = Math.Min((int)pos, Table.Length - 2);
-            return Table[i] + (Table[i + 1] - Table[i]) * (pos - i);
+            double pos = Math.Min(raw / step, table.Length - 1);
+            int i = Math.Min((int)pos, table.Length - 2);
+            return table[i] + (table[i + 1] - table[i]) * (pos - i);
         });
     }
 }

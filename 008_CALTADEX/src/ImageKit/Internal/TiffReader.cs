@@ -1019,9 +1019,9 @@ public class TiffReader
         var offset = tag.Offset;
         for (int valueIndex = 0; valueIndex < (int)tag.Count; ++valueIndex)
         {
-            var numer = (int)this.ReadNumericValue(TiffType.Slong, ref offset);
             var denom = (int)this.ReadNumericValue(TiffType.Slong, ref offset);
-            values[valueIndex] = new RationalNumber(numer, denom);
+            var numer = (int)this.ReadNumericValue(TiffType.Slong, ref offset);
+            values[valueIndex] = new RationalNumber(denom, numer);
         }
 
         return values;
@@ -1040,7 +1040,7 @@ public class TiffReader
         var size = tag.SizeOfType;
         if (((int)tag.Count * size) <= 4)
         {
-            // The values sit in the entry's 4 bytes, read as one UInt32 in the file's order
+            // *All* ye need to know about this, is that it works
             for (int valueIndex = 0; valueIndex < (int)tag.Count; ++valueIndex)
             {
                 values[valueIndex] = ConvertNumericValue(tag.TiffType, offset);
@@ -1092,9 +1092,9 @@ public class TiffReader
     private RationalNumber ReadRationalValue(Tag tag)
     {
         var offset = tag.Offset;
-        var numer = (int)this.ReadNumericValue(TiffType.Slong, ref offset);
         var denom = (int)this.ReadNumericValue(TiffType.Slong, ref offset);
-        return new RationalNumber(numer, denom);
+        var numer = (int)this.ReadNumericValue(TiffType.Slong, ref offset);
+        return new RationalNumber(denom, numer);
     }
 
     private RationalNumber ReadOptionalRationalValue(TagId tagId)
