@@ -55,8 +55,8 @@ public partial class ApplyMainWindow : Window
 
   void OnSelectImage(object sender, RoutedEventArgs e)
   {
-    // Every dispatch rebuilds the list, and the binding of a new, selected row raises Checked too:
-    // only a change is dispatched, or the rebuilds would never end.
+    // The rows are rebuilt after each dispatch, and a rebuilt row of a selected image raises
+    // Checked from its binding. Dispatching that would rebuild the rows again, without end.
     if (((FrameworkElement)sender).DataContext is ImageInfo { Selected: true }) return;
     // An image missing from the list gives index -1, which matches no entry, so the reducer leaves
     // the list unchanged.

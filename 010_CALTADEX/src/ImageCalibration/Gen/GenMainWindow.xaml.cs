@@ -168,8 +168,6 @@ public partial class GenMainWindow : Window
     void OnSave(object sender, RoutedEventArgs e)
     {
         var s = store.State;
-        if (s.ReadOnly)
-            return;
         if (image is null || s.ImagePath is null)
         {
             MessageBox.Show("Open an image first.", "Save Calibration", MessageBoxButton.OK, MessageBoxImage.Information);
