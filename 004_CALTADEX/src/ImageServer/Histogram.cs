@@ -15,7 +15,7 @@ public static class Histogram {
 		long[] counts = new long[p.greyUpperBound+1] ;
 		for (int y=0;y<p.height;++y)
 			for (int x=0;x<p.width;++x)
-				++counts[System.Math.Clamp(interp(p,x,y),0,p.greyUpperBound)] ;
+				++counts[interp(p,x,y)] ;
 		return counts ;
 	}
 

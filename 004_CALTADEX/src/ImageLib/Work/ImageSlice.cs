@@ -39,7 +39,7 @@ namespace CALTADEX.ImageLib.Work
                     int v = p.grey(x, y, 0);
                     lo = Math.Min(lo, v); hi = Math.Max(hi, v);
                 }
-            return lo > hi ? new range_t(0, p.greyUpperBound) : new range_t(lo, hi);
+            return new range_t(lo, hi);
         }
     }
 }

@@ -92,13 +92,12 @@ namespace CALTADEX.ImageLib.Work
         static Layer layer(Image image, ImageSlice s)
         {
             var page = image.page[s.page];
-            var ramp = FalseColor.find(s.color ?? "whiteOnBlack");
-            var range = s.histo ?? new range_t(0, page.greyUpperBound);
-            double lo = range.lo, span = range.hi - range.lo;
+            var ramp = FalseColor.find(s.color);
+            double lo = s.histo.lo, span = s.histo.hi - s.histo.lo;
             return new Layer
             {
                 grey = PixelInterp.pixelInterpNamed(s.intensity, page.greyUpperBound),
-                shade = v => ramp(span > 0 ? Math.Clamp((v - lo) / span, 0, 1) : v >= lo ? 1 : 0),
+                shade = v => ramp(Math.Clamp((v - lo) / span, 0, 1)),
             };
         }
     }
