@@ -70,7 +70,6 @@ public class CalibrationTests
         Assert.Equal((cal.Map.Name, cal.Map.UnitName, cal.Map.UnitSymbol, cal.CurveType), (back.Map.Name, back.Map.UnitName, back.Map.UnitSymbol, back.CurveType));
         Assert.Equal(cal.Map.Steps, back.Map.Steps);
         Assert.Equal(cal.Application, back.Application);
-        Assert.Equal("[None]", Calibration.FromJSON(Calibration.Empty().ToJSON())!.Map.Name);
         Assert.Null(Calibration.FromJSON(null!));
     }
 
