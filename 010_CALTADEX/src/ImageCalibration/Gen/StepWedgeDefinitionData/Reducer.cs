@@ -14,14 +14,14 @@ internal static class Reducer
         {
             ActionSelectWedge a => Select(s, a.Index),
             ActionNewWedge => Select(s with { Wedges = s.Wedges.Append(CalibrationMap.Empty() with { Name = "New Wedge" }).ToArray() }, s.Wedges.Length),
-            ActionDeleteWedge a when a.Index >= 0 && a.Index < s.Wedges.Length =>
+            ActionDeleteWedge a =>
                 s with
                 {
                     Wedges = s.Wedges.Where((_, i) => i != a.Index).ToArray(),
                     SelectedWedgeIndex = a.Index == s.SelectedWedgeIndex ? -1 : a.Index < s.SelectedWedgeIndex ? s.SelectedWedgeIndex - 1 : s.SelectedWedgeIndex,
                     ActiveWedge = a.Index == s.SelectedWedgeIndex ? null : s.ActiveWedge
                 },
-            ActionApplyEdits a when a.Index >= 0 && a.Index < s.Wedges.Length =>
+            ActionApplyEdits a =>
                 s with { Wedges = s.Wedges.Select((w, i) => i == a.Index ? a.Wedge : w).ToArray() },
             _ => s
         };
