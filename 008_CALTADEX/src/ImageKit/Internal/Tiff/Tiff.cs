@@ -37,7 +37,6 @@ public enum TagId : ushort
     TileWidth = 322,
     TileLength = 323,
     TileOffsets = 324,
-    TileByteCounts = 325,
     ExtraSamples = 338,
     ExtendedBlob = 700,
     MolecularDynamicsTiffCalibrationFileTag = 33445,
