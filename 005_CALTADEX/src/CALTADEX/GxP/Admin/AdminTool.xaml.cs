@@ -22,6 +22,9 @@ namespace CALTADEX.GxP.Admin {
             // "initialSerivceName" as a StaticResource while it loads, and the lookup fails if the
             // key is not there yet.
             Resources.Add("initialSerivceName", OEM.ServiceName);
+            // The chosen password expiry and minimum length, shown as their menus word them.
+            Resources.Add("dayString", new CALTADEX.UIKit.TLValueConverter((v, _) => formatDayString((long)v)));
+            Resources.Add("lengthString", new CALTADEX.UIKit.TLValueConverter((v, _) => formatPasswordLengthString((long)v)));
             InitializeComponent();
         }
 
