@@ -172,7 +172,6 @@ public partial class VersionControl : UserControl
                 displayName = queryDlg.displayName,
                 query = queryDlg.queryFilter
             };
-            activeFilter = df;
             if (addNamed)
             {
                 var currentFilters = filters;
@@ -194,6 +193,7 @@ public partial class VersionControl : UserControl
                 currentFilters = currentFilters.Insert(0, df);
                 filters = currentFilters;
             }
+            activeFilter = df;
             defs.user_setFilters(savableFilters);
         }
     }
