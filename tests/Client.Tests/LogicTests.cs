@@ -93,3 +93,27 @@ public class DSFileTests
         Assert.Equal(string.Join(Environment.NewLine, "[DS]", "NAME=x", "UNSEP_CHANNEL1=a.tif", "UNSEP_CHANNEL2=C:\\data\\b.tif"), ds.ToString());
     }
 }
+
+public class CheckoutTests
+{
+    static GxPOperation op(GxPProjectEvent ev, string user, string payload, string localpath = null) =>
+        new(ev, user, DateTime.Now, payload, "p", "", Environment.MachineName, Environment.UserName, localpath, "");
+
+    static GxPCheckouts.GxPCheckout current(params GxPOperation[] log) =>
+        GxPCheckouts.currentCheckout(new GxPProjectLog(new GxPProject(), log), GxPUser.none with { name = "ann" });
+
+    [Fact]
+    public void ARejectOrReopenEndsTheReviewersReadonlyCheckout()
+    {
+        // ann checks in and requests sign-off, bob views the revision, then rejects or reopens: ann may request again
+        GxPOperation[] viewed = [op(GxPProjectEvent.Create, "ann", "A"), op(GxPProjectEvent.Checkout, "ann", "A", "/w"), op(GxPProjectEvent.Checkin, "ann", "B"),
+            op(GxPProjectEvent.RequestSignoff, "ann", "B"), op(GxPProjectEvent.CheckoutReadonly, "bob", "B", "/v")];
+        Assert.Null(current([.. viewed, op(GxPProjectEvent.Reject, "bob", "B")]));
+        Assert.Null(current([.. viewed, op(GxPProjectEvent.Reopen, "bob", "B")]));
+
+        // a check out followed by an integration is still found
+        var co = current([.. viewed[..3], op(GxPProjectEvent.Checkout, "ann", "B", "/w2"), op(GxPProjectEvent.PerformIntegration, "ann", "B")]);
+        Assert.Equal("/w2", co.checkout.localpath);
+        Assert.Same(viewed[2], co.associatedCheckin);
+    }
+}

@@ -187,7 +187,7 @@ namespace CALTADEX.GxP.Client
 
 		static bool cancelsSignoff(GxPProjectEvent e) => signoffInvalidatingEvents.Contains(e);
 
-		IntegrationArgs argsFor(GxPProjectLog plog, GxPEventOperations.GxPCheckout checkout)
+		IntegrationArgs argsFor(GxPProjectLog plog, GxPCheckouts.GxPCheckout checkout)
 		{
 			var log = plog.log;
 			var pass = log.LastOrDefault(x => x.operation == GxPProjectEvent.Signoff);
@@ -320,20 +320,20 @@ namespace CALTADEX.GxP.Client
 		{
 			var checkin = GxPEventOperations.mostRecentCheckin(log.log);
 			var dir = await GxPEventOperations.getLocalCopy(CFR, log, user.name, checkin.payloadID, true);
-			var evcheckout = new GxPEventOperations.GxPCheckout(
+			var evcheckout = new GxPCheckouts.GxPCheckout(
 				new GxPOperation(GxPProjectEvent.CheckoutReadonly, user.name, DateTime.Now, checkin.payloadID, log.project.id, "", Environment.MachineName, Environment.UserName, dir.FullName, ""),
 				checkin);
 			return new(evcheckout, () => GxPEventOperations.deleteDir(dir.FullName));
 		}
 
-		record ClientCheckout(GxPEventOperations.GxPCheckout checkout, Action cleanup);
+		record ClientCheckout(GxPCheckouts.GxPCheckout checkout, Action cleanup);
 
 		async void performIntegration(Integration f)
 		{
 			ClientCheckout checkout;
 			if (GxPEventOperations.isCheckedOut(selectedItem))
 			{
-				var currentCheckout = GxPEventOperations.currentCheckout(selectedItem, user);
+				var currentCheckout = GxPCheckouts.currentCheckout(selectedItem, user);
 				await launch(currentCheckout);
 			}
 			else
@@ -361,7 +361,7 @@ namespace CALTADEX.GxP.Client
 			}
 			refreshList();
 
-			async Task<Process> launch(GxPEventOperations.GxPCheckout currentCheckout)
+			async Task<Process> launch(GxPCheckouts.GxPCheckout currentCheckout)
 			{
 				try
 				{
