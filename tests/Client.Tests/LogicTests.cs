@@ -2,6 +2,8 @@ using CALTADEX.CFR;
 using CALTADEX.GxP;
 using CALTADEX.GxP.Client;
 using CALTADEX.GxP.Lib;
+using CALTADEX.ImageLib;
+using Verification = CALTADEX.ImageLib.Mimera.MimeraHash.Verification;
 using Xunit;
 
 public class FiltersTests
@@ -115,5 +117,23 @@ public class CheckoutTests
         var co = current([.. viewed[..3], op(GxPProjectEvent.Checkout, "ann", "B", "/w2"), op(GxPProjectEvent.PerformIntegration, "ann", "B")]);
         Assert.Equal("/w2", co.checkout.localpath);
         Assert.Same(viewed[2], co.associatedCheckin);
+    }
+}
+
+public class NewProjectFileTests
+{
+    [Fact]
+    public async Task AFileThatIsNoImageOpensToNull()
+    {
+        // New Project verifies each file: a TIFF as its hash says, a .csv is no image (null: NotApplicable)
+        var dir = Directory.CreateTempSubdirectory("vc-np-").FullName;
+        var tif = Path.Combine(dir, "gel.tif");
+        var page = new Page { width = 2, height = 1, bitsPerSample = 8, samplesPerPixel = 1, pixels = [1, 2], calibration = new ZeroCal(255),
+            metadata = new() { ["65280"] = new byte[32] } };
+        await CALTADEX.ImageLib.TIFF.IO.write(new Image("TIFF", tif, [page], Verification.Verified), tif);
+        File.WriteAllText(Path.Combine(dir, "lanes.csv"), "lane,volume\n1,2500\n");
+        Assert.Equal(Verification.Verified, (await GeneralIO.open(tif))!.cyverification);
+        Assert.Null(await GeneralIO.open(Path.Combine(dir, "lanes.csv")));
+        Directory.Delete(dir, true);
     }
 }

@@ -4,14 +4,15 @@ namespace CALTADEX.ImageLib.STDIMG
 {
     /// <summary>
     /// Reads standard 8-bit images (PNG, JPEG, BMP, ...) into one page: grey images as one sample
-    /// a pixel, all others as RGB.
+    /// a pixel, all others as RGB. Bytes that are no such image give null.
     /// </summary>
     public static class IO
     {
-        public static async Task<Image> read(string path)
+        public static async Task<Image?> read(string path)
         {
             byte[] bytes = await File.ReadAllBytesAsync(path);
-            var info = ImageInfo.FromStream(new MemoryStream(bytes)).Value;
+            if (ImageInfo.FromStream(new MemoryStream(bytes)) is not ImageInfo info)
+                return null;
             bool grey = info.ColorComponents == ColorComponents.Grey || info.ColorComponents == ColorComponents.GreyAlpha;
             var img = ImageResult.FromMemory(bytes, grey ? ColorComponents.Grey : ColorComponents.RedGreenBlue);
             var page = new Page
