@@ -24,10 +24,21 @@ namespace vc
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             // The PDF reports take their fonts from the Windows font folder.
             GlobalFontSettings.UseWindowsFontsUnderWindows = true;
+            GlobalFontSettings.FallbackFontResolver = new ArialFallback();
 
             var w = new CALTADEX.GxP.Client.MainWindow();
             MainWindow = w;
             w.Show();
+        }
+
+        /// <summary>
+        /// PDFsharp asks this resolver last, for a family its Windows fonts do not name (the reports'
+        /// "Arial Unicode MS"), and it draws that family with the Windows font folder's Arial.
+        /// </summary>
+        class ArialFallback : IFontResolver
+        {
+            public FontResolverInfo ResolveTypeface(string family, bool bold, bool italic) => new(bold ? "arialbd" : "arial");
+            public byte[] GetFont(string face) => File.ReadAllBytes(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Fonts), face + ".ttf"));
         }
     }
 }
