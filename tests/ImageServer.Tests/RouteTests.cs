@@ -48,6 +48,18 @@ public class RouteTests(ServerFixture s)
     }
 
     [Fact]
+    public async Task SquareRootGelSquaresBrightPixels()
+    {
+        // a .gel without calibration tags reads grey * grey * 2.3283971314147342e-5; 46341 * 46341 is past int.MaxValue
+        var r = s.Load(await ServerFixture.WriteTiff(Path.Combine(s.dir, "bright.gel"), 2, 2, 16, 1, (x, y, c) => 46341));
+        Assert.Equal(65535.0 * 65535 * 2.3283971314147342e-5, r.GetProperty("image").GetProperty("page")[0].GetProperty("maxValue").GetDouble(), 6);
+        Assert.Equal(new[] { 50002 }, ints(s.Post("/intensity", new { slice = new[] { slice }, x = 1, y = 1 })));
+        var m = s.Post("/measure", new { slice = new[] { slice }, background = new[] { new { backgroundMethod = "constant-value", constantValue = "0" } },
+            shapes = new[] { new { kind = "rect", points = new[] { new { x = 0.0, y = 0.0 }, new { x = 2.0, y = 2.0 } }, curveWidth = 0 } } })[0];
+        Assert.Equal(4 * 46341.0 * 46341 * 2.3283971314147342e-5, m[0].GetProperty("volumeRaw").GetDouble(), 6);
+    }
+
+    [Fact]
     public void FalseColorsSampleEachRamp()
     {
         var f = s.Get("/falsecolors");

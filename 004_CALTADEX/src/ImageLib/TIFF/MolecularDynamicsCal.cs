@@ -40,7 +40,7 @@ namespace CALTADEX.ImageLib.TIFF
         public double lookup(int i)
         {
             // Example: i 100, scale 0.5 gives 50 linear or 5000 squared.
-            return i * (sqroot ? i : 1) * scale;
+            return (double)i * (sqroot ? i : 1) * scale;
         }
     }
 }
