@@ -131,10 +131,11 @@ public partial class ApplyMainWindow : Window
 
   void OnViewMasterCalibration(object sender, RoutedEventArgs e)
   {
-    // Looks next to the running assembly first, then falls back to a relative build-output path.
+    // Looks next to the running assembly first, then in GenerateCal's build output four levels up
+    // (build/ApplyCal/bin/Debug/net10.0-windows beside build/GenerateCal).
     string path = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)!, "GenerateCal.exe");
     if (!File.Exists(path)) {
-      path = @"..\..\..\..\gen\bin\Debug\net5.0-windows\GenerateCal.exe";
+      path = Path.Combine(Path.GetDirectoryName(path)!, @"..\..\..\..\GenerateCal\bin\Debug\net10.0-windows\GenerateCal.exe");
     }
     if (File.Exists(path)) {
       // The path is quoted so spaces survive as one argument.
