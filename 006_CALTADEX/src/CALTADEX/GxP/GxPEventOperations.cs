@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using System.Text.Json;
 using System.Windows;
 using CALTADEX.GxP.Lib;
-using static App.Helpers.Combinators;
 using static CALTADEX.f.ui;
 using System.Collections.Generic;
 using CALTADEX.GxP.Client.Comms;
