@@ -22,7 +22,7 @@ namespace SimpleJSON
         };
 
         /// <summary>The value under key of an object, or null when there is none.</summary>
-        public virtual JSONNode this[string key]
+        public JSONNode this[string key]
         {
             get => node is JsonObject o && o.TryGetPropertyValue(key, out var v) ? wrap(v) : null;
             set => ((JsonObject)node)[key] = value?.node?.DeepClone();
@@ -32,7 +32,6 @@ namespace SimpleJSON
         public bool AsBool => IsBoolean && node.GetValue<bool>();
 
         public static implicit operator JSONNode(bool b) => new JSONNode { node = JsonValue.Create(b) };
-        public static implicit operator bool(JSONNode n) => n != null && n.AsBool;
 
         public override string ToString() => node?.ToJsonString() ?? "null";
     }

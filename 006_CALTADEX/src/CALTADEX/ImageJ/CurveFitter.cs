@@ -1,6 +1,8 @@
 using MathNet.Numerics;
 using MathNet.Numerics.LinearAlgebra;
 using MathNet.Numerics.Optimization;
+using CALTADEX.CalibrationKit;
+using static CALTADEX.CalibrationKit.CurveType;
 
 namespace CALTADEX.ImageJ
 {
@@ -12,9 +14,6 @@ namespace CALTADEX.ImageJ
    /// </summary>
    public class CurveFitter : UserFunction
    {
-      public const int STRAIGHT_LINE = 0, POLY2 = 1, EXPONENTIAL = 4, POWER = 5, LOG = 6, RODBARD = 7,
-         GAMMA_VARIATE = 8, LOG2 = 9, RODBARD2 = 10, EXP_WITH_OFFSET = 11, GAUSSIAN = 12, EXP_RECOVERY = 13;
-
       private readonly double[] xData, yData;
       private double[] parameters = [];
       private double xScale = 1;
@@ -30,9 +29,9 @@ namespace CALTADEX.ImageJ
       {
          this.fitType = fitType;
          double max = xData.Length == 0 ? 0 : xData.Max(Math.Abs);
-         xScale = fitType == LOG2 || max == 0 ? 1 : max;
+         xScale = (CurveType)fitType == LOG2 || max == 0 ? 1 : max;
          var x = xData.Select(v => v / xScale).ToArray();
-         parameters = fitType switch
+         parameters = (CurveType)fitType switch
          {
             STRAIGHT_LINE => Fit.LinearCombination(x, yData, _ => 1, v => v),
             POLY2 => Fit.LinearCombination(x, yData, _ => 1, v => v, v => v * v),
@@ -45,7 +44,7 @@ namespace CALTADEX.ImageJ
       /// <summary>The fitted curve at x.</summary>
       public double f(double x) => userFunction(parameters, x / xScale);
 
-      public double userFunction(double[] p, double x) => fitType switch
+      public double userFunction(double[] p, double x) => (CurveType)fitType switch
       {
          STRAIGHT_LINE => p[0] + p[1] * x,
          POLY2 => p[0] + p[1] * x + p[2] * x * x,
@@ -74,7 +73,7 @@ namespace CALTADEX.ImageJ
       {
          int lo = Array.IndexOf(x, x.Min()), hi = Array.IndexOf(x, x.Max()), top = Array.IndexOf(y, y.Max());
          double xMean = x.Average(), range = x[hi] - x[lo];
-         switch (fit)
+         switch ((CurveType)fit)
          {
             case EXPONENTIAL when y.All(v => v > 0):
                var e = Fit.Line(x, y.Select(v => Math.Log(v)).ToArray());

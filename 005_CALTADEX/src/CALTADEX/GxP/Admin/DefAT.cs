@@ -1,5 +1,4 @@
-using System;
-using System.IO;
+using CALTADEX.IO;
 
 namespace CALTADEX.GxP.Admin {
     /// <summary>
@@ -7,16 +6,12 @@ namespace CALTADEX.GxP.Admin {
     /// user of the machine.
     /// </summary>
     public static class DefAT {
-        static readonly string file = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "QuanoRel", "GxP", "Admin", "securefolder.cfg");
+        static readonly Def def = new(FileLocation.sharedFolder("QuanoRel", "GxP", "Admin").touch("vcserver.cfg"));
 
         /// <summary>Null until a secure folder has been connected once.</summary>
         public static string? secureFolder {
-            get => File.Exists(file) ? File.ReadAllText(file).Trim() : null;
-            set {
-                Directory.CreateDirectory(Path.GetDirectoryName(file)!);
-                File.WriteAllText(file, value ?? "");
-            }
+            get => def.get("secureFolder");
+            set => def.set("secureFolder", value);
         }
     }
 }

@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 namespace CALTADEX.IO;
 
 public static class FileLocation
