@@ -1,5 +1,4 @@
 using System.Text.Json;
-using CALTADEX.ImageLib;
 using CALTADEX.ImageServer;
 using CALTADEX.JSONBody;
 using Xunit;
@@ -23,15 +22,8 @@ public class ColonyTests
 
 	static async Task<RealServer> Load()
 	{
-		var px = new ushort[W * H];
-		for (int i = 0; i < px.Length; i++)
-		{
-			int x = i % W, y = i / W;
-			px[i] = (ushort)(Square(x, y) || Disc(x, y) || Dot(x, y) || Twins(x, y) ? 200 : 10);
-		}
-		var page = new Page { name = "p", width = W, height = H, bitsPerSample = 8, samplesPerPixel = 1, pixels = px, metadata = new(), calibration = new ZeroCal(255) };
-		string path = Path.Combine(Path.GetTempPath(), $"colonies-{Guid.NewGuid():N}.tif");
-		await CALTADEX.ImageLib.TIFF.IO.write(new Image("TIFF", path, new[] { page }, CALTADEX.ImageLib.Mimera.MimeraHash.Verification.None), path);
+		string path = await ServerFixture.WriteTiff(Path.Combine(Path.GetTempPath(), $"colonies-{Guid.NewGuid():N}.tif"), W, H, 8, 1,
+			(x, y, c) => Square(x, y) || Disc(x, y) || Dot(x, y) || Twins(x, y) ? 200 : 10);
 		var srv = new RealServer();
 		await srv.load(path);
 		File.Delete(path);
