@@ -63,5 +63,5 @@ public partial class AccessLog: Window {
 
   // make CSV content row:
   
-  internal static string cm(string[] cols) => string.Join("\t", cols.Select(s => "\"" + s?.Replace("\"", "\"\"") + "\""));
+  internal static string cm(string[] cols) => string.Join(",", cols.Select(s => "\"" + s?.Replace("\"", "\"\"") + "\""));
 }

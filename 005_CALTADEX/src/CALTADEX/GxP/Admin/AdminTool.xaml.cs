@@ -315,7 +315,7 @@ namespace CALTADEX.GxP.Admin {
                 if (ex.exitCode == 1060) {
                     updateServerConfig(c => c.serviceName = null);
                 } else {
-                    MessageBox.Show(ex.Message, "Uninstall Windows Service", MessageBoxButton.YesNo, MessageBoxImage.Error);
+                    MessageBox.Show(ex.Message, "Uninstall Windows Service", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
         }
