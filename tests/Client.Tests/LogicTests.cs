@@ -44,6 +44,7 @@ public class HistoryTests
         GxPOperation[] log = [op(GxPProjectEvent.Create, "A", 0), op(GxPProjectEvent.Checkout, "A", 1), op(GxPProjectEvent.Checkin, "B", 2), op(GxPProjectEvent.CheckoutReadonly, "A", 3)];
         Assert.Equal([1, 1, 2, 1], log.Select(o => RevisionNumberCalculator.revisionNo(log, o)));
         Assert.Equal(0, RevisionNumberCalculator.revisionNo(log, op(GxPProjectEvent.Checkin, "Z", 4)));
+        Assert.Equal("?", new RevisionNumberCalculator().Convert([log, new object()], null, null, null));
 
         var groups = ((IEnumerable<ac<int, GxPOperation, GxPOperation[]>>)GroupHistoryByRevisionNumber.instance.Convert(log, null, null, null)).ToArray();
         Assert.Equal([1, 2], groups.Select(g => g.revision));

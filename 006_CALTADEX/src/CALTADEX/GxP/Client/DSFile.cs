@@ -53,9 +53,9 @@ namespace CALTADEX.GxP.Client
         }
         static String removeUnsep(String line)
         {
-            // Takes the text between the first and second '=', so a value that itself contains '='
-            // is cut short. A line with no '=' throws.
-            return line.Split('=').ElementAt(1);
+            // Takes the text after the first '=', so a value may itself contain '='. A line with no
+            // '=' throws.
+            return line.Split('=', 2).ElementAt(1);
         }
     }
 }

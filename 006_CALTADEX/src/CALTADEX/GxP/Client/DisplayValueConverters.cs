@@ -84,7 +84,7 @@ namespace CALTADEX.GxP.Client
             if (!(values[0] is IEnumerable<GxPOperation>)) return "?";
 
             GxPOperation[] ops = ((IEnumerable<GxPOperation>)values[0]).ToArray();
-            GxPOperation op = (GxPOperation)values[1];
+            if (!(values[1] is GxPOperation op)) return "?";
             return revisionNo(ops, op).ToString() ?? "";
         }
 

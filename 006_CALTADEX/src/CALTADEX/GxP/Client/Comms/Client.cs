@@ -30,7 +30,7 @@ public class Client
 
     static String queryify(KeyValuePair<String, String>[] query)
     {
-        return (query?.Length ?? 0) >= 1 ? "?" + string.Join("&", query.Select(p => p.Key + "=" + p.Value)) : "";
+        return (query?.Length ?? 0) >= 1 ? "?" + string.Join("&", query.Select(p => p.Key + "=" + Uri.EscapeDataString(p.Value))) : "";
     }
 
     public static Task<Client> connect(String url)
@@ -41,8 +41,9 @@ public class Client
         return c.request(new XElement("request", new XAttribute("type", "version")), res =>
             HttpXml.bodyXML(res, xml =>
             {
-                // A missing schema attribute counts as -1; any value other than 5 is rejected.
-                int vers = int.Parse(xml.Attribute("schema")?.Value ?? "-1");
+                // An empty body or a missing schema attribute counts as -1; any value other than 5
+                // is rejected.
+                int vers = int.Parse(xml?.Attribute("schema")?.Value ?? "-1");
                 if (vers != 5)
                     throw new NotSupportedException(
                         string.Format("Incompatible server version (expected {0}, received {1})",

@@ -236,13 +236,14 @@ namespace CALTADEX.GxP.Client.Comms
             // Only top-level files are sent; subfolders are skipped. File names are keys, so they
             // must be unique.
             Dictionary<string, string> filePaths = [];
-            foreach (var f in Directory.EnumerateFiles(movedFolder))
-                filePaths.Add(GetFileName(f), f);
-            var result = await pushNewPayload(user, filePaths.Keys, f => File.ReadAllBytes(filePaths[f]));
-            // Not in a finally block: if the upload throws, the folder stays under its renamed
-            // path.
-            Directory.Move(movedFolder, folder);
-            return result;
+            try
+            {
+                foreach (var f in Directory.EnumerateFiles(movedFolder))
+                    filePaths.Add(GetFileName(f), f);
+                return await pushNewPayload(user, filePaths.Keys, f => File.ReadAllBytes(filePaths[f]));
+            }
+            // The folder is renamed back whether or not the upload succeeds.
+            finally { Directory.Move(movedFolder, folder); }
         }
 
         public Task<GxPPayload> pushNewPayload(string user, IEnumerable<string> files, Func<string, byte[]> contents) =>
