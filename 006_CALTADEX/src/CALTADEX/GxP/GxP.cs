@@ -259,9 +259,9 @@ public partial class IntegrationLaunchInfo
                 savePdfDialog.InitialDirectory = a.workingFolder.FullName;
                 savePdfDialog.RestoreDirectory = true ;
                 savePdfDialog.Filter = "PDF Files | *.pdf";
-                // The suggested name ends in .req, not .pdf. The ticks value makes each suggestion
-                // unique, for example analysis-report-638400000000000000.req.
-                savePdfDialog.FileName = String.Format("analysis-report-{0}.req", DateTime.Now.Ticks);
+                // The ticks value makes each suggestion unique, for example
+                // analysis-report-638400000000000000.pdf.
+                savePdfDialog.FileName = String.Format("analysis-report-{0}.pdf", DateTime.Now.Ticks);
                 // A null result from ShowDialog counts as a cancel. Cancelling throws, so no
                 // process is started with an empty save path.
                 if (!savePdfDialog.ShowDialog().GetValueOrDefault()) 

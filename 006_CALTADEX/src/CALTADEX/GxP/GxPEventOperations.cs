@@ -52,10 +52,13 @@ internal static class GxPEventOperations
         var zipFile = await c.payloadContent(payloadID);
         // write the content to a temporary file........
         var tempFile = Path.GetTempFileName();
-        await File.WriteAllBytesAsync(tempFile, zipFile);
-        // ...and unpack it back into its own folder.
-        ZipFile.ExtractToDirectory(tempFile, dir.FullName);
-        File.Delete(tempFile);
+        try
+        {
+            await File.WriteAllBytesAsync(tempFile, zipFile);
+            // ...and unpack it back into its own folder.
+            ZipFile.ExtractToDirectory(tempFile, dir.FullName);
+        }
+        finally { File.Delete(tempFile); }
 
         // write the log summary in the folder
         writeProjectSummary(projectLog, dir.FullName);
@@ -195,7 +198,7 @@ internal static class GxPEventOperations
 
             // verify checkouts located in the user's work folder are deleted once complete
             var dir = activePayloadID?.checkout.localpath;
-            if (dir != null)
+            if (dir != null && activePayloadID.checkout.operation == GxPProjectEvent.CheckoutReadonly)
                 deleteDir(dir);
         }
 

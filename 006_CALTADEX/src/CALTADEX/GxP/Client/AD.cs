@@ -11,6 +11,9 @@ namespace CALTADEX.GxP.Client
         [DllImport("advapi32.dll", SetLastError = true)]
         internal static extern bool LogonUser(string __pszUserName, string __pszDomain, string __pszPassword, int __dwLogonType, int __dwLogonProvider, out nint __phToken);
 
+        [DllImport("kernel32.dll", SetLastError = true)]
+        internal static extern bool CloseHandle(nint __hObject);
+
         /// <summary>
         /// Picks a check by user type. A Windows user whose domain is "." goes through LogonUser
         /// against this machine, other Windows users are checked against their domain, and local
@@ -105,6 +108,7 @@ namespace CALTADEX.GxP.Client
                 }
                 else
                 {
+                    CloseHandle(token);
                     return new CFRPasswordValidationResult { validated = true };
                 }
             });
@@ -131,8 +135,8 @@ namespace CALTADEX.GxP.Client
         }
 
         /// <summary>
-        /// Lists every user principal in the domain and compares SamAccountName by exact,
-        /// case-sensitive equality. The cost grows with the size of the directory.
+        /// Lists every user principal in the domain and compares SamAccountName ignoring case, as
+        /// the directory does. The cost grows with the size of the directory.
         /// </summary>
         public static Task<bool> UserExists(string domain, string windowsUsernmame)
         {
@@ -141,9 +145,11 @@ namespace CALTADEX.GxP.Client
                 using var pc = new PrincipalContext(ContextType.Domain, domain);
                 using var up = new UserPrincipal(pc);
                 using var ps = new PrincipalSearcher(up);
-                foreach (var r in ps.FindAll())
+                using var found = ps.FindAll();
+                foreach (var r in found)
                 {
-                    if (r.SamAccountName == windowsUsernmame)
+                    using var principal = r;
+                    if (string.Equals(r.SamAccountName, windowsUsernmame, StringComparison.OrdinalIgnoreCase))
                     {
                         return true;
                     }

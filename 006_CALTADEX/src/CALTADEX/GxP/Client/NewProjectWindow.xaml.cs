@@ -130,12 +130,16 @@ namespace CALTADEX.GxP.Client
                         );
                     }
                 } catch (Exception ex) {
-                    // Only "Unsupported version" failures are resolved; any other exception leaves
-                    // the entry at None, so the Create button keeps reporting verification as
-                    // pending.
+                    // "Unsupported version" failures count as NotApplicable; any other exception
+                    // marks the entry NotVerified, so it shows as a failed check and no longer
+                    // blocks the Create button.
                     if (ex.Message.StartsWith("Unsupported version")) {
                         store.Dispatch(
                             new NewProjectWindowData.ACTION.Verify(fi.filename, MimeraHash.Verification.NotApplicable)
+                        );
+                    } else {
+                        store.Dispatch(
+                            new NewProjectWindowData.ACTION.Verify(fi.filename, MimeraHash.Verification.NotVerified)
                         );
                     }
                 }
@@ -176,15 +180,15 @@ namespace CALTADEX.GxP.Client
                 }
             }
 
-            if (!await validProjectName(projectName))
-            {
-                MessageBox.Show("Invalid project name", "New Project", MessageBoxButton.OK, MessageBoxImage.Error);
-                IsEnabled = true;
-                return;
-            }
-
             try
             {
+                if (!await validProjectName(projectName))
+                {
+                    MessageBox.Show("Invalid project name", "New Project", MessageBoxButton.OK, MessageBoxImage.Error);
+                    IsEnabled = true;
+                    return;
+                }
+
                 store.Dispatch(
                     new NewProjectWindowData.ACTION.SetBusyText("Uploading...")
                 );

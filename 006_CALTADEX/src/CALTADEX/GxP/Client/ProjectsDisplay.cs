@@ -352,7 +352,7 @@ namespace CALTADEX.GxP.Client
 				// wait and cleanup still runs.
 				try
 				{
-					(await launch(checkout.checkout))?.WaitForExit();
+					if (await launch(checkout.checkout) is Process p) await p.WaitForExitAsync();
 				}
 				finally
 				{

@@ -68,7 +68,7 @@ namespace CALTADEX.GxP.Client
 				{
 					// Closing stops when Yes is chosen but the changes could not be applied; No
 					// closes and discards them.
-					case MessageBoxResult.Yes: if (!apply()) { e.Cancel = true; }
+					case MessageBoxResult.Yes: try { if (!apply()) { e.Cancel = true; } } catch { e.Cancel = true; }
 												break;
 
 					case MessageBoxResult.Cancel: e.Cancel = true; 

@@ -69,7 +69,7 @@ public partial class VersionControl : UserControl
                 var importFilters = new ImportFiltersWindow(topLevel.Elements("filter").Select(xml => Filters.filter(xml)).ToArray(), (df) => { return !filters.Any(x => x.displayName == df.displayName); });
                 if (importFilters.ShowDialog() == true)
                 {
-                    foreach (var f in importFilters.selectedFilters.Where((df) => { return !filters.Any(x => x.displayName == df.displayName); }))
+                    foreach (var f in importFilters.selectedFilters.Where((df) => { return !currentFilters.Any(x => x.displayName == df.displayName); }))
                         currentFilters = currentFilters.Add(f);
                     filters = currentFilters;
                     defs.user_setFilters(savableFilters);
@@ -94,7 +94,8 @@ public partial class VersionControl : UserControl
             var nonSearchFilters = filters.Where(df => df.displayName != searchResultsFilterName);
             var xmlFilters = nonSearchFilters.Select(df => Filters.xml(df));
             var topLevel = new XElement("filters", xmlFilters);
-            topLevel.Save(d.FileName);
+            try { topLevel.Save(d.FileName); }
+            catch (Exception e) { MessageBox.Show("Export error:\r\n" + e.Message, "Export Filters", MessageBoxButton.OK, MessageBoxImage.Error); }
         }
     }
 
@@ -160,7 +161,9 @@ public partial class VersionControl : UserControl
     /// </summary>
     async void onFilterDlg()
     {
-        var users = await CFR.users();
+        IEnumerable<GxPUser> users;
+        try { users = await CFR.users(); }
+        catch (Exception e) { MessageBox.Show(e.Message, "Search", MessageBoxButton.OK, MessageBoxImage.Error); return; }
         var queryDlg = new SearchWindow(users.Select(u => u.name).ToArray());
         queryDlg.Owner = this.findParent<Window>();
         var ok = queryDlg.ShowDialog();
@@ -226,7 +229,9 @@ public partial class VersionControl : UserControl
 
     async void downloadAccessLog(string period)
     {
-        var csv = await CFR.accessLog(period);
+        string csv;
+        try { csv = await CFR.accessLog(period); }
+        catch (Exception e) { MessageBox.Show(e.Message, "Access Log", MessageBoxButton.OK, MessageBoxImage.Error); return; }
         // A null or empty log opens no dialog and writes nothing.
         if (csv?.Length > 0)
         {        
