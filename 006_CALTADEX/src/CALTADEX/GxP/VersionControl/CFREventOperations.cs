@@ -50,13 +50,18 @@ namespace CALTADEX.GxP.VersionControl {
             var data = await c.payloadContent(payloadID);
 
             string tempFile = Path.GetTempFileName();
-            await File.WriteAllBytesAsync(tempFile, data);
+            try
+            {
+                await File.WriteAllBytesAsync(tempFile, data);
 
-            // Extraction throws if the archive holds a file that already exists in the folder, so
-            // this relies on the folder being freshly created and empty.
-            System.IO.Compression.ZipFile.ExtractToDirectory(tempFile, dir.FullName);
-
-            File.Delete(tempFile);
+                // Extraction throws if the archive holds a file that already exists in the folder, so
+                // this relies on the folder being freshly created and empty.
+                System.IO.Compression.ZipFile.ExtractToDirectory(tempFile, dir.FullName);
+            }
+            finally
+            {
+                File.Delete(tempFile);
+            }
 
             // Only the top-level files are marked read-only. Files in subfolders of the archive
             // stay writable.
@@ -275,9 +280,9 @@ namespace CALTADEX.GxP.VersionControl {
 
                     if (currentPayload != null) {
                         var localpath = currentPayload.localpath;
-                        if (localpath != null) {
+                        if (localpath != null && Directory.Exists(localpath)) {
                             // The local checkout folder is deleted before the stamp is attempted,
-                            // and on every retry, whether or not the stamp succeeds.
+                            // whether or not the stamp succeeds; a retry finds it already gone.
                             deleteDir(localpath);
                         }
                     }

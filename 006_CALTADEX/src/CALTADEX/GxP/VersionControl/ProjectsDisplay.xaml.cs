@@ -89,7 +89,9 @@ namespace CALTADEX.GxP.VersionControl
 
         async void onSearchCmd(object sender, ExecutedRoutedEventArgs e)
         {
-            var allUsers = (await CFR.users()).Select(u => u.name).ToArray();
+            string[] allUsers;
+            try { allUsers = (await CFR.users()).Select(u => u.name).ToArray(); }
+            catch (Exception ex) { MessageBox.Show(ex.Message, "Search", MessageBoxButton.OK, MessageBoxImage.Error); return; }
             var win = new SearchWindow(allUsers) { Owner = this.findParent<Window>() };
             if (win.ShowDialog() == true)
                 requestFilterChange?.Invoke(win.saveFilter, new Filter { displayName = win.displayName, query = win.queryFilter });

@@ -26,7 +26,7 @@ namespace CALTADEX.GxP.VersionControl.Comms
         static string queryify(KeyValuePair<String, String>[] query)
         {
             if (query?.Length >= 1)
-                return "?" + String.Join("&", query.Select(p => p.Key + "=" + p.Value));
+                return "?" + String.Join("&", query.Select(p => p.Key + "=" + Uri.EscapeDataString(p.Value)));
             else
                 return "";
         }
@@ -41,7 +41,7 @@ namespace CALTADEX.GxP.VersionControl.Comms
                     new XAttribute("type", "version")),
                 res => HttpXml.bodyXML(res, xml =>
                 {
-                    int serverVersion = Int32.Parse(xml.Attribute("schema")?.Value ?? "-1");
+                    int serverVersion = Int32.Parse(xml?.Attribute("schema")?.Value ?? "-1");
                     if (serverVersion != 4)
                         throw new NotSupportedException(
                             $"Incompatible server version (expected 4, received {serverVersion})");
