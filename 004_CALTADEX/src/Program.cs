@@ -58,7 +58,11 @@ namespace CALTADEX
                 var fname = logFile.Substring(6);
                 log = async (msg) =>
                 {
-                    await Retry(5, 500, () => File.AppendAllTextAsync(fname, $"{Math.Floor(DateTime.Now.Subtract(beforeTime).TotalMilliseconds).ToString()}::{msg}\n"));
+                    try
+                    {
+                        await Retry(5, 500, () => File.AppendAllTextAsync(fname, $"{Math.Floor(DateTime.Now.Subtract(beforeTime).TotalMilliseconds).ToString()}::{msg}\n"));
+                    }
+                    catch (Exception) { } // the log file stayed unwritable: only this line is lost
                 };
                 AppDomain.CurrentDomain.UnhandledException += (_, e) =>
                 {
@@ -106,13 +110,17 @@ namespace CALTADEX
                 catch (Exception e)
                 {
                     log($"REQ {context.Request.RawUrl};;ERROR {e.Message}");
-                    context.Response.StatusCode = 500;
-                    byte[] response = Encoding.UTF8.GetBytes(e.Message);
-                    context.Response.OutputStream.WriteAsync(response, 0, response.Length);
+                    try
+                    {
+                        context.Response.StatusCode = 500;
+                        byte[] response = Encoding.UTF8.GetBytes(e.Message);
+                        context.Response.OutputStream.Write(response, 0, response.Length);
+                    }
+                    catch (Exception) { } // the response was sent or broken already: serve the next request
                 }
                 finally
                 {
-                    context.Response.OutputStream.Close();
+                    try { context.Response.OutputStream.Close(); } catch (Exception) { }
                 }
             }
         }

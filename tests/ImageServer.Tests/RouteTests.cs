@@ -28,6 +28,15 @@ public class RouteTests(ServerFixture s)
     }
 
     [Fact]
+    public void AnUnwritableLogLosesItsLinesNotTheServer()
+    {
+        // the log is a folder: each line fails after five retries, 2.5 s
+        using var logged = new ServerFixture("--log=" + s.dir);
+        Thread.Sleep(4000);
+        Assert.Equal("1.1", logged.Get("/").GetProperty("version").GetString());
+    }
+
+    [Fact]
     public async Task HistogramRoutesCountThePixels()
     {
         s.Load(await gradient("histo.tif"));
@@ -173,7 +182,7 @@ public class RouteTests(ServerFixture s)
     }
 
     [Fact]
-    public void LoadPngReadsItsColours()
+    public void LoadPngReadsItsColoursAndSavesAsTiffTwice()
     {
         var path = Path.Combine(s.dir, "two.png");
         using (var f = File.Create(path))
@@ -182,6 +191,10 @@ public class RouteTests(ServerFixture s)
         Assert.Equal("STD/PNG", r.GetProperty("image").GetProperty("type").GetString());
         // luminance 0.30*100 + 0.59*200 + 0.11*50 = 153.5
         Assert.Equal(new[] { 153 }, ints(s.Post("/intensity", new { slice = r.GetProperty("slices"), x = 0, y = 0 })));
+        // saved as path.tif twice: the first save backs the PNG up
+        s.Post("/write", new { path });
+        s.Post("/write", new { path });
+        Assert.True(File.Exists(path + ".backup") && File.Exists(path + ".tif"));
     }
 
     [Fact]

@@ -28,7 +28,7 @@ public class RuleTests
 
     /// <summary>
     /// A hand-built TIFF, one row a strip: StripOffsets as two SHORTs in the entry, StripByteCounts
-    /// LONG, Software "abc" inline, ResolutionUnit 2.
+    /// LONG, Software "abc" inline, ResolutionUnit 2, WhitePoint two RATIONALs (1/2, 3/4).
     /// </summary>
     static byte[] tiff(bool mm, int bits, int spp, int w, int h, ushort[] px, bool lzw, bool predictor)
     {
@@ -53,6 +53,8 @@ public class RuleTests
         }
         int countsPos = b.Count;
         counts.ForEach(u32);
+        int whitePos = b.Count;
+        foreach (int v in new[] { 1, 2, 3, 4 }) u32(v);
         int ifd = b.Count;
         var e = new List<(int tag, int type, int count, Action val)> {
             (256, 4, 1, () => u32(w)), (257, 4, 1, () => u32(h)), (258, 3, 1, () => u16(bits)),
@@ -62,6 +64,7 @@ public class RuleTests
             (305, 2, 4, () => b.AddRange("abc\0"u8.ToArray())),
         };
         if (predictor) e.Add((317, 3, 1, () => u16(2)));
+        e.Add((318, 5, 2, () => u32(whitePos)));
         u16(e.Count);
         foreach (var (tag, type, count, val) in e)
         {
@@ -90,6 +93,7 @@ public class RuleTests
         var page = (await CALTADEX.ImageLib.TIFF.IO.read(path)).page[0];
         Assert.Equal(px, page.pixels);
         Assert.Equal("abc", page.metadata["305"]);
+        Assert.Equal(new[] { 0.5, 0.75 }, page.metadata["318"]);
 
         // the writer keeps pixels and Software, and ResolutionUnit 2 does not become SampleFormat 2
         var copy = path + ".tif";
@@ -140,13 +144,14 @@ public class RuleTests
     static MeasureShape rect(double x0, double y0, double x1, double y1) => new() { kind = "rect", points = new CALTADEX.f.vec2[] { new(x0, y0), new(x1, y1) } };
 
     [Theory]
-    [InlineData("edge-average", 0, 650 - 10 * 25)] // full image: the edge is the border
-    [InlineData("surface-min", 1, 490 - 50 * 9)]   // inner square: its lowest pixel
-    [InlineData("shape-mean", 1, 490 - 10 * 9)]    // the mean of the background shape (column 0)
-    public void AreaBackgrounds(string method, int shape, double volume)
+    [InlineData("edge-average", 0, 650 - 10 * 25, 2)] // full image: the edge is the border
+    [InlineData("surface-min", 1, 490 - 50 * 9, 2)]   // inner square: its lowest pixel
+    [InlineData("shape-mean", 1, 490 - 10 * 9, 2)]    // the mean of the background shape (column 0)
+    [InlineData("shape-mean", 1, 490)]                // no background shape: no background
+    public void AreaBackgrounds(string method, int shape, double volume, params int[] bgShapes)
     {
         var shapes = new[] { rect(0, 0, 5, 5), rect(1, 1, 4, 4), rect(0, 0, 1, 5) };
-        var bg = new BackgroundProps { backgroundMethod = method, backgroundShape = new[] { 2 } };
+        var bg = new BackgroundProps { backgroundMethod = method, backgroundShape = bgShapes };
         var r = Measure.measure(spot(), new[] { new ImageSlice { page = 0, intensity = "zero-background" } }, new[] { bg }, shapes);
         Assert.Equal(volume, ((AreaMeasurement)r[0][shape]).volume);
     }

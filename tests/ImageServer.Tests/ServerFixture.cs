@@ -9,8 +9,8 @@ using Xunit;
 namespace ImageServer.Tests;
 
 /// <summary>
-/// Starts the real image server (ImageServer.dll, built beside the tests) with --oem=CY on a free
-/// port in 5001..8999, and holds a folder for the images the tests make.
+/// Starts the real image server (ImageServer.dll, built beside the tests) with --oem=CY (or the given
+/// arguments) on a free port in 5001..8999, and holds a folder for the images the tests make.
 /// </summary>
 public sealed class ServerFixture : IDisposable
 {
@@ -18,11 +18,13 @@ public sealed class ServerFixture : IDisposable
     public readonly HttpClient http;
     public readonly string dir = Directory.CreateTempSubdirectory("imgsrv").FullName;
 
-    public ServerFixture()
+    public ServerFixture() : this("--oem=CY") { }
+
+    internal ServerFixture(string args)
     {
         int port = freePort();
         var dll = Path.Combine(AppContext.BaseDirectory, "ImageServer.dll");
-        proc = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --port={port} --oem=CY") { UseShellExecute = false })!;
+        proc = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --port={port} {args}") { UseShellExecute = false })!;
         http = new HttpClient { BaseAddress = new Uri($"http://localhost:{port}/") };
         for (int i = 0; i < 100; i++)
         {

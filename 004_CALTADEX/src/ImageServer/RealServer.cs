@@ -159,7 +159,7 @@ public class RealServer {
 			string newExt = files.Any(f=>f.ToLower().EndsWith(".gel")) ? ".gel" : ".tif" ;
 			outputPath = ed.path + newExt ;
 		} else if (!outputPath.ToLower().EndsWith(".gel") && !outputPath.ToLower().EndsWith(".tif")) {
-			System.IO.File.Move(outputPath,outputPath+".backup"); // backup
+			if (System.IO.File.Exists(outputPath)) System.IO.File.Move(outputPath,outputPath+".backup"); // backup; a second save finds it moved already
 			outputPath += ".tif" ;
 		}
 

@@ -920,8 +920,8 @@ namespace CALTADEX.ImageLib.TIFF
                 double[] res = new double[t.count];
                 for (int i = 0; i < t.count; ++i)
                 {
-                    int num = byteOrder.ToInt32(bytes, i * 4);
-                    int denom = byteOrder.ToInt32(bytes, i * 4 + 4);
+                    int num = byteOrder.ToInt32(bytes, i * 8);
+                    int denom = byteOrder.ToInt32(bytes, i * 8 + 4);
                     res[i] = (double)num / (double)denom;
                 }
                 return res;

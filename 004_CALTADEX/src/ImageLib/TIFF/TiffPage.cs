@@ -20,8 +20,8 @@ namespace CALTADEX.ImageLib.TIFF
             page.samplesPerPixel = (int)(Tag.find(tags, TagID.SamplesPerPixel)?.intValue ?? 1);
             var bitsPerSampleTag = Tag.find(tags, TagID.BitsPerSample);
             // BitsPerSample may hold one value per channel; only the first is used, and a missing
-            // tag throws here.
-            page.bitsPerSample = (int)((bitsPerSampleTag.wordArrayValue == null) ? 
+            // tag gives the TIFF default of one bit.
+            page.bitsPerSample = bitsPerSampleTag == null ? 1 : (int)((bitsPerSampleTag.wordArrayValue == null) ? 
                 bitsPerSampleTag.intValue : bitsPerSampleTag.wordArrayValue[0]);
 
 

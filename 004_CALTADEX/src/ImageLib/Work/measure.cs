@@ -126,7 +126,7 @@ namespace CALTADEX.ImageLib.Work
                 // methods need their min, max and mean first. Each index in backgroundShape must
                 // point to an area shape, or the cast fails.
                 if (bgprop.backgroundShape != null &&
-                    bgprop.backgroundShape.Length >= 0 &&
+                    bgprop.backgroundShape.Length > 0 &&
                     bgprop.backgroundMethod.StartsWith("shape-")) {
                     /// measure each shapes standalone, because for backgrounds we need the interior colors
                     bgShapeMax = Double.NegativeInfinity;
