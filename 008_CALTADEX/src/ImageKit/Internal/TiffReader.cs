@@ -649,7 +649,7 @@ public class TiffReader
         var stripRow = new byte[stripRowSize];
         for (int stripY = startY; stripY <= endY; ++stripY)
         {
-            stripStream.Read(stripRow, 0, stripRowSize);
+            stripStream.ReadAtLeast(stripRow, stripRowSize, false);
             if (stripY >= this.imageMemory.Height)
             {
                 // Data outside the image, but inside the padded strip, is ignored
@@ -676,7 +676,7 @@ public class TiffReader
         var stripRow = new byte[stripRowSize];
         for (int stripY = startY; stripY <= endY; ++stripY)
         {
-            stripsStream.Read(stripRow, 0, stripRowSize);
+            stripsStream.ReadAtLeast(stripRow, stripRowSize, false);
             if (stripY >= this.imageMemory.Height)
             {
                 // Data outside the image, but inside the padded strip, is ignored
@@ -705,7 +705,7 @@ public class TiffReader
         var stripRow = new byte[stripRowSize];
         for (int stripY = startY; stripY <= endY; ++stripY)
         {
-            stripsStream.Read(stripRow, 0, stripRowSize);
+            stripsStream.ReadAtLeast(stripRow, stripRowSize, false);
             if (stripY >= this.imageMemory.Height)
             {
                 // Data outside the image, but inside the padded strip, is ignored
@@ -841,7 +841,7 @@ public class TiffReader
         var stripRow = new byte[stripRowSize];
         for (var stripY = startY; stripY <= endY; ++stripY)
         {
-            stripsStream.Read(stripRow, 0, stripRowSize);
+            stripsStream.ReadAtLeast(stripRow, stripRowSize, false);
             if (stripY >= this.imageMemory.Height)
             {
                 // Data outside the image, but inside the padded strip, is ignored
@@ -875,7 +875,7 @@ public class TiffReader
         var stripRow = new byte[stripRowSize];
         for (var stripY = startY; stripY <= endY; ++stripY)
         {
-            stripStream.Read(stripRow, 0, stripRowSize);
+            stripStream.ReadAtLeast(stripRow, stripRowSize, false);
             if (stripY >= this.imageMemory.Height)
             {
                 // Data outside the image, but inside the padded strip, is ignored
@@ -899,7 +899,7 @@ public class TiffReader
         var stripRow = new byte[stripRowSize];
         for (var stripY = startY; stripY <= endY; ++stripY)
         {
-            stripStream.Read(stripRow, 0, stripRowSize);
+            stripStream.ReadAtLeast(stripRow, stripRowSize, false);
             if (stripY >= this.imageMemory.Height)
             {
                 // Data outside the image, but inside the padded strip, is ignored

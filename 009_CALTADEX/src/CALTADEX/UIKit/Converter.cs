@@ -112,10 +112,9 @@ namespace CALTADEX.UIKit {
 		});
 
 		public static TLValueConverter EmptyFalse = new TLValueConverter((o,p) => {
-			// Null gives true here as well, the same as EmptyTrue, so null is not the opposite of
-			// EmptyTrue.
+			// Null counts as empty and gives false, the opposite of EmptyTrue.
 			if(o == null) {
-				return true;
+				return false;
 			}
 			if(o is string s) {
 				return s.Length > 0;

@@ -106,15 +106,20 @@ namespace CALTADEX.ImageCalibration.Gen {
 			encoder.Frames.Add(BitmapFrame.Create(renderTargetBitmap));
 
 			// The image goes through a PNG file because XImage is loaded from a path here; the
-			// file is left in the temp folder.
-			var tempFile = Path.GetTempFileName() + ".png";
+			// drawn image holds its data, so both temp files are deleted after drawing.
+			var tempName = Path.GetTempFileName();
+			var tempFile = tempName + ".png";
 
 			using(var stream = File.Create(tempFile)) {
 				encoder.Save(stream);
 			}
 
-			draw.DrawImage(PdfSharp.Drawing.XImage.FromFile(tempFile),
+			var image = PdfSharp.Drawing.XImage.FromFile(tempFile);
+			draw.DrawImage(image,
 				new XRect(30, 50, page1.Width - 30*2, page1.Width- 30*2));
+			image.Dispose();
+			File.Delete(tempFile);
+			File.Delete(tempName);
 
 			return document;
 		}
