@@ -358,7 +358,7 @@ namespace CALTADEX.GxP.SQL {
                 DBInit.tableName.user),
             CFRDB.p("@fails", nfails),
             CFRDB.p("@name", username));
-            logEvent(q, stamp, "Reset login failure counter", "user = " + username, "[admin]");
+            logEvent(q, stamp, nfails == 0 ? "Reset login failure counter" : "Set login failure counter", "user = " + username, "[admin]");
         }
 
         /** ##### RecordLogEvent - log events are stored as they are reported

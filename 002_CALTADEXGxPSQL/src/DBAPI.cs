@@ -19,7 +19,7 @@ public partial class DBAPI : IDisposable
     void IDisposable.Dispose()
     {
         GC.SuppressFinalize(this);
-        connection.Dispose();
+        connection?.Dispose();
         connection = null;
     }
 

@@ -346,8 +346,14 @@ public static class DBAPIRead
         var checkLock = (checks & AdditionalPasswordChecks.AccountLock) == AdditionalPasswordChecks.AccountLock;
         var checkActive = (checks & AdditionalPasswordChecks.AccountActive) == AdditionalPasswordChecks.AccountActive;
 
-        // The user row is read before any check, so an unknown username reaches u.active as null.
+        // The user row is read before any check; an unknown username fails as a wrong password does.
         var u = user(connection, username);
+        if (u == null) {
+            return new CFRPasswordValidationResult() {
+                validated = false,
+                reason = "Incorrect Credentials"
+            };
+        }
 
         if (checkActive) {
             if (!u.active) {

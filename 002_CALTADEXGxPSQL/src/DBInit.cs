@@ -82,7 +82,7 @@ namespace CALTADEX.GxP.SQL
             // New operations get "{}" as extendednotes, so existing rows hold that value instead
             // of NULL.
             q.enqueue(
-                @$"ALTER TABLE {tableName.operation} ADD COLUMN extendednotes TEXT NOT NULL DEFAULT ""{""}""",
+                @$"ALTER TABLE {tableName.operation} ADD COLUMN extendednotes TEXT NOT NULL DEFAULT ""{{}}""",
                 []);
 
             // SESS-11 [0] User password lock count

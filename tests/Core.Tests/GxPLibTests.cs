@@ -23,6 +23,21 @@ public class GxPLibTests
     }
 
     [Fact]
+    public void UserAndAccessEventSurviveXml()
+    {
+        Assert.Equal(3, CFRXML.user(CFRXML.user(GxPUser.none with { name = "ann", loginFails = 3 })).loginFails);
+        var ev = new GxPLogEvent { logaction = "LogIn", logcontent = "", machine = "m", winuser = "w", vcuser = "ann" };
+        Assert.Equal("ann", CFRXML.logEvent(CFRXML.logEvent(ev)).vcuser);
+    }
+
+    [Fact]
+    public void ExpandKeepsTheExcludedStates()
+    {
+        var q = new GxPProjectQuery { operationUser = GxPProjectQuery.signedInUser, excludeProjectStates = [GxPProjectState.Complete] };
+        Assert.Equal(new[] { GxPProjectState.Complete }, q.expand("ann").excludeProjectStates);
+    }
+
+    [Fact]
     public void ProjectLogSurvivesXml()
     {
         var p = new GxPProject { id = "p1", name = "Gel 7", notes = "n", state = GxPProjectState.AwaitingQC, createdTimestamp = new DateTime(2026, 1, 2, 3, 4, 5) };

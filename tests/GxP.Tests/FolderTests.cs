@@ -54,7 +54,8 @@ public class FolderTests : IDisposable
         {
             Assert.Equal(new[] { GxPProjectState.Active, GxPProjectState.Complete, GxPProjectState.Complete },
                 new[] { "p0", "p1", "p2" }.Select(id => DBAPIRead.project(c, id).state).ToArray());
-            Assert.Equal(GxPProjectEvent.Create, DBAPIRead.projectLog(c, "p0").First().operation);
+            var op = DBAPIRead.projectLog(c, "p0").First();
+            Assert.Equal((GxPProjectEvent.Create, "{}"), (op.operation, op.extendedNotes));
             Assert.Equal(-1, DBAPIRead.setup(c).passwordLockCount);
         });
         Assert.Single(Directory.GetFiles(folder, "vc.db.update-backup-*"));

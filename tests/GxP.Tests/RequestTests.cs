@@ -69,6 +69,17 @@ public class RequestTests(ServerFixture s)
     }
 
     [Fact]
+    public async Task EmergencyAccessNeedsTwoKnownStandins()
+    {
+        async Task<bool[]> validated(string user1, string user2) =>
+            (await s.req("validateEmercencyAccess", args("user", "eve", "user1", user1, "password1", user1 + "-Pass1", "user2", user2, "password2", user2 + "-Pass1")))
+            .Elements().Select(x => CFRXML.passwordValidationResult(x).validated).ToArray();
+        Assert.Equal(new[] { false, true }, await validated("nobody", "bob"));
+        Assert.Equal(new[] { true, false }, await validated("ann", "ann"));
+        Assert.Equal("Incorrect Credentials", s.db(d => DBAPIRead.validatePassword(d.connection, "nobody", "x")).reason);
+    }
+
+    [Fact]
     public async Task WindowsAuthFailureIsLogged()
     {
         Assert.Null(await s.req("logWindowsAuthFailure", args("user", "eve", "error", "bad domain password")));
@@ -119,6 +130,18 @@ public class RequestTests(ServerFixture s)
         Assert.Equal("application/octet-stream", res.Content.Headers.ContentType!.MediaType);
         using var archive = new ZipArchive(new MemoryStream(await res.Content.ReadAsByteArrayAsync()));
         Assert.Equal("xray", new StreamReader(archive.GetEntry("x.txt")!.Open()).ReadToEnd());
+    }
+
+    [Fact]
+    public async Task ServerKeepsServingAfterAClientLeavesMidDownload()
+    {
+        var p = await s.push("ann", ("big.txt", Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(18_000_000))));
+        using (var http = new HttpClient { BaseAddress = s.http.BaseAddress })
+        using (var res = await http.SendAsync(new HttpRequestMessage(HttpMethod.Post, "req")
+            { Content = new StringContent(new XElement("request", new XAttribute("type", "payloadContent"), args("payloadid", p.id)).ToString()) },
+            HttpCompletionOption.ResponseHeadersRead))
+            await res.Content.ReadAsStream().ReadAsync(new byte[10]);
+        Assert.Equal("GxP", XElement.Parse(await s.http.GetStringAsync("/", new CancellationTokenSource(20000).Token)).Name.LocalName);
     }
 
     [Fact]

@@ -110,11 +110,12 @@ public class GxPHTTPServer
                     {
                         Log.write(string.Format("REQ-{0}: error: {1}", req, ex.Message));
 
-                        await StreamExtensions.writeXML(ctx.Response, new XElement("ERROR", ex.Message));
+                        // the client may be gone or the reply half sent: that ends this request, not the loop
+                        try { await StreamExtensions.writeXML(ctx.Response, new XElement("ERROR", ex.Message)); } catch (Exception) { }
                     }
                     finally
                     {
-                        ctx.Response.OutputStream.Close();
+                        try { ctx.Response.OutputStream.Close(); } catch (Exception) { }
                     }
                 }
                 catch (HttpListenerException ex)

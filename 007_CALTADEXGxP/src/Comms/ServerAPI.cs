@@ -46,6 +46,9 @@ namespace CALTADEX.GxP.Comms
 
         public static CFRPasswordValidationResult validateUser(DBAPI cfr, GxPUser usr, string password)
         {
+            if (usr == null)
+                return new CFRPasswordValidationResult() { validated = false, reason = "invalid user" };
+
             if (usr.active)
             {
                 CFRPasswordValidationResult check;
@@ -206,7 +209,10 @@ namespace CALTADEX.GxP.Comms
             GxPUser u2 = DBAPIRead.user(c.connection, impersonator2);
 
             CFRPasswordValidationResult result = validateUser(c, u, xml.Element("password1").Value);
-            CFRPasswordValidationResult result2 = validateUser(c, u2, xml.Element("password2").Value);
+            // One person cannot fill both stand-in slots.
+            CFRPasswordValidationResult result2 = impersonator2 == impersonator1
+                ? new CFRPasswordValidationResult() { validated = false, reason = "same user as user1", userType = u2?.userType ?? default }
+                : validateUser(c, u2, xml.Element("password2").Value);
 
             CFRDB.transaction(c.connection, (q) =>
             {
@@ -328,7 +334,7 @@ namespace CALTADEX.GxP.Comms
             using (data)
             {
                 ctx.Response.ContentType = "application/octet-stream";
-                ctx.Response.AddHeader("Content-Disposition", $"attachment; {payloadID}.zip");
+                ctx.Response.AddHeader("Content-Disposition", $"attachment; filename={payloadID}.zip");
                 await StreamExtensions.pipeFileToOutputStream(data, length, ctx.Response);
                 ctx.Response.StatusCode = 200;
                 ctx.Response.StatusDescription = "OK";
@@ -573,7 +579,7 @@ namespace CALTADEX.GxP.Comms
             IEnumerable<GxPLogEvent> log)
         {
             string csvLine(string[] cols) =>
-                string.Join("\t", cols.Select(s => "\"" + s + "\"")) + "\n";
+                string.Join("\t", cols.Select(s => "\"" + s?.Replace("\"", "\"\"") + "\"")) + "\n";
             var dat = new StringBuilder();
             dat.Append(csvLine(new[] { "SYSTEM USER", "USER", "MACHINE", "TIMESTAMP", "ACTION", "CONTENT" }));
 

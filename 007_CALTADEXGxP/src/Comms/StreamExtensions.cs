@@ -37,17 +37,17 @@ namespace CALTADEX.GxP.Comms
         /**
          * Write HTML to the stream
          */
-        public static void writeHTML(this HttpListenerResponse res, string str)
+        public static Task writeHTML(this HttpListenerResponse res, string str)
         {
-            writeUTF8(res, str, "text/html");
+            return writeUTF8(res, str, "text/html");
         }
 
         /**
          * Write XML to the stream
          */
-        public static void writeXML(this HttpListenerResponse res, string node, object content)
+        public static Task writeXML(this HttpListenerResponse res, string node, object content)
         {
-            writeXML(res, new XElement(node, content));
+            return writeXML(res, new XElement(node, content));
         }
 
         /**

@@ -63,9 +63,10 @@ namespace CALTADEX.GxP.Server {
                      Log.write($"REQ-{ctxid}: complete");
                   } catch (Exception e) {
                      Log.write($"REQ-{ctxid}: error: {e.Message}");
-                     await ctx.Response.writeXML(new XElement("ERROR", e.Message));
+                     // the client may be gone or the reply half sent: that ends this request, not the loop
+                     try { await ctx.Response.writeXML(new XElement("ERROR", e.Message)); } catch (Exception) { }
                   } finally {
-                     ctx.Response.OutputStream.Close();
+                     try { ctx.Response.OutputStream.Close(); } catch (Exception) { }
                   }
                } catch (HttpListenerException) {
                   return;
@@ -74,6 +75,7 @@ namespace CALTADEX.GxP.Server {
          } catch (Exception e) {
             fault?.Invoke(e.Message);
          } finally {
+            h?.Close();
             h = null;
          }
       }

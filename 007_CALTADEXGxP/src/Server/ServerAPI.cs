@@ -51,6 +51,7 @@ namespace CALTADEX.GxP.Server
 
         public static CFRPasswordValidationResult validateUser(DBAPI cfr, CFRUser usr, string password)
         {
+            if (usr == null) return new CFRPasswordValidationResult() { validated = false, reason = "invalid user" };
             switch (usr.userType)
             {
                 case CFRUserType.CFR:
@@ -158,7 +159,10 @@ namespace CALTADEX.GxP.Server
             var u2 = DBAPIRead.user(c.connection, impersonator2);
 
             var result = validateUser(c, u1, xml.Element("password1").Value);
-            var result2 = validateUser(c, u2, xml.Element("password2").Value);
+            // One person cannot fill both stand-in slots.
+            var result2 = impersonator2 == impersonator1
+                ? new CFRPasswordValidationResult() { validated = false, reason = "same user as user1" }
+                : validateUser(c, u2, xml.Element("password2").Value);
             CFRDB.transaction(c.connection, (q) =>
                 DBAPIWrite.recordLogEvent(q, new CFRLogEvent()
                 {
@@ -271,7 +275,7 @@ namespace CALTADEX.GxP.Server
             using (var stream = c.secureFolder.readPayload(payloadid))
             {
                 ctx.Response.ContentType = "application/octet-stream";
-                ctx.Response.AddHeader("Content-Disposition", "attachment; " + payloadid + ".zip");
+                ctx.Response.AddHeader("Content-Disposition", "attachment; filename=" + payloadid + ".zip");
                 await stream.pipeFileToOutputStream(contentLength, ctx.Response);
                 ctx.Response.StatusCode = 200;
                 ctx.Response.StatusDescription = "OK";
@@ -360,10 +364,13 @@ namespace CALTADEX.GxP.Server
                 var emergencyPwd1 = xml.Element("emergencyStandinPwd1").Value;
                 var emergencyPwd2 = xml.Element("emergencyStandinPwd2").Value;
 
+                if (emergencyStandinUser1 == emergencyStandinUser2)
+                    throw new NotSupportedException("Emergency validation failed: the two stand-in users must differ");
+
                 var u1Validation = validateUser(c, u1, emergencyPwd1);
                 var u2Validation = validateUser(c, u2, emergencyPwd2);
                 if (!(u1Validation.validated && u2Validation.validated))
-                    throw new NotSupportedException($"Emergency validation failed:\r\n{u1.name}: {u1Validation.reason ?? "OK"}\r\n{u2.name}: {u2Validation.reason ?? "OK"}");
+                    throw new NotSupportedException($"Emergency validation failed:\r\n{emergencyStandinUser1}: {u1Validation.reason ?? "OK"}\r\n{emergencyStandinUser2}: {u2Validation.reason ?? "OK"}");
             }
             else
             {

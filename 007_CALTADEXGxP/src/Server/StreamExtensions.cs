@@ -29,12 +29,12 @@ namespace CALTADEX.GxP.Server {
          return res.OutputStream.WriteAsync(bytes, 0, bytes.Length);
       }
 
-      public static void writeHTML(this HttpListenerResponse res, string str) {
-         writeUTF8(res, str, "text/html");
+      public static Task writeHTML(this HttpListenerResponse res, string str) {
+         return writeUTF8(res, str, "text/html");
       }
 
-      public static void writeXML(this HttpListenerResponse res, string node, object content) {
-         writeXML(res, new XElement(node, content));
+      public static Task writeXML(this HttpListenerResponse res, string node, object content) {
+         return writeXML(res, new XElement(node, content));
       }
 
       public static Task writeXML(this HttpListenerResponse res, XElement xml) {

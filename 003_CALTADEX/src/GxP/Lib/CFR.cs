@@ -61,15 +61,15 @@ namespace CALTADEX.GxP.Lib
         /// </returns>
         public GxPProjectQuery expand(string userName)
         {
-            // The copy carries neither excludeProjectStates nor any other field added later, so
-            // the expanded query falls back to the constructor default of an empty exclusion list.
-            // The projectStates array is shared with the source, not copied.
+            // The projectStates and excludeProjectStates arrays are shared with the source, not
+            // copied.
             var expanded = new GxPProjectQuery()
             {
                 modifiedAfter = this.modifiedAfter,
                 modifiedBefore = this.modifiedBefore,
                 modificationPeriod = this.modificationPeriod,
                 projectStates = this.projectStates,
+                excludeProjectStates = this.excludeProjectStates,
                 operationUser = this.operationUser == signedInUser ? userName : this.operationUser,
                 projectId = this.projectId,
                 projectName = this.projectName,
@@ -270,16 +270,14 @@ namespace CALTADEX.GxP.Lib
                                loginFails:     int.Parse(x.Attribute("loginFails")?.Value ?? "0"));
         }
 
-        /// <summary>
-        /// loginFails is not written, so a round trip through the reader resets it to 0.
-        /// </summary>
         public static XElement user(GxPUser u) {
             return new XElement("user",
                 new XAttribute("domain",       u.domain),
                 new XAttribute("name",         u.name),
                 new XAttribute("active",       u.active),
                 new XAttribute("permissions",  u.permissions.ToString()),
-                new XAttribute("userType",     u.userType.ToString()));
+                new XAttribute("userType",     u.userType.ToString()),
+                new XAttribute("loginFails",   u.loginFails));
         }
 
         // xml -> CFRPasswordValidationResult
@@ -306,7 +304,8 @@ namespace CALTADEX.GxP.Lib
                 machine = xml.Attribute("machine").Value,
                 logaction = xml.Attribute("action").Value,
                 timestamp = new DateTime(long.Parse(xml.Attribute("timestamp").Value)),
-                winuser = xml.Attribute("winuser").Value
+                winuser = xml.Attribute("winuser").Value,
+                vcuser = xml.Attribute("vcuser").Value
             };
         }
 
