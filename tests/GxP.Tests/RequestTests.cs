@@ -88,13 +88,13 @@ public class RequestTests(ServerFixture s)
     }
 
     [Fact]
-    public async Task AccessLogIsTabSeparatedText()
+    public async Task AccessLogIsCommaSeparatedText()
     {
         await s.req("validatePassword", args("user", "ann", "password", "ann-Pass1"));
         var res = await s.http.PostAsync("req", new StringContent(new XElement("request", new XAttribute("type", "accessLog"), new XElement("period", "6")).ToString()));
         Assert.Equal("text/csv", res.Content.Headers.ContentType!.MediaType);
         var lines = (await res.Content.ReadAsStringAsync()).Split('\n');
-        Assert.StartsWith("\"SYSTEM USER\"\t\"USER\"", lines[0]);
+        Assert.StartsWith("\"SYSTEM USER\",\"USER\"", lines[0]);
         Assert.Contains(lines, l => l.Contains("\"ann\"") && l.Contains("\"LogIn\""));
     }
 

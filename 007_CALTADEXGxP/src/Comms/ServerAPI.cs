@@ -579,7 +579,7 @@ namespace CALTADEX.GxP.Comms
             IEnumerable<GxPLogEvent> log)
         {
             string csvLine(string[] cols) =>
-                string.Join("\t", cols.Select(s => "\"" + s?.Replace("\"", "\"\"") + "\"")) + "\n";
+                string.Join(",", cols.Select(s => "\"" + s?.Replace("\"", "\"\"") + "\"")) + "\n";
             var dat = new StringBuilder();
             dat.Append(csvLine(new[] { "SYSTEM USER", "USER", "MACHINE", "TIMESTAMP", "ACTION", "CONTENT" }));
 
