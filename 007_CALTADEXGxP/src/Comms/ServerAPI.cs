@@ -211,7 +211,7 @@ namespace CALTADEX.GxP.Comms
             CFRPasswordValidationResult result = validateUser(c, u, xml.Element("password1").Value);
             // One person cannot fill both stand-in slots.
             CFRPasswordValidationResult result2 = impersonator2 == impersonator1
-                ? new CFRPasswordValidationResult() { validated = false, reason = "same user as user1", userType = u2?.userType ?? default }
+                ? new CFRPasswordValidationResult() { validated = false, reason = "same user as user1" }
                 : validateUser(c, u2, xml.Element("password2").Value);
 
             CFRDB.transaction(c.connection, (q) =>
