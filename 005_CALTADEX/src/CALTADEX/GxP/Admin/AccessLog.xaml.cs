@@ -27,7 +27,7 @@ public partial class AccessLog: Window {
     _export.Click += (_, __) => {
       // Nothing is exported until a list has loaded and both dates are set, since the file name
       // uses both.
-      if (!(_list.ItemsSource is IEnumerable<GxPLogEvent> les) || !_from.SelectedDate.HasValue || !_to.SelectedDate.HasValue) return;
+      if (!(_list.ItemsSource is IEnumerable<GxPLogEvent> events) || !_from.SelectedDate.HasValue || !_to.SelectedDate.HasValue) return;
       var d = new SaveFileDialog() { RestoreDirectory = true
                                    , Filter           = "CSV Files|*.csv|All Files|*.*"
                                    , Title            = "Export Access Log as CSV"
@@ -38,9 +38,9 @@ public partial class AccessLog: Window {
           // An error while opening or writing the file is shown in a message box rather than
           // closing the window.
           using var w = new StreamWriter(d.FileName);
-          w.WriteLine(cm(new[] { "SYSTEM USER", "USER", "MACHINE", "TIMESTAMP", "ACTION", "CONTENT" }));
-          foreach (var e in les)
-            w.WriteLine(cm(new[] { e.winuser, e.vcuser, e.machine, e.timestamp.ToString("g"), e.logaction, e.logcontent }));
+          w.WriteLine(csvRow(new[] { "SYSTEM USER", "USER", "MACHINE", "TIMESTAMP", "ACTION", "CONTENT" }));
+          foreach (var e in events)
+            w.WriteLine(csvRow(new[] { e.winuser, e.vcuser, e.machine, e.timestamp.ToString("g"), e.logaction, e.logcontent }));
         } catch (Exception x) { MessageBox.Show(x.Message, "Export CSV", MessageBoxButton.OK, MessageBoxImage.Error); }
     };
   }
@@ -63,5 +63,5 @@ public partial class AccessLog: Window {
 
   // make CSV content row:
   
-  internal static string cm(string[] cols) => string.Join(",", cols.Select(s => "\"" + s?.Replace("\"", "\"\"") + "\""));
+  internal static string csvRow(string[] cols) => string.Join(",", cols.Select(s => "\"" + s?.Replace("\"", "\"\"") + "\""));
 }
