@@ -362,12 +362,12 @@ namespace CALTADEX.GxP.Admin {
         private void onChangeHTTPPort(object sender, RoutedEventArgs e) {
             // Runs on LostFocus. Text that fails to parse is saved as 17080 instead of being
             // rejected, and the one-way binding then shows that value.
-            updateServerConfig(c => { c.httpPort = f.parse.int_32(((TextBox)sender).Text, 17080); });
+            updateServerConfig(c => { c.httpPort = f.parse.int_32(((TextBox)sender).Text, Config.def.httpPort); });
         }
 
         private void onChangeHTTPSPort(object sender, RoutedEventArgs e) {
             // Text that fails to parse is saved as 17443.
-            updateServerConfig(c => { c.httpsPort = f.parse.int_32(((TextBox)sender).Text, 17443); });
+            updateServerConfig(c => { c.httpsPort = f.parse.int_32(((TextBox)sender).Text, Config.def.httpsPort); });
         }
 
         private void onSetConfigEnableHTTP(object sender, BoolEventArgs e) {
