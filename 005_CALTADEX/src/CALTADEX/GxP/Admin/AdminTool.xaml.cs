@@ -349,9 +349,8 @@ namespace CALTADEX.GxP.Admin {
         /// </summary>
         private void updateServerConfig(Action<Config> updatefn) {
             updatefn(config!);
-            var x = Config.xml(config!);
             var fn = Path.Combine(cfr!.secureFolder.secureFolder, "server.config");
-            x.Save(fn);
+            Config.xml(config!).Save(fn);
             CFRDB.openRunClose(cfr!.connection, () => DataContext = MainWindowState.ConnetedState.updateWithConfig(state!));
         }
 
