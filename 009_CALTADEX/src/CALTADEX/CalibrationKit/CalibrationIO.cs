@@ -64,12 +64,12 @@ public static class IO
             name = xml.Element("wedge").Attribute("name")?.Value ?? "UNNAMED",
             unitName = xml.Element("wedge").Attribute("unit")?.Value ?? "Diffuse Density",
             unitSymbol = xml.Element("wedge").Attribute("symbol")?.Value ?? "",
-            steps = ((IEnumerable<double>)(xml.Element("wedge")?.Elements("step")?.Select((v) => XmlConvert.ToDouble(v.Value)))!)?.ToArray()
+            steps = (xml.Element("wedge")?.Elements("step")?.Select((v) => XmlConvert.ToDouble(v.Value)))?.ToArray()
                     ?? new double[] { },
         };
         // Every child of table is read, whatever its name, and the "n" count is ignored, so the
         // length comes from the elements present.
-        info.lookupTable = ((IEnumerable<double>)(xml.Element("table")?.Elements()?.Select((v) => XmlConvert.ToDouble(v.Value)))!)?.ToArray()
+        info.lookupTable = (xml.Element("table")?.Elements()?.Select((v) => XmlConvert.ToDouble(v.Value)))?.ToArray()
                            ?? new Double[] { };
         return info;
     }
