@@ -10,7 +10,7 @@ namespace ImageInspector;
 /// </summary>
 public partial class App : Application
 {
-    private static readonly string[] validFiles = new[] { ".jpg", ".png", ".gel", ".tif", ".tiff" };
+    private static readonly string[] imageExtensions = new[] { ".jpg", ".png", ".gel", ".tif", ".tiff" };
 
     private void onStartup(object sender, StartupEventArgs e)
     {
@@ -32,7 +32,7 @@ public partial class App : Application
                 // ".JPG" matches. A folder with no matching files yields an empty array, not an
                 // error.
                 files = Directory.EnumerateFiles(e.Args[0])
-                    .Where(f => validFiles.Contains(Path.GetExtension(f.ToLower())))
+                    .Where(f => imageExtensions.Contains(Path.GetExtension(f.ToLower())))
                     .ToArray();
             }
             else
