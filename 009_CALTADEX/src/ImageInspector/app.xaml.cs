@@ -39,8 +39,7 @@ public partial class App : Application
             {
                 files = e.Args;
             }
-            var w = new InspectorWindow(files);
-            w.ShowDialog();
+            new InspectorWindow(files).ShowDialog();
         }
         catch (Exception ex)
         {

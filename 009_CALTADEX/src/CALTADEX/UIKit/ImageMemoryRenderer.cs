@@ -35,8 +35,7 @@ namespace CALTADEX.UIKit {
 		public static BitmapRender bitmapRender(int outw, int outh, IEnumerable<imageComponent_t> imageComponents) {
 			// The buffer starts at zero, so each layer's colour adds onto the layers before it.
 			byte[] rgb = new byte[outw * outh * 3];
-			var ic = imageComponents.ToArray();
-			foreach(imageComponent_t component in ic) {
+			foreach(imageComponent_t component in imageComponents.ToArray()) {
 				Func<double, Colori> cspec = FalseColorMapper.mapFromDisplaySettings(component.colorSpectrum);
 				int _rmax = component.range.hi;
 				int _rmin = component.range.lo;
