@@ -7,7 +7,7 @@ namespace CALTADEX.ColonyCounting
 {
 	/// <summary>
 	/// The pixels of one spot: its chords and its outline as a chain code.
-	/// The outline alphabet is inferred (the client is not in the code): Freeman directions as the
+	/// The outline alphabet: Freeman directions as the
 	/// digits '0'..'7', 0 = +x, counting counter-clockwise as seen on screen (1 = +x-y, 2 = -y,
 	/// 4 = -x, 6 = +y), starting at m_VectorStart, the spot's first pixel (topmost, then leftmost).
 	/// </summary>

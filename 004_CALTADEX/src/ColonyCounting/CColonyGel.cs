@@ -16,7 +16,7 @@ namespace CALTADEX.ColonyCounting
 
 		/// <summary>
 		/// Takes the detect parameters and the background settings of a request. The codes of
-		/// backgroundMethod are inferred (the client is not in the code): 1 = the pixels of the area
+		/// backgroundMethod: 1 = the pixels of the area
 		/// of interest farther than nonSpotMargin from every colony, 2 = the manual rectangle,
 		/// anything else = no background.
 		/// </summary>

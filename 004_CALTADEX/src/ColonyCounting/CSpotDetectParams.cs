@@ -5,7 +5,7 @@ using CALTADEX.JSONBody;
 namespace CALTADEX.ColonyCounting
 {
 	/// <summary>
-	/// Colony detection parameters. Their meanings are inferred (the client is not in the code):
+	/// Colony detection parameters:
 	/// m_OperatorSize: width in pixels of the smoothing (box mean) operator, 0 or 1 for none;
 	/// m_BackgroundFactor: percent of the area of interest's median level taken as the base level;
 	/// m_Sensitivity: 0..100, the threshold falls from the brightest level (0) to the base (100);

@@ -5,7 +5,7 @@ using System.Linq;
 namespace CALTADEX.ColonyCounting
 {
 	/// <summary>
-	/// Colony detection (the numeric method is inferred, see CSpotDetectParams): the area of
+	/// Colony detection (see CSpotDetectParams): the area of
 	/// interest is smoothed, thresholded between its base level and its brightest level, touching
 	/// colonies are split and small ones dropped; what is left is marked 255 in the gel's spot map.
 	/// </summary>

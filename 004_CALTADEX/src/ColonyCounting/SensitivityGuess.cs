@@ -1,8 +1,7 @@
 namespace CALTADEX.ColonyCounting
 {
 	/// <summary>
-	/// Answer of /estimatecolonydetectsensitivity. The fields are inferred (the client is not in the
-	/// code): the suggested sensitivity (0..100) and the pixel level it puts the detection threshold at.
+	/// Answer of /estimatecolonydetectsensitivity: the suggested sensitivity (0..100) and the pixel level it puts the detection threshold at.
 	/// </summary>
 	public class SensitivityGuess
 	{

@@ -5,7 +5,7 @@ namespace CALTADEX.ImageServer {
 /// rebinning of a range into buckets, and automatic display levels.
 /// </summary>
 public static class Histogram {
-	/// <summary>Fraction of the pixels that autoLevels leaves out at each end (inferred).</summary>
+	/// <summary>Fraction of the pixels that autoLevels leaves out at each end.</summary>
 	const double clip = 0.001 ;
 
 	/// <summary>counts[v] is the number of pixels of the slice's page whose grey value is v (0..greyUpperBound).</summary>

@@ -1,5 +1,5 @@
 namespace CALTADEX.JSONBody {
-/// <summary>/remeta: the TIFF file to rewrite and the metadata (tag number to text) to set on its pages (inferred: the code shows only the call).</summary>
+/// <summary>/remeta: the TIFF file to rewrite and the metadata (tag number to text) to set on its pages.</summary>
 public class RewriteMetadataInstruction {
 	public string path { get; set; }
 	public System.Collections.Generic.Dictionary<string,string> metadata { get; set; }

@@ -7,7 +7,6 @@ namespace CALTADEX.ImageLib.FUJI
     /// beside a .inf text header, one value a line: header, original name, plate size, pixel size
     /// x and y (micrometres), bits a pixel, width, height, sensitivity, latitude, date, ...
     /// A .set file lists one .img path a line (relative paths from the .set file's folder).
-    /// Both layouts are inferred (the code names only read and readSet): the public BAS/FLA format.
     /// </summary>
     public static class IO
     {

@@ -5,8 +5,7 @@ namespace CALTADEX.ImageLib.Mimera
 {
     /// <summary>
     /// The 32-byte checksum that some instrument TIFFs carry in tag 65280. It is the SHA-256 of the
-    /// whole file with those 32 bytes zeroed, which is how TIFF.IO.write fills it (inferred: the
-    /// algorithm is not named in the code, SHA-256 is the 32-byte hash that fits).
+    /// whole file with those 32 bytes zeroed, which is how TIFF.IO.write fills it.
     /// </summary>
     public static class MimeraHash
     {

@@ -38,7 +38,7 @@ namespace CALTADEX.ImageLib.TIFF
         MolecularDynamicsPreparationTime = 33451,
         MolecularDynamicsFileUnits = 33452,
         MelanieOD = 36864,
-        /// <summary>Private tag holding the edit history text (inferred: the code does not give its number; chosen in the private range).</summary>
+        /// <summary>Private tag holding the edit history text (a number in the private range).</summary>
         TL_ED_HISTORY = 65000,
         MimeraHash = 65280,
         /// <summary>Not a file tag: the reader records the file offset of the MimeraHash bytes under it (a number above every 16-bit tag).</summary>

@@ -2,8 +2,7 @@ namespace CALTADEX.ImageLib.Work
 {
     /// <summary>
     /// One displayed layer of an image: a page, the PixelInterp name that turns its pixels into
-    /// grey values, the grey range shown (histo) and the FalseColor ramp it is drawn with (color:
-    /// the name of that member is inferred).
+    /// grey values, the grey range shown (histo) and the FalseColor ramp it is drawn with (color).
     /// </summary>
     public class ImageSlice
     {

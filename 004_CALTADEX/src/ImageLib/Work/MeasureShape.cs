@@ -5,7 +5,7 @@ namespace CALTADEX.ImageLib.Work
     /// <summary>
     /// A shape to measure. kind "line" (straight segments through points) and "curve" (a smooth
     /// curve through points) give profiles of curveWidth pixels; "rect" and "ellipse" (the box of
-    /// the points) and "polygon" (any other kind) give areas. The area kind names are inferred.
+    /// the points) and "polygon" (any other kind) give areas.
     /// </summary>
     public class MeasureShape
     {

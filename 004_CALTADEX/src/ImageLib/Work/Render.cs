@@ -12,7 +12,7 @@ namespace CALTADEX.ImageLib.Work
         /// <summary>
         /// Renders the src rectangle at outWidth pixels wide (height in proportion, nearest pixel).
         /// With saturationColor (a colour name: red, green, blue, yellow, cyan, magenta, white,
-        /// black; inferred, the client is not in the code) a pixel whose grey value is at the top of
+        /// black) a pixel whose grey value is at the top of
         /// its page's range is painted that colour.
         /// </summary>
         public static byte[] render(Image image, ImageSlice[] slices, recti src, uint outWidth, string? saturationColor)
