@@ -286,10 +286,10 @@ namespace CALTADEX.ImageLib.TIFF
                 FileAccess.ReadWrite
             );
 
-            async Task ll(uint x) {
+            async Task writeLong(uint x) {
                 await dest.WriteAsync(BitConverter.GetBytes(x));
             }
-            Func<ushort, Task> li = async (ushort x) => {
+            Func<ushort, Task> writeShort = async (ushort x) => {
                 await dest.WriteAsync(BitConverter.GetBytes(x));
             };
 
@@ -302,9 +302,9 @@ namespace CALTADEX.ImageLib.TIFF
                 (byte)(BitConverter.IsLittleEndian ? 'I' : 'M'),
                 (byte)(BitConverter.IsLittleEndian ? 'I' : 'M')
             });
-            await li(42);
+            await writeShort(42);
             long firstOFDMarkerPos = dest.Position;
-            await ll(0);
+            await writeLong(0);
 
             // Store deferred pointer writes.
             var deferredWrites = new List<DeferredWrite>();
@@ -377,17 +377,17 @@ namespace CALTADEX.ImageLib.TIFF
 
                 pageLocations[pagei].stripByteCountArrayPos=dest.Position;
                 foreach(long sz in pageLocations[pagei].stripByteCount){
-                    await ll((uint)sz);
+                    await writeLong((uint)sz);
                 }
                 pageLocations[pagei].stripOffsetArrayPos=dest.Position;
                 foreach(long x in pageLocations[pagei].stripOffset){
-                    await ll((uint)x);
+                    await writeLong((uint)x);
                 }
             }
 
             long startOfIFDs = dest.Position;
             dest.Position = firstOFDMarkerPos;
-            await ll((uint)startOfIFDs);
+            await writeLong((uint)startOfIFDs);
             dest.Position = startOfIFDs;
 
 
@@ -398,9 +398,9 @@ namespace CALTADEX.ImageLib.TIFF
                 object val
             )
             {
-                await li((ushort)id);
-                await li((ushort)typ);
-                await ll(count);
+                await writeShort((ushort)id);
+                await writeShort((ushort)typ);
+                await writeLong(count);
                 if(typ == TiffType.ascii ||
                     typ == TiffType.@byte ||
                     typ == TiffType.rational)
@@ -411,7 +411,7 @@ namespace CALTADEX.ImageLib.TIFF
                         data = val
                     };
                     deferredWrites.Add(def);
-                    await ll(0u);
+                    await writeLong(0u);
                     return def;
                 }
                 throw new NotSupportedException("Undeferrable type");
@@ -420,9 +420,9 @@ namespace CALTADEX.ImageLib.TIFF
             async Task writeAscii(TagID id, string ascii) {
                 if (ascii.Length <= 4) {
                     // Four bytes or less stand in the entry itself.
-                    await li((ushort)id);
-                    await li((ushort)TiffType.ascii);
-                    await ll((uint)ascii.Length);
+                    await writeShort((ushort)id);
+                    await writeShort((ushort)TiffType.ascii);
+                    await writeLong((uint)ascii.Length);
                     byte[] inline = new byte[4];
                     Encoding.ASCII.GetBytes(ascii, 0, ascii.Length, inline, 0);
                     await dest.WriteAsync(inline);
@@ -437,15 +437,15 @@ namespace CALTADEX.ImageLib.TIFF
             }
 
             async Task write(TagID id, TiffType typ, uint count, object val) {
-                await li((ushort)id);
-                await li((ushort)typ);
-                await ll(count);
+                await writeShort((ushort)id);
+                await writeShort((ushort)typ);
+                await writeLong(count);
                 if (typ == TiffType.word) {
                     assertType(val, typeof(ushort));
-                    await ll((ushort)val);
+                    await writeLong((ushort)val);
                 } else if (typ == TiffType.dword) {
                     assertType(val, typeof(uint));
-                    await ll((uint)val);
+                    await writeLong((uint)val);
                 } else {
                     throw new NotSupportedException("Bad type");
                 }
@@ -502,7 +502,7 @@ namespace CALTADEX.ImageLib.TIFF
                     (gotMimeraHashTag   ? 1 : 0)
                 );
 
-                await li(newTags);
+                await writeShort(newTags);
                 await write(
                     TagID.ImageWidth,
                     TiffType.dword,
@@ -698,7 +698,7 @@ namespace CALTADEX.ImageLib.TIFF
                     );
                 }
 
-                await ll(
+                await writeLong(
                     (pagei == image.page.Length-1) ? 0 : 
                         (uint)(dest.Position + 4)
                 );
@@ -707,7 +707,7 @@ namespace CALTADEX.ImageLib.TIFF
             foreach(DeferredWrite deferred in deferredWrites) {
                 long actualPos = dest.Position;
                 dest.Position = deferred.pointerPosition;
-                await ll((uint)actualPos);
+                await writeLong((uint)actualPos);
                 dest.Position = actualPos;
                 deferred.dataPosition = actualPos;
 
@@ -721,8 +721,8 @@ namespace CALTADEX.ImageLib.TIFF
                     break;
                 case double d:
                     (var num, var denom) = fractionalize(d);
-                    await ll(num);
-                    await ll(denom);
+                    await writeLong(num);
+                    await writeLong(denom);
                     break;
                 default: throw new NotSupportedException("Unsupported deferral");
                 }
