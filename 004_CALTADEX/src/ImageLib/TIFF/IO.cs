@@ -303,7 +303,7 @@ namespace CALTADEX.ImageLib.TIFF
                 (byte)(BitConverter.IsLittleEndian ? 'I' : 'M')
             });
             await writeShort(42);
-            long firstOFDMarkerPos = dest.Position;
+            long firstIFDMarkerPos = dest.Position;
             await writeLong(0);
 
             // Store deferred pointer writes.
@@ -386,7 +386,7 @@ namespace CALTADEX.ImageLib.TIFF
             }
 
             long startOfIFDs = dest.Position;
-            dest.Position = firstOFDMarkerPos;
+            dest.Position = firstIFDMarkerPos;
             await writeLong((uint)startOfIFDs);
             dest.Position = startOfIFDs;
 
@@ -491,7 +491,7 @@ namespace CALTADEX.ImageLib.TIFF
                         "" + ((int)TagID.MimeraHash).ToString()
                     )
                 );
-                ushort newTags = (ushort)(
+                ushort entryCount = (ushort)(
                     20 + // Mandatory tags
                     (gotMelanieOD       ? 1 : 0) +
                     (gotMdFileTag       ? 1 : 0) +
@@ -502,7 +502,7 @@ namespace CALTADEX.ImageLib.TIFF
                     (gotMimeraHashTag   ? 1 : 0)
                 );
 
-                await writeShort(newTags);
+                await writeShort(entryCount);
                 await write(
                     TagID.ImageWidth,
                     TiffType.dword,
@@ -1086,7 +1086,7 @@ namespace CALTADEX.ImageLib.TIFF
                 CompressionType.Lzw or CompressionType.LzwHorizontalDiff =>
                     a => new LZW(a),
                 CompressionType.None =>
-                    fo,
+                    passThrough,
                 _ => null
             };
 
@@ -1104,22 +1104,22 @@ namespace CALTADEX.ImageLib.TIFF
             }
 
             var stripOffsets     = Tag.find(tags, TagID.StripOffsets).integerArray().Item1;
-            Tag stripOffsetsTag    = Tag.find(tags, TagID.StripByteCounts);
-            Tag rowsPerStripOffsetTag = Tag.find(tags, TagID.RowsPerStrip);
+            Tag stripByteCountsTag    = Tag.find(tags, TagID.StripByteCounts);
+            Tag rowsPerStripTag = Tag.find(tags, TagID.RowsPerStrip);
 
-            uint rowsPerStrip = rowsPerStripOffsetTag == null
+            uint rowsPerStrip = rowsPerStripTag == null
                 ? ctx.imageHeight
-                : rowsPerStripOffsetTag.intValue > ctx.imageHeight
+                : rowsPerStripTag.intValue > ctx.imageHeight
                     ? ctx.imageHeight
-                    : rowsPerStripOffsetTag.intValue;
+                    : rowsPerStripTag.intValue;
             uint numStrips;
 
-            var x = stripOffsetsTag==null ?
+            var stripByteCounts = stripByteCountsTag==null ?
                 (new Func<int, uint>(ctx.wholeImageByteCount), (int)1)
                 :
-                stripOffsetsTag.integerArray();
-            var stripByteCountGetter = x.Item1;
-            numStrips = (uint)x.Item2;
+                stripByteCountsTag.integerArray();
+            var stripByteCountGetter = stripByteCounts.Item1;
+            numStrips = (uint)stripByteCounts.Item2;
 
             ChunkedPixelBuffer chunkedBuffer = null;
             ushort[] shortBuffer = null;
@@ -1206,7 +1206,7 @@ namespace CALTADEX.ImageLib.TIFF
         }
 
         // Pass-through used when strip data is not compressed.
-        internal static Stream fo(Stream a) => a;
+        internal static Stream passThrough(Stream a) => a;
 
         private static CompressionType
         establishCompressionTechnique(Tag[] tags)
