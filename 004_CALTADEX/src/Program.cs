@@ -195,8 +195,8 @@ namespace CALTADEX
                         using (var ios = new StreamReader(request.InputStream))
                         {
                             var body = request.QueryString["props"];
-                            var raw = JsonSerializer.Deserialize(body, typeof(LineCutoutBody));
-                            var result = srv.lineCutout((raw as LineCutoutBody).slice, (raw as LineCutoutBody).points, (raw as LineCutoutBody).width);
+                            var raw = JsonSerializer.Deserialize(body, typeof(LineCutoutBody)) as LineCutoutBody;
+                            var result = srv.lineCutout(raw.slice, raw.points, raw.width);
 
                             ctx.Response.ContentType = "image/png";
                             ctx.Response.ContentLength64 = result.Length;
@@ -255,9 +255,9 @@ namespace CALTADEX
                         using (var ios = new StreamReader(request.InputStream))
                         {
                             var body = await ios.ReadToEndAsync();
-                            var raw = JsonSerializer.Deserialize(body, typeof(MeasureBody));
+                            var raw = JsonSerializer.Deserialize(body, typeof(MeasureBody)) as MeasureBody;
 
-                            var measurements = srv.measure((raw as MeasureBody).slice, (raw as MeasureBody).background, (raw as MeasureBody).shapes);
+                            var measurements = srv.measure(raw.slice, raw.background, raw.shapes);
 
                             await writeJson(ctx.Response, measurements);
                             break;
@@ -268,9 +268,9 @@ namespace CALTADEX
                         using (var ios = new StreamReader(request.InputStream))
                         {
                             var body = await ios.ReadToEndAsync();
-                            var raw = JsonSerializer.Deserialize(body, typeof(AutoTraceBody));
+                            var raw = JsonSerializer.Deserialize(body, typeof(AutoTraceBody)) as AutoTraceBody;
 
-                            var outline = srv.autoTrace((raw as AutoTraceBody).slice, (raw as AutoTraceBody).x, (raw as AutoTraceBody).y, (raw as AutoTraceBody).threshold, (raw as AutoTraceBody).bounds);
+                            var outline = srv.autoTrace(raw.slice, raw.x, raw.y, raw.threshold, raw.bounds);
 
                             await writeJson(ctx.Response, outline);
                             break;

@@ -531,7 +531,7 @@ namespace CALTADEX.ImageLib.TIFF
                     TagID.PhotometricInterpretation,
                     TiffType.word,
                     1,
-                    (ushort)photo
+                    photo
                 );
                 await write(
                     TagID.RowsPerStrip,
@@ -657,7 +657,7 @@ namespace CALTADEX.ImageLib.TIFF
                         TagID.MolecularDynamicsScalePixel,
                         TiffType.rational,
                         1,
-                        (double)(((double[])page.metadata["33446"])[0])
+                        ((double[])page.metadata["33446"])[0]
                     );
                 }
                 if (gotMdPrepDateTag) {
@@ -1115,7 +1115,7 @@ namespace CALTADEX.ImageLib.TIFF
             uint numStrips;
 
             var stripByteCounts = stripByteCountsTag==null ?
-                (new Func<int, uint>(ctx.wholeImageByteCount), (int)1)
+                (new Func<int, uint>(ctx.wholeImageByteCount), 1)
                 :
                 stripByteCountsTag.integerArray();
             var stripByteCountGetter = stripByteCounts.Item1;
@@ -1273,7 +1273,7 @@ namespace CALTADEX.ImageLib.TIFF
             ushort[] dest,
             long offset
         ) {
-            int reps = (int)bufferlen / 2; // 16-bit samples, int division fine
+            int reps = bufferlen / 2; // 16-bit samples, int division fine
             
             for (int i = 0; i < reps; ++i) {
                 dest[i + offset] = byteOrder.ToUInt16(

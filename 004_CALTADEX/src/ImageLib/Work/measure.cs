@@ -82,7 +82,7 @@ namespace CALTADEX.ImageLib.Work
                 if (isProfileKind(s.kind)) {
                     return new LineMeasurement {
                         shapeRef = j, 
-                            length = (int)rasterized[j].points.Length,
+                            length = rasterized[j].points.Length,
                             profileRaw = new double[rasterized[j].points.Length],
                             profile = new double[rasterized[j].points.Length],
                             volume = new double[rasterized[j].points.Length],
@@ -415,10 +415,10 @@ namespace CALTADEX.ImageLib.Work
         private static List<vec2i> calculateEdgePoints(recti floodArea, bool[,] floodMask) {
             List<vec2i> edgePoints = new List<vec2i>();
             List<vec2i> edgePointsBot = new List<vec2i>();
-            for (int j = 0; j < (int) floodArea.h; j++) { // left edge
+            for (int j = 0; j < floodArea.h; j++) { // left edge
                 bool set = false;
                 vec2i edge = default(vec2i), edgeBot = default(vec2i);
-                for (int i = 0; i < (int)floodArea.w; i++) {
+                for (int i = 0; i < floodArea.w; i++) {
                     if (floodMask[i, j] == true) {
                         if (!set) {
                             edge.set(i + floodArea.left, j + floodArea.top);
@@ -610,7 +610,7 @@ namespace CALTADEX.ImageLib.Work
                 lastMax = Math.Max(lastMax, aa);
             }
             double ball_scale = lastMax / 6;
-            int width = (int) data.Length;
+            int width = data.Length;
             double[] background = new double[data.Length];
             // sphere versus circle: Rolling ball is computed as a sphere (to accomodate
             // offsets in y), but we are only need to compute as a radius, so we scale down.
@@ -685,7 +685,7 @@ namespace CALTADEX.ImageLib.Work
             for (int i = 0; i < cnt; ++i) {
                 if (Xi[i] < minVal) {
                     minVal = Xi[i];
-                    min_idx = (int)i;
+                    min_idx = i;
                 }
             }
 
@@ -701,7 +701,7 @@ namespace CALTADEX.ImageLib.Work
 
                 // Once the minimum is reached, the last segment runs from the current anchor down
                 // to the minimum itself.
-                if (((int)(min_idx) == ii)) {   // has min_val been reached ? -> simple calculation with k² = k
+                if ((min_idx == ii)) {   // has min_val been reached ? -> simple calculation with k² = k
                     double k = (XL - YII) / (prevII - ii);     // gradient between current point and last point with gradient k[i-1] != k[i]
 
                     double intercept = XL - (k * prevII);
@@ -748,7 +748,7 @@ namespace CALTADEX.ImageLib.Work
             prevII = cnt - 1;
             toggle = false;
             // sample further
-            for (int ii = (int)(cnt - 2); ii > (min_idx - 1); --ii) {
+            for (int ii = cnt - 2; ii > (min_idx - 1); --ii) {
                 double k2;           // gradient between current point and min_val point
                 double YII = Xi[ii];
 
