@@ -299,9 +299,8 @@ namespace CALTADEX
                         using (var ios = new StreamReader(request.InputStream))
                         {
                             var body = await ios.ReadToEndAsync();
-                            var raw = JsonSerializer.Deserialize(body, typeof(DetectColonyBody));
-                            var f = raw as DetectColonyBody;
-                            var points = srv.detectColonies(f);
+                            var o = JsonSerializer.Deserialize(body, typeof(DetectColonyBody)) as DetectColonyBody;
+                            var points = srv.detectColonies(o);
                             await writeJson(ctx.Response, points);
                             break;
                         }
@@ -311,9 +310,8 @@ namespace CALTADEX
                         using (var ios = new StreamReader(request.InputStream))
                         {
                             var body = await ios.ReadToEndAsync();
-                            var raw = JsonSerializer.Deserialize(body, typeof(DetectColonyBody));
-                            var f = raw as DetectColonyBody;
-                            var sensitivityGuess = srv.estimateColonyCountingSensitivity(f!.slice.intensity, f.slice.page, CSpotDetectParams.fromJSON(f.detectParams));
+                            var o = JsonSerializer.Deserialize(body, typeof(DetectColonyBody)) as DetectColonyBody;
+                            var sensitivityGuess = srv.estimateColonyCountingSensitivity(o!.slice.intensity, o.slice.page, CSpotDetectParams.fromJSON(o.detectParams));
 
                             await writeJson(ctx.Response, sensitivityGuess);
                             break;
@@ -324,8 +322,7 @@ namespace CALTADEX
                         using (var ios = new StreamReader(request.InputStream))
                         {
                             var body = await ios.ReadToEndAsync();
-                            var raw = JsonSerializer.Deserialize(body, typeof(ProcessColonyBody));
-                            var o = raw as ProcessColonyBody;
+                            var o = JsonSerializer.Deserialize(body, typeof(ProcessColonyBody)) as ProcessColonyBody;
                             var processed = srv.processColonies(o!);
 
                             await writeJson(ctx.Response, processed);
@@ -337,8 +334,7 @@ namespace CALTADEX
                         using (var ios = new StreamReader(request.InputStream))
                         {
                             var body = await ios.ReadToEndAsync();
-                            var raw = JsonSerializer.Deserialize(body, typeof(MeasureColonyBody));
-                            var o = raw as MeasureColonyBody;
+                            var o = JsonSerializer.Deserialize(body, typeof(MeasureColonyBody)) as MeasureColonyBody;
                             var measurements = srv.measureColonies(o!);
 
                             await writeJson(ctx.Response, measurements);
@@ -350,8 +346,7 @@ namespace CALTADEX
                         using (var ios = new StreamReader(request.InputStream))
                         {
                             var body = await ios.ReadToEndAsync();
-                            var raw = JsonSerializer.Deserialize(body, typeof(SplitColonyBody));
-                            var o = raw as SplitColonyBody;
+                            var o = JsonSerializer.Deserialize(body, typeof(SplitColonyBody)) as SplitColonyBody;
                             var processed = srv.splitColonies(o!);
 
                             await writeJson(ctx.Response, processed);
@@ -363,8 +358,7 @@ namespace CALTADEX
                         using (var ios = new StreamReader(request.InputStream))
                         {
                             var body = await ios.ReadToEndAsync();
-                            var raw = JsonSerializer.Deserialize(body, typeof(EditInstruction));
-                            var o = raw as EditInstruction;
+                            var o = JsonSerializer.Deserialize(body, typeof(EditInstruction)) as EditInstruction;
                             srv.editImage(o);
                             await writeJson(ctx.Response, imageInfoJson(srv.image));
                             break;
@@ -375,8 +369,7 @@ namespace CALTADEX
                         using (var ios = new StreamReader(request.InputStream))
                         {
                             var body = await ios.ReadToEndAsync();
-                            var raw = JsonSerializer.Deserialize(body, typeof(WriteImageBody));
-                            var o = raw as WriteImageBody;
+                            var o = JsonSerializer.Deserialize(body, typeof(WriteImageBody)) as WriteImageBody;
                             await srv.write(o);
                             await writeJson(ctx.Response, imageInfoJson(srv.image));
                             break;
@@ -387,8 +380,7 @@ namespace CALTADEX
                         using (var ios = new StreamReader(request.InputStream))
                         {
                             var body = await ios.ReadToEndAsync();
-                            var raw = JsonSerializer.Deserialize(body, typeof(RewriteMetadataInstruction));
-                            var o = raw as RewriteMetadataInstruction;
+                            var o = JsonSerializer.Deserialize(body, typeof(RewriteMetadataInstruction)) as RewriteMetadataInstruction;
                             await Cy5Import.API.Meta.Rewrite(o);
                             await writeJson(ctx.Response, new { result = true });
                             break;

@@ -165,8 +165,7 @@ public static class Edit {
 		int ind=0;
 
 		ushort GetPixelValueAtOffsetS(int x,int y,int w) {
-			var pPix16Orig = page.pixels ;
-			return pPix16Orig[y*page.width*page.samplesPerPixel + x*page.samplesPerPixel + w] ;
+			return page.pixels[y*page.width*page.samplesPerPixel + x*page.samplesPerPixel + w] ;
 		}
 
 		void SetPixelValueIndex(int idx,ushort z) {

@@ -20,8 +20,8 @@ public class RealServer {
 		}
 
 		return ImageLib.Work.ImageSlice.assignFluorColors((image.type == "TIFF" && image.page.Length == 1 && image.page[0].samplesPerPixel > 1)
-			? Enumerable.Range(0,image.page[0].samplesPerPixel).Select((i) => { var slice = ImageLib.Work.ImageSlice.defaultSlice(image.page[0],0) ; slice.intensity = i == 0 ? ImageLib.Work.PixelInterp.rgbToGreySelectRed : i == 1 ? ImageLib.Work.PixelInterp.rgbToGreySelectGreen : ImageLib.Work.PixelInterp.rgbToGreySelectBlue ; if (image.page[0].pixels is not ImageLib.ChunkedPixelBuffer) { ImageLib.range_t ar = Histogram.autoLevels(histogramCounts(slice)) ; slice.histo = ar ; } return slice ; }).ToArray()
-			: image.page.Select((p,i) => { ImageLib.Work.ImageSlice sl = ImageLib.Work.ImageSlice.defaultSlice(p,i) ; if (p.pixels is not ImageLib.ChunkedPixelBuffer) { ImageLib.range_t ar = Histogram.autoLevels(histogramCounts(sl)) ; sl.histo = ar ; } return sl ; }).ToArray()
+			? Enumerable.Range(0,image.page[0].samplesPerPixel).Select((i) => { var slice = ImageLib.Work.ImageSlice.defaultSlice(image.page[0],0) ; slice.intensity = i == 0 ? ImageLib.Work.PixelInterp.rgbToGreySelectRed : i == 1 ? ImageLib.Work.PixelInterp.rgbToGreySelectGreen : ImageLib.Work.PixelInterp.rgbToGreySelectBlue ; if (image.page[0].pixels is not ImageLib.ChunkedPixelBuffer) { slice.histo = Histogram.autoLevels(histogramCounts(slice)) ; } return slice ; }).ToArray()
+			: image.page.Select((p,i) => { ImageLib.Work.ImageSlice sl = ImageLib.Work.ImageSlice.defaultSlice(p,i) ; if (p.pixels is not ImageLib.ChunkedPixelBuffer) { sl.histo = Histogram.autoLevels(histogramCounts(sl)) ; } return sl ; }).ToArray()
 			) ;
 	}
 

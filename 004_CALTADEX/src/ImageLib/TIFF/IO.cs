@@ -806,8 +806,7 @@ namespace CALTADEX.ImageLib.TIFF
                 ++tagIndex;
             }
 
-            byte[] rd = await getBytes(stream, 4);
-            uint nextDirectoryPosition = byteOrder.ToUInt32(rd, 0);
+            uint nextDirectoryPosition = byteOrder.ToUInt32(await getBytes(stream, 4), 0);
 
             return new IFD {
                 nextDirectoryPosition = nextDirectoryPosition,

@@ -101,8 +101,7 @@ namespace CALTADEX.ImageLib.TIFF
                 (i < maxGrayLevel) ? Math.Log10((65535-i)/65535) : Math.Log10(0);
             
             // contracts say equation will be quadratic
-            var d = ca*gn*gn + cb*gn + cc;
-            return d;
+            return ca*gn*gn + cb*gn + cc;
         }
     }
 }

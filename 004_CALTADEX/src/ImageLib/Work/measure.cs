@@ -23,12 +23,11 @@ namespace CALTADEX.ImageLib.Work
         /// </summary>
         public static double[] intensity(Image image, ImageSlice[] slices, int x, int y) {
             Page page = image.page[slices[0].page];
-            Page[] pageSlices = image.page;
             if (x < 0 || y < 0 || x >= page.width || y >= page.height) { // out of bounds
                 return new double[1];
             }
             return slices.Select((s) => {
-                var pixel = PixelInterp.pixelInterpNamed(s.intensity, pageSlices[s.page].greyUpperBound);
+                var pixel = PixelInterp.pixelInterpNamed(s.intensity, image.page[s.page].greyUpperBound);
                 return image.page[s.page].intensity(pixel(image.page[s.page], x, y));
             }).ToArray();
         }
@@ -527,11 +526,10 @@ namespace CALTADEX.ImageLib.Work
         /// </summary>
         public static IEnumerable<vec2i> autoTrace(Image image, ImageSlice slice, int x, int y, int threshold, int bounds) {
             Page page = image.page[slice.page];
-            Page[] pageSlices = image.page;
             if (x < 0 || y < 0 || x >= page.width || y >= page.height) { // out of bounds
                 return null;
             }
-            var pixel = PixelInterp.pixelInterpNamed(slice.intensity, pageSlices[slice.page].greyUpperBound);
+            var pixel = PixelInterp.pixelInterpNamed(slice.intensity, image.page[slice.page].greyUpperBound);
 
             int min = (int)(image.page[slice.page].intensity(pixel(image.page[slice.page], x, y)) - threshold);
 
