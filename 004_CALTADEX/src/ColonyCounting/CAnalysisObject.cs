@@ -73,7 +73,7 @@ namespace CALTADEX.ColonyCounting
 		/// <summary>
 		/// Nothing needs to happen after colony spot detection.
 		/// </summary>
-		protected override void PostDetectSpots( bool m_bRet )
+		protected override void PostDetectSpots( bool bRet )
 		{
 		}
 	}

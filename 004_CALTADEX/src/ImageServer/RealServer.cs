@@ -96,8 +96,8 @@ public class RealServer {
 
 		ge.applySettings(mp.detectParams,mp.backgroundSubtract);
 
-		foreach (var chorda in mp.spots)
-			foreach (var chord in chorda)
+		foreach (var spotChords in mp.spots)
+			foreach (var chord in spotChords)
 				ge.m_pUnmeasuredGelMap.DrawChord(chord.x,chord.y,chord.w,255) ;
 
 		ge.MeasureSpots();

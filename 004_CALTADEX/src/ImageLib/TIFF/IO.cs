@@ -187,7 +187,7 @@ namespace CALTADEX.ImageLib.TIFF
                                 uint u = gelUnits.intValue;
                                 double multiplier = 1/(Math.Pow(10, u));
 
-                                double[] ddarr =
+                                double[] responseCurve =
                                     gelLin.wordArrayValue!=null ?
                                         gelLin.wordArrayValue
                                             .Select(x => x * multiplier)
@@ -199,8 +199,8 @@ namespace CALTADEX.ImageLib.TIFF
                                         :
                                             null;
 
-                                if (ddarr != null) {
-                                    page.calibration = new LookupCal(ddarr);
+                                if (responseCurve != null) {
+                                    page.calibration = new LookupCal(responseCurve);
                                 }
                             }
                         }
@@ -680,12 +680,12 @@ namespace CALTADEX.ImageLib.TIFF
                 }
 
                 if (gotMelanieOD) {
-                    byte[] md = page.metadata["36864"] as byte[];
+                    byte[] od = page.metadata["36864"] as byte[];
                     await deferWrite(
                         TagID.MelanieOD,
                         TiffType.@byte,
-                        (uint)md.Length,
-                        md
+                        (uint)od.Length,
+                        od
                     );
                 }
 

@@ -30,13 +30,13 @@ namespace CALTADEX.ImageLib.TIFF
                 ? byteOrder.ToUInt16(tagbytes, 6) : byteOrder.ToUInt32(tagbytes, 6);
 
             // XML part of data begins at the XML declaration
-            var xstart = Encoding.UTF8.GetString(tagbytes);
+            var text = Encoding.UTF8.GetString(tagbytes);
             // The XML is found by searching for its declaration; if none exists IndexOf returns -1
             // and Substring throws.
-            var xmlbegin = xstart.IndexOf("<?");
+            var xmlbegin = text.IndexOf("<?");
 
             // substr of the proper length or char count, gets us an XML doc
-            var xml = XElement.Parse(xstart.Substring(xmlbegin, (int)len));
+            var xml = XElement.Parse(text.Substring(xmlbegin, (int)len));
 
             return new MelanieCalibration(xml);
         }

@@ -9,12 +9,12 @@ namespace CALTADEX.ImageLib.Work
         {
             // Out-of-range coordinates give -1 instead of an inverted value, so callers can tell
             // they are outside the page. Inside the page, a source value v becomes maxVal - v.
-            return (c, x, y) =>
+            return (page, x, y) =>
             {
-                if (x < 0 || y < 0 || x >= c.width || y >= c.height)
+                if (x < 0 || y < 0 || x >= page.width || y >= page.height)
                     return -1;
                 else
-                    return maxVal - src(c, x, y);
+                    return maxVal - src(page, x, y);
             };
         }
 
@@ -24,9 +24,9 @@ namespace CALTADEX.ImageLib.Work
         /// <summary>
         /// Reads channel 0 unchanged.
         /// </summary>
-        public static int grey(Page c, int x, int y)
+        public static int grey(Page page, int x, int y)
         {
-            return c.grey(x, y, 0);
+            return page.grey(x, y, 0);
         }
 
         // rgb, approximate luminence, y' = 0.299r' + 0.587g' + 0.114b'
@@ -37,9 +37,9 @@ namespace CALTADEX.ImageLib.Work
         /// The weights sum to 1.0, so the result stays in the channel range. The cast truncates:
         /// 100, 200 and 50 give 30 + 118 + 5.5 = 153.5, which becomes 153.
         /// </summary>
-        public static int rgb(Page c, int x, int y)
+        public static int rgb(Page page, int x, int y)
         {
-            return (int)((c.grey(x, y, 0) * 0.30) + (c.grey(x, y, 1) * 0.59) + (c.grey(x, y, 2) * 0.11));
+            return (int)((page.grey(x, y, 0) * 0.30) + (page.grey(x, y, 1) * 0.59) + (page.grey(x, y, 2) * 0.11));
         }
 
         public static readonly string rgbToGreyInv = "rgbToGreyInv";
@@ -49,9 +49,9 @@ namespace CALTADEX.ImageLib.Work
         /// <summary>
         /// Returns channel 0 alone, whatever the constant declared above it says.
         /// </summary>
-        public static int r(Page c, int x, int y)
+        public static int r(Page page, int x, int y)
         {
-            return c.grey(x, y, 0);
+            return page.grey(x, y, 0);
         }
 
         public static readonly string rgbToGreySelectBlueInv = "rgbToGreySelectBlueInv";
@@ -60,9 +60,9 @@ namespace CALTADEX.ImageLib.Work
         /// <summary>
         /// Returns channel 1 alone.
         /// </summary>
-        public static int g(Page c, int x, int y)
+        public static int g(Page page, int x, int y)
         {
-            return c.grey(x, y, 1);
+            return page.grey(x, y, 1);
         }
 
         public static readonly string rgbToGreySelectGreenInv = "rgbToGreySelectGreenInv";
@@ -71,9 +71,9 @@ namespace CALTADEX.ImageLib.Work
         /// <summary>
         /// Returns channel 2 alone.
         /// </summary>
-        public static int b(Page c, int x, int y)
+        public static int b(Page page, int x, int y)
         {
-            return c.grey(x, y, 2);
+            return page.grey(x, y, 2);
         }
 
         public static readonly string rgbToGreySelectRedInv = "rgbToGreySelectRedInv";
@@ -87,11 +87,11 @@ namespace CALTADEX.ImageLib.Work
             // The result falls linearly with distance from colorVector. An exact match gives
             // maxVal and the opposite corner gives 0. The array is captured, not copied, so later
             // changes to it affect this interpreter.
-            return (c, x, y) =>
+            return (page, x, y) =>
             {
-                var r = c.grey(x, y, 0);
-                var g = c.grey(x, y, 1);
-                var b = c.grey(x, y, 2);
+                var r = page.grey(x, y, 0);
+                var g = page.grey(x, y, 1);
+                var b = page.grey(x, y, 2);
                 var vm = Math.Sqrt(
                     (colorVector[0] - r) * (colorVector[0] - r) +
                     (colorVector[1] - g) * (colorVector[1] - g) +
