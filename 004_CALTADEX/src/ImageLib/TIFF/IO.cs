@@ -971,7 +971,7 @@ namespace CALTADEX.ImageLib.TIFF
                 if(pt.count == 0) continue;
 
                 // Melanie tag:
-                if (pt.id == 36864 && pt.count == 1) {
+                if (pt.id == (uint)TagID.MelanieOD && pt.count == 1) {
                     int odDataSize = (int)(
                         stream.Length - byteOrder.ToUInt32(pt.offset, 0)
                     );
@@ -1030,7 +1030,7 @@ namespace CALTADEX.ImageLib.TIFF
                     )
                 );
 
-                if(pt.id == 65280) {// Mimera
+                if(pt.id == (uint)TagID.MimeraHash) {// Mimera
                     tags.Add(
                         new Tag(
                             TagID.MimeraHashLocation, 
