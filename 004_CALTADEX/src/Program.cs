@@ -54,13 +54,13 @@ namespace CALTADEX
 
             if (logFile != null)
             {
-                DateTime beforeTime = new DateTime(1970, 1, 1);
+                DateTime epoch = new DateTime(1970, 1, 1);
                 var fname = logFile.Substring(6);
                 log = async (msg) =>
                 {
                     try
                     {
-                        await Retry(5, 500, () => File.AppendAllTextAsync(fname, $"{Math.Floor(DateTime.Now.Subtract(beforeTime).TotalMilliseconds).ToString()}::{msg}\n"));
+                        await Retry(5, 500, () => File.AppendAllTextAsync(fname, $"{Math.Floor(DateTime.Now.Subtract(epoch).TotalMilliseconds).ToString()}::{msg}\n"));
                     }
                     catch (Exception) { } // the log file stayed unwritable: only this line is lost
                 };
@@ -278,10 +278,10 @@ namespace CALTADEX
                     }
                 case "/falsecolors":
                     {
-                        var falses = new Dictionary<string, object>();
+                        var falseColors = new Dictionary<string, object>();
                         foreach (var key in FalseColor.named.Keys)
                         {
-                            falses.Add(key, new rgb[]
+                            falseColors.Add(key, new rgb[]
                             {
                                 FalseColor.named[key](0),
                                 FalseColor.named[key](0.25),
@@ -291,7 +291,7 @@ namespace CALTADEX
                             });
                         }
 
-                        await writeJson(ctx.Response, falses);
+                        await writeJson(ctx.Response, falseColors);
                         break;
                     }
                 case "/detectcolonies":
