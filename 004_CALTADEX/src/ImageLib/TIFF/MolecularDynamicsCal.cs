@@ -14,8 +14,8 @@ namespace CALTADEX.ImageLib.TIFF
         private readonly bool sqroot;
         private readonly int maxgrey;
         /// <summary>
-        /// When sqroot is true the grey value is squared before scaling, whatever the name
-        /// suggests.
+        /// When sqroot is true (the file holds the square roots of the values) the grey value is
+        /// squared before scaling.
         /// </summary>
         public MolecularDynamicsCal(int maxgrey, bool sqroot, double scale) {
             this.scale = scale;

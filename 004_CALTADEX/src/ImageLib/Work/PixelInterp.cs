@@ -47,7 +47,7 @@ namespace CALTADEX.ImageLib.Work
         // solid colors
         public static readonly string rgbToGreySelectBlue = "rgbToGreySelectBlue";
         /// <summary>
-        /// Returns channel 0 alone, whatever the constant declared above it says.
+        /// Returns channel 0 alone.
         /// </summary>
         public static int r(Page page, int x, int y)
         {
