@@ -41,10 +41,10 @@ public static class Edit {
 		for (int y=0;y<p.height;++y)
 			for (int x=0;x<halfWidth;++x)
 				for (int q=0;q<p.samplesPerPixel;++q) {
-					int aleftx = width-x-1 ;
+					int mirrorx = width-x-1 ;
 					ushort pix = ps[ (y*width*spp) + (x*spp)+q ] ;
-					ps[ (y*width*spp) + (x*spp)+q ] = ps[ (y*width*spp) + (aleftx*spp)+q ] ;
-					ps[ (y*width*spp) + (aleftx*spp)+q ] = pix ;
+					ps[ (y*width*spp) + (x*spp)+q ] = ps[ (y*width*spp) + (mirrorx*spp)+q ] ;
+					ps[ (y*width*spp) + (mirrorx*spp)+q ] = pix ;
 				}
 	}
 
@@ -57,10 +57,10 @@ public static class Edit {
 
 		for (int y=0;y<halfHeight;++y)
 			for (int x=0;x<width*spp;++x) {
-				int atopy = height-y-1 ;
+				int mirrory = height-y-1 ;
 				ushort pix = ps[ (y*width*spp) + x ] ;
-				ps[ (y*width*spp) + x ] = ps[ (atopy*width*spp) + x ] ;
-				ps[ (atopy*width*spp) + x ] = pix ;
+				ps[ (y*width*spp) + x ] = ps[ (mirrory*width*spp) + x ] ;
+				ps[ (mirrory*width*spp) + x ] = pix ;
 			}
 	}
 
