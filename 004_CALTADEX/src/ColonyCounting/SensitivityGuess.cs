@@ -1,7 +1,8 @@
 namespace CALTADEX.ColonyCounting
 {
 	/// <summary>
-	/// Answer of /estimatecolonydetectsensitivity: the suggested sensitivity (0..100) and the pixel level it puts the detection threshold at.
+	/// Answer of /estimatecolonydetectsensitivity: the suggested sensitivity (0..100) and the pixel
+	/// level it puts the detection threshold at.
 	/// </summary>
 	public class SensitivityGuess
 	{
