@@ -20,12 +20,12 @@ namespace CALTADEX.ImageCalibration.Apply
             string[] args = Environment.GetCommandLineArgs();
             void CmdArg(string cmd)
             {
-                int m = Array.IndexOf(args, "--" + cmd);
+                int index = Array.IndexOf(args, "--" + cmd);
                 // A flag counts only when a value follows it, so a trailing "--cfr-folder" is
                 // ignored. If a flag repeats, IndexOf makes the first one win.
-                if (m > -1 && args.Length > m + 1)
+                if (index > -1 && args.Length > index + 1)
                 {
-                    meta[cmd] = args[m + 1];
+                    meta[cmd] = args[index + 1];
                 }
             }
             CmdArg("cfr-folder");
