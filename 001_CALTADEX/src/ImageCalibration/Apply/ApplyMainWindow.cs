@@ -85,7 +85,7 @@ public partial class ApplyMainWindow : Window
     Calibration mcal = state.MasterCalibration;
     CurveApplication fit = CurveApplication.Apply(mcal.CurveType, mcal.Map, mcal.Application, state.MasterCalibrationImage);
     // LUT size follows the master's bit depth: 8-bit gives 256 entries and anything else 65536.
-    int max = state.MasterCalibrationImage.Depth == ImageMemoryDepth.UInt8 ? 256 : 65536;
+    int size = state.MasterCalibrationImage.Depth == ImageMemoryDepth.UInt8 ? 256 : 65536;
     // Captured once; dispatches in the loop replace store state but this array still drives the
     // indices, which stay aligned because the reducers only map entries in place.
     var images = store.State.Image;
@@ -110,7 +110,7 @@ public partial class ApplyMainWindow : Window
       // A failed write only marks this image; the rest are still processed.
       try
       {
-        CalibrationTable table = new(max, x => fit.LUT[x]);
+        CalibrationTable table = new(size, x => fit.LUT[x]);
         image.ImageMemory.Calibration = table;
         image.ImageMemory.JSONElement = mcal.ToJSON();
         ImageIO.write(image.ImageMemory, image.File);
