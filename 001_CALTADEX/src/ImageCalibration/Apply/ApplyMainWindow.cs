@@ -110,8 +110,7 @@ public partial class ApplyMainWindow : Window
       // A failed write only marks this image; the rest are still processed.
       try
       {
-        CalibrationTable table = new(size, x => fit.LUT[x]);
-        image.ImageMemory.Calibration = table;
+        image.ImageMemory.Calibration = new CalibrationTable(size, x => fit.LUT[x]);
         image.ImageMemory.JSONElement = mcal.ToJSON();
         ImageIO.write(image.ImageMemory, image.File);
         store.Dispatch(new ApplyAction.SetCalibrated(i, mcal));
