@@ -84,8 +84,8 @@ public class CalibrationTests
         ImageIO.write(Wedge(), plain);
 
         var s = new ApplyState(ApplyReducer.Infos([master, plain]), null, null, null);
-        Assert.Equal((true, false), (s.Image[0].Calibrated, s.Image[0].Selected));
-        Assert.Equal((false, true, "p.tif"), (s.Image[1].Calibrated, s.Image[1].Selected, s.Image[1].Name));
+        Assert.Equal((true, false), (s.Images[0].Calibrated, s.Images[0].Selected));
+        Assert.Equal((false, true, "p.tif"), (s.Images[1].Calibrated, s.Images[1].Selected, s.Images[1].Name));
         Assert.False(s.CanCalibrate);
 
         var mem = ImageIO.read(master);
@@ -95,22 +95,22 @@ public class CalibrationTests
         Assert.False(s.CanCalibrate);
         s = ApplyReducer.Reducer(s, new Act.Select(1, true));
         s = ApplyReducer.Reducer(s, new Act.Select(-1, false));
-        Assert.True(s.Image[1].Selected);
+        Assert.True(s.Images[1].Selected);
 
         // What ApplyMainWindow.OnApplyCalibration does for each selected image.
         var fit = CurveApplication.Apply(s.MasterCalibration!.CurveType, s.MasterCalibration.Map, s.MasterCalibration.Application, s.MasterCalibrationImage!);
-        var image = s.Image[1];
+        var image = s.Images[1];
         image.ImageMemory.Calibration = new CalibrationTable(256, x => fit.LUT[x]);
         image.ImageMemory.JSONElement = s.MasterCalibration.ToJSON();
         ImageIO.write(image.ImageMemory, image.File);
         s = ApplyReducer.Reducer(s, new Act.SetCalibrated(1, s.MasterCalibration));
-        Assert.Equal((true, false, null), (s.Image[1].Calibrated, s.Image[1].Selected, s.Image[1].Error));
+        Assert.Equal((true, false, null), (s.Images[1].Calibrated, s.Images[1].Selected, s.Images[1].Error));
         var reread = ApplyReducer.Infos([plain])[0];
         Assert.True(reread.Calibrated);
         Assert.Equal(1.0, reread.ImageMemory.Calibration[100], 3);
 
         s = ApplyReducer.Reducer(s, new Act.SetError(1, "Bit depth does not match"));
-        Assert.Equal((false, "Bit depth does not match"), (s.Image[1].Calibrated, s.Image[1].Error));
+        Assert.Equal((false, "Bit depth does not match"), (s.Images[1].Calibrated, s.Images[1].Error));
         Assert.Same(s, ApplyReducer.Reducer(s, "unknown"));
     }
 }

@@ -42,7 +42,7 @@ namespace CALTADEX.ImageCalibration.Apply
                     .EnumerateFiles(folder)
                     .Where(f => f.ToLower().EndsWith(".tif") || f.ToLower().EndsWith(".tiff") || f.ToLower().EndsWith(".gel"))
                     .ToArray();
-                state = state with { Image = ApplyReducer.Infos(files) };
+                state = state with { Images = ApplyReducer.Infos(files) };
             }
             var wnd = new ApplyMainWindow(state);
             Current.MainWindow = wnd;

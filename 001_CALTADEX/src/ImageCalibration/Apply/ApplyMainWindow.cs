@@ -70,10 +70,10 @@ public partial class ApplyMainWindow : Window
 
   int IndexOf(ImageInfo imageInfo)
   {
-    for (int i = 0; i < store.State.Image.Length; i++)
+    for (int i = 0; i < store.State.Images.Length; i++)
     {
       // Matches on Name, so two images with the same name always resolve to the first one.
-      if (store.State.Image[i].Name == imageInfo.Name)
+      if (store.State.Images[i].Name == imageInfo.Name)
         return i;
     }
     return -1;
@@ -88,7 +88,7 @@ public partial class ApplyMainWindow : Window
     int size = state.MasterCalibrationImage.Depth == ImageMemoryDepth.UInt8 ? 256 : 65536;
     // Captured once; dispatches in the loop replace store state but this array still drives the
     // indices, which stay aligned because the reducers only map entries in place.
-    var images = store.State.Image;
+    var images = store.State.Images;
     // if a selected image is already calibrated, let the user cancel
     if (images.Any(x => x.Calibrated && x.Selected) && MessageBox.Show("Overwrite existing calibration?", "Confirm Overwrite", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.No)
     {

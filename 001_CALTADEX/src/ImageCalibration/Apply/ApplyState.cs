@@ -28,7 +28,7 @@ public record ImageInfo(
 /// </summary>
 public record ApplyState(
     // Image files and results
-    ImageInfo[] Image,
+    ImageInfo[] Images,
     // The master calibration being applied
     Calibration? MasterCalibration, 
     // The master calibration file we used
@@ -37,7 +37,7 @@ public record ApplyState(
 )
 {
     /// <summary> True if we can apply the calibration </summary>
-    public bool CanCalibrate => MasterCalibration != null && Image.Any(x => x.Selected);
+    public bool CanCalibrate => MasterCalibration != null && Images.Any(x => x.Selected);
 }
 
 public static class ApplyReducer
@@ -47,7 +47,7 @@ public static class ApplyReducer
     if (action is ApplyAction.AddImages add)
     {
       // Appends without deduplication, so adding the same file twice lists it twice.
-      return s with { Image = s.Image.Concat(Infos(add.Files)).ToArray() };
+      return s with { Images = s.Images.Concat(Infos(add.Files)).ToArray() };
     }
     else if (action is ApplyAction.MasterCalibration mc)
     {
@@ -61,17 +61,17 @@ public static class ApplyReducer
     else if (action is ApplyAction.SetError se)
     {
       // An error clears the image's calibration but leaves it selected for a retry.
-      return s with { Image = s.Image.Select((im, i) => i == se.Index ? im with { Error = se.Error, Calibration = null } : im).ToArray() };
+      return s with { Images = s.Images.Select((im, i) => i == se.Index ? im with { Error = se.Error, Calibration = null } : im).ToArray() };
     }
     else if (action is ApplyAction.Select sel)
     {
       // Index -1 or out of range matches no element and returns an unchanged copy.
-      return s with { Image = s.Image.Select((im, i) => i == sel.Index ? im with { Selected = sel.Selected } : im).ToArray() };
+      return s with { Images = s.Images.Select((im, i) => i == sel.Index ? im with { Selected = sel.Selected } : im).ToArray() };
     }
     else if (action is ApplyAction.SetCalibrated sc)
     {
       // A successful calibration deselects the image and clears any earlier error.
-      return s with { Image = s.Image.Select((im, i) => i == sc.Index ? im with { Selected = false, Calibration = sc.Cal, Error = null } : im).ToArray() };
+      return s with { Images = s.Images.Select((im, i) => i == sc.Index ? im with { Selected = false, Calibration = sc.Cal, Error = null } : im).ToArray() };
     }
     else
     {
