@@ -13,7 +13,7 @@ public record Select(int Index, bool Selected);
 /// Used to persist an image calibration status during the apply calibration phase.
 /// </summary>
 /// <param name="Index">The image index in the list of images to calibrate.</param>
-/// <param name="Cal">The enum of where the image is in calibration.</param>
+/// <param name="Cal">The calibration written into the image.</param>
 public record SetCalibrated(int Index, Calibration Cal);
 
 /// <summary>
