@@ -20,7 +20,7 @@ public class ConnectedStateTests {
         });
         AppState.server = new GxPHTTPServer(sf.cfr);
         try {
-            var st = sf.read(() => ConnetedState.updateWithConfig(sf.cfr));
+            var st = sf.read(() => ConnectedState.updateWithConfig(sf.cfr));
             Assert.Same(sf.cfr, st.cfr);
             Assert.Same(AppState.server, st.server);
             Assert.Equal(["admin"], st.users.Select(u => u.name));
@@ -30,7 +30,7 @@ public class ConnectedStateTests {
             Assert.Equal((18080, true, true, "svc"), (st.serverConfig.httpPort, st.serverConfig.remote, st.serverConfig.http, st.serverConfig.serviceName));
 
             // The "show inactive users" toggle keeps the rest of the state and lists every user.
-            var all = sf.read(() => ConnetedState.updateWithConfig(st with { showInactiveUsers = true }));
+            var all = sf.read(() => ConnectedState.updateWithConfig(st with { showInactiveUsers = true }));
             Assert.True(all.showInactiveUsers);
             Assert.Equal(["admin", "old"], all.users.Select(u => u.name).Order());
         } finally {

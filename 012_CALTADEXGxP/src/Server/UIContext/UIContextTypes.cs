@@ -47,7 +47,7 @@ public record PasswordChallenge(DBAPI cfr, string username, bool checking, strin
 public record AssistedLogin(DBAPI cfr, string username, string requestCode, string complementCode, string error = null);
 
 /// <summary>
-/// Signed in to a secure folder: the admin screen's data, built by ConnetedState.updateWithConfig.
+/// Signed in to a secure folder: the admin screen's data, built by ConnectedState.updateWithConfig.
 /// </summary>
 public record Connected(DBAPI cfr, bool showInactiveUsers, Config serverConfig, GxPSetupVals setup, GxPUser[] users) {
     public GxPHTTPServer server { get; init; }

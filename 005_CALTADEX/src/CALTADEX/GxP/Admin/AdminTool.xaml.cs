@@ -130,7 +130,7 @@ namespace CALTADEX.GxP.Admin {
             try {
                 CFRDB.openRunClose(cfr!.connection, () => {
                     p();
-                    DataContext = MainWindowState.ConnetedState.updateWithConfig(state!);
+                    DataContext = MainWindowState.ConnectedState.updateWithConfig(state!);
                 });
             } catch (Exception e) {
                 MessageBox.Show(e.Message, errorMessageTitle);
@@ -277,7 +277,7 @@ namespace CALTADEX.GxP.Admin {
         private void onChangeInactiveUserDisplay(object sender, BoolEventArgs e) {
             // Only the show-inactive flag changes. The state is rebuilt from the database with the
             // connection open.
-            CFRDB.openRunClose(cfr!.connection, () => DataContext = MainWindowState.ConnetedState.updateWithConfig(state! with { showInactiveUsers = e.Value }));
+            CFRDB.openRunClose(cfr!.connection, () => DataContext = MainWindowState.ConnectedState.updateWithConfig(state! with { showInactiveUsers = e.Value }));
         }
 
         private void onViewLog() {
@@ -351,7 +351,7 @@ namespace CALTADEX.GxP.Admin {
             updatefn(config!);
             var fn = Path.Combine(cfr!.secureFolder.secureFolder, "server.config");
             Config.xml(config!).Save(fn);
-            CFRDB.openRunClose(cfr!.connection, () => DataContext = MainWindowState.ConnetedState.updateWithConfig(state!));
+            CFRDB.openRunClose(cfr!.connection, () => DataContext = MainWindowState.ConnectedState.updateWithConfig(state!));
         }
 
         private void onSetConfigRemote(object sender, BoolEventArgs e) {

@@ -151,7 +151,7 @@ namespace CALTADEX.GxP.Admin {
 
         void showConnected(DBAPI cfr) {
             try {
-                setState(CFRDB.openRunClose(cfr.connection, () => ConnetedState.updateWithConfig(cfr)));
+                setState(CFRDB.openRunClose(cfr.connection, () => ConnectedState.updateWithConfig(cfr)));
             } catch (Exception x) {
                 setState(new Disconnected(cfr.secureFolder.secureFolder, x.Message));
             }

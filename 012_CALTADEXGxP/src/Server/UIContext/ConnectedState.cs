@@ -8,7 +8,7 @@ namespace CALTADEX.GxP.Server.UIContext
     /// <summary>
     /// Helper functions, output from which is passed to a 'Connected' record-type, which functions as a context passed into UI components.
     /// </summary>
-    public static class ConnetedState
+    public static class ConnectedState
     {
         /// <summary>Returns updated Connected record, by passing in a raw DBAPI object.</summary>
         public static Connected updateWithConfig(DBAPI cfr) =>
