@@ -32,16 +32,16 @@ namespace CALTADEX.ImageCalibration.Gen {
 			string fontName = "Arial"; // PDFsharp 6 (Core build) resolves only the standard Windows fonts
 			var font1 = new XFont(fontName, 7, XFontStyle.Regular);
 			var fontTitle = new XFont(fontName, 14, XFontStyle.Regular);
-			var f3 = new XFont("Courier New", 7);
+			var fontFixed = new XFont("Courier New", 7);
 
 			// Each step is sampled at the pixel location of the application entry with the same
 			// index, so Application needs at least as many entries as Steps.
 			double[] sampledSteps = calibration.Map.Steps.Select((a, i) => (double) mem!.GetPixelValueS(calibration.Application![i])).ToArray();
 			// Pixel intensities are the inputs and the reference step values are the outputs of
 			// the fit.
-			var c = new CurveFitter(sampledSteps, calibration.Map.Steps);
+			var fitter = new CurveFitter(sampledSteps, calibration.Map.Steps);
 
-			c.doFit((int) calibration.CurveType);
+			fitter.doFit((int) calibration.CurveType);
 			
 
 			var page1 = document.AddPage();
@@ -76,12 +76,12 @@ namespace CALTADEX.ImageCalibration.Gen {
 			for (int i = 0; i < calibration.Map.Steps.Length; i++) {
 				canvas.DrawString(
 					$"{i+1}: {calibration.Map.Steps[i]} {calibration.Map.UnitSymbol} sampled at pixel intensity: {(int)sampledSteps[i]}", 
-					f3, XBrushes.Black, NLY(40));
+					fontFixed, XBrushes.Black, NLY(40));
 			}
 			NLY();
 			canvas.DrawString($"Curve Type: {calibration.CurveType}", font1, XBrushes.Black, NLY());
 			// The R squared shown is for the curve type selected in the calibration.
-			canvas.DrawString($"Curve Fit Rsquared: {c.getRSquared()}", font1, XBrushes.Black, NLY());
+			canvas.DrawString($"Curve Fit Rsquared: {fitter.getRSquared()}", font1, XBrushes.Black, NLY());
 
 			// Output applied image projections.
 
