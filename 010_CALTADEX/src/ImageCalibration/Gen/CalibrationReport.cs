@@ -36,7 +36,7 @@ namespace CALTADEX.ImageCalibration.Gen {
 
 			// Each step is sampled at the pixel location of the application entry with the same
 			// index, so Application needs at least as many entries as Steps.
-			double[] sampledSteps = calibration.Map.Steps.Select((a, i) => (double) mem!.GetPixelValueS(calibration.Application![i])).ToArray();
+			double[] sampledSteps = calibration.Map.Steps.Select((a, i) => mem!.GetPixelValueS(calibration.Application![i])).ToArray();
 			// Pixel intensities are the inputs and the reference step values are the outputs of
 			// the fit.
 			var fitter = new CurveFitter(sampledSteps, calibration.Map.Steps);
