@@ -1019,9 +1019,9 @@ public class TiffReader
         var offset = tag.Offset;
         for (int valueIndex = 0; valueIndex < (int)tag.Count; ++valueIndex)
         {
-            var denom = (int)this.ReadNumericValue(TiffType.Slong, ref offset);
-            var numer = (int)this.ReadNumericValue(TiffType.Slong, ref offset);
-            values[valueIndex] = new RationalNumber(denom, numer);
+            var numerator = (int)this.ReadNumericValue(TiffType.Slong, ref offset);
+            var denominator = (int)this.ReadNumericValue(TiffType.Slong, ref offset);
+            values[valueIndex] = new RationalNumber(numerator, denominator);
         }
 
         return values;
@@ -1092,9 +1092,9 @@ public class TiffReader
     private RationalNumber ReadRationalValue(Tag tag)
     {
         var offset = tag.Offset;
-        var denom = (int)this.ReadNumericValue(TiffType.Slong, ref offset);
-        var numer = (int)this.ReadNumericValue(TiffType.Slong, ref offset);
-        return new RationalNumber(denom, numer);
+        var numerator = (int)this.ReadNumericValue(TiffType.Slong, ref offset);
+        var denominator = (int)this.ReadNumericValue(TiffType.Slong, ref offset);
+        return new RationalNumber(numerator, denominator);
     }
 
     private RationalNumber ReadOptionalRationalValue(TagId tagId)
