@@ -352,8 +352,8 @@ public class TiffReader
 
         if (this.tiffTags.ContainsKey(TagId.MolecularDynamicsCalibration))
         {
-            var kev = this.tiffTags[TagId.MolecularDynamicsCalibration];
-            using (var ms = new MemoryStream(this.ReadByteValues(kev)))
+            var calibrationTag = this.tiffTags[TagId.MolecularDynamicsCalibration];
+            using (var ms = new MemoryStream(this.ReadByteValues(calibrationTag)))
             {
                 XElement el = System.Xml.Linq.XElement.Load(ms);
                 CalibrationInfo cal = CalibrationKit.IO.calibrationInfo(el);
