@@ -258,8 +258,8 @@ public class TiffReader
             {
                 unchecked
                 {
-                    var diffByte = (short)this.imageMemory.GetPixelValueUncheckedS(x, y);
-                    differential += diffByte;
+                    var diffWord = (short)this.imageMemory.GetPixelValueUncheckedS(x, y);
+                    differential += diffWord;
                     imageMemory.SetPixelValueUnchecked((ushort)(differential & (ushort)-1), x, y);
                 }
             }
