@@ -290,7 +290,7 @@ public class TiffReader
         {
             this.EnsureWithinStream(this.tiffTags[TagId.ExtendedBlob].Offset, this.tiffTags[TagId.ExtendedBlob].Count);
             var blob = new byte[(int)this.tiffTags[TagId.ExtendedBlob].Count];
-            this.stream.Position = (long)this.tiffTags[TagId.ExtendedBlob].Offset;
+            this.stream.Position = this.tiffTags[TagId.ExtendedBlob].Offset;
             this.stream.Read(blob, 0, (int)this.tiffTags[TagId.ExtendedBlob].Count);
             // Parse XMP metadata
             this.imageMemory.XMPElement = XElement.Load(new MemoryStream(blob));
@@ -300,7 +300,7 @@ public class TiffReader
         {
             this.EnsureWithinStream(this.tiffTags[TagId.JSONBlob].Offset, this.tiffTags[TagId.JSONBlob].Count);
             var blob = new byte[(int)this.tiffTags[TagId.JSONBlob].Count];
-            this.stream.Position = (long)this.tiffTags[TagId.JSONBlob].Offset;
+            this.stream.Position = this.tiffTags[TagId.JSONBlob].Offset;
             this.stream.Read(blob, 0, (int)this.tiffTags[TagId.JSONBlob].Count);
             // Parse JSON
             this.imageMemory.JSONElement = Encoding.UTF8.GetString(blob);
@@ -1065,7 +1065,7 @@ public class TiffReader
             this.EnsureWithinStream(tag.Offset, (long)tag.Count * tag.SizeOfType);
         }
 
-        var length = (int)((int)tag.Count * (tag.SizeOfType/ 1));
+        var length = (int)tag.Count * tag.SizeOfType;
         var values = new byte[length];
 
         var offset = tag.Offset;
