@@ -147,7 +147,7 @@ public static class DBAPIRead
             return "not void";
         });
 
-        var modAfter = moringOf(q.modifiedAfter);
+        var modAfter = morningOf(q.modifiedAfter);
         // Both bounds are widened to whole days, so a before date of 14 March includes everything
         // up to 14 March 23:59:59.
         var modBefore = midnightOf(q.modifiedBefore);
@@ -156,7 +156,7 @@ public static class DBAPIRead
         // reference time could fall below DateTime.MinValue and throw.
         var cutoff = q.modificationPeriod.TotalDays > 99999
             ? DateTime.MinValue
-            : moringOf(referenceTime - q.modificationPeriod);
+            : morningOf(referenceTime - q.modificationPeriod);
 
         // Projects are filtered by the timestamp of their latest operation, not their creation
         // time; a project with no operations never appears because of the inner join.
@@ -201,7 +201,7 @@ public static class DBAPIRead
     /// <summary>
     /// Truncates to 00:00:00 of the same day; for example 14 March 15:20 becomes 14 March 00:00.
     /// </summary>
-    private static DateTime moringOf(DateTime t)
+    private static DateTime morningOf(DateTime t)
     {
         return new DateTime(t.Year, t.Month, t.Day, 0, 0, 0);
     }
