@@ -66,7 +66,7 @@ public static class DBAPIRead
 
     public static IEnumerable<GxPProjectLog> projectLog(IDbConnection connection, GxPProjectQuery q, DateTime referenceTime)
     {
-        var products = new Dictionary<string, GxPProject>();
+        var projects = new Dictionary<string, GxPProject>();
         var ops = new Dictionary<string, List<GxPOperation>>();
 
         var parameters = new List<IDataParameter>();
@@ -113,15 +113,15 @@ public static class DBAPIRead
         CFRDB.readerSelect(c, r => {
             var PROJID = r.GetString(1);
             List<GxPOperation> opList;
-            GxPProject a;
+            GxPProject project;
             // A project appears once per operation row because of the join, so it is built from
             // the first row only and later rows just append operations.
-            if (products.TryGetValue(PROJID, out var p)) {
+            if (projects.TryGetValue(PROJID, out var p)) {
                 opList = ops[PROJID];
-                a = p;
+                project = p;
             } else {
                 opList = new List<GxPOperation>();
-                a = new GxPProject() {
+                project = new GxPProject() {
                     id = r.GetString(1),
                     name = r.GetString(2),
                     createdTimestamp = new DateTime(r.GetInt64(3)),
@@ -129,7 +129,7 @@ public static class DBAPIRead
                     state = Enum.Parse<GxPProjectState>(r.GetString(10))
                 };
                 ops.Add(PROJID, opList);
-                products.Add(PROJID, a);
+                projects.Add(PROJID, project);
             }
             var eventType = GxPOperation.parseProjectEvent(r.GetString(5));
             opList.Add(new GxPOperation(
@@ -160,8 +160,8 @@ public static class DBAPIRead
 
         // Projects are filtered by the timestamp of their latest operation, not their creation
         // time; a project with no operations never appears because of the inner join.
-        return products.Keys
-            .Select(p => new GxPProjectLog(products[p], ops[p].ToArray()))
+        return projects.Keys
+            .Select(p => new GxPProjectLog(projects[p], ops[p].ToArray()))
             .Where(log => {
                 var lastLog = log.log.Last();
                 if (lastLog.timestamp < modAfter) return false;
