@@ -479,23 +479,23 @@ namespace CALTADEX.GxP.SQL {
         }
 
         /** ##### SetPassword - sets a password */
-        public static void setPassword(DBCommandQueue q, string user, CFRHashedPassword op, string newPassword, DateTime timestamp) {
+        public static void setPassword(DBCommandQueue q, string user, CFRHashedPassword oldPassword, string newPassword, DateTime timestamp) {
             // The new hash and salt are computed when the command is queued, not when it runs.
-            CFRHashedPassword nwev = CFRCrypto.hash(newPassword);
+            CFRHashedPassword newHash = CFRCrypto.hash(newPassword);
             // archive the old password
             q.enqueue(String.Format(
                 "INSERT INTO {0} VALUES(@usr, @hsh, @slt, @stp)",
                 DBInit.tableName.oldpasswords),
             CFRDB.p("@usr", user),
-            CFRDB.p("@hsh", Convert.ToBase64String(op.passwordHash)),
-            CFRDB.p("@slt", Convert.ToBase64String(op.salt)),
+            CFRDB.p("@hsh", Convert.ToBase64String(oldPassword.passwordHash)),
+            CFRDB.p("@slt", Convert.ToBase64String(oldPassword.salt)),
             CFRDB.p("@stp", timestamp.Ticks));
             q.enqueue(String.Format(
                 "UPDATE {0} SET hash = @hsh, salt = @slt, passwordset = @pst WHERE name = @usr",
                 DBInit.tableName.user),
             CFRDB.p("@usr", user),
-            CFRDB.p("@hsh", Convert.ToBase64String(nwev.passwordHash)),
-            CFRDB.p("@slt", Convert.ToBase64String(nwev.salt)),
+            CFRDB.p("@hsh", Convert.ToBase64String(newHash.passwordHash)),
+            CFRDB.p("@slt", Convert.ToBase64String(newHash.salt)),
             CFRDB.p("@usr", user),
             CFRDB.p("@pst", timestamp.Ticks));
         }
