@@ -143,7 +143,7 @@ namespace CALTADEX.GxP.SQL
         {
             // Disable users but do not delete them
             q.enqueue(
-                @$"ALTER TABLE {tableName.user} ADD COLUMN active INTEGER DEFAULT {(int)1}",
+                @$"ALTER TABLE {tableName.user} ADD COLUMN active INTEGER DEFAULT {1}",
                 []);
             // For consistency and working "verb agreement", we should
             // generate much more consistent and coherent names for user
