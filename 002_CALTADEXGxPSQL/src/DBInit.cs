@@ -53,7 +53,6 @@ namespace CALTADEX.GxP.SQL
         /// </summary>
         public static void update(IDbConnection c)
         {
-            new DBAPI(new NullPayloadAccess(), c);
             // The db-version row is first inserted by dbinit_v2 and updated by later steps.
             // int.Parse throws if the stored value is not an integer.
             int currentDbVersion = int.Parse(DBAPIRead.setupValue(c, "db-version") ?? "-1");
