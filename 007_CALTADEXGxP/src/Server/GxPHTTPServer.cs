@@ -11,7 +11,7 @@ using CALTADEX.GxP.Lib;
 
 namespace CALTADEX.GxP.Server {
    public class GxPHTTPServer {
-      public HttpListener h { get; private set; }
+      public HttpListener listener { get; private set; }
       public DBAPI db { get; private set; }
       readonly ServerAPI api;
 
@@ -21,11 +21,11 @@ namespace CALTADEX.GxP.Server {
       }
 
       public void stop() {
-         if (h == null) {
+         if (listener == null) {
             return;
          }
 
-         h.Stop();
+         listener.Stop();
       }
 
       public static string urlPrefix(int port, bool remote, bool https) {
@@ -33,17 +33,17 @@ namespace CALTADEX.GxP.Server {
       }
 
       public void start(bool remote, int? port, int? sport = null) {
-         h = new HttpListener();
+         listener = new HttpListener();
 
          if (port != null) {
-            h.Prefixes.Add(urlPrefix(port.Value, remote, false));
+            listener.Prefixes.Add(urlPrefix(port.Value, remote, false));
          }
 
          if (sport != null) {
-            h.Prefixes.Add(urlPrefix(sport.Value, remote, true));
+            listener.Prefixes.Add(urlPrefix(sport.Value, remote, true));
          }
 
-         h.Start();
+         listener.Start();
       }
 
       public async void listen(Action<string> fault) {
@@ -51,7 +51,7 @@ namespace CALTADEX.GxP.Server {
             var req = 0;
             while (true) {
                try {
-                  var ctx = await h.GetContextAsync();
+                  var ctx = await listener.GetContextAsync();
                   req++;
 
                   var ctxid = req;
@@ -75,8 +75,8 @@ namespace CALTADEX.GxP.Server {
          } catch (Exception e) {
             fault?.Invoke(e.Message);
          } finally {
-            h?.Close();
-            h = null;
+            listener?.Close();
+            listener = null;
          }
       }
 
