@@ -135,7 +135,7 @@ namespace CALTADEX.GxP.Comms
 
         Task res_version(HttpListenerContext ctx, XElement a) => HttpXml.writeXML(ctx.Response, new XElement("CFRServer",
                             new XAttribute("appver", "1.0"),
-                            new XAttribute("schema", 5)));
+                            new XAttribute("schema", SCHEMA_VERSION.N)));
 
         async Task res_users(HttpListenerContext ctx, XElement a)=> await HttpXml.writeXML(ctx.Response, new XElement("users",
                             DBAPIRead.users(c.connection)

@@ -86,7 +86,7 @@ namespace CALTADEX.GxP.Server {
 
          if (req_path == "/") {
             await HttpXml.writeXML(ctx.Response, new XElement("GxP",
-               new XAttribute("schema", 5),
+               new XAttribute("schema", SCHEMA_VERSION.N),
                new XAttribute("timestamp", DateTime.Now.ToString())));
          } else if (req_path == "/req") {
             await api.respond(ctx);
@@ -125,7 +125,7 @@ namespace CALTADEX.GxP.Server {
          } else {
             await HttpXml.writeXML(ctx.Response, new XElement("BADREQ",
                new XAttribute("appver", "1.0"),
-               new XAttribute("schema", 5)));
+               new XAttribute("schema", SCHEMA_VERSION.N)));
          }
       }
    }
