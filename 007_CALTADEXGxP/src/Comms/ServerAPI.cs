@@ -508,8 +508,8 @@ namespace CALTADEX.GxP.Comms
                 testOwnership(lastSignoffReq.user, user.name);
             }
 
-            // signoffDecline/signoffAccept have no event in the 003 table (Unknown is never a transition's event)
-            if (trans.@event == GxPProjectEvent.Unknown || trans.@event == GxPProjectEvent.Unknown)
+            // sign-off decline and accept have no event of their own in GxPProjectTransition (Unknown is never a transition's event)
+            if (trans.@event == GxPProjectEvent.Unknown)
             {
                 var lastSignoffReq = ops.LastOrDefault(e => e.operation == GxPProjectEvent.RequestSignoff);
 
