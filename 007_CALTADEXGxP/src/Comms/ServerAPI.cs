@@ -234,7 +234,7 @@ namespace CALTADEX.GxP.Comms
 
         private static GxPLogEvent requestLog(XElement request, Action<GxPLogEvent> fn)
         {
-            var event0 = new GxPLogEvent()
+            var logEvent = new GxPLogEvent()
             {
                 machine = request.Element("machine").Value,
                 winuser = request.Element("winuser").Value,
@@ -244,8 +244,8 @@ namespace CALTADEX.GxP.Comms
                 timestamp = DateTime.Now
             };
 
-            fn(event0);
-            return event0;
+            fn(logEvent);
+            return logEvent;
         }
 
         private async Task res_setPassword(HttpListenerContext ctx, XElement xml)
@@ -518,9 +518,9 @@ namespace CALTADEX.GxP.Comms
 
             if (trans.@event == GxPProjectEvent.CancelCheckoutReadonly)
             {
-                var lastRepairReq = ops.LastOrDefault(e => e.operation == GxPProjectEvent.CheckoutReadonly);
+                var lastReadonlyCheckout = ops.LastOrDefault(e => e.operation == GxPProjectEvent.CheckoutReadonly);
 
-                testOwnership(lastRepairReq.user, user.name);
+                testOwnership(lastReadonlyCheckout.user, user.name);
             }
 
             foreach (var p in ops.Select(x => x.payloadID).Distinct())
