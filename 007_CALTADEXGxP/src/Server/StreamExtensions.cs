@@ -90,10 +90,10 @@ namespace CALTADEX.GxP.Server {
          return parts;
       }
 
-      private static int[] findLocations(byte[] bytes, int start, int end, byte[] x) {
+      private static int[] findLocations(byte[] bytes, int start, int end, byte[] pattern) {
          bool compare(long pos) {
-            for (var i = 0; i < x.Length; i++) {
-               if (bytes[i + pos] != x[i]) {
+            for (var i = 0; i < pattern.Length; i++) {
+               if (bytes[i + pos] != pattern[i]) {
                   return false;
                }
             }
@@ -106,7 +106,7 @@ namespace CALTADEX.GxP.Server {
          while (at < end) {
             if (compare(at)) {
                list.Add(at);
-               at += x.Length;
+               at += pattern.Length;
             } else {
                at++;
             }
