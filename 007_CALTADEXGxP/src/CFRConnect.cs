@@ -71,9 +71,9 @@ namespace CALTADEX.GxP {
          File.Copy(original, clone);
 
          var tempConn = directConnect(clone);
-         CFRDB.openRunClose(tempConn.connection, new Action(()=> {
+         CFRDB.openRunClose(tempConn.connection, ()=> {
             DBInit.update(tempConn.connection);
-         }));
+         });
 
          File.Move(original, original + string.Format(".update-backup-{0:yyyy}{0:MM}{0:dd}-{1}", now, nowTicks));
          File.Move(clone, original);
