@@ -19,11 +19,11 @@ namespace CALTADEX.GxP.Comms
 
         private static readonly GxPProjectEvent[] eventsRequiringNotes = { GxPProjectEvent.Signoff, GxPProjectEvent.Reject };
 
-        private DBAPI c { get; set; }
+        private DBAPI db { get; set; }
 
         public ServerAPI(DBAPI db)
         {
-            c = db;
+            this.db = db;
             _responses = new Dictionary<string, Func<HttpListenerContext, XElement, Task>>() {
                 { "version", res_version },
                 { "users", res_users },
@@ -118,7 +118,7 @@ namespace CALTADEX.GxP.Comms
 
                 try
                 {
-                    c.connection.Open();
+                    db.connection.Open();
                     await fn(ctx, xml);
                 }
                 catch (Exception ex)
@@ -128,7 +128,7 @@ namespace CALTADEX.GxP.Comms
                 }
                 finally
                 {
-                    CFRDB.SystemDataSqliteForceCloseFile(c.connection);
+                    CFRDB.SystemDataSqliteForceCloseFile(db.connection);
                 }
             }
         }
@@ -138,7 +138,7 @@ namespace CALTADEX.GxP.Comms
                             new XAttribute("schema", SCHEMA_VERSION.N)));
 
         async Task res_users(HttpListenerContext ctx, XElement a)=> await HttpXml.writeXML(ctx.Response, new XElement("users",
-                            DBAPIRead.users(c.connection)
+                            DBAPIRead.users(db.connection)
                             .Select(CFRXML.user)));
 
         private async Task res_recordWindowsAuthFail(HttpListenerContext ctx, XElement xml)
@@ -148,7 +148,7 @@ namespace CALTADEX.GxP.Comms
             string cfruser = xml.Element("user").Value;
             string reason = xml.Element("error").Value;
 
-            CFRDB.transaction(c.connection, (q) =>
+            CFRDB.transaction(db.connection, (q) =>
             {
                 DBAPIWrite.recordLogEvent(q, new GxPLogEvent()
                 {
@@ -169,15 +169,15 @@ namespace CALTADEX.GxP.Comms
             string machine = xml.Element("machine").Value;
             string winuser = xml.Element("winuser").Value;
             string cfruser = xml.Element("user").Value;
-            GxPUser user = DBAPIRead.user(c.connection, cfruser);
+            GxPUser user = DBAPIRead.user(db.connection, cfruser);
 
             if (user == null)
                 throw new ApplicationException("invalid user");
 
             string password = xml.Element("password").Value;
-            CFRPasswordValidationResult result = validateUser(c, user, password);
+            CFRPasswordValidationResult result = validateUser(db, user, password);
 
-            CFRDB.transaction(c.connection, (q) =>
+            CFRDB.transaction(db.connection, (q) =>
             {
                 DBAPIWrite.recordLogEvent(q, new GxPLogEvent()
                 {
@@ -205,16 +205,16 @@ namespace CALTADEX.GxP.Comms
             string impersonator1 = xml.Element("user1").Value;
             string impersonator2 = xml.Element("user2").Value;
 
-            GxPUser u = DBAPIRead.user(c.connection, impersonator1);
-            GxPUser u2 = DBAPIRead.user(c.connection, impersonator2);
+            GxPUser u = DBAPIRead.user(db.connection, impersonator1);
+            GxPUser u2 = DBAPIRead.user(db.connection, impersonator2);
 
-            CFRPasswordValidationResult result = validateUser(c, u, xml.Element("password1").Value);
+            CFRPasswordValidationResult result = validateUser(db, u, xml.Element("password1").Value);
             // One person cannot fill both stand-in slots.
             CFRPasswordValidationResult result2 = impersonator2 == impersonator1
                 ? new CFRPasswordValidationResult() { validated = false, reason = "same user as user1" }
-                : validateUser(c, u2, xml.Element("password2").Value);
+                : validateUser(db, u2, xml.Element("password2").Value);
 
-            CFRDB.transaction(c.connection, (q) =>
+            CFRDB.transaction(db.connection, (q) =>
             {
                 DBAPIWrite.recordLogEvent(q, new GxPLogEvent()
                 {
@@ -255,28 +255,28 @@ namespace CALTADEX.GxP.Comms
             string password = xml.Element("newPassword").Value;
             DateTime timestamp = DateTime.Now;
 
-            GxPUser user = DBAPIRead.user(c.connection, username);
+            GxPUser user = DBAPIRead.user(db.connection, username);
 
             try
             {
                 if (user.userType != GxPUserType.Internal)
                     throw new NotSupportedException("GxP Users Only");
 
-                CFRPasswordValidationResult existingCheck = DBAPIRead.validatePassword(c.connection, user.name, old_password,
+                CFRPasswordValidationResult existingCheck = DBAPIRead.validatePassword(db.connection, user.name, old_password,
                     DBAPIRead.AdditionalPasswordChecks.None
                 );
 
                 if (!existingCheck.validated)
                     throw new NotSupportedException("Failed to verify existing password: " + existingCheck.reason);
 
-                string newCheck = DBAPIRead.isPasswordUsable(c.connection, user, password);
+                string newCheck = DBAPIRead.isPasswordUsable(db.connection, user, password);
 
                 if (newCheck != null)
                     throw new NotSupportedException(newCheck);
             }
             catch (Exception e)
             {
-                CFRDB.transaction(c.connection, (q) =>
+                CFRDB.transaction(db.connection, (q) =>
                     DBAPIWrite.recordLogEvent(q, requestLog(xml, (log) =>
                     {
                         log.logaction = "SetPasswordFail";
@@ -289,9 +289,9 @@ namespace CALTADEX.GxP.Comms
                 throw;
             }
 
-            CFRHashedPassword op = DBAPIRead.getPassword(c.connection, user.name);
+            CFRHashedPassword op = DBAPIRead.getPassword(db.connection, user.name);
 
-            CFRDB.transaction(c.connection, (q) =>
+            CFRDB.transaction(db.connection, (q) =>
             {
                 DBAPIWrite.setPassword(q, user.name, op, password, timestamp);
 
@@ -310,15 +310,15 @@ namespace CALTADEX.GxP.Comms
         private async Task res_projectLog(HttpListenerContext ctx, XElement xml)
         {
             GxPProjectQuery query = CFRXML.projectQuery(xml.Element("projectQuery"));
-            IEnumerable<GxPProjectLog> logs = DBAPIRead.projectLog(c.connection, query, DateTime.Now);
+            IEnumerable<GxPProjectLog> logs = DBAPIRead.projectLog(db.connection, query, DateTime.Now);
             await ctx.Response.writeXML(new XElement("projects", logs.Select(CFRXML.projectLog)));
         }
 
-        private async Task res_payload(HttpListenerContext ctx, XElement xml) => await ctx.Response.writeXML(CFRXML.payload(DBAPIRead.payload(c.connection, xml.Element("payloadID").Value)));
+        private async Task res_payload(HttpListenerContext ctx, XElement xml) => await ctx.Response.writeXML(CFRXML.payload(DBAPIRead.payload(db.connection, xml.Element("payloadID").Value)));
 
         private void throwOnBadPayloadHash(string payloadID)
         {
-            if (payloadID?.Length > 0 && DBAPIRead.payload(c.connection, payloadID)?.hash != c.secureFolder.hash(payloadID))
+            if (payloadID?.Length > 0 && DBAPIRead.payload(db.connection, payloadID)?.hash != db.secureFolder.hash(payloadID))
                 throw new ApplicationException($"Tampering Detected. Payload has been modified.\r\nPayload ID: {payloadID}.");
         }
 
@@ -328,8 +328,8 @@ namespace CALTADEX.GxP.Comms
 
             throwOnBadPayloadHash(payloadID);
 
-            long length = c.secureFolder.payloadLength(payloadID);
-            var data = c.secureFolder.readPayload(payloadID);
+            long length = db.secureFolder.payloadLength(payloadID);
+            var data = db.secureFolder.readPayload(payloadID);
 
             using (data)
             {
@@ -342,10 +342,10 @@ namespace CALTADEX.GxP.Comms
         }
 
         private async Task res_project(HttpListenerContext ctx, XElement xml) =>
-            await ctx.Response.writeXML(CFRXML.project(DBAPIRead.project(c.connection, xml.Element("projectID").Value)));
+            await ctx.Response.writeXML(CFRXML.project(DBAPIRead.project(db.connection, xml.Element("projectID").Value)));
 
         private async Task res_projectExists(HttpListenerContext ctx, XElement xml) =>
-            await ctx.Response.writeXML(new XElement("exists", DBAPIRead.projectExists(c.connection, xml.Element("projectName").Value)));
+            await ctx.Response.writeXML(new XElement("exists", DBAPIRead.projectExists(db.connection, xml.Element("projectName").Value)));
 
         static Exception accessDeniedException(string content = null) => new NotSupportedException(content ?? "access denied (permissions)");
 
@@ -363,7 +363,7 @@ namespace CALTADEX.GxP.Comms
 
         async Task res_createProject(HttpListenerContext ctx, XElement xml)
         {
-            var user = DBAPIRead.user(c.connection, xml.Element("user").Value);
+            var user = DBAPIRead.user(db.connection, xml.Element("user").Value);
             testPermission(user, GxPPermissions.AddProject);
 
             var payload = xml.Element("payload").Value;
@@ -373,10 +373,10 @@ namespace CALTADEX.GxP.Comms
             var machine = xml.Element("machine").Value;
             var extendedNotes = xml.Element("extendednotes")?.Value ?? "";
 
-            if (DBAPIRead.projectExists(c.connection, name))
+            if (DBAPIRead.projectExists(db.connection, name))
                 throw new NotSupportedException($"Project named '{name}' already exists");
 
-            var requireQC = bool.Parse(DBAPIRead.setupValue(c.connection, "require-qc") ?? "False");
+            var requireQC = bool.Parse(DBAPIRead.setupValue(db.connection, "require-qc") ?? "False");
             var state = requireQC ? GxPProjectState.AwaitingQC : GxPProjectState.Active;
             var proj = new GxPProject()
             {
@@ -387,7 +387,7 @@ namespace CALTADEX.GxP.Comms
                 state = state
             };
 
-            CFRDB.transaction(c.connection, (q) =>
+            CFRDB.transaction(db.connection, (q) =>
             {
                 DBAPIWrite.addProject(q, payload, user.name, osuser, proj, extendedNotes);
 
@@ -406,7 +406,7 @@ namespace CALTADEX.GxP.Comms
         }
         async Task res_createEmptyProject(HttpListenerContext ctx, XElement xml)
         {
-            GxPUser user = DBAPIRead.user(c.connection, xml.Element("user").Value);
+            GxPUser user = DBAPIRead.user(db.connection, xml.Element("user").Value);
 
             testPermission(user, GxPPermissions.AddProject);
             var name = xml.Element("name").Value;
@@ -415,7 +415,7 @@ namespace CALTADEX.GxP.Comms
             var notes = xml.Element("notes")?.Value ?? "";
             var machine = xml.Element("machine").Value;
 
-            if (DBAPIRead.projectExists(c.connection, name))
+            if (DBAPIRead.projectExists(db.connection, name))
                 throw new NotSupportedException($"Project named '{name}' already exists");
 
             GxPProject proj = new GxPProject()
@@ -427,7 +427,7 @@ namespace CALTADEX.GxP.Comms
                 state = GxPProjectState.Empty
             };
 
-            CFRDB.transaction(c.connection, (q) =>
+            CFRDB.transaction(db.connection, (q) =>
             {
                 DBAPIWrite.addProject(q, payload, user.name, osuser, proj, "[empty]");
 
@@ -449,14 +449,14 @@ namespace CALTADEX.GxP.Comms
         private async Task res_transition(HttpListenerContext ctx, XElement xml)
         {
             var ev = (GxPProjectEvent)Enum.Parse(typeof(GxPProjectEvent), xml.Element("event").Value);
-            var user = DBAPIRead.user(c.connection, xml.Element("user").Value);
+            var user = DBAPIRead.user(db.connection, xml.Element("user").Value);
 
             var notes = (xml.Element("notes")?.Value ?? "").Trim();
-            var mandatoryNotes = bool.Parse(DBAPIRead.setupValue(c.connection, "mandatory-approve-comment"));
+            var mandatoryNotes = bool.Parse(DBAPIRead.setupValue(db.connection, "mandatory-approve-comment"));
             var projectID = xml.Element("projectid").Value;
             var payloadID = xml.Element("payloadid").Value;
-            var project = DBAPIRead.project(c.connection, projectID);
-            var ops = DBAPIRead.projectLog(c.connection, projectID);
+            var project = DBAPIRead.project(db.connection, projectID);
+            var ops = DBAPIRead.projectLog(db.connection, projectID);
             var machine = xml.Element("machine").Value;
             var localPath = xml.Element("localpath")?.Value;
             var osuser = xml.Element("osuser").Value;
@@ -469,7 +469,7 @@ namespace CALTADEX.GxP.Comms
 
             if (ev == GxPProjectEvent.Checkin && project.state == GxPProjectState.EmptyCheckedOut)
             {
-                var requireQC = bool.Parse(DBAPIRead.setupValue(c.connection, "require-qc") ?? "False");
+                var requireQC = bool.Parse(DBAPIRead.setupValue(db.connection, "require-qc") ?? "False");
                 var targetState = requireQC ? GxPProjectState.AwaitingQC : GxPProjectState.Active;
                 trans = GxPProjectTransition.projectStateTransitions.First(x => x.before == GxPProjectState.EmptyCheckedOut && x.after == targetState && x.@event == GxPProjectEvent.Checkin);
             }
@@ -526,7 +526,7 @@ namespace CALTADEX.GxP.Comms
             foreach (var p in ops.Select(x => x.payloadID).Distinct())
                 throwOnBadPayloadHash(p);
 
-            CFRDB.transaction(c.connection, q =>
+            CFRDB.transaction(db.connection, q =>
                 DBAPIWrite.transition(
                     q, projectID, payloadID, user.name,
                     DateTime.Now, notes, machine,
@@ -549,7 +549,7 @@ namespace CALTADEX.GxP.Comms
             var machine = xml.Element("machine").Value;
             var localpath = xml.Element("localpath").Value;
 
-            CFRDB.transaction(c.connection, (q) =>
+            CFRDB.transaction(db.connection, (q) =>
                 DBAPIWrite.addOperation(q, new GxPOperation(GxPProjectEvent.PerformIntegration, user, DateTime.Now, payloadid, projectid, name, machine,
                     osuser, localpath, exe + " " + args)));
 
@@ -566,7 +566,7 @@ namespace CALTADEX.GxP.Comms
                 TimeSpan.FromDays(30)
             );
 
-            var events = DBAPIRead.accessEvents(c.connection, fromInclusive, toInclusive);
+            var events = DBAPIRead.accessEvents(db.connection, fromInclusive, toInclusive);
             var csv = AccessLogEventCSV(events);
 
             var data = Encoding.UTF8.GetBytes(csv);
