@@ -133,11 +133,11 @@ namespace CALTADEX.GxP.Comms
             }
         }
 
-        Task res_version(HttpListenerContext ctx, XElement a) => HttpXml.writeXML(ctx.Response, new XElement("CFRServer",
+        Task res_version(HttpListenerContext ctx, XElement xml) => HttpXml.writeXML(ctx.Response, new XElement("CFRServer",
                             new XAttribute("appver", "1.0"),
                             new XAttribute("schema", SCHEMA_VERSION.N)));
 
-        async Task res_users(HttpListenerContext ctx, XElement a)=> await HttpXml.writeXML(ctx.Response, new XElement("users",
+        async Task res_users(HttpListenerContext ctx, XElement xml)=> await HttpXml.writeXML(ctx.Response, new XElement("users",
                             DBAPIRead.users(db.connection)
                             .Select(CFRXML.user)));
 
