@@ -46,7 +46,7 @@ public class HistoryTests
         Assert.Equal(0, RevisionNumberCalculator.revisionNo(log, op(GxPProjectEvent.Checkin, "Z", 4)));
         Assert.Equal("?", new RevisionNumberCalculator().Convert([log, new object()], null, null, null));
 
-        var groups = ((IEnumerable<ac<int, GxPOperation, GxPOperation[]>>)GroupHistoryByRevisionNumber.instance.Convert(log, null, null, null)).ToArray();
+        var groups = ((IEnumerable<RevisionGroup<int, GxPOperation, GxPOperation[]>>)GroupHistoryByRevisionNumber.instance.Convert(log, null, null, null)).ToArray();
         Assert.Equal([1, 2], groups.Select(g => g.revision));
         Assert.Same(log[0], groups[0].first);
         Assert.Equal([log[1], log[3]], groups[0].rest);

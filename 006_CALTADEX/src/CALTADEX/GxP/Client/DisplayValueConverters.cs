@@ -140,7 +140,7 @@ namespace CALTADEX.GxP.Client
                 // the first item chosen by the timestamp ordering.
                 return log.OrderBy(x => RevisionNumberCalculator.revisionNo(log, x)).ThenBy(x => x.timestamp)
                     .GroupBy(x => RevisionNumberCalculator.revisionNo(log, x))
-                    .Select(g => new ac<int, GxPOperation, GxPOperation[]>(g.Key, g.First(), g.Skip(1).ToArray()));
+                    .Select(g => new RevisionGroup<int, GxPOperation, GxPOperation[]>(g.Key, g.First(), g.Skip(1).ToArray()));
             }
             return null;
         }

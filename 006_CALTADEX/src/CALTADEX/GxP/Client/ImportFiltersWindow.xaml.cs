@@ -15,7 +15,7 @@ namespace CALTADEX.GxP.Client
 		{
 			// The array is built once so checkbox edits land on the same rows selectedFilters
 			// reads; initialState runs twice per filter.
-			this.DataContext = available.Select(f => new TLDict(new ad<Filter, bool, bool>(f, initialState(f), initialState(f)))).ToArray();
+			this.DataContext = available.Select(f => new TLDict(new ImportableFilter<Filter, bool, bool>(f, initialState(f), initialState(f)))).ToArray();
 
 			InitializeComponent();
 		}
