@@ -106,19 +106,19 @@ internal static class GxPEventOperations
 
         user(u.name);
 
-        async Task afh(GxPProjectLog p)
+        async Task checkout(GxPProjectLog p)
         {
             await checkout_generic(c, u, p, GxPProjectEvent.Checkout, false, mostRecentRevisionID(p.log));
         }
 
-        async Task afi(GxPProjectLog p)
+        async Task checkoutReadonly(GxPProjectLog p)
         {
             await checkout_generic(c, u, p, GxPProjectEvent.CheckoutReadonly, true, mostRecentRevisionID(p.log));
         }
 
         // The local folder is deleted before the server is told about the cancel. If the folder is
         // already gone, only the server call runs.
-        async Task afj(GxPProjectLog p, GxPProjectEvent cancelEvent, string notes)
+        async Task cancel_generic(GxPProjectLog p, GxPProjectEvent cancelEvent, string notes)
         {
             var co = currentCheckout(p, u);
             if (co == null) throw new ApplicationException("Project is not checked out");
@@ -129,17 +129,17 @@ internal static class GxPEventOperations
             await c.transition(u.name, p.project.id, co.checkout.payloadID, notes, null, cancelEvent);
         }
 
-        async Task afk(GxPProjectLog p)
+        async Task cancelCheckout(GxPProjectLog p)
         {
-            await afj(p, GxPProjectEvent.CancelCheckout, "");
+            await cancel_generic(p, GxPProjectEvent.CancelCheckout, "");
         }
 
-        async Task afl(GxPProjectLog p)
+        async Task cancelCheckoutReadonly(GxPProjectLog p)
         {
-            await afj(p, GxPProjectEvent.CancelCheckoutReadonly, "");
+            await cancel_generic(p, GxPProjectEvent.CancelCheckoutReadonly, "");
         }
 
-        async Task afm(GxPProjectLog p, GxPProjectEvent checkinEvent, GxPProjectEvent cancelEvent)
+        async Task checkin_generic(GxPProjectLog p, GxPProjectEvent checkinEvent, GxPProjectEvent cancelEvent)
         {
             var ck = currentCheckout(p, u);
             if (ck == null) throw new ApplicationException("Project is not checked out");
@@ -148,7 +148,7 @@ internal static class GxPEventOperations
             // checked out against a folder that no longer exists.
             if (dir is null || !Directory.Exists(dir))
             {
-                await afj(p, cancelEvent, "Check-in aborted: working folder missing");
+                await cancel_generic(p, cancelEvent, "Check-in aborted: working folder missing");
                 throw new NotSupportedException("Checkout Invalidated - cancelling checkout (working directory not present)");
             }
 
@@ -160,29 +160,29 @@ internal static class GxPEventOperations
                     // deleted only after the push succeeds, and the log entry comes last, pointing
                     // at the new payload id.
                     cleanupSupportFiles(dir);
-                    var nr = await c.pushNewPayload(u.name, dir); // push the new data as a payload
+                    var newPayload = await c.pushNewPayload(u.name, dir); // push the new data as a payload
                     deleteDir(dir);
-                    await c.transition(u.name, p.project.id, nr.id, w.Notes, null, checkinEvent); // make a log entry
+                    await c.transition(u.name, p.project.id, newPayload.id, w.Notes, null, checkinEvent); // make a log entry
                 }
             });
         }
 
-        async Task afn(GxPProjectLog p)
+        async Task checkin(GxPProjectLog p)
         {
-            await afm(p, GxPProjectEvent.Checkin, GxPProjectEvent.CancelCheckout);
+            await checkin_generic(p, GxPProjectEvent.Checkin, GxPProjectEvent.CancelCheckout);
         }
 
-        async Task afo(GxPProjectLog p, GxPProjectEvent qcEvent)
+        async Task stamp_generic(GxPProjectLog p, GxPProjectEvent qcEvent)
         {
             var mostRecentPayload = mostRecentRevisionID(p.log);
-            var activePayloadID = currentCheckout(p, u);
+            var activeCheckout = currentCheckout(p, u);
 
             if (mostRecentPayload == null)
                 throw new NotSupportedException("No data to sign");
 
             // A stamp is allowed only when the user has no checkout, or when their checkout is of
             // the latest revision.
-            if (activePayloadID != null && mostRecentPayload != activePayloadID.checkout.payloadID)
+            if (activeCheckout != null && mostRecentPayload != activeCheckout.checkout.payloadID)
                 throw new NotSupportedException("Cannot stamp historical entries");
 
             // in this scenario, we are generating stamps and notes to a pre-existing checkin
@@ -197,32 +197,32 @@ internal static class GxPEventOperations
             await c.transition(u.name, p.project.id, mostRecentPayload, pw.notes, null, qcEvent);
 
             // verify checkouts located in the user's work folder are deleted once complete
-            var dir = activePayloadID?.checkout.localpath;
-            if (dir != null && activePayloadID.checkout.operation == GxPProjectEvent.CheckoutReadonly)
+            var dir = activeCheckout?.checkout.localpath;
+            if (dir != null && activeCheckout.checkout.operation == GxPProjectEvent.CheckoutReadonly)
                 deleteDir(dir);
         }
 
-        async Task afp(GxPProjectLog p)
+        async Task qcPass(GxPProjectLog p)
         {
-            await afo(p, GxPProjectEvent.QCPass);
+            await stamp_generic(p, GxPProjectEvent.QCPass);
         }
 
-        async Task afq(GxPProjectLog p)
+        async Task signoff(GxPProjectLog p)
         {
-            await afo(p, GxPProjectEvent.Signoff);
+            await stamp_generic(p, GxPProjectEvent.Signoff);
         }
 
-        async Task afr(GxPProjectLog p)
+        async Task qcFail(GxPProjectLog p)
         {
-            await afo(p, GxPProjectEvent.QCFail);
+            await stamp_generic(p, GxPProjectEvent.QCFail);
         }
 
-        async Task afs(GxPProjectLog p)
+        async Task requestSignoff(GxPProjectLog p)
         {
-            await afo(p, GxPProjectEvent.RequestSignoff);
+            await stamp_generic(p, GxPProjectEvent.RequestSignoff);
         }
 
-        async Task aft(GxPProjectLog p, GxPProjectEvent ev)
+        async Task notes_generic(GxPProjectLog p, GxPProjectEvent ev)
         {
             var mostRecentPayload = mostRecentRevisionID(p.log);
             if (mostRecentPayload == null)
@@ -238,17 +238,17 @@ internal static class GxPEventOperations
             });
         }
 
-        async Task afu(GxPProjectLog p)
+        async Task cancelSignoffRequest(GxPProjectLog p)
         {
-            await aft(p, GxPProjectEvent.CancelSignoffRequest);
+            await notes_generic(p, GxPProjectEvent.CancelSignoffRequest);
         }
 
-        async Task afv(GxPProjectLog p)
+        async Task reject(GxPProjectLog p)
         {
-            await aft(p, GxPProjectEvent.Reject);
+            await notes_generic(p, GxPProjectEvent.Reject);
         }
 
-        async Task afw(GxPProjectLog p)
+        async Task reopen(GxPProjectLog p)
         {
             var notes = "";
             var pw = await ConfirmPassword(c, parentWindow, notes, u, alt1, alt2); // this call will await passwords
@@ -266,18 +266,18 @@ internal static class GxPEventOperations
         // matching cancel event, to the server.
         return new Dictionary<GxPProjectEvent, Func<GxPProjectLog, Task>>
         {
-            {GxPProjectEvent.CancelCheckout, afk },
-            {GxPProjectEvent.CancelCheckoutReadonly, afl},
-            {GxPProjectEvent.Checkin, afn},
-            {GxPProjectEvent.Checkout, afh},
-            {GxPProjectEvent.CheckoutReadonly, afi },
-            {GxPProjectEvent.Signoff, afq },
-            {GxPProjectEvent.QCPass, afp},
-            {GxPProjectEvent.RequestSignoff, afs },
-            {GxPProjectEvent.Reopen, afw},
-            {GxPProjectEvent.QCFail, afr },
-            {GxPProjectEvent.CancelSignoffRequest, afu },
-            {GxPProjectEvent.Reject, afv },
+            {GxPProjectEvent.CancelCheckout, cancelCheckout },
+            {GxPProjectEvent.CancelCheckoutReadonly, cancelCheckoutReadonly},
+            {GxPProjectEvent.Checkin, checkin},
+            {GxPProjectEvent.Checkout, checkout},
+            {GxPProjectEvent.CheckoutReadonly, checkoutReadonly },
+            {GxPProjectEvent.Signoff, signoff },
+            {GxPProjectEvent.QCPass, qcPass},
+            {GxPProjectEvent.RequestSignoff, requestSignoff },
+            {GxPProjectEvent.Reopen, reopen},
+            {GxPProjectEvent.QCFail, qcFail },
+            {GxPProjectEvent.CancelSignoffRequest, cancelSignoffRequest },
+            {GxPProjectEvent.Reject, reject },
         };
 
     }
