@@ -165,17 +165,17 @@ public static class IntegrationExecutable
 
 public partial class IntegrationLaunchInfo
 {
-    public CFR.Integration f { get; init; }
+    public CFR.Integration integration { get; init; }
     public string cmdline { get; init; }
 
-    public IntegrationLaunchInfo(CFR.Integration f, IntegrationArgs args)
+    public IntegrationLaunchInfo(CFR.Integration integration, IntegrationArgs args)
     {
-        this.f = f;
+        this.integration = integration;
         // Every configured argument is wrapped in double quotes before substitution. So a
         // placeholder that sits inside one argument ends up inside that argument's quotes, and
         // escapeArg only has to deal with embedded quote characters.
         this.cmdline = substitute(
-            string.Join(' ', f.CommandLine.Select(a => "\"" + a + "\"")),
+            string.Join(' ', integration.CommandLine.Select(a => "\"" + a + "\"")),
             args
         );
     }
@@ -185,7 +185,7 @@ public partial class IntegrationLaunchInfo
     /// </summary>
     public Process launch()
     {
-        var exe = IntegrationExecutable.ExecutablePath(f);
+        var exe = IntegrationExecutable.ExecutablePath(integration);
         // The working directory is the folder that holds the executable, not the project working
         // folder. Applications that need project files get them through the command-line tokens.
         // ExecutablePath returns null for CLIQS and for unknown apps, so launching those fails

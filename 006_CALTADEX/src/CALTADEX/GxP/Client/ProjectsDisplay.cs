@@ -328,7 +328,7 @@ namespace CALTADEX.GxP.Client
 
 		record ClientCheckout(GxPCheckouts.GxPCheckout checkout, Action cleanup);
 
-		async void performIntegration(Integration f)
+		async void performIntegration(Integration integration)
 		{
 			ClientCheckout checkout;
 			if (GxPEventOperations.isCheckedOut(selectedItem))
@@ -367,7 +367,7 @@ namespace CALTADEX.GxP.Client
 				{
 					if (currentCheckout.checkout.localpath is string localpath)
 					{
-						var launch = new IntegrationLaunchInfo(f, argsFor(selectedItem, currentCheckout));
+						var launch = new IntegrationLaunchInfo(integration, argsFor(selectedItem, currentCheckout));
 						// The launch is recorded on the server before the tool starts, so a
 						// recording failure stops the launch and shows an error instead.
 						await CFR.recordIntegration(launch, user, selectedItem.project.id, currentCheckout.associatedCheckin.payloadID, currentCheckout.checkout.operation == GxPProjectEvent.CheckoutReadonly, localpath: localpath);

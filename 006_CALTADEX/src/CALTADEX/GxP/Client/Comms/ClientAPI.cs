@@ -297,16 +297,16 @@ namespace CALTADEX.GxP.Client.Comms
                          CFRXML.project);
 
 
-        public Task recordIntegration(IntegrationLaunchInfo integration, GxPUser user, string projectID, string payloadID, bool isreadonly, 
+        public Task recordIntegration(IntegrationLaunchInfo launch, GxPUser user, string projectID, string payloadID, bool isreadonly, 
                                       string localpath) {
             // Adds a " ReadOnly" suffix to the recorded integration name when the launch is
             // read-only.
-            var reddabbit = isreadonly ? " ReadOnly" : "";
+            var readOnlySuffix = isreadonly ? " ReadOnly" : "";
             return XMLRequest(
                 buildRequest("recordIntegration",
-                    new XElement("name", $"{integration.f.Collection}.{integration.f.App}.{integration.f.Function}{reddabbit}"),
-                    new XElement("exe", ExecutablePath(integration.f)),
-                    new XElement("args", integration.cmdline),
+                    new XElement("name", $"{launch.integration.Collection}.{launch.integration.App}.{launch.integration.Function}{readOnlySuffix}"),
+                    new XElement("exe", ExecutablePath(launch.integration)),
+                    new XElement("args", launch.cmdline),
                     new XElement("user", user.name),
                     new XElement("payloadid", payloadID),
                     new XElement("projectid", projectID),
