@@ -25,11 +25,11 @@ public class FiltersTests
     public void ContextualTitleFollowsTheQuery()
     {
         var day = new DateTime(2024, 3, 31);
-        Assert.StartsWith("CombinedReport ", Filters.contextualTile(day, null));
-        Assert.Equal($"Recent Activity ({day.AddDays(-30).ToShortDateString()} - {day.ToShortDateString()})", Filters.contextualTile(day, Filters.defaultFilter));
+        Assert.StartsWith("CombinedReport ", Filters.contextualTitle(day, null));
+        Assert.Equal($"Recent Activity ({day.AddDays(-30).ToShortDateString()} - {day.ToShortDateString()})", Filters.contextualTitle(day, Filters.defaultFilter));
         var after = new Filter { displayName = "F", query = new GxPProjectQuery { modifiedAfter = day } };
-        Assert.Equal($"F (after {day.ToShortDateString()})", Filters.contextualTile(DateTime.Now, after));
-        Assert.Equal("All (All Results)", Filters.contextualTile(day, Filters.filters().Last()));
+        Assert.Equal($"F (after {day.ToShortDateString()})", Filters.contextualTitle(DateTime.Now, after));
+        Assert.Equal("All (All Results)", Filters.contextualTitle(day, Filters.filters().Last()));
     }
 }
 

@@ -280,7 +280,7 @@ namespace CALTADEX.GxP.Client
 			if (items.Length > 50 && MessageBox.Show("There are over 50 projects marked for export, this may take a while. Continue?", "Combined Audit Report", MessageBoxButton.YesNo, MessageBoxImage.Exclamation) == MessageBoxResult.No)
 				return;
 
-			var description = Filters.contextualTile(DateTime.Now, filter);
+			var description = Filters.contextualTitle(DateTime.Now, filter);
 
 			var dlg = new SaveFileDialog()
 			{

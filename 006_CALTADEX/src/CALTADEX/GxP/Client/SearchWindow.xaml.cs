@@ -119,12 +119,12 @@ namespace CALTADEX.GxP.Client
 			}
 		}
 
-		void onModidiedBefore(object sender, SelectionChangedEventArgs e)
+		void onModifiedBefore(object sender, SelectionChangedEventArgs e)
 		{
 			onAutoUpdateUseDateCheck(sender, e);
 		}
 
-		void onModidiedAfter(object sender, SelectionChangedEventArgs e)
+		void onModifiedAfter(object sender, SelectionChangedEventArgs e)
 		{
 			onAutoUpdateUseDateCheck(sender, e);
 		}

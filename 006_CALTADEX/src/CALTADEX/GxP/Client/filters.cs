@@ -46,7 +46,7 @@ namespace CALTADEX.GxP.Client
 		/// <summary>
 		/// shown in button column on search results window
 		/// </summary>
-		public static string contextualTile(DateTime refDate, Filter filter)
+		public static string contextualTitle(DateTime refDate, Filter filter)
 		{
 			var whole_history = (filter == null);
 			// A null filter means the whole history; the title uses today's date, not refDate.

@@ -204,7 +204,7 @@ namespace CALTADEX.GxP.VersionControl
 
             // The filter summary serves both as the default file name and as the report title
             // text.
-            string filterSummary = VersionControl.Filters.contextualTile(DateTime.Now, filter!);
+            string filterSummary = VersionControl.Filters.contextualTitle(DateTime.Now, filter!);
 
             var dlg = new SaveFileDialog
             {
