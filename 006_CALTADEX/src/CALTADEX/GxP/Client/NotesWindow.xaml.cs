@@ -34,10 +34,10 @@ namespace CALTADEX.GxP.Client
         }
         void onKeyUp(object sender, KeyEventArgs e)
         {
-            // Despite its name, this flag tracks either Ctrl key: Ctrl+Enter accepts, while a
+            // Ctrl+Enter (either Ctrl key) accepts, while a
             // plain Enter inserts a newline because the box accepts returns.
-            bool v_pressed = (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl));
-            if ((e.Key == Key.Enter) && v_pressed)
+            bool ctrlPressed = (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl));
+            if ((e.Key == Key.Enter) && ctrlPressed)
             {
                 DialogResult = true;
             }

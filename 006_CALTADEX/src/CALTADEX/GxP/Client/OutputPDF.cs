@@ -32,7 +32,7 @@ namespace CALTADEX.GxP.Client
                 var fontFamily = "Arial Unicode MS";
                 var footerFont = new XFont(fontFamily, 6, XFontStyleEx.Regular);
                 var headerFont = new XFont(fontFamily, 14, XFontStyleEx.Regular);
-                var hdrFont = new XFont(fontFamily, 7, XFontStyleEx.Regular);
+                var rowFont = new XFont(fontFamily, 7, XFontStyleEx.Regular);
                 var columnHeaderFont = new XFont(fontFamily, 9, XFontStyleEx.Bold);
                 var columnHeaders = new string[] {"project", "rev", "user", "operation", "timestamp", "notes" };
                 // Column widths are fractions of the client width and add up to exactly 1.0.
@@ -46,10 +46,10 @@ namespace CALTADEX.GxP.Client
                     foreach (var p in log.log) {
                         // Tags PerformIntegration events whose notes mention "ReadOnly" with "(RO)" in
                         // the operation column.
-                        var na = p.operation==GxPProjectEvent.PerformIntegration && p.notes.Contains("ReadOnly") ? " (RO)" : "";
-                        var row = new string[] { projectMap[p.projectID], RevisionNumberCalculator.revisionNo(log.log, p).ToString(), elipsesAt(32, p.user), p.operation.ToString()+na, p.timestamp.ToString("g"), elipsesAt(100, p.notes) };
+                        var readOnlyTag = p.operation==GxPProjectEvent.PerformIntegration && p.notes.Contains("ReadOnly") ? " (RO)" : "";
+                        var row = new string[] { projectMap[p.projectID], RevisionNumberCalculator.revisionNo(log.log, p).ToString(), elipsesAt(32, p.user), p.operation.ToString()+readOnlyTag, p.timestamp.ToString("g"), elipsesAt(100, p.notes) };
                         page.ctx.DrawLine(XPens.LightGray, page.clientArea.X1, y+2, page.clientArea.X2, y + 2);
-                        y += drawRow(page, hdrFont, row, columnWidths, y).Height + 4;
+                        y += drawRow(page, rowFont, row, columnWidths, y).Height + 4;
                         // The page breaks only after a row is drawn, so the last row on a page may
                         // run past the client area into the footer margin.
                         if (y >= page.clientArea.Y2) {

@@ -15,14 +15,14 @@ public static class UserManual
     public static void openUserManual()
     {
         var exeDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-        var exepath = Path.Combine(exeDirectory, "help");
-        exepath = Path.Combine(exepath, "index.html");
+        var helpPath = Path.Combine(exeDirectory, "help");
+        helpPath = Path.Combine(helpPath, "index.html");
         // The quotes keep a path containing spaces as one argument.
-        var args = "/c " + "\"" + exepath + "\"";
+        var args = "/c " + "\"" + helpPath + "\"";
         try
         {
             Process.Start("cmd.exe", args);
         }
-        catch (Exception e) { MessageBox.Show(e.Message + Environment.NewLine + exepath, "Help", MessageBoxButton.OK, MessageBoxImage.Error); }
+        catch (Exception e) { MessageBox.Show(e.Message + Environment.NewLine + helpPath, "Help", MessageBoxButton.OK, MessageBoxImage.Error); }
     }
 }

@@ -261,15 +261,15 @@ namespace CALTADEX.GxP.Client {
 
 
 	void onMainwndSignOut(Object sender, EventArgs e) {
-	    var cfr = sender as VersionControl;
+	    var versionControl = sender as VersionControl;
 
-	    if(cfr != null) {
-		setState(new UIContext.LoggedOut() { cfr = cfr.CFR, user = cfr.User.name });
+	    if(versionControl != null) {
+		setState(new UIContext.LoggedOut() { cfr = versionControl.CFR, user = versionControl.User.name });
 	    }
 
 	    // This runs even when the cast above gave null. With a VersionControl sender, it replaces
 	    // the state just set, now with the error cleared.
-	    setState(new UIContext.LoggedOut() { cfr = cfr!.CFR, user = cfr.User.name, error = null });
+	    setState(new UIContext.LoggedOut() { cfr = versionControl!.CFR, user = versionControl.User.name, error = null });
 	}
 
 	void onLoginUILoad(Object sender, RoutedEventArgs e) {
