@@ -25,8 +25,8 @@ namespace CALTADEX.GxP.Client
             InitializeComponent();
         }
 
-        public string error { get => _dc.objectForKey<string>(); private set => _dc[(object)nameof(error)] = value; }
-        public string username { get => _dc.objectForKey<string>(); private set => _dc[(object)nameof(username)] = value; }
+        public string error { get => _dc.objectForKey<string>(); private set => _dc[nameof(error)] = value; }
+        public string username { get => _dc.objectForKey<string>(); private set => _dc[nameof(username)] = value; }
 
         /// <summary>
         /// The two new-password boxes must match before anything is sent. The current password is

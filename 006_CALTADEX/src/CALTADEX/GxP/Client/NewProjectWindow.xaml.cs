@@ -259,7 +259,7 @@ namespace CALTADEX.GxP.Client
                         // with the platform newline; the original line endings are not kept.
                         var lines = File.ReadAllLines(f.filename);
                         var fs = String.Join(Environment.NewLine, lines.Select((x)=>{ return Path.GetFileName(x); }));
-                        content.Add(f.filename, Encoding.UTF8.GetBytes(fs.ToString()));
+                        content.Add(f.filename, Encoding.UTF8.GetBytes(fs));
                     } else {
                         // Adding a second file with the same full path throws here, and the catch
                         // reports it as a failed creation.

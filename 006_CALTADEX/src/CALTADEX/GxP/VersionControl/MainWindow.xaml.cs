@@ -23,10 +23,9 @@ namespace CALTADEX.GxP.Client {
 
 	public MainWindow() {
             // Resources are added before InitializeComponent so that the XAML can resolve these
-            // keys while it loads. The casts to Visibility? give both branches of the conditional
-            // the same type.
-            this.Resources.Add("visibleInIQTL", OEM.isMimera() ? Visibility.Visible : (Visibility?) Visibility.Collapsed);
-            this.Resources.Add("invisibleInIQTL", OEM.isMimera() ? Visibility.Collapsed : (Visibility?)Visibility.Visible);
+            // keys while it loads.
+            this.Resources.Add("visibleInIQTL", OEM.isMimera() ? Visibility.Visible : Visibility.Collapsed);
+            this.Resources.Add("invisibleInIQTL", OEM.isMimera() ? Visibility.Collapsed : Visibility.Visible);
 	    InitializeComponent();
             Title = OEM.SuiteName + " - " + vc.App.version();
             // Only one licence path runs per build. The branded build shows its EULA first, and
