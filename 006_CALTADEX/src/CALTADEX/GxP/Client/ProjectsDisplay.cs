@@ -40,7 +40,7 @@ namespace CALTADEX.GxP.Client
 			this.clearFilter = clearFilter;
 			// The dialogs of the operations are owned by the main window, which holds this control.
 			_actions = GxPEventOperations.make(Application.Current.MainWindow, cfr, user, emergencyAlternateUser1, emergencyAlternateUser2);
-			integrations = _fetchints();
+			integrations = installedIntegrations();
 			// The side panel offers the operations of the selected project's state, and the
 			// integrations available in that state, grouped by collection.
 			_dc.PropertyChanged += (_, e) =>
@@ -65,7 +65,7 @@ namespace CALTADEX.GxP.Client
 		/// <summary>
 		/// Only integrations whose executable exists on this machine are offered.
 		/// </summary>
-		static Integration[] _fetchints() => IntegrationCollection.Integrations
+		static Integration[] installedIntegrations() => IntegrationCollection.Integrations
 			.Where(i => File.Exists(IntegrationExecutable.ExecutablePath(i))).ToArray();
 
 		/// <summary>
@@ -112,7 +112,7 @@ namespace CALTADEX.GxP.Client
 				}
 				else
 				{
-					var list1 = (await CFR.projectLog(new GxPProjectQuery()
+					var ownOpen = (await CFR.projectLog(new GxPProjectQuery()
 					{
 						operationUser = user.name,
 						excludeProjectStates = new GxPProjectState[] { GxPProjectState.Complete },
@@ -122,25 +122,25 @@ namespace CALTADEX.GxP.Client
 					// Pending approvals and approved projects can overlap the user's own open
 					// list, so entries already in the first list are dropped by project id to
 					// avoid showing a project twice.
-					var list2 = user.hasPermission(GxPPermissions.Approve)
+					var awaitingSignoff = user.hasPermission(GxPPermissions.Approve)
 						? (await CFR.projectLog(new GxPProjectQuery()
 						{
 							projectStates = new GxPProjectState[] { GxPProjectState.AwaitingSignoff },
 						}))
-						.Where(x => !list1.Any(y => y.project.id == x.project.id))
+						.Where(x => !ownOpen.Any(y => y.project.id == x.project.id))
 						.OrderByDescending(x => x.log.Last().timestamp)
 						.ToArray()
 						: Array.Empty<GxPProjectLog>();
-					var list3 = user.hasPermission(GxPPermissions.QC)
+					var awaitingQC = user.hasPermission(GxPPermissions.QC)
 						? (await CFR.projectLog(new GxPProjectQuery()
 						{
 							projectStates = new GxPProjectState[] { GxPProjectState.AwaitingQC },
 						}))
-						.Where(x => !list1.Any(y => y.project.id == x.project.id))
+						.Where(x => !ownOpen.Any(y => y.project.id == x.project.id))
 						.OrderByDescending(x => x.log.Last().timestamp)
 						.ToArray()
 						: Array.Empty<GxPProjectLog>();
-					var list4 = (await CFR.projectLog(new GxPProjectQuery()
+					var recentlyComplete = (await CFR.projectLog(new GxPProjectQuery()
 					{
 						operationUser = user.name,
 						projectStates = new GxPProjectState[] { GxPProjectState.Complete },
@@ -152,7 +152,7 @@ namespace CALTADEX.GxP.Client
 					// approval, then approved, then recently closed, each newest first by its last
 					// log entry. A project with an empty log throws here and ends up as the fetch
 					// error.
-					refreshList(list1.Concat(list2).Concat(list3).Concat(list4));
+					refreshList(ownOpen.Concat(awaitingSignoff).Concat(awaitingQC).Concat(recentlyComplete));
 				}
 				_dc["fetchError"] = null;
 			}
@@ -168,14 +168,14 @@ namespace CALTADEX.GxP.Client
 			// The selection is remembered by project id rather than by reference, because each
 			// fetch builds new log objects; if the project is gone the selection is cleared.
 			var selected = selectedItem?.project.id;
-			var list1 = projects.ToArray();
-			var list2 = list1.Where(i => i.project.id == selected).ToArray();
+			var items = projects.ToArray();
+			var matches = items.Where(i => i.project.id == selected).ToArray();
 
-			_dc["items"] = list1;
-			if (list2.Length < 1)
+			_dc["items"] = items;
+			if (matches.Length < 1)
 				selectedItem = null;
 			else
-				selectedItem = list2[0];
+				selectedItem = matches[0];
 			_addItemsLink.IsEnabled = user.hasPermission(GxPPermissions.AddProject);
 		}
 
