@@ -37,13 +37,13 @@ internal static class GxPEventOperations
     {
         // get a copy of the payload onto the machine
         var t = DateTime.Now;
-        var u = DefVC.user(user);
+        var userDefs = DefVC.user(user);
         // files on disk are in the format jobname-user-date.
         //   this is so users can work with multiple versions of the same job.
-        var d = FS.sanitiseFilename($"{projectLog.project.name}-{user}-{t.Ticks}");
+        var folderName = FS.sanitiseFilename($"{projectLog.project.name}-{user}-{t.Ticks}");
         // Ticks keep each checkout folder distinct, so the same job can be checked out more than
         // once by the same user.
-        var dir = new DirectoryInfo(Path.Combine(u.workingFolder.FullName, d));
+        var dir = new DirectoryInfo(Path.Combine(userDefs.workingFolder.FullName, folderName));
 
         if (dir.Exists)
             throw new NotSupportedException("Directory Exists? Impossible.");

@@ -109,12 +109,12 @@ namespace CALTADEX.GxP.Client
             public XGraphics ctx { get; set; }
         }
 
-        static string elipsesAt(int v, string s) {
-            if (s.Length <= v) {
+        static string elipsesAt(int maxLength, string s) {
+            if (s.Length <= maxLength) {
                 return s;
             }
             else {
-                return s.Substring(0, v)+"...";
+                return s.Substring(0, maxLength)+"...";
             }
         }
 

@@ -79,14 +79,14 @@ namespace CALTADEX.GxP.Client
 
 		bool apply()
 		{
-			var n = store.State;
+			var state = store.State;
 
-			var wf = n.workingFolder;
+			var wf = state.workingFolder;
 			// Choosing No at the prompt still accepts a folder that does not exist.
 			if (!Directory.Exists(wf))
 			{
-				var x = MessageBox.Show("Working folder does not exist. Create now?", "Settings", MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
-				if (x == MessageBoxResult.Yes)
+				var answer = MessageBox.Show("Working folder does not exist. Create now?", "Settings", MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
+				if (answer == MessageBoxResult.Yes)
 				{
 					try { Directory.CreateDirectory(wf); }
 					catch
@@ -97,11 +97,11 @@ namespace CALTADEX.GxP.Client
 						throw;
 					}
 				}
-				else if (x == MessageBoxResult.Cancel) return false;
+				else if (answer == MessageBoxResult.Cancel) return false;
 			}
 			userDefs.workingFolder = new DirectoryInfo(wf);
 			// After this the state counts as applied, so closing no longer asks.
-			initialState = n;
+			initialState = state;
 			return true;
 		}
 

@@ -6,7 +6,7 @@ namespace CALTADEX.GxP.Client
 {
 	public partial class StatusIcon : UserControl
 	{
-		public static DependencyProperty LogProperty = DependencyProperty.Register("Log", typeof(GxPProjectLog), typeof(StatusIcon), new FrameworkPropertyMetadata(onOpChange));
+		public static DependencyProperty LogProperty = DependencyProperty.Register("Log", typeof(GxPProjectLog), typeof(StatusIcon), new FrameworkPropertyMetadata(onLogChange));
 		public StatusIcon()
 		{
 			InitializeComponent();
@@ -17,12 +17,12 @@ namespace CALTADEX.GxP.Client
 		/// <summary>
 		/// Picks the icon template again whenever Log changes.
 		/// </summary>
-		static void onOpChange(DependencyObject sender, DependencyPropertyChangedEventArgs e)
+		static void onLogChange(DependencyObject sender, DependencyPropertyChangedEventArgs e)
 		{
 			var sic = (StatusIcon)sender;
-			var np = (GxPProjectLog)e.NewValue;
+			var log = (GxPProjectLog)e.NewValue;
 			// A null resource leaves the content without a template, so no icon is shown.
-			var iconTemplate = sic.iconForOperation(np) as DataTemplate;
+			var iconTemplate = sic.iconForOperation(log) as DataTemplate;
 			sic._c.ContentTemplate = iconTemplate;
 		}
 

@@ -78,11 +78,11 @@ namespace CALTADEX.GxP.Client.Comms
         /// </summary>
         public async Task<CFRPasswordValidationResult> validatePassword(GxPUser user, string password)
         {
-            var a = await XMLRequest(buildRequest("validatePassword",
+            var serverResult = await XMLRequest(buildRequest("validatePassword",
                     new Ps("user", user.name), new("password", password)), passwordValidationResult);
 
-            if (GxPUser.isBuiltin(a.userType) || !a.validated)
-                return a;
+            if (GxPUser.isBuiltin(serverResult.userType) || !serverResult.validated)
+                return serverResult;
 
             var attempted = await AD.validateWindowsUser(user, password);
             if (attempted.validated)
