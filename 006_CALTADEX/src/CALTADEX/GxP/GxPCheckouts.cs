@@ -7,7 +7,7 @@ using static CALTADEX.GxP.Client.DefVC;
 namespace CALTADEX.GxP;
 
 /// <summary>
-/// Which checkout of a project is the signed-in user's (from GxPEventOperations, which needs windows).
+/// Which checkout of a project is the signed-in user's.
 /// </summary>
 public static class GxPCheckouts
 {
