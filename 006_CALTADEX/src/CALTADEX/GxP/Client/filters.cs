@@ -59,8 +59,8 @@ namespace CALTADEX.GxP.Client
 			// A modification period more than a day short of TimeSpan.MaxValue takes precedence
 			// over explicit bounds. For example, 30 days gives a title spanning refDate minus 30
 			// days to refDate.
-			var thin = Math.Abs(TimeSpan.MaxValue.Subtract(filter.query.modificationPeriod).TotalDays) > 1;
-			if (thin) return filter.displayName + " (" + $"{refDate.Subtract(filter.query.modificationPeriod).ToShortDateString()} - {refDate.ToShortDateString()}" + ")";
+			var byPeriod = Math.Abs(TimeSpan.MaxValue.Subtract(filter.query.modificationPeriod).TotalDays) > 1;
+			if (byPeriod) return filter.displayName + " (" + $"{refDate.Subtract(filter.query.modificationPeriod).ToShortDateString()} - {refDate.ToShortDateString()}" + ")";
 			if (from && until) return filter.displayName + " (" + $"{filter.query.modifiedAfter.ToShortDateString()} - {filter.query.modifiedBefore.ToShortDateString()}" + ")";
 			if (from) return filter.displayName + " (" + $"after {filter.query.modifiedAfter.ToShortDateString()}" + ")";
 			if (until) return filter.displayName + " (" + $"before {filter.query.modifiedBefore.ToShortDateString()}" + ")";
