@@ -22,8 +22,7 @@ namespace CALTADEX.GxP.Client
 			var sic = (StatusIcon)sender;
 			var log = (GxPProjectLog)e.NewValue;
 			// A null resource leaves the content without a template, so no icon is shown.
-			var iconTemplate = sic.iconForOperation(log) as DataTemplate;
-			sic._c.ContentTemplate = iconTemplate;
+			sic._c.ContentTemplate = sic.iconForOperation(log) as DataTemplate;
 		}
 
 		object iconForOperation(GxPProjectLog log)
