@@ -14,5 +14,5 @@ public class InputItem
     public bool verified => hashVerification == MimeraHash.Verification.Verified;
     public bool notverified => hashVerification == MimeraHash.Verification.NotVerified;
     public bool verificationna => hashVerification == MimeraHash.Verification.NotApplicable;
-    public bool verificationFailOvveride { get; set; }
+    public bool verificationFailOverride { get; set; }
 }
